@@ -1,0 +1,13 @@
+namespace Veltaro.Sessions;
+
+/// <summary>Helpers for <see cref="QuestionSendMode"/>.</summary>
+public static class QuestionSendModeExtensions
+{
+    /// <summary>
+    /// Whether the mode is one of the feedback modes, <see cref="QuestionSendMode.AgentTurn"/>
+    /// through <see cref="QuestionSendMode.SessionTool"/>.
+    /// </summary>
+    public static bool IsFeedback(this QuestionSendMode mode) => mode is
+        >= QuestionSendMode.AgentTurn
+        and <= QuestionSendMode.SessionTool;
+}
