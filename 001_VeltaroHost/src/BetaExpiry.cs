@@ -1,7 +1,5 @@
 namespace Veltaro.Host;
 
-public enum BetaBlockReason { Server, MinVersion, Withdrawn, Superseded }
-
 /// <summary>Why a feedback message was refused.</summary>
 public enum FeedbackError { InvalidMessage, InvalidEmail, InvalidMachineHash, QueueFull, PayloadTooLarge }
 

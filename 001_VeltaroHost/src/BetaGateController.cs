@@ -122,7 +122,7 @@ public sealed class BetaGateController : IDisposable
             var outcome = Checker.Accept(envelope);
             // Only a result from the shared fetch is retried, and once; a blocking answer from the
             // direct retry stands.
-            if (fresh && outcome is BetaAcceptResult.UpdateRequired or BetaAcceptResult.Inactive)
+            if (fresh && !Checker.Verdict.AllowsUse)
             {
                 envelope = await fetcher.FetchAsync().ConfigureAwait(false);
                 outcome = Checker.Accept(envelope);

@@ -137,7 +137,7 @@ public static class ExitRecorder
         catch (Exception) { }
     }
 
-    public static JsonObject? Previous(string stateDirectory, string day, TelemetryEnvironment? fallback)
+    public static JsonObject? Previous(string stateDirectory, string day, TelemetryEnvironment? fallback = null)
     {
         try { return Read(stateDirectory, day, fallback); }
         catch (Exception) { return Unknown(day, fallback); }

@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Veltaro.PhonePad;
 
 namespace Veltaro.Host;
 

@@ -167,6 +167,14 @@ public static class HookProtocol
         Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>().GroupBy(e => (string)e.Key).ToDictionary(g => g.Key, g => (string)g.Select(e => (string)e.Value!).First(v => v is not null)!);
 
     public static string EndpointFile => Path.Combine(StateDirectory, "endpoint.json");
+    /// <summary>
+    /// veltaro_wait values: a question is only announced, an ask is held until its answer, and
+    /// any other value is a held keypad approval.
+    /// </summary>
+    public const string WaitQuestion = "question";
+    public const string WaitAsk = "ask";
+    /// <summary>A file holding "1" tells the hook helper not to print keypad decisions.</summary>
+    public static string StatusFile => Path.Combine(StateDirectory, "hook-status");
     public const int MaxBytes = 65_536;
     public const int MaxWaitBodyBytes = 2_097_152;
     public const int MaxFrameBytes = 12 * 1_048_576;

@@ -114,7 +114,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
         if (seams.Open is { } o) { o(s); return; }
 
         if (windowFocus is null) return;
-        var request = TerminalFocusRequest.Make(s, allowActivateOnly: true);
+        var request = TerminalFocusRequest.Make(s, enabled: true);
         if (request is not null) {
             var outcome = windowFocus.FocusTerminal(request);
             if (outcome is TerminalFocusOutcome.Focused) { log($"TAP {s.Uid}: terminal window focused"); return; }

@@ -198,8 +198,8 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
         emptyKeyUrlOpener = this.seams.EmptyKeyUrlOpener ?? new ShellUrlOpener();
         controlBusWake = this.seams.ControlBusWake ?? new LogiControlBusWake();
         optionsCoexistence = this.seams.OptionsCoexistence ?? new LogiOptionsProfileCoexistence();
-        frameErrorThrottle = new("FRAME_ERROR", log, now: this.seams.Now);
-        logiCoexistErrorThrottle = new("LOGI_COEXIST", log, now: this.seams.Now);
+        frameErrorThrottle = new("FRAME_ERROR", log, clock: this.seams.Now);
+        logiCoexistErrorThrottle = new("LOGI_COEXIST", log, clock: this.seams.Now);
         // When a test seam supplies Open, no real window focus helper is built and this field
         // stays null, so code paths that use it must not run under that seam.
         this.windowFocus = windowFocus ?? (this.seams.Open is not null ? null! :
@@ -215,14 +215,14 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
         renderer = new KeypadRenderer();
         loop = new KeypadFrameLoop(
             renderer,
-            liveSessions: () => LiveSessions(),
-            planFrame: PlanFrame,
-            submitFrame: Submit,
-            start: this.seams.Now());
+            sessions: () => LiveSessions(),
+            plan: PlanFrame,
+            submit: Submit,
+            now: this.seams.Now());
         writer = new FrameMailbox(
             WriteKey,
             KeyCommitted,
-            connected: () => device?.Connected ?? false,
+            alive: () => device?.Connected ?? false,
             fps: () => settings.TargetFps);
         // Keys the mailbox declined must be rendered again even though their bytes did not change.
         loop.UnsentKeys = () => presentationPending ? null : writer.Unsent();
@@ -382,7 +382,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
         {
             // The plan is recomputed just to see whether the planner still yields subagent focus;
             // if it returns a different mode the pad switches to that mode at once.
-            var plan = PadLayoutPlanner.Plan(list, page, mode);
+            var plan = PadLayoutPlanner.Plan(list, page, mode, "HID");
             if (!plan.Mode.Equals(mode)) ChangePadMode(plan.Mode);
         }
 

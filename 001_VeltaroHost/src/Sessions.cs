@@ -33,8 +33,8 @@ public sealed class Sessions
     public Sessions()
     {
         tracker = new SessionTracker(
-            configDirectory: ClaudeTranscript.ConfigDirectory(),
-            pollInterval: TimeSpan.FromSeconds(1));
+            claudeConfigDirectory: ClaudeTranscript.ConfigDirectory(),
+            adapterSweepEvery: TimeSpan.FromSeconds(1));
         tracker.Start(new SessionTrackingConfiguration());
     }
 

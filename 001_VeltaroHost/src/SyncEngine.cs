@@ -235,9 +235,9 @@ public sealed class SyncEngine
             Persist();
             return new Dictionary<string, JsonNode>();
         }
-        // A version above 1 is kept as-is and reported as Migrated. Record and WritableDocument
+        // A version above 1 is kept as-is and reported as ReadOnly. Record and WritableDocument
         // only act on version 1.
-        Status = merged.V > 1 ? SyncStatus.Migrated : SyncStatus.Ready;
+        Status = merged.V > 1 ? SyncStatus.ReadOnly : SyncStatus.Ready;
         Persist();
         return merged.Validated(SelectedRules);
     }

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Veltaro.PhonePad;
 
 namespace Veltaro.Host;
 
@@ -197,6 +198,6 @@ public sealed class TelemetrySender : IDisposable
         }
         // These statuses mean the payload itself is rejected, so resending it cannot help. Every
         // other status, 3xx included, is retried.
-        return status is 400 or 413 or 415 ? new(TelemetryOutcome.Drop) : new(TelemetryOutcome.Retry);
+        return status is 400 or 413 or 415 ? new(TelemetryOutcome.Rejected) : new(TelemetryOutcome.Retry);
     }
 }

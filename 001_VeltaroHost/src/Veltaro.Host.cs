@@ -146,10 +146,10 @@ public sealed partial class HostService : IHostRuntime, IDisposable
         this.remoteHosts = remoteHosts ?? new RemoteHostsController();
         this.displayValue = displayValue ?? EnterprisePolicy.DisplayValue;
         this.phonePad = phonePad ?? new PhonePadRuntime(
-            contactConsumer: (control, down) => DeliverPhoneContact(control, down),
-            diagnostic: Emit,
-            keypadContactConsumer: (control, down, ticket) => DeliverPhoneContact(control, down, ticket),
-            padContactLifecycleConsumer: DeliverPhoneContact);
+            onContact: (control, down) => DeliverPhoneContact(control, down),
+            log: Emit,
+            onInput: (control, down, ticket) => DeliverPhoneContact(control, down, ticket),
+            onInputAway: DeliverPhoneContact);
         // The endpoint reports how many subscribers there are, what they want and which form
         // factor. The counts are stored without a lock because their fields are volatile, while
         // the demand and its delivery bookkeeping change together under paneDemandGate.
@@ -393,8 +393,8 @@ public sealed partial class HostService : IHostRuntime, IDisposable
         };
         this.phonePad.Changed += () => SyncPhonePaneState();
         decisions = new DecisionServer(
-            isHeld: agent => !renderStopped && sessions.Tracker.Approves(agent),
-            publish: e =>
+            approvalPolicy: agent => !renderStopped && sessions.Tracker.Approves(agent),
+            onApproval: e =>
             {
                 lock (sync)
                 {
@@ -1585,7 +1585,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
                 {
                     return PaneInputResult.BadRequest("invalid_key");
                 }
-                var result = keypad.PaneKeyInput(key, command.Event == PaneInputEvent.LongPress, DeveloperModeProvider, approval, denyApproval, questionRequestId);
+                var result = keypad.PaneKeyInput(key, command.InputEvent == PaneInputEvent.LongPress, DeveloperModeProvider, approval, denyApproval, questionRequestId);
                 if (result == KeypadController.PaneKeyResult.DeveloperModeRequired) return PaneInputResult.DeveloperModeRequired();
                 if (result == KeypadController.PaneKeyResult.StaleApproval) return PaneInputResult.StaleEpoch(epoch);
                 return PaneInputResult.Ok(command.Epoch, result == KeypadController.PaneKeyResult.Dispatched);
@@ -1607,7 +1607,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
                 return PaneInputResult.Ok(command.Epoch, true);
             case PaneInputKind.FocusTap:
             {
-                if (command.X is not double x || command.Y is not double y)
+                if (command.NormalizedX is not double x || command.NormalizedY is not double y)
                 {
                     return PaneInputResult.BadRequest("missing_coordinates");
                 }
@@ -1674,7 +1674,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
             case PaneInputKind.OpenSettings:
             {
                 // Only the three tabs the shell knows are accepted.
-                if (command.Target is not ("keypad" or "phone" or "checkSetup"))
+                if (command.SettingsTarget is not ("keypad" or "phone" or "checkSetup"))
                 {
                     return PaneInputResult.BadRequest("invalid_target");
                 }
@@ -1683,7 +1683,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
                 {
                     return PaneInputResult.Ok(command.Epoch, false);
                 }
-                open(command.Target);
+                open(command.SettingsTarget);
                 return PaneInputResult.Ok(command.Epoch, true);
             }
             default:

@@ -375,9 +375,30 @@ public sealed class HidppDeviceException : IOException
     public byte Feature { get; }
     public byte Function { get; }
     public byte Code { get; }
+
+    /// <summary>An error reply from the device to request <paramref name="function"/> of feature index <paramref name="feature"/>.</summary>
+    public HidppDeviceException(byte feature, byte function, byte code)
+        : base($"HID++ error {HIDPPFrame.ErrorName(code)} feat 0x{feature:X2} fn {function}")
+    {
+        Feature = feature;
+        Function = function;
+        Code = code;
+    }
 }
 public sealed class KeypadBusyException : IOException
 {
     public int Key { get; }
     public bool Stalled { get; }
+
+    /// <summary>
+    /// The device answered busy: <paramref name="attempts"/> sends in this call, or, when
+    /// <paramref name="stalled"/>, so often in a row that the transfer is given up until reopen.
+    /// </summary>
+    public KeypadBusyException(int key, int attempts, bool stalled)
+        : base(stalled ? $"key={key}: busy too often in a row; close/reopen required"
+            : $"key={key}: busy after {attempts} attempts")
+    {
+        Key = key;
+        Stalled = stalled;
+    }
 }

@@ -47,6 +47,7 @@ public sealed class Keypad : IDisplayTransport, IAsyncDisposable
     private bool transferFailed;
     private const int RequestTimeoutMs = 1_000;
     private const int KeepAliveTimeoutMs = 500;
+    private const int KeepAliveIntervalMs = 1_000;
     private const int MaxRetriesPerImage = 10;
     private const int MaxConsecutiveBusyResponses = 22;
     /// <summary>
@@ -247,6 +248,68 @@ public sealed class Keypad : IDisplayTransport, IAsyncDisposable
     }
 
     public Task SetBrightness(double level, CancellationToken token) => SetBrightnessAsync(level, token);
+
+    /// <summary>
+    /// Brings the keypad up: resolves the feature indices through Root, reads the brightness range
+    /// and value (then applies a level set before they were known), diverts the page buttons to us
+    /// and starts the keep-alive heartbeat. A feature the device lacks is skipped.
+    /// </summary>
+    public async Task StartDisplay(CancellationToken token)
+    {
+        keepAliveIndex = await FeatureIndex(Wire.Feature.KeepAlive, token);
+        reprogIndex = await FeatureIndex(Wire.Feature.ReprogControlsV4, token);
+        indices = new InputIndices(keepAliveIndex, reprogIndex);
+        if (await FeatureIndex(Wire.Feature.Brightness, token) is { } bright)
+        {
+            // getInfo: maximum at bytes 4-5, steps 6, capabilities 7, minimum at 8-9, all big-endian.
+            var info = await Request(bright, 0, [], token);
+            var current = await Request(bright, 1, [], token);
+            double? pending;
+            lock (brightGate)
+            {
+                brightnessIndex = bright;
+                brightnessRange = ((ushort)(info[8] << 8 | info[9]), (ushort)(info[4] << 8 | info[5]));
+                originalBrightness = (ushort)(current[4] << 8 | current[5]);
+                pending = desiredBrightness;
+            }
+            if (pending is { } level) await WriteBrightnessAsync(level, token);
+        }
+        if (reprogIndex is { } rp)
+        {
+            await DivertPageButton(rp, Wire.CidPageLeft, token);
+            await DivertPageButton(rp, Wire.CidPageRight, token);
+        }
+        if (keepAliveIndex is { } ka && heartbeat is null)
+        {
+            beatSource = CancellationTokenSource.CreateLinkedTokenSource(keepAliveStop.Token, lifetime.Token);
+            heartbeat = Beat(ka, beatSource.Token);
+        }
+    }
+
+    /// <summary>Asks the Root feature (index 0, getFeature) for a feature's index; 0 means absent.</summary>
+    private async Task<byte?> FeatureIndex(ushort feature, CancellationToken token)
+    {
+        var reply = await Request(0x00, 0, [(byte)(feature >> 8), (byte)feature], token);
+        return reply[4] == 0 ? null : reply[4];
+    }
+
+    /// <summary>
+    /// Re-arms the device's 3 s keep-alive every second, well inside its timeout; a missed reply is
+    /// only counted, since the next beat or the expiry notification recovers.
+    /// </summary>
+    private async Task Beat(byte ka, CancellationToken token)
+    {
+        try
+        {
+            while (true)
+            {
+                try { await Request(ka, 1, Wire.KeepAliveTimeoutParam, token, KeepAliveTimeoutMs, 0); }
+                catch (Exception) when (!token.IsCancellationRequested) { Interlocked.Increment(ref keepAliveFailures); }
+                await Task.Delay(KeepAliveIntervalMs, token);
+            }
+        }
+        catch (OperationCanceledException) { }
+    }
 
     private async Task<byte[]> Request(byte feature, byte function, byte[] parameters,
         CancellationToken token, int timeoutMs = RequestTimeoutMs, int retries = 1)

@@ -165,7 +165,7 @@ public sealed class AdapterRequest
     {
         // A key whose value is JSON null counts as absent, so a body may send both keys as long as
         // at most one is non-null.
-        string[] present = new[] { "approval", "question" }.Where(key => body.TryGetValue(key, out JsonValue? value) && value.Tag != JsonValue.Kind.Null).ToArray();
+        string[] present = new[] { "approval", "question" }.Where(key => body.TryGetValue(key, out JsonValue? value) && value.Tag != JsonValue.TagKind.Null).ToArray();
         if (present.Length > 1)
         {
             // The error names the approval path even when the body lists question first.
@@ -255,7 +255,7 @@ public sealed record HttpRequest
     public string? Query { get; init; }
 }
 
-public sealed record HttpResponse(int Status, string Body, int? RetryAfter = null)
+public sealed record HttpResponse(int Status, string Body = "", int? RetryAfter = null)
 {
     public byte[] Serialized(bool close)
     {

@@ -24,7 +24,7 @@ public sealed record AgentDescriptor
             DisplayName = "Kimi Code",
             ShortName = "Kimi",
             Palette = AdapterPaletteSpec.KimiCode,
-            Glyph = new AgentGlyph(ArtKey: null, Letter: "Km"),
+            Glyph = new AgentGlyph(Symbol: null, Monogram: "Km"),
             Capabilities = AgentCapabilities.LiveText |
                            AgentCapabilities.PermissionState |
                            AgentCapabilities.HostAppActivation |
@@ -47,7 +47,7 @@ public sealed record AgentDescriptor
     /// <summary>
     /// Art/letter shorthand for the glyph; absent means a built-in that resolves by its Id.
     /// </summary>
-    public AgentGlyph Glyph { get; init; }
+    public AgentGlyph? Glyph { get; init; }
     /// <summary>
     /// Empty for the built-ins, which never set it.
     /// </summary>

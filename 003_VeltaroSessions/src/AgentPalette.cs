@@ -4,9 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Orb.OpenRgb;
-using Veltaro.Common;
-using Veltaro.Rendering;
 
 namespace Veltaro.Sessions;
 
@@ -19,9 +16,9 @@ public sealed record AdapterPaletteSpec()
     /// <summary>The states a palette may carry an explicit colour for.</summary>
     public static readonly System.Collections.Generic.IReadOnlySet<SessionActivity> EditableStateActivities = new System.Collections.Generic.HashSet<SessionActivity>
     {
-        SessionActivity.Idle, SessionActivity.Working, SessionActivity.Thinking, SessionActivity.WaitingPermission,
-        SessionActivity.WaitingQuestion, SessionActivity.Done, SessionActivity.Stuck, SessionActivity.UserInterrupt,
-        SessionActivity.Completed, SessionActivity.Error
+        SessionActivity.Idle, SessionActivity.Tool, SessionActivity.Thinking, SessionActivity.WaitingPermission,
+        SessionActivity.WaitingQuestion, SessionActivity.Done, SessionActivity.Offline, SessionActivity.Starting,
+        SessionActivity.Streaming, SessionActivity.Error
     };
 
     /// <summary>The built-in default palette.</summary>
@@ -60,7 +57,7 @@ public sealed record AdapterPaletteSpec()
         // entries.
         if (AnchorAttention && activity.IsWaiting()) return null;
         if (States is not null && States.TryGetValue(activity, out uint own)) return own;
-        if (activity is SessionActivity.UserInterrupt or SessionActivity.Error ||
+        if (activity is SessionActivity.Starting or SessionActivity.Error ||
             activity == SessionActivity.WaitingQuestion)
         {
             // Only the twin's own entry is read, so fallbacks never chain further.
@@ -94,19 +91,19 @@ public sealed record AdapterPaletteSpec()
     }
 
     /// <summary>A palette whose states take the given colours.</summary>
-    public static AdapterPaletteSpec StateMode(OrbStage.Catalog.StateColours colours)
+    public static AdapterPaletteSpec StateMode(StateColours colours)
         => new()
         {
             BaseHue = 79.85,
             States = new Dictionary<SessionActivity, uint>
             {
-                [SessionActivity.Working] = colours.Working,
+                [SessionActivity.Tool] = colours.Working,
                 [SessionActivity.Thinking] = colours.Working,
-                [SessionActivity.Completed] = colours.Working,
+                [SessionActivity.Streaming] = colours.Working,
                 [SessionActivity.WaitingPermission] = colours.Waiting,
                 [SessionActivity.Done] = colours.Done,
                 [SessionActivity.Idle] = colours.Idle,
-                [SessionActivity.Stuck] = colours.Idle
+                [SessionActivity.Offline] = colours.Idle
             }
         };
 
@@ -182,4 +179,4 @@ public sealed record AdapterPaletteSpec()
 /// <summary>
 /// One agent's glyph: <see cref="Symbol"/> is the glyph shown on keys, <see cref="Monogram"/> is the fallback letter.
 /// </summary>
-public sealed record AgentGlyph(string Symbol, string Monogram);
+public sealed record AgentGlyph(string? Symbol, string Monogram);

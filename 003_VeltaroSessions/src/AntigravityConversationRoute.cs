@@ -1,5 +1,3 @@
-using Veltaro.SessionEvents;
-
 namespace Veltaro.Sessions;
 
 /// One Antigravity conversation route, produced by

@@ -193,7 +193,7 @@ public sealed class AntigravitySource : IDisposable {
 				// The completion may run on another thread; the refresh is posted through the gate
 				// and the outcome runs outside it.
 				Post(RefreshLocked);
-				Complete(success ? QuestionAnswerOutcome.Delivered : QuestionAnswerOutcome.Failed);
+				Complete(success ? QuestionAnswerOutcome.Delivered : QuestionAnswerOutcome.UnknownRequest);
 			});
 		});
 

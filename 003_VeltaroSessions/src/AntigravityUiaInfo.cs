@@ -1,5 +1,3 @@
-using Veltaro.SessionEvents;
-
 namespace Veltaro.Sessions;
 
 /// The input for Antigravity identity: the UI automation element's control

@@ -467,7 +467,7 @@ public static class ClaudeTranscript
     {
         if (ClaudeSubagentLifecycle.PlainFileAttributes(url) is not { } attrs)
         { size = 0; return false; }
-        size = attrs.Length;
+        size = attrs.Size;
         return true;
     }
 

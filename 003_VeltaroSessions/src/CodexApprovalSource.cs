@@ -273,13 +273,13 @@ public sealed class CodexApprovalSource : IDisposable
             return;
         }
         // The list is copied because entries are removed while it is walked. A timed-out attempt
-        // that reached the wire may still have taken effect, so it reports UnknownEffect rather
-        // than ServerRejected.
+        // that reached the wire may still have taken effect, so it reports Sent rather
+        // than UnknownRequest.
         foreach (var (key, attempt) in attempts.ToList())
         {
             if (Uptime - attempt.Started <= options.RequestTimeout) continue;
             attempts.Remove(key);
-            var outcome = attempt.Written ? ApprovalDecisionOutcome.UnknownEffect : ApprovalDecisionOutcome.ServerRejected;
+            var outcome = attempt.Written ? ApprovalDecisionOutcome.Sent : ApprovalDecisionOutcome.UnknownRequest;
             deferred.Add(() => attempt.Completion(outcome));
         }
         // Any request that goes unanswered past RequestTimeout ends the whole connection. Replies
@@ -726,8 +726,8 @@ public sealed class CodexApprovalSource : IDisposable
             if (registry.IsPending(requestID)) continue;
             attempts.Remove(requestID);
             var outcome = registry.WasResolved(attempt.WireKey)
-                ? ApprovalDecisionOutcome.Resolved
-                : attempt.Written ? ApprovalDecisionOutcome.UnknownEffect : ApprovalDecisionOutcome.ServerRejected;
+                ? ApprovalDecisionOutcome.Delivered
+                : attempt.Written ? ApprovalDecisionOutcome.Sent : ApprovalDecisionOutcome.UnknownRequest;
             deferred.Add(() => attempt.Completion(outcome));
         }
     }

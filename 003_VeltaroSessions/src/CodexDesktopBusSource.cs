@@ -60,8 +60,8 @@ public sealed partial class CodexDesktopBusSource : IDisposable {
         /// <summary>
         /// Questions take priority over permission prompts when a thread has both.
         /// </summary>
-        public CodexApprovalState.WaitKind? Wait => Requests.Any(r => QuestionMethods.Contains(r.Method)) ? CodexApprovalState.WaitKind.Question :
-            Requests.Any(r => ApprovalMethods.Contains(r.Method)) ? CodexApprovalState.WaitKind.Permission : null;
+        public CodexApprovalState.WaitKind? Wait => Requests.Any(r => QuestionMethods.Contains(r.Method)) ? CodexApprovalState.WaitKind.UserInput :
+            Requests.Any(r => ApprovalMethods.Contains(r.Method)) ? CodexApprovalState.WaitKind.Approval : null;
         public Request? Request => Requests.Count > 0 ? Requests[0] : null;
         public bool Equals(ThreadState? o) => o is not null && HostID == o.HostID && RuntimeStatus == o.RuntimeStatus && Requests.SequenceEqual(o.Requests);
         public override int GetHashCode() => HashCode.Combine(HostID, Requests.Count, RuntimeStatus);

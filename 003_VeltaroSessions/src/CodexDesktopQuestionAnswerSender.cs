@@ -162,16 +162,16 @@ public sealed class CodexDesktopQuestionAnswerSender
     public void Expire(double now)
     {
         var expired = attempts.Where(kv => now > kv.Value.Deadline).Select(kv => kv.Key).ToList();
-        // An acknowledged attempt that was never seen removed reports AcceptedItemMissing and
+        // An acknowledged attempt that was never seen removed reports Sent and
         // keeps its authority. An unacknowledged one times out and drops the authority.
-        foreach (var identity in expired) if (attempts.Remove(identity, out var attempt)) { if (!attempt.Acknowledged) authorities.Remove(attempt.ThreadID); attempt.Completion(attempt.Acknowledged ? CodexDesktopBusSource.AnswerOutcome.AcceptedItemMissing : CodexDesktopBusSource.AnswerOutcome.TimedOut); }
+        foreach (var identity in expired) if (attempts.Remove(identity, out var attempt)) { if (!attempt.Acknowledged) authorities.Remove(attempt.ThreadID); attempt.Completion(attempt.Acknowledged ? CodexDesktopBusSource.AnswerOutcome.Sent : CodexDesktopBusSource.AnswerOutcome.Failed); }
     }
 
     private void Finish(double now)
     {
         var complete = attempts.Where(kv => kv.Value.Acknowledged && kv.Value.Removed).Select(kv => kv.Key).ToList();
-        // If removal is observed after the deadline, the result is AcceptedItemMissing, matching
+        // If removal is observed after the deadline, the result is Sent, matching
         // what Expire would have reported.
-        foreach (var identity in complete) if (attempts.Remove(identity, out var attempt)) attempt.Completion(now <= attempt.Deadline ? CodexDesktopBusSource.AnswerOutcome.Accepted : CodexDesktopBusSource.AnswerOutcome.AcceptedItemMissing);
+        foreach (var identity in complete) if (attempts.Remove(identity, out var attempt)) attempt.Completion(now <= attempt.Deadline ? CodexDesktopBusSource.AnswerOutcome.Delivered : CodexDesktopBusSource.AnswerOutcome.Sent);
     }
 }

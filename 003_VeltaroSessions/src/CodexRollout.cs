@@ -209,7 +209,7 @@ public static class CodexRolloutParser
     public static IReadOnlyList<QuestionSpec> QuestionSpecs(JsonValue? arguments)
     {
         if (arguments?.Str is not { } argsText || TryParseJson(argsText) is not { } args) return Array.Empty<QuestionSpec>();
-        return HookPayload.QuestionSpecs(args["questions"]) ?? Array.Empty<QuestionSpec>();
+        return (IReadOnlyList<QuestionSpec>?)HookPayload.QuestionSpecs(args["questions"]) ?? Array.Empty<QuestionSpec>();
     }
 
     public static string? ErrorClass(JsonValue? error)

@@ -216,7 +216,7 @@ public sealed class CodexStateStore
     }
 }
 
-public sealed record CodexEngineStatus(bool Running, DateTimeOffset? StartedAt)
+public sealed record CodexEngineStatus(bool Running, DateTimeOffset? StartedAt = null)
 {
     public static readonly CodexEngineStatus NotRunning = new(false, null);
 }

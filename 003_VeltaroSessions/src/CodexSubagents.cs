@@ -149,7 +149,7 @@ public sealed class CodexSnapshots
                 // Only the open turn lost its prompt hook. Turn presence is the island's
                 // `Elapsed` meta, so this marker speaks for the missed work alone.
                 Qualifier = thread.TurnOpen && thread.MissedPromptHook && hooksExpected
-                    ? SessionQualifier.MissingHook : null,
+                    ? SessionQualifier.HooksNotReceived : null,
                 LastEventAt = thread.LastActivityAt,
                 RequestText = native?.LocalRequestText(thread.Id),
                 // The ask persists through the slow window just like Codex hook waits.

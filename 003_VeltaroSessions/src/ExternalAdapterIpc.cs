@@ -137,7 +137,7 @@ public static class AdapterFields
     /// the default value).</summary>
     public static (bool Present, T? Value) Nullable<T>(
         JsonValue? v, Func<JsonValue, T> read) =>
-        v == null ? (false, default) : v.Tag == JsonTag.NullValue
+        v == null ? (false, default) : v.Tag == JsonValue.TagKind.Null
             ? (true, default) : (true, read(v));
 
     /// <summary><c>below</c> is an exclusive upper bound, for a hue circle

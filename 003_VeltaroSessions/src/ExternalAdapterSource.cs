@@ -477,7 +477,7 @@ public sealed class ExternalAdapterSource : IDisposable {
 		sessions = sessions.Where(kv => (at - kv.Value.RenewedAt).TotalSeconds <= kv.Value.Ttl + RemoveAfterOffline).ToDictionary(kv => kv.Key, kv => kv.Value);
 		PushIfChanged();
 	}
-	List<ExternalAdapterInfo> BuildAdapters() => adapters.Select(kv => new ExternalAdapterInfo { Descriptor = kv.Value.Descriptor, Access = denied.Contains(kv.Key) ? ExternalAdapterAccess.Blocked : IsAllowed(kv.Key) ? ExternalAdapterAccess.Allowed : ExternalAdapterAccess.Awaiting, IsRegistered = kv.Value.Registered, LastSeenAt = DateTimeOffset.FromUnixTimeSeconds((long)Math.Floor(kv.Value.LastSeenAt.ToUnixTimeMilliseconds() / 1000.0)), UrlSchemes = [.. kv.Value.UrlSchemes], Warnings = [.. kv.Value.Warnings], SessionCount = sessions.Keys.Count(k => k.Agent == kv.Key), Icon = kv.Value.Icon })
+	List<ExternalAdapterInfo> BuildAdapters() => adapters.Select(kv => new ExternalAdapterInfo { Descriptor = kv.Value.Descriptor, Access = denied.Contains(kv.Key) ? ExternalAdapterAccess.Denied : IsAllowed(kv.Key) ? ExternalAdapterAccess.Allowed : ExternalAdapterAccess.AwaitingUser, IsRegistered = kv.Value.Registered, LastSeenAt = DateTimeOffset.FromUnixTimeSeconds((long)Math.Floor(kv.Value.LastSeenAt.ToUnixTimeMilliseconds() / 1000.0)), UrlSchemes = [.. kv.Value.UrlSchemes], Warnings = [.. kv.Value.Warnings], SessionCount = sessions.Keys.Count(k => k.Agent == kv.Key), Icon = kv.Value.Icon })
 		.OrderBy(a => a.IsRegistered ? 0 : 1).ThenBy(a => a.Id.RawValue, StringComparer.Ordinal).ToList();
 
 	void PushIfChanged() {

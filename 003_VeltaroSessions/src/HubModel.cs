@@ -110,7 +110,7 @@ public sealed record HubSummary
         return ordered.FirstOrDefault(s => s.Activity == SessionActivity.Error)
             ?? ordered.FirstOrDefault(s => workingTiers.Contains(s.Activity))
             ?? ordered.FirstOrDefault(s => s.Activity == SessionActivity.Done)
-            ?? ordered.FirstOrDefault(s => s.Activity != SessionActivity.Offline && s.Activity != SessionActivity.NotInstalled);
+            ?? ordered.FirstOrDefault(s => s.Activity != SessionActivity.Offline && s.Activity != SessionActivity.Empty);
     }
 
     /// <summary>

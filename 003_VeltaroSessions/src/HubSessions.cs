@@ -1,8 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using Veltaro.Diagnostics;
-using Veltaro.Localization;
-using Veltaro.TitleBar;
 
 namespace Veltaro.Sessions;
 

@@ -71,7 +71,7 @@ public sealed class KeyPressMap
             string? pinned = placement.UidAt(key, page);
             return pinned is null ? null : sessions.FirstOrDefault(s => s.Uid == pinned);
         }
-        return Veltaro.Common.PadLayoutPlanner.SessionAtKey(key, page, sessions);
+        return PadLayoutPlanner.SessionAtKey(key, page, sessions);
     }
 
     private Dictionary<int, SessionSnapshot> current = new();
@@ -81,7 +81,7 @@ public sealed class KeyPressMap
     /// <summary>
     /// Shared with key travel timing so the hold lasts as long as the lane animation.
     /// </summary>
-    private static readonly TimeSpan HandoverWindow = TimeSpan.FromSeconds(Veltaro.Common.KeyTravelTiming.Handover);
+    private static readonly TimeSpan HandoverWindow = TimeSpan.FromSeconds(KeyTravelTiming.Handover);
 
     private sealed record Handover(SessionSnapshot? Previous, System.DateTimeOffset At);
 }

@@ -3,7 +3,6 @@ namespace Veltaro.Sessions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Veltaro.Protocol;
 
 /// <summary>Decodes Kimi Code hooks SessionStart/Stop/… posted as JSON objects</summary>
 public static class KimiCodeHookPayload

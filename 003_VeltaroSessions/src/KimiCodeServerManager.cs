@@ -8,7 +8,6 @@ using System.Text;
 using System.Net.WebSockets;
 using System.IO.Pipes;
 using SkiaSharp;
-using Veltaro.IO;
 
 namespace Veltaro.Sessions;
 
@@ -104,6 +103,70 @@ public sealed class KimiCodeServerManager
         {
             return null;
         }
+    }
+
+    /// <summary>
+    /// The live local servers: one instance file each under <see cref="InstancesDirectory"/>,
+    /// kept only when it names a loopback port, a process of the current user that is still the
+    /// one that started at started_at (a reused pid is not), and a heartbeat at most 30 seconds
+    /// old. Times are Unix seconds.
+    /// </summary>
+    public IReadOnlyList<KimiServerInstance> DiscoverInstances()
+    {
+        var found = new List<KimiServerInstance>();
+        if (!SafeDirectory(Home) || !SafeDirectory(Path.Combine(Home, "server")) || !SafeDirectory(InstancesDirectory))
+        {
+            return found;
+        }
+
+        string[] files;
+        try
+        {
+            files = Directory.GetFiles(InstancesDirectory);
+        }
+        catch (Exception error) when (FileFailure(error))
+        {
+            return found;
+        }
+
+        var nowSeconds = now().ToUnixTimeMilliseconds() / 1000.0;
+        // A bounded number of files is read so a flooded directory cannot stall discovery.
+        foreach (var file in files.Order(StringComparer.Ordinal).Take(64))
+        {
+            if (ReadBounded(file, 64 * 1024, privateFile: false) is not { } bytes)
+            {
+                continue;
+            }
+
+            try
+            {
+                using var document = JsonDocument.Parse(bytes);
+                var root = document.RootElement;
+                if (root.ValueKind != JsonValueKind.Object ||
+                    !Number(root, "pid", out var pid) || pid <= 0 || pid > int.MaxValue || pid != Math.Floor(pid) ||
+                    !Number(root, "port", out var port) || port is < 1 or > 65535 || port != Math.Floor(port) ||
+                    !Number(root, "started_at", out var startedAt) ||
+                    !Number(root, "heartbeat_at", out var heartbeatAt) ||
+                    Text(root, "host") is not ("127.0.0.1" or "::1" or "localhost") ||
+                    Math.Abs(nowSeconds - heartbeatAt) > 30 ||
+                    !SameUser((int)pid) ||
+                    ProcessStartTime((int)pid) is not { } started ||
+                    Math.Abs(started.ToUnixTimeMilliseconds() / 1000.0 - startedAt) > 5)
+                {
+                    continue;
+                }
+
+                found.Add(new KimiServerInstance(Text(root, "server_id"), (int)pid, Text(root, "host")!, (int)port,
+                    startedAt, heartbeatAt, Text(root, "host_version")));
+            }
+            catch (JsonException)
+            {
+            }
+        }
+
+        // Several files for one server (a restart that left its old file) collapse to one owner.
+        return found.GroupBy(i => i.Owner, StringComparer.Ordinal).Select(g => g.MaxBy(i => i.HeartbeatAt)!)
+            .OrderBy(i => i.StartedAt).ThenBy(i => i.Pid).ToList();
     }
 
     /// <summary>

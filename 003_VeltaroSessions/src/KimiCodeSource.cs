@@ -450,7 +450,7 @@ public sealed class KimiCodeSource : IDisposable
         {
             // Delivered needs all three: HTTP 200, an Ok envelope and the outcome that matches the
             // decision; anything else reports UnknownRequest.
-            if (result.HTTPStatus == 200 && result.Code == KimiServerEnvelopeCode.Ok && result.Outcome == expected)
+            if (result.HTTPStatus == 200 && result.Code == KimiServerEnvelopeCode.Success && result.Outcome == expected)
             {
                 RemovePendingApproval(identity.SessionID, identity.Owner);
                 completion(ApprovalDecisionOutcome.Delivered);
@@ -580,7 +580,7 @@ public sealed class KimiCodeSource : IDisposable
 
         Locked(() =>
         {
-            if (result.HTTPStatus == 200 && result.Code == KimiServerEnvelopeCode.Ok && result.Outcome == "answered")
+            if (result.HTTPStatus == 200 && result.Code == KimiServerEnvelopeCode.Success && result.Outcome == "answered")
             {
                 RemovePendingQuestion(identity.SessionID, identity.Owner);
                 completion(QuestionAnswerOutcome.Delivered);
@@ -1163,7 +1163,7 @@ public sealed class KimiCodeSource : IDisposable
     {
         // Connected needs at least one compatible server; servers found but none compatible give
         // Unsupported.
-        serverStatus = instancesCount == 0 ? KimiServerStatus.NoServer : serverCompatibility.Values.Contains(true) ? KimiServerStatus.Connected : KimiServerStatus.Unsupported;
+        serverStatus = instancesCount == 0 ? KimiServerStatus.NoServer : serverCompatibility.Values.Contains(true) ? KimiServerStatus.RunningCompatible : KimiServerStatus.RunningIncompatible;
     }
 
     private void StopServer()

@@ -67,7 +67,7 @@ public static class KimiCodeTracking
         // Only local Kimi sessions are handled here; any other host or agent returns the output
         // unchanged.
         if (!(host is null || host == "local")
-            || agent is not null and not AgentKind.KimiCode)
+            || agent is not null && agent != AgentKind.KimiCode)
             return output;
 
         var sessions = output.Sessions.ToList();

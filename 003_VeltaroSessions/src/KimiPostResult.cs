@@ -4,9 +4,8 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.IO.Pipes;
 using SkiaSharp;
-using Veltaro.IO;
 
 namespace Veltaro.Sessions;
 
 /// <summary>Result of posting a keypad answer to a Kimi server.</summary>
-public sealed record KimiPostResult(KimiServerEnvelopeCode Code, int HTTPStatus, string Outcome);
+public sealed record KimiPostResult(KimiServerEnvelopeCode Code, int HTTPStatus, string Outcome = "");

@@ -92,10 +92,10 @@ public sealed class OrbPalette
 			Direction = -1,
 			Ramps = new Dictionary<SessionActivity, uint[]>
 			{
-				[SessionActivity.Unknown] = [723208u],
+				[SessionActivity.Empty] = [723208u],
 				[SessionActivity.Offline] = [1315087u, 2893603u, 5129789u, 6971735u],
 				[SessionActivity.Idle] = [1511690u, 4008470u, 9069621u, 13214822u, 15390376u],
-				[SessionActivity.Permission] = [1971980u, 5916192u, 12097120u, 15718824u, 16774884u],
+				[SessionActivity.Starting] = [1971980u, 5916192u, 12097120u, 15718824u, 16774884u],
 				[SessionActivity.Thinking] = [2233352u, 7029782u, 14263361u, 15778922u, 16773584u],
 				[SessionActivity.Tool] = [2233352u, 7227414u, 14657862u, 16042866u, 16774358u],
 				[SessionActivity.Streaming] = [2365964u, 8149538u, 14725978u, 16111503u, 16775398u],
@@ -103,12 +103,12 @@ public sealed class OrbPalette
 				[SessionActivity.WaitingQuestion] = [2363397u, 7221270u, 14708799u, 15899230u, 16768184u],
 				[SessionActivity.Done] = [1840656u, 5917752u, 13218702u, 15721423u, 16775920u],
 				[SessionActivity.Error] = [1967621u, 5115917u, 10365474u, 13120811u, 15759968u],
-				[SessionActivity.Empty] = [1577999u, 4866096u, 11048558u, 14469792u, 16051416u],
+				[SessionActivity.Compacting] = [1577999u, 4866096u, 11048558u, 14469792u, 16051416u],
 			},
 			Accent = new Dictionary<SessionActivity, uint>
 			{
 				[SessionActivity.Idle] = 10720386u,
-				[SessionActivity.Permission] = 15257496u,
+				[SessionActivity.Starting] = 15257496u,
 				[SessionActivity.Thinking] = 15119450u,
 				[SessionActivity.Tool] = 15778922u,
 				[SessionActivity.Streaming] = 15778922u,
@@ -116,9 +116,9 @@ public sealed class OrbPalette
 				[SessionActivity.WaitingQuestion] = 15899230u,
 				[SessionActivity.Done] = 15721423u,
 				[SessionActivity.Error] = 15034714u,
-				[SessionActivity.Empty] = 13352351u,
+				[SessionActivity.Compacting] = 13352351u,
 				[SessionActivity.Offline] = 7036754u,
-				[SessionActivity.Unknown] = 7036754u,
+				[SessionActivity.Empty] = 7036754u,
 			},
 			Caret = 15778922u,
 			ChipGlow = new Dictionary<SessionActivity, uint>
@@ -126,14 +126,14 @@ public sealed class OrbPalette
 				[SessionActivity.Thinking] = 14263361u,
 				[SessionActivity.Tool] = 14263361u,
 				[SessionActivity.Streaming] = 14263361u,
-				[SessionActivity.Permission] = 13213795u,
-				[SessionActivity.Empty] = 13216624u,
+				[SessionActivity.Starting] = 13213795u,
+				[SessionActivity.Compacting] = 13216624u,
 				[SessionActivity.WaitingPermission] = 14708799u,
 				[SessionActivity.Done] = 15721423u,
 				[SessionActivity.Error] = 13120811u,
 				[SessionActivity.Idle] = 9071162u,
 				[SessionActivity.Offline] = 4866877u,
-				[SessionActivity.Unknown] = 2761760u,
+				[SessionActivity.Empty] = 2761760u,
 				[SessionActivity.WaitingQuestion] = 14708799u,
 			},
 			ChipGlowHi = new Dictionary<SessionActivity, uint>
@@ -141,14 +141,14 @@ public sealed class OrbPalette
 				[SessionActivity.Thinking] = 15778922u,
 				[SessionActivity.Tool] = 15778922u,
 				[SessionActivity.Streaming] = 15778922u,
-				[SessionActivity.Permission] = 15778922u,
-				[SessionActivity.Empty] = 15778922u,
+				[SessionActivity.Starting] = 15778922u,
+				[SessionActivity.Compacting] = 15778922u,
 				[SessionActivity.WaitingPermission] = 15770746u,
 				[SessionActivity.Done] = 16774886u,
 				[SessionActivity.Error] = 14707288u,
 				[SessionActivity.Idle] = 11569746u,
 				[SessionActivity.Offline] = 7037013u,
-				[SessionActivity.Unknown] = 3813931u,
+				[SessionActivity.Empty] = 3813931u,
 				[SessionActivity.WaitingQuestion] = 15899230u,
 			},
 			ChipTagDark = new Dictionary<SessionActivity, uint>
@@ -157,13 +157,13 @@ public sealed class OrbPalette
 				[SessionActivity.Thinking] = 14856531u,
 				[SessionActivity.Tool] = 14856531u,
 				[SessionActivity.Streaming] = 14856531u,
-				[SessionActivity.Permission] = 14856531u,
+				[SessionActivity.Starting] = 14856531u,
 				[SessionActivity.Done] = 15721423u,
 				[SessionActivity.Error] = 14241595u,
-				[SessionActivity.Empty] = 13216624u,
+				[SessionActivity.Compacting] = 13216624u,
 				[SessionActivity.Idle] = 7037013u,
 				[SessionActivity.Offline] = 7037013u,
-				[SessionActivity.Unknown] = 7037013u,
+				[SessionActivity.Empty] = 7037013u,
 				[SessionActivity.WaitingQuestion] = 15899230u,
 			},
 			ChipTagLight = new Dictionary<SessionActivity, uint>
@@ -172,13 +172,13 @@ public sealed class OrbPalette
 				[SessionActivity.Thinking] = 9724948u,
 				[SessionActivity.Tool] = 9724948u,
 				[SessionActivity.Streaming] = 9724948u,
-				[SessionActivity.Permission] = 9724948u,
+				[SessionActivity.Starting] = 9724948u,
 				[SessionActivity.Done] = 2038035u,
 				[SessionActivity.Error] = 11744298u,
-				[SessionActivity.Empty] = 9071162u,
+				[SessionActivity.Compacting] = 9071162u,
 				[SessionActivity.Idle] = 10129025u,
 				[SessionActivity.Offline] = 10129025u,
-				[SessionActivity.Unknown] = 10129025u,
+				[SessionActivity.Empty] = 10129025u,
 				[SessionActivity.WaitingQuestion] = 11690014u,
 			},
 			Bg = 723208u,
@@ -395,7 +395,7 @@ public sealed class OrbPalette
 		// Ramps.
 		var ramps = new Dictionary<SessionActivity, uint[]>
 		{
-			[SessionActivity.Unknown] = [723208u],
+			[SessionActivity.Empty] = [723208u],
 		};
 		foreach (var s in Enum.GetValues<SessionActivity>())
 		{
@@ -415,7 +415,7 @@ public sealed class OrbPalette
 		{
 			[SessionActivity.Idle] = 10720386u,
 			[SessionActivity.Offline] = 7036754u,
-			[SessionActivity.Unknown] = 7036754u,
+			[SessionActivity.Empty] = 7036754u,
 		};
 		foreach (var s in Enum.GetValues<SessionActivity>())
 		{
@@ -457,7 +457,7 @@ public sealed class OrbPalette
 		// Chips: each takes its recipe's source activity and shape, coloured through the chip's own state.
 		var chipGlow = new Dictionary<SessionActivity, uint>
 		{
-			[SessionActivity.Unknown] = 2761760u,
+			[SessionActivity.Empty] = 2761760u,
 		};
 		foreach (var s in Enum.GetValues<SessionActivity>())
 		{
@@ -469,7 +469,7 @@ public sealed class OrbPalette
 
 		var chipGlowHi = new Dictionary<SessionActivity, uint>
 		{
-			[SessionActivity.Unknown] = 3813931u,
+			[SessionActivity.Empty] = 3813931u,
 		};
 		foreach (var s in Enum.GetValues<SessionActivity>())
 		{
@@ -483,7 +483,7 @@ public sealed class OrbPalette
 		{
 			[SessionActivity.Idle] = 7037013u,
 			[SessionActivity.Offline] = 7037013u,
-			[SessionActivity.Unknown] = 7037013u,
+			[SessionActivity.Empty] = 7037013u,
 		};
 		foreach (var s in Enum.GetValues<SessionActivity>())
 		{
@@ -497,7 +497,7 @@ public sealed class OrbPalette
 		{
 			[SessionActivity.Idle] = 10129025u,
 			[SessionActivity.Offline] = 10129025u,
-			[SessionActivity.Unknown] = 10129025u,
+			[SessionActivity.Empty] = 10129025u,
 			[SessionActivity.Done] = 2038035u,
 		};
 		foreach (var s in Enum.GetValues<SessionActivity>())

@@ -153,7 +153,7 @@ public static class PadLayoutPlanner
         page = Math.Clamp(page, 0, pageCount - 1);
         // The subagent editor is a third nav level: a focused SESSION whose
         // owned subagents feed one editor layout, and one subagent's focus.
-        if (mode is PadMode.SubagentFocus { ParentUID: { } parentUID, HelperUID: { } helperUID, Page: var helperPage })
+        if (mode is PadMode.SubagentFocus { ParentUID: { } parentUID, SubagentUID: { } helperUID, Page: var helperPage })
         {
             // A helper counts as gone once it is marked Done or has a DoneAt time. Either one
             // sends the operator back instead of showing a frozen helper.
@@ -225,7 +225,7 @@ public static class PadLayoutPlanner
             }, topics);
         }
         // A parent with no subagents left falls through to the grid.
-        if (mode is PadMode.Subagents { Uid: { } parentUid, Page: var requestedPage } &&
+        if (mode is PadMode.Subagents { ParentUID: { } parentUid, Page: var requestedPage } &&
             ordered.FirstOrDefault(s => s.Uid == parentUid) is { } parentSession &&
             parentSession.Subagents.Count > 0)
         {
@@ -262,7 +262,7 @@ public static class PadLayoutPlanner
             {
                 content[keySlot++] = new KeyContent.Topic(new(topic, topic.Definition.Id == topics.Active.Definition.Id, topics.PickerEpoch));
             }
-            content[8] = new KeyContent.NoticeKey(new Notice(TopicCopy.Text("topics.back"), TopicCopy.Count("topics.waiting", hub.WaitingCount), NoticeTone.Good));
+            content[8] = new KeyContent.NoticeKey(new Notice(TopicCopy.Text("topics.back"), TopicCopy.Count("topics.waiting", hub.WaitingCount), NoticeTone.Neutral));
         }
         else content[8] = new KeyContent.Hub(hub);
         return WithTopics(new PadPlan
@@ -372,7 +372,7 @@ public static class PadLayoutPlanner
                     strips[i].Text, strips[i].Detail, false, 0, 1, true, false, Dates.ToReference(st.ShownAt), true)));
             }
             keys[7] = new KeyContent.Focus(focused, new FocusPart.QuestionOther(true, true));
-            keys[8] = new KeyContent.Focus(focused, new FocusPart.QuestionSend(new QuestionSendState(QuestionSendMode.NoReply, 0, true, "")));
+            keys[8] = new KeyContent.Focus(focused, new FocusPart.QuestionSend(new QuestionSendState(QuestionSendMode.AnswerOnMac, 0, true, "")));
             return keys;
         }
         var q2 = info.Questions[st.Index];
@@ -415,8 +415,8 @@ public static class PadLayoutPlanner
     {
         // Feedback wins over every other state, then read-only, then sending.
         if (st.Feedback is { } send) return new QuestionSendState(send, 0, true, "");
-        if (readOnly) return new QuestionSendState(QuestionSendMode.NoReply, 0, true, "");
-        if (st.Sending) return new QuestionSendState(QuestionSendMode.Done, 0, false, "Sending");
+        if (readOnly) return new QuestionSendState(QuestionSendMode.AnswerOnMac, 0, true, "");
+        if (st.Sending) return new QuestionSendState(QuestionSendMode.Send, 0, false, "Sending");
         var n = st.Info.Questions.Count;
         var picks = st.Index < st.Picks.Count ? st.Picks[st.Index] : new List<int>();
         // Before the last question, Send moves to the next one. It is disabled until this question
@@ -428,7 +428,7 @@ public static class PadLayoutPlanner
         // question 2 of 3 is empty the tile reads "answer 2 first". Questions beyond Picks.Count
         // are not checked.
         for (var j = 0; j < st.Picks.Count; j++) if (st.Picks[j].Count == 0) { empty = j; break; }
-        if (empty == null) return new QuestionSendState(QuestionSendMode.Done, st.SendHold, true, n == 1 ? "1 answer" : n + " answers");
-        return new QuestionSendState(QuestionSendMode.Done, 0, false, empty == st.Index ? "pick first" : "answer " + (empty + 1) + " first");
+        if (empty == null) return new QuestionSendState(QuestionSendMode.Send, st.SendHold, true, n == 1 ? "1 answer" : n + " answers");
+        return new QuestionSendState(QuestionSendMode.Send, 0, false, empty == st.Index ? "pick first" : "answer " + (empty + 1) + " first");
     }
 }

@@ -4,10 +4,10 @@ namespace Veltaro.Sessions;
 public static class QuestionSendModeExtensions
 {
     /// <summary>
-    /// Whether the mode is one of the feedback modes, <see cref="QuestionSendMode.AgentTurn"/>
-    /// through <see cref="QuestionSendMode.SessionTool"/>.
+    /// Whether the mode is one of the feedback modes, <see cref="QuestionSendMode.Sent"/>
+    /// through <see cref="QuestionSendMode.NotSent"/>.
     /// </summary>
     public static bool IsFeedback(this QuestionSendMode mode) => mode is
-        >= QuestionSendMode.AgentTurn
-        and <= QuestionSendMode.SessionTool;
+        >= QuestionSendMode.Sent
+        and <= QuestionSendMode.NotSent;
 }

@@ -50,7 +50,7 @@ internal sealed class Registration
             "palette.attentionHue", 0, below: 360);
         Dictionary<SessionActivity, uint> states = null;
         // A literal null for states counts as absent, so the palette keeps no per-state colours.
-        if (pal.TryGetValue("states", out var sv) && sv.Tag != JsonTag.NullValue)
+        if (pal.TryGetValue("states", out var sv) && sv.Tag != JsonValue.TagKind.Null)
         {
             var st = sv.Obj;
             if (st == null || st.Count < 1 || st.Count > 10)
@@ -186,7 +186,7 @@ internal sealed class Registration
         }
         AdapterIconSpec icon = null;
         // A literal null for icon counts the same as no icon.
-        if (body.TryGetValue("icon", out var iv) && iv.Tag != JsonTag.NullValue)
+        if (body.TryGetValue("icon", out var iv) && iv.Tag != JsonValue.TagKind.Null)
         {
             var o = iv.Obj ?? throw new AdapterFailure(422, "invalid_field",
                 "icon: an object or null is required", "icon");

@@ -264,7 +264,7 @@ public sealed class RemoteCodexSession
         if (HookPayload.NonEmpty(payload["session_title"]?.Str) is { } title) Thread.DbName = title;
         if (normalized.Name == HookEventName.SessionStart) SawStart = true;
         // Any real work proves the turn began.
-        if (normalized.Name is HookEventName.UserPromptSubmit or HookEventName.PreToolUse or HookEventName.Stop)
+        if (normalized.Name == HookEventName.UserPromptSubmit || normalized.Name == HookEventName.PreToolUse || normalized.Name == HookEventName.Stop)
             Thread.EverStarted = true;
     }
 

@@ -10,4 +10,8 @@ public enum ReorderOn : byte
     /// Turns is value 0, so default(ReorderOn) is Turns.
     /// </summary>
     Turns, All,
+    /// <summary>
+    /// Sessions with a fresh response move forward on a fixed step cadence.
+    /// </summary>
+    ResponseOrder,
 }

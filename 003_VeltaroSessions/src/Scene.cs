@@ -330,17 +330,17 @@ public sealed class Scene
             if (t >= release && t < release + 1.0)
             {
                 // approve path — the resolving tick
-                return new ApprovalKeyState(visibility: 1, feedback: ApprovalFeedback.Approve);
+                return new ApprovalKeyState(holdProgress: 1, feedback: ApprovalFeedback.Allowed);
             }
             // The lift ramp begins at the press.
             var lift = t >= 4 ? (t - 4) / 0.6 : 0;
             // Visibility is 0 before the press and ramps linearly over 0.6 s, so 4.3 s gives 0.5
             // and 4.6 s reaches 1.
-            return new ApprovalKeyState(visibility: lift);
+            return new ApprovalKeyState(holdProgress: lift);
         },
         AnswerAgents = new HashSet<AgentKind>{cc},
-        PressGate = new DemoPressGate(DemoPressGate.GateKind.Approval, press: 4,
-            stableID: cc.RawValue + "/local/hub-first"),
+        PressGate = new DemoPressGate(DemoPressGate.GateKind.Approval, At: 4,
+            Uid: cc.RawValue + "/local/hub-first"),
     };
 
     /// <summary>
@@ -612,19 +612,19 @@ public sealed class Scene
             // The Answered mode starts at 7.2 s. With an 8 s loop, it shows only for the last 0.8
             // s before the loop wraps.
             var sendMode = t >= 7.2 && t < 8.2 ? QuestionSendMode.Answered : (QuestionSendMode?)null;
-            // The send key ramps from 0 to 1 over 6.6–7.2 s, so 6.9 s gives 0.5. requestedAt moves
+            // The send key ramps from 0 to 1 over 6.6–7.2 s, so 6.9 s gives 0.5. shownAt moves
             // from -1 s to 3 s when the second question appears.
             return new QuestionViewState(
-                stableID: cc.RawValue + "/local/qa0",
+                uid: cc.RawValue + "/local/qa0",
                 info: Scene.SiteQuestion,
-                selectedOptionIndex: step,
-                selections: selections,
-                sendActivePhase: t >= 6.6 && t < 7.2 ? (t - 6.6) / 0.6 : 0,
-                sendMode: sendMode,
-                requestedAt: Dates.FromReference(786440160d + (step == 0 ? -1 : 3)));
+                index: step,
+                picks: selections,
+                sendHold: t >= 6.6 && t < 7.2 ? (t - 6.6) / 0.6 : 0,
+                feedback: sendMode,
+                shownAt: Dates.FromReference(786440160d + (step == 0 ? -1 : 3)));
         },
-        PressGate = new DemoPressGate(DemoPressGate.GateKind.Question, press: 0,
-            stableID: cc.RawValue + "/local/qa0"),
+        PressGate = new DemoPressGate(DemoPressGate.GateKind.Question, At: 0,
+            Uid: cc.RawValue + "/local/qa0"),
     };
 
     /// <summary>

@@ -8,9 +8,9 @@ public static class SessionActivityExtensions
 {
   /// <summary>True iff an answer is needed now: permission or attention.</summary>
   public static bool IsWaiting(this SessionActivity a)
-    => a == SessionActivity.NeedsPermission || a == SessionActivity.Attention;
+    => a == SessionActivity.WaitingPermission || a == SessionActivity.WaitingQuestion;
 
   /// <summary>True iff a turn is running or compacting.</summary>
   public static bool IsBusy(this SessionActivity a)
-    => a == SessionActivity.Thinking || a == SessionActivity.Working || a == SessionActivity.Responding || a == SessionActivity.Compacting;
+    => a == SessionActivity.Thinking || a == SessionActivity.Tool || a == SessionActivity.Streaming || a == SessionActivity.Compacting;
 }

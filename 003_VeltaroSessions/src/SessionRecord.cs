@@ -785,11 +785,11 @@ public sealed class SessionRecord
     {
         if (this.RemoteDisconnected)
         {
-            return SessionQualifier.KeepingLastKnown;
+            return SessionQualifier.HostDisconnected;
         }
         if (this.Key.Host != "local")
         {
-            return this.Key.Agent == AgentKind.ClaudeCode ? null : SessionQualifier.Ingested;
+            return this.Key.Agent == AgentKind.ClaudeCode ? null : SessionQualifier.FinalTextOnly;
         }
         // Busy must have lasted at least 3 s before hooks are judged late. This gives the hook
         // time to arrive after the registry update.
@@ -801,7 +801,7 @@ public sealed class SessionRecord
         // A session that has never sent a hook is late. Otherwise the hook is late if its last one
         // is more than 3 s older than the busy stamp.
         var hookLate = this.LastHookAt is not { } last ? !this.ReceivesHooks : last < at.AddSeconds(-3);
-        return hookLate ? SessionQualifier.Unconfirmed : null;
+        return hookLate ? SessionQualifier.HooksNotReceived : null;
     }
 
     public ResolvedState Resolve(DateTimeOffset now, SessionTimings timings)

@@ -129,7 +129,7 @@ public sealed record SessionSnapshot
                     NeedsYou = Host == SessionSnapshot.LocalHost ? PendingQuestion == null || !PendingQuestion.Answerable : true;
 
                 if (NeedsYou)
-                    return SessionQualifier.NeedsYou;
+                    return SessionQualifier.AnswerOnScreen;
             }
 
             // Not waiting, or waiting but answerable here: the stored qualifier, which may be

@@ -87,7 +87,7 @@ public sealed partial class SessionTracker
     private Dictionary<SessionKey, SessionRecord> records = new();
     private GridSessionOrder order = new();
     private TopicIndex topicIndex = new();
-    private TopicPreferences topicPreferences = new(TopicGrouping.OriginalSession, TopicOrderPolicy.Fifo, "all");
+    private TopicPreferences topicPreferences = new(TopicGrouping.None, TopicOrderPolicy.Fixed, "all");
     private HashSet<string> retainedTopics = new();
     private Dictionary<SessionKey, int> slots = new();
     private DateTimeOffset lastPadInputAt = Dates.DistantPast;
@@ -236,7 +236,7 @@ public sealed partial class SessionTracker
             var released = CodexNative.ApplyDesktop(output, codexSource);
             // A question the desktop app closed is recorded as answered on screen so the keypad
             // can tell it apart from a plain close.
-            foreach (var request in released.Released) NoteQuestionRelease(request, QuestionRelease.AnsweredOnScreen);
+            foreach (var request in released.AnsweredQuestionIDs) NoteQuestionRelease(request, QuestionRelease.AnsweredOnScreen);
             UpdateCodexDesktopTargets();
         }
         Publish();
@@ -636,10 +636,10 @@ public sealed partial class SessionTracker
                 var attributes = ClaudeSubagentLifecycle.PlainFileAttributes(transcript);
                 // A transcript older than the child's lifecycle start belongs to an earlier run,
                 // so its content is not used as evidence.
-                var transcriptChanged = info.LifecycleNotBefore is { } started && (attributes?.ModificationTime ?? Dates.DistantPast) < started;
+                var transcriptChanged = info.LifecycleNotBefore is { } started && (attributes?.Modified ?? Dates.DistantPast) < started;
                 evidence = transcriptChanged ? ClaudeSubagentLifecycle.EvidenceKind.Unknown : ClaudeSubagentLifecycle.TranscriptEvidence(transcript, key, true);
             }
-            var transcriptAt = ClaudeSubagentLifecycle.PlainFileAttributes(transcript)?.ModificationTime;
+            var transcriptAt = ClaudeSubagentLifecycle.PlainFileAttributes(transcript)?.Modified;
             // LastSeen only moves forward and never past the current time.
             if (transcriptAt is { } modified && modified <= nowAt && modified > info.LastSeen) info.LastSeen = modified;
             info.HasRunningEvidence = info.IsWorkflow && evidence == ClaudeSubagentLifecycle.EvidenceKind.Running;
@@ -1111,7 +1111,7 @@ public sealed partial class SessionTracker
         deliver(o => { outcome = o; done.Set(); });
         // The caller is blocked for at most five seconds; a late completion only sets an outcome
         // nobody reads.
-        return done.Wait(TimeSpan.FromSeconds(5)) ? outcome : ApprovalDecisionOutcome.TimedOut;
+        return done.Wait(TimeSpan.FromSeconds(5)) ? outcome : ApprovalDecisionOutcome.Sent;
     }
 
     public QuestionAnswerOutcome DeliverAwayQuestionAnswer(string requestID, string digest, IReadOnlyList<IReadOnlyList<int>> picks)
@@ -1135,7 +1135,7 @@ public sealed partial class SessionTracker
         using var done = new ManualResetEventSlim(false);
         var outcome = QuestionAnswerOutcome.UnknownRequest;
         deliver(o => { outcome = o; done.Set(); });
-        return done.Wait(TimeSpan.FromSeconds(5)) ? outcome : QuestionAnswerOutcome.TimedOut;
+        return done.Wait(TimeSpan.FromSeconds(5)) ? outcome : QuestionAnswerOutcome.Sent;
     }
 
     public void ApplyApproval(ApprovalServerEvent @event)
@@ -1246,6 +1246,7 @@ public sealed partial class SessionTracker
             remoteSessions.Remove(key);
             tombstones[key] = (nowAt, null);
         }
+        ReconcileRegistry(nowAt);
         // Registry-backed records are kept by the registry, not by hook silence.
         foreach (var key in records.Keys.Where(k => !records[k].IsRegistryBacked && (nowAt - records[k].LastEventAt).TotalSeconds > timings.RemoveAfter).ToArray())
             End(key, nowAt, records[key]);
@@ -1445,9 +1446,9 @@ public sealed partial class SessionTracker
                 ReceivesHooks = thread.LastHookAt.HasValue,
                 LastEventAt = session.LastEventAt,
                 Qualifier = down
-                    ? SessionQualifier.Disconnected
+                    ? SessionQualifier.HostDisconnected
                     : approval is null && !(remoteKey.Agent == AgentKind.Codex && session.HasRolloutText)
-                        ? SessionQualifier.HooksOnly
+                        ? SessionQualifier.FinalTextOnly
                         : (SessionQualifier?)null,
                 PendingApproval = approval,
                 PendingQuestion = remoteKey.Agent == AgentKind.Codex ? RemoteCodexQuestion(thread, activity, remoteKey.Host, session.ActivitySince, nowAt) : null,

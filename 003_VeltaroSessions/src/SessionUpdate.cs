@@ -71,9 +71,9 @@ namespace Veltaro.Sessions
             if (body.TryGetValue("activity", out var activity))
             {
                 var text = activity.Str ?? throw new AdapterFailure(422, "invalid_field", p + "activity: a string is required", p + "activity");
-                // Unknown is refused as an input even though it is a valid enum value, so a client
+                // Empty (no state) is refused as an input even though it is a valid enum value, so a client
                 // cannot set it.
-                if (ExternalAdapterSource.ActivityFromName(text) is not { } value || value == SessionActivity.Unknown)
+                if (ExternalAdapterSource.ActivityFromName(text) is not { } value || value == SessionActivity.Empty)
                 {
                     throw new AdapterFailure(422, "invalid_field", p + "activity: unknown value '" + ExternalAdapterSource.Clip(text) + "'", p + "activity");
                 }
@@ -113,7 +113,7 @@ namespace Veltaro.Sessions
                 // text.
                 var item = v.Obj ?? throw new AdapterFailure(422, "invalid_field", p + "message: an object {id, text} or null", p + "message");
                 var id = AdapterFields.String(item.GetValueOrDefault("id"), p + "message.id", 1, 128, false) ?? throw new AdapterFailure(422, "invalid_field", p + "message.id: required", p + "message.id");
-                var text = AdapterFields.Text(item.GetValueOrDefault("text"), p + "message.text", 0, 16384, false, collapseBreadth: true) ?? throw new AdapterFailure(422, "invalid_field", p + "message.text: required", p + "message.text");
+                var text = AdapterFields.Text(item.GetValueOrDefault("text"), p + "message.text", 0, 16384, false, keepNewlines: true) ?? throw new AdapterFailure(422, "invalid_field", p + "message.text: required", p + "message.text");
                 // Text up to 16384 characters is accepted but only its last 4096 are kept, e.g.
                 // 10000 characters keep 4096 from the end.
                 return (id, AdapterFields.Tail(text, 4096));

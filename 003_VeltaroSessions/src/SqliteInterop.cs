@@ -5,6 +5,31 @@ using System.Text;
 namespace Veltaro.Sessions;
 
 /// <summary>
+/// The code binds Windows' own SQLite, winsqlite3.dll. Elsewhere that name is handed on to the
+/// system's SQLite (Debian's libsqlite3.so.0), installed for this assembly before any call.
+/// </summary>
+public static class SqliteLibrary
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Install() =>
+        NativeLibrary.SetDllImportResolver(typeof(SqliteLibrary).Assembly, Resolve);
+
+    /// <summary>
+    /// A DllImport resolver other assemblies that bind winsqlite3 can install too; every other
+    /// name falls through to the default probing.
+    /// </summary>
+    public static IntPtr Resolve(string libraryName, System.Reflection.Assembly assembly, DllImportSearchPath? searchPath)
+    {
+        if (OperatingSystem.IsWindows() || libraryName is not ("winsqlite3" or "winsqlite3.dll"))
+            return IntPtr.Zero;
+        foreach (var name in new[] { "libsqlite3.so.0", "libsqlite3.so", "libsqlite3.dylib", "e_sqlite3" })
+            if (NativeLibrary.TryLoad(name, assembly, searchPath, out var handle))
+                return handle;
+        return IntPtr.Zero;
+    }
+}
+
+/// <summary>
 /// Read-only open of an external SQLite file: never writes or creates it.
 /// </summary>
 public sealed class SqliteReadOnly

@@ -37,7 +37,7 @@ public sealed class SubagentActivityHistory
     public int BucketCount => this.buckets.Count;
 
     public static bool IsWorking(SessionActivity activity) =>
-        activity is SessionActivity.Thinking or SessionActivity.Streaming or SessionActivity.ToolActive;
+        activity is SessionActivity.Thinking or SessionActivity.Streaming or SessionActivity.Tool;
 
     /// Feed one subagent state at `now`.
     /// Work segments are clipped to the 30-second window and added to

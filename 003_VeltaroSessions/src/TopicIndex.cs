@@ -96,7 +96,7 @@ public sealed class TopicIndex
     {
         descriptors ??= new Dictionary<AgentKind, AgentDescriptor>();
         var currentSessions = new Dictionary<string, SessionSnapshot>();
-        foreach (var session in sessions.Where(s => s.Activity != SessionActivity.Gone))
+        foreach (var session in sessions.Where(s => s.Activity != SessionActivity.Empty))
             currentSessions.TryAdd(session.Uid, session);
 
         var next = currentSessions.Values.Select(s => new Identity(s.Uid, s.Agent, s.Host, s.Cwd, s.Agent.IsExternal ? s.Project : null)).ToHashSet();

@@ -2,21 +2,21 @@ using System.Threading.Tasks;
 
 namespace Veltaro.App;
 
-/// <summary>Login-startup state wrapping <see cref="Veltaro.Host.StartupEntryState"/>: on/off by our own Startup-folder entry or the user's Task Manager Startup-apps toggle, off by default.</summary>
-public sealed record LaunchAtLoginState(Veltaro.Host.StartupEntryState State)
+/// <summary>Login-startup state wrapping <see cref="StartupEntryState"/>: on/off by our own Startup-folder entry or the user's Task Manager Startup-apps toggle, off by default.</summary>
+public sealed record LaunchAtLoginState(StartupEntryState State)
 {
     /// <summary>The switch position.</summary>
-    public bool Enabled => State is Veltaro.Host.StartupEntryState.Enabled or Veltaro.Host.StartupEntryState.EnabledByPolicy;
+    public bool Enabled => State is StartupEntryState.Enabled or StartupEntryState.EnabledByPolicy;
 
     /// <summary>Whether the switch can toggle freely (not overridden by the user or by policy).</summary>
-    public bool CanToggle => State is Veltaro.Host.StartupEntryState.Enabled or Veltaro.Host.StartupEntryState.Disabled;
+    public bool CanToggle => State is StartupEntryState.Enabled or StartupEntryState.Disabled;
 
     /// <summary>Why the switch is held where it is, or null when the app controls it.</summary>
     public string? Explanation => State switch
     {
-        Veltaro.Host.StartupEntryState.DisabledByUser => "Turned off in Task Manager › Startup apps",
-        Veltaro.Host.StartupEntryState.DisabledByPolicy => "Turned off by your organization",
-        Veltaro.Host.StartupEntryState.EnabledByPolicy => "Turned on by your organization",
+        StartupEntryState.DisabledByUser => "Turned off in Task Manager › Startup apps",
+        StartupEntryState.DisabledByPolicy => "Turned off by your organization",
+        StartupEntryState.EnabledByPolicy => "Turned on by your organization",
         _ => null
     };
 }
@@ -25,8 +25,8 @@ public sealed record LaunchAtLoginState(Veltaro.Host.StartupEntryState State)
 public interface IStartupEntryStore
 {
     /// <summary>Asynchronous current-state query; by default Enabled when an entry exists, else Disabled.</summary>
-    System.Threading.Tasks.ValueTask<Veltaro.Host.StartupEntryState> GetStateAsync()
-        => System.Threading.Tasks.ValueTask.FromResult(Get() is null ? Veltaro.Host.StartupEntryState.Disabled : Veltaro.Host.StartupEntryState.Enabled);
+    System.Threading.Tasks.ValueTask<StartupEntryState> GetStateAsync()
+        => System.Threading.Tasks.ValueTask.FromResult(Get() is null ? StartupEntryState.Disabled : StartupEntryState.Enabled);
 
     /// <summary>The <c>Run</c> value payload, or null when absent.</summary>
     string? Get();

@@ -135,9 +135,9 @@ internal sealed class PopoverPanelView
     public bool Build(PopoverLayout layout, PopoverTileStyle style)
     {
         // Build is a no-op that returns false when the same layout and style are already built.
-        // ShowCard clears built, which forces the next Build to recreate the tiles even with equal
-        // arguments.
-        if (built && layout == Layout && style == Style)
+        // ShowCard clears built, and focus regions replace the tiles, so either forces the next
+        // Build to recreate the tiles even with equal arguments.
+        if (built && !FocusShown && layout == Layout && style == Style)
             return false;
         built = true;
         Layout = layout;

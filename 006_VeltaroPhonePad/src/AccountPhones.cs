@@ -633,8 +633,8 @@ public sealed partial class AccountPhones : IPadAuthorizer
     {
       var list = new JArr();
       foreach (var row in data.Phones)
-        list.Add(J.O(("id", J.S(row.Id)), ("label", J.S(row.Label)), ("platform", J.S(row.Platform)),
-          ("publicKey", J.S(Convert.ToBase64String(row.PublicKey))), ("appVersion", J.S(row.AppVersion)),
+        list.Add(J.O(("id", J.S(row.Id)), ("label", row.Label != null ? J.S(row.Label) : J.Null), ("platform", J.S(row.Platform)),
+          ("publicKey", J.S(Convert.ToBase64String(row.PublicKey))), ("appVersion", row.AppVersion != null ? J.S(row.AppVersion) : J.Null),
           ("createdAt", row.CreatedAt != null ? J.S(row.CreatedAt) : J.Null), ("lastSeenAt", row.LastSeenAt != null ? J.S(row.LastSeenAt) : J.Null)));
       // The gate is always written as 1, so a rewritten list file is never migrated again.
       store.Save(PadJson.Write(J.O(("phones", list), ("fetchedAtMs", J.N((ulong)data.FetchedAtMs)),
@@ -759,14 +759,15 @@ public sealed partial class AccountPhones : IPadAuthorizer
       if (obj.Get("phones") is not JArr list) return null;
       foreach (var value_ in list.Items)
       {
-        // One malformed row or key rejects the whole list, so a partial list is never loaded.
-        if (value_ is not JObj row || row.Get("id") is not JStr id || row.Get("label") is not JStr label
-          || row.Get("platform") is not JStr platform || row.Get("appVersion") is not JStr appVersion
+        // One malformed row or key rejects the whole list, so a partial list is never loaded. Label
+        // and app version may be null, as AccountPhone allows.
+        if (value_ is not JObj row || row.Get("id") is not JStr id || row.Get("label") is not (JStr or JNull)
+          || row.Get("platform") is not JStr platform || row.Get("appVersion") is not (JStr or JNull)
           || row.Get("publicKey") is not JStr encodedKey) return null;
         byte[] key;
         try { key = Convert.FromBase64String(encodedKey.Value); }
         catch (FormatException) { return null; }
-        out_.Phones.Add(new AccountPhone(id.Value, label.Value, platform.Value, key, appVersion.Value,
+        out_.Phones.Add(new AccountPhone(id.Value, (row.Get("label") as JStr)?.Value, platform.Value, key, (row.Get("appVersion") as JStr)?.Value,
           (row.Get("createdAt") as JStr)?.Value, (row.Get("lastSeenAt") as JStr)?.Value));
       }
       return out_;

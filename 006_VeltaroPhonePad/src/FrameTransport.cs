@@ -14,6 +14,8 @@ public enum PadFailureKind {
     ProtocolViolation,
     Capacity,
     Persistence,
+    /// <summary>The LAN service could not be announced or withdrawn (DNS-SD).</summary>
+    Network,
 }
 
 }

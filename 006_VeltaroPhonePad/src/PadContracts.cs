@@ -16,16 +16,6 @@ public interface IPadTrustStorage {
     void Save(byte[] json);
 }
 
-public enum PadFocusRole {
-    Header,
-    Text,
-    Exit,
-    Deny,
-    Allow,
-    Option,
-    Send,
-}
-
 public enum PadFocusTouch {
     None,
     Tap,

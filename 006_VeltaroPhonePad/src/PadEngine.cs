@@ -179,7 +179,7 @@ public sealed class PadEngine
 
     /// <summary>The first authenticated connection of the named phone, if
     /// any, and whether it declared relay support.</summary>
-    public (string ConnectionId, bool Capable)? ConnectedRelaySession(string phoneId)
+    public (string ConnectionId, bool AcceptsRelayPayload)? ConnectedRelaySession(string phoneId)
     {
         foreach (var (connectionId, session) in sessions)
         {
@@ -312,7 +312,7 @@ public sealed class PadEngine
     /// surface.</summary>
     private static bool SupportsZeroJpegState(Session session) =>
         session.V3
-        && session.Caps is { Mode: PadRenderMode.ObjectState } caps
+        && session.Caps is { Mode: PadRenderMode.Phone } caps
         && (session.Layout.Kind == PadTileKind.Rect2x4
             || caps.Surfaces.Contains("notice"));
 
@@ -2129,7 +2129,7 @@ public sealed class PadEngine
             return "caps=null";
         }
 
-        if (caps.Mode != PadRenderMode.ObjectState)
+        if (caps.Mode != PadRenderMode.Phone)
         {
             return "mode=" + PadRenderModes.RawName(caps.Mode);
         }

@@ -16,10 +16,10 @@ namespace Veltaro.PhonePad
         }
 
         /// <summary>
-        /// Null when the phone has no relay session; otherwise gives the session id and whether it
-        /// is confirmed.
+        /// Null when the phone has no relay session; otherwise gives the connection id and whether
+        /// the phone declared relay support.
         /// </summary>
-        public (string SessionId, bool Confirmed)? ConnectedRelaySession(string phoneId)
+        public (string ConnectionId, bool AcceptsRelayPayload)? ConnectedRelaySession(string phoneId)
         {
             return Engine.ConnectedRelaySession(phoneId);
         }

@@ -100,10 +100,14 @@ public static class PadJson
         catch (JsonFormatException) { return null; }
     }
 
-    public static byte[] Write(JVal value, bool sortedKeys = true)
+    /// <summary>
+    /// <paramref name="canonical"/> forces the sorted, compact form whose bytes signatures and
+    /// AAD depend on; <paramref name="pretty"/> indents by two spaces for files read by people.
+    /// </summary>
+    public static byte[] Write(JVal value, bool sortedKeys = true, bool pretty = false, bool canonical = false)
     {
         var text = new StringBuilder();
-        WriteValue(value, text, sortedKeys);
+        WriteValue(value, text, sortedKeys || canonical, pretty && !canonical ? 0 : -1);
         // A string holding a lone surrogate makes GetBytes throw EncoderFallbackException rather
         // than JsonFormatException.
         return Utf8.GetBytes(text.ToString());
@@ -149,7 +153,8 @@ public static class PadJson
         }
     }
 
-    private static void WriteValue(JVal? value, StringBuilder sb, bool sortedKeys)
+    /// <summary><paramref name="depth"/> is -1 for compact output, else the indent level.</summary>
+    private static void WriteValue(JVal? value, StringBuilder sb, bool sortedKeys, int depth = -1)
     {
         switch (value)
         {
@@ -159,7 +164,8 @@ public static class PadJson
             case JStr s: WriteString(s.Value, sb); break;
             case JArr a:
                 sb.Append('[');
-                for (var i = 0; i < a.Count; i++) { if (i > 0) sb.Append(','); WriteValue(a[i], sb, sortedKeys); }
+                for (var i = 0; i < a.Count; i++) { if (i > 0) sb.Append(','); Indent(sb, depth + 1, depth); WriteValue(a[i], sb, sortedKeys, depth < 0 ? -1 : depth + 1); }
+                if (a.Count > 0) Indent(sb, depth, depth);
                 sb.Append(']');
                 break;
             case JObj o:
@@ -173,14 +179,22 @@ public static class PadJson
                 {
                     if (!first) sb.Append(',');
                     first = false;
+                    Indent(sb, depth + 1, depth);
                     WriteString(key, sb);
-                    sb.Append(':');
-                    WriteValue(o.Get(key), sb, sortedKeys);
+                    sb.Append(depth < 0 ? ":" : ": ");
+                    WriteValue(o.Get(key), sb, sortedKeys, depth < 0 ? -1 : depth + 1);
                 }
+                if (keys.Count > 0) Indent(sb, depth, depth);
                 sb.Append('}');
                 break;
             default: throw new JsonFormatException("unknown value");
         }
+    }
+
+    /// <summary>A new line and two spaces per level; nothing in compact output.</summary>
+    private static void Indent(StringBuilder sb, int level, int depth)
+    {
+        if (depth >= 0) sb.Append('\n').Append(' ', 2 * level);
     }
 
     private static void WriteString(string value, StringBuilder sb)

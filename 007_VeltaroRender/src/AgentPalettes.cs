@@ -1,123 +1,6 @@
+using Veltaro.Sessions;
+
 namespace Veltaro.Render;
-
-internal sealed record PaletteShape(double L, double C, double? R = null);
-
-internal static class PaletteConstants
-{
-    public const double ClaudeHue = 79.8500;
-    public const double ErrorHue = 30.9000;
-    public const double ErrorBand = 45.0000;
-    public const double SlopeAdapter = 8.0000;
-    public const double SlopeAttention = 32.0000;
-    public const double PivotL = 0.7500;
-    public const double MinContrast = 4.5;
-    public const uint Bg = 0x0B0908;
-    public const uint PopoverSurface = 0x17130F;
-    public const uint PopoverLight = 0xFFFDF9;
-
-    public static double Wrap360(double h)
-    {
-        // C# % keeps the sign of the dividend, so a negative remainder is shifted up; -30 gives
-        // 330.
-        var r = h % 360.0;
-        return r < 0 ? r + 360 : r;
-    }
-
-    /// <summary>
-    /// Signed shortest angle from a to b in [-180, 180); Arc(350, 10) is 20, Arc(10, 350) is -20.
-    /// </summary>
-    public static double Arc(double a, double b) =>
-        Wrap360(b - a + 180) - 180;
-
-    /// <summary>
-    /// A hue closer than ErrorBand to the error hue is moved to the band edge on the side it
-    /// already sits; 40 becomes 75.9 and 20 becomes 345.9.
-    /// </summary>
-    public static double PushedOutOfErrorBand(double h)
-    {
-        if (Math.Abs(Arc(h, ErrorHue)) >= ErrorBand) return h;
-        return Wrap360(ErrorHue + (Arc(h, ErrorHue) > 0 ? -ErrorBand : ErrorBand));
-    }
-
-    public static double ResolvedAttentionHue(double h)
-    {
-        var x = Wrap360(h);
-        // Hues strictly inside (18.9, 55.0) snap to the nearer edge, with 36.95 as the midpoint;
-        // the edges themselves pass through unchanged.
-        if (!(x > 18.9 && x < 55.0)) return x;
-        return x < 36.95
-            ? 18.9
-            : 55.0;
-    }
-
-    public static readonly Dictionary<string, double> Redward = new()
-    {
-        ["idle"] = 1.4,
-        ["starting"] = -2.0,
-        ["thinking"] = 2.5,
-        ["tool"] = 0.7,
-        ["streaming"] = -3.1,
-        ["waitingPermission"] = 33.0,
-        ["waitingQuestion"] = 29.5,
-        ["done"] = 1.4,
-        ["compacting"] = -5.7,
-        ["offline"] = 9.8,
-    };
-    /// <summary>
-    /// Subtracted from a resolved attention hue so the waiting states, whose Redward offsets are
-    /// near 30, land back close to that resolved hue.
-    /// </summary>
-    public static readonly double AttentionHiOffset = 36.2928;
-}
-
-internal static class PaletteRecipe
-{
-    public const uint Text = 0xF2E8DC;
-    public const uint TextDim = 0xA39482;
-    public const uint TextFaint = 0x6B5F52;
-    public const uint Hair = 0x231D18;
-    public const uint PipEmpty = 0x2A2420;
-
-    private static PaletteShape S(double l, double c) => new(l, c);
-
-    /// <summary>
-    /// Each ramp runs dark to bright; offline has one slot fewer than the rest, matching the
-    /// shorter offline stop list.
-    /// </summary>
-    public static readonly (string, PaletteShape[])[] Ramps =
-    [
-        ("idle", [S(0.1829, 0.0167), S(0.3025, 0.0427), S(0.5323, 0.0802), S(0.7385, 0.0911), S(0.8812, 0.0641)]),
-        ("starting", [S(0.2098, 0.0228), S(0.4066, 0.0607), S(0.6921, 0.0822), S(0.8915, 0.0681), S(0.9754, 0.0256)]),
-        ("thinking", [S(0.2068, 0.0314), S(0.4229, 0.0803), S(0.7507, 0.1295), S(0.8410, 0.1196), S(0.9608, 0.0456)]),
-        ("tool", [S(0.2068, 0.0314), S(0.4353, 0.0821), S(0.7672, 0.1303), S(0.8595, 0.1174), S(0.9681, 0.0409)]),
-        ("streaming", [S(0.2261, 0.0290), S(0.4922, 0.0846), S(0.7898, 0.1191), S(0.8883, 0.0964), S(0.9798, 0.0248)]),
-        ("waitingPermission", [S(0.1910, 0.0437), S(0.3666, 0.1024), S(0.6471, 0.1521), S(0.7337, 0.1396), S(0.9034, 0.0609)]),
-        ("waitingQuestion", [S(0.1997, 0.0396), S(0.3897, 0.0960), S(0.6677, 0.1534), S(0.7638, 0.1300), S(0.9148, 0.0612)]),
-        ("done", [S(0.2054, 0.0150), S(0.4251, 0.0364), S(0.7763, 0.0560), S(0.9201, 0.0297), S(0.9862, 0.0142)]),
-        ("error", [S(0.1661, 0.0435), S(0.2833, 0.0928), S(0.4669, 0.1535), S(0.5533, 0.1855), S(0.7094, 0.1509)]),
-        ("compacting", [S(0.1943, 0.0117), S(0.3771, 0.0293), S(0.6790, 0.0591), S(0.8434, 0.0591), S(0.9440, 0.0278)]),
-        ("offline", [S(0.1805, 0.0064), S(0.2768, 0.0104), S(0.3993, 0.0183), S(0.4980, 0.0193)]),
-    ];
-
-    public static readonly (string, PaletteShape)[] Accent =
-    [
-        ("starting", S(0.8624, 0.0765)),
-        ("thinking", S(0.7979, 0.1222)),
-        ("tool", S(0.8410, 0.1196)),
-        ("streaming", S(0.8410, 0.1196)),
-        ("waitingPermission", S(0.7337, 0.1396)),
-        ("waitingQuestion", S(0.7638, 0.1300)),
-        ("done", S(0.9201, 0.0297)),
-        ("error", S(0.6683, 0.1574)),
-        ("compacting", S(0.8022, 0.0437)),
-    ];
-
-    /// <summary>
-    /// Throws for a name not in Ramps; callers pass only names listed there.
-    /// </summary>
-    public static PaletteShape[] Ramp(string s) =>
-        Ramps.First(r => r.Item1 == s).Item2;
-}
 
 /// <summary>Generated OkLCH ramps + tuned accents for one agent theme.</summary>
 public sealed class AgentPalette(
@@ -179,9 +62,9 @@ public sealed class AgentPalette(
     // Channel-wise lerp in linear light, converted back to sRGB.
     private static uint LerpHex(uint a, uint b, double t)
     {
-        double Ch(uint x, int shift) => OkLab.SrgbToLinear((int)((x >>> shift) & 0xFF));
+        double Ch(uint x, int shift) => OkLabMath.SrgbToLinear((int)((x >>> shift) & 0xFF));
         // Each channel is interpolated separately in linear light and rounded back to a byte.
-        uint Mix(int shift) => (uint)Math.Round(OkLab.LinearToSrgb(Ch(a, shift) + (Ch(b, shift) - Ch(a, shift)) * t) * 255);
+        uint Mix(int shift) => (uint)Math.Round(OkLabMath.LinearToSrgb(Ch(a, shift) + (Ch(b, shift) - Ch(a, shift)) * t) * 255);
         return (Mix(16) << 16) | (Mix(8) << 8) | Mix(0);
     }
 }
@@ -225,20 +108,20 @@ public static class AgentPalettes
         double hue(string s, PaletteShape t) => AgentPalettes.FamilyOf(s) switch
         {
             AgentPalettes.Family.Error => PaletteConstants.ErrorHue,
-            AgentPalettes.Family.Attention => PaletteConstants.Wrap360(ha + da * (t.R ?? (PaletteConstants.Redward[s] - PaletteConstants.SlopeAttention * (t.L - PaletteConstants.PivotL)))),
-            _ => PaletteConstants.Wrap360(h0 + dir * (t.R ?? (PaletteConstants.Redward[s] - PaletteConstants.SlopeAdapter * (t.L - PaletteConstants.PivotL)))),
+            AgentPalettes.Family.Attention => PaletteConstants.Wrap360(ha + da * (t.R ?? (PaletteConstants.Redward[Act(s)] - PaletteConstants.SlopeAttention * (t.L - PaletteConstants.PivotL)))),
+            _ => PaletteConstants.Wrap360(h0 + dir * (t.R ?? (PaletteConstants.Redward[Act(s)] - PaletteConstants.SlopeAdapter * (t.L - PaletteConstants.PivotL)))),
         };
 
-        double classChroma(string s, PaletteShape t) => OkLab.ClampChroma(t.L, t.C * chromaScale, hue(s, t));
+        double classChroma(string s, PaletteShape t) => OkLabMath.ClampChroma(t.L, t.C * chromaScale, hue(s, t));
 
         // Waiting chroma stays at least 1.12× the busiest working state's.
         var workScale = chromaScale;
         // Measured at slot 2 after gamut clamping, because clamping can cut the waiting chroma
         // below what the scale suggests.
         var minWaitingChroma = new[] { "waitingPermission", "waitingQuestion" }
-            .Min(s => classChroma(s, PaletteRecipe.Ramp(s)[2]));
+            .Min(s => classChroma(s, PaletteRecipe.Ramp(Act(s))[2]));
         var maxBusyChroma = new[] { "thinking", "tool", "streaming" }
-            .Max(s => PaletteRecipe.Ramp(s)[2].C);
+            .Max(s => PaletteRecipe.Ramp(Act(s))[2].C);
         // When waiting falls short, working states are desaturated instead, so the waiting:busy
         // ratio becomes exactly 1.12.
         if (minWaitingChroma < 1.12 * maxBusyChroma * chromaScale)
@@ -257,14 +140,15 @@ public static class AgentPalettes
             // Error chroma never takes the theme's chroma scale.
             var c = fam == AgentPalettes.Family.Error ? t.C : t.C * ws(s);
             var h = hue(s, t);
-            var cc = OkLab.ClampChroma(l, c, h);
-            return OkLab.Hex(l, cc, h);
+            var cc = OkLabMath.ClampChroma(l, c, h);
+            return OkLabMath.Hex(l, cc, h);
         }
 
         // "empty" is a single-colour ramp, so RampColor always paints it as the surface.
         Dictionary<string, uint[]> ramps = new() { ["empty"] = [PaletteConstants.Bg] };
-        foreach (var (s, stops) in PaletteRecipe.Ramps)
+        foreach (var (activity, stops) in PaletteRecipe.Ramps)
         {
+            var s = ExternalAdapterSource.ActivityName(activity);
             var ramp = new uint[stops.Length];
             for (var i = 0; i < stops.Length; i++)
             {
@@ -279,14 +163,15 @@ public static class AgentPalettes
 
         Dictionary<string, uint> accents = new();
         var surfaces = new[] { PaletteConstants.Bg, PaletteConstants.PopoverSurface };
-        foreach (var (s, t) in PaletteRecipe.Accent)
+        foreach (var (activity, t) in PaletteRecipe.Accent)
         {
+            var s = ExternalAdapterSource.ActivityName(activity);
             uint Choose(double l, bool darker) {
                 var x = l;
                 var accent = color(s, t with { L = x }, true);
                 // Lightness rises in 0.005 steps until both surfaces reach MinContrast, at most 80
                 // steps (0.4 in L); if it never gets there the last try is kept.
-                for (var k = 0; k < 80 && surfaces.Any(p => OkLab.Contrast(accent, p) < PaletteConstants.MinContrast); k++)
+                for (var k = 0; k < 80 && surfaces.Any(p => OkLabMath.Contrast(accent, p) < PaletteConstants.MinContrast); k++)
                 {
                     x += darker ? -0.005 : 0.005;
                     accent = color(s, t with { L = x }, true);
@@ -416,6 +301,9 @@ public static class AgentPalettes
             },
             0x0B0908, 0xF2E8DC, 0xA39482);
     }
+
+    /// <summary>The activity a wire state name stands for; the recipes are keyed by activity.</summary>
+    private static SessionActivity Act(string s) => ExternalAdapterSource.ActivityFromName(s)!.Value;
 
     private static Family FamilyOf(string s) => s switch
     {

@@ -17,7 +17,7 @@ public static class ApproveDecision
     /// </summary>
     public static bool IsChosen(bool allow, ApprovalFeedback? feedback) => feedback switch
     {
-        ApprovalFeedback.Approved => allow,
+        ApprovalFeedback.Allowed => allow,
         ApprovalFeedback.Denied => !allow,
         ApprovalFeedback.Sent => true,
         _ => false,
@@ -29,7 +29,7 @@ public static class ApproveDecision
     public static string Word(bool allow, ApprovalFeedback? feedback) => feedback switch
     {
         ApprovalFeedback.Sent => "Sent",
-        ApprovalFeedback.Approved => allow ? "Allowed" : "Deny",
+        ApprovalFeedback.Allowed => allow ? "Allowed" : "Deny",
         ApprovalFeedback.Denied => allow ? "Allow" : "Denied",
         _ => allow ? "Allow" : "Deny",
     };

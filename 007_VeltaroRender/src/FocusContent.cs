@@ -123,7 +123,7 @@ public sealed class FocusContent
             {
                 // A role only gets its special face when the key holds the matching focus part;
                 // otherwise it falls to the default and shows only the capitalised role name.
-                case PadFocusRole.Approve when content is KeyContent.Focus { Part: FocusPart.ApproveDeny ad }:
+                case PadFocusRole.Deny when content is KeyContent.Focus { Part: FocusPart.ApproveDeny ad }:
                 {
                     var feedback = ad.State.Feedback;
                     // Once feedback exists the decision is made, so the key is disabled and marked
@@ -154,20 +154,20 @@ public sealed class FocusContent
                     var send = qs.State;
                     var label = send.Mode switch
                     {
-                        QuestionSendMode.AnswerOnComputer => "Answer on computer",
-                        QuestionSendMode.WaitingNext => "Next",
-                        QuestionSendMode.Ready => "Send",
+                        QuestionSendMode.AnswerOnMac => "Answer on computer",
+                        QuestionSendMode.Next => "Next",
+                        QuestionSendMode.Send => "Send",
                         QuestionSendMode.Sent => "Sent",
-                        QuestionSendMode.Failed => "Not sent",
+                        QuestionSendMode.NotSent => "Not sent",
                         _ => Cap(send.Mode.ToString()),
                     };
                     var detail = send.Mode switch
                     {
-                        QuestionSendMode.WaitingNext => send.BottomLine,
-                        QuestionSendMode.Ready => send.Enabled ? $"hold · {send.BottomLine}" : send.BottomLine,
-                        QuestionSendMode.AnswerOnComputer => "tap",
-                        _ => send.Mode == QuestionSendMode.AnsweredOnComputer ? "on computer"
-                            : send.Mode == QuestionSendMode.Unsupported ? "Answer on computer" : "",
+                        QuestionSendMode.Next => send.BottomLine,
+                        QuestionSendMode.Send => send.Enabled ? $"hold · {send.BottomLine}" : send.BottomLine,
+                        QuestionSendMode.AnswerOnMac => "tap",
+                        _ => send.Mode == QuestionSendMode.Answered ? "on computer"
+                            : send.Mode == QuestionSendMode.Hidden ? "Answer on computer" : "",
                     };
                     face = face with { Label = label, Detail = detail, Progress = send.HoldProgress,
                         Enabled = send.Enabled, Tone = "waitingQuestion", Send = send,
@@ -273,7 +273,7 @@ public sealed class FocusContent
 
     private static string SplitStateWord(SessionSnapshot s) => s.Activity switch
     {
-        SessionActivity.WaitingApproval => "Approval",
+        SessionActivity.WaitingPermission => "Approval",
         SessionActivity.WaitingQuestion => "Question",
         _ => E1Adapter.StateWord(s.Activity, StatusWording.Phone),
     };

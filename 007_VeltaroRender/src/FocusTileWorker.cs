@@ -106,7 +106,7 @@ public sealed class FocusTileWorker : IDisposable
         var theme = E1Adapter.State(plan.Layout, now, wording, specs, brightness, textHidden, keyGlyphs).Theme;
         focusRenderer.SetAgent(session!.Agent.RawValue, theme);
         // Falls back to the whole geometry width when there is no transcript region.
-        var flatWidth = geometry.Region(PadFocusRole.Transcript)?.Width ?? geometry.Width;
+        var flatWidth = geometry.Region(PadFocusRole.Text)?.Width ?? geometry.Width;
         // An explicit tile size picks type sizes from the tile text model; otherwise they follow
         // the transcript width.
         var (bodySize, titleSize) = tile is var (tileWidth, tileHeight)
@@ -137,7 +137,7 @@ public sealed class FocusTileWorker : IDisposable
                     : keypadTheme;
                 switch (region.Role)
                 {
-                    case PadFocusRole.Back:
+                    case PadFocusRole.Exit:
                         identity = $"focus-split-back\u0001{textHidden}";
                         pixels = splitRenderer.Back(session.Agent.RawValue, w, h, scale);
                         break;
@@ -162,7 +162,7 @@ public sealed class FocusTileWorker : IDisposable
                             MacClock.RefSeconds(nowMs), orb, demoClock);
                         break;
                     }
-                    case PadFocusRole.Transcript:
+                    case PadFocusRole.Text:
                         // The scroll offset is keyed to three decimals; 12.34567 keys as "12.346",
                         // so smaller scroll changes reuse the cached pixels.
                         identity = $"focus-split-request\u0001{content.SplitRequest}\u0001{requestScroll:0.###}\u0001{textHidden}";
@@ -184,7 +184,7 @@ public sealed class FocusTileWorker : IDisposable
             {
                 switch (region.Role)
                 {
-                    case PadFocusRole.Back:
+                    case PadFocusRole.Exit:
                     {
                         // Targets whose name starts with "layout:" get a fixed back line; every
                         // other target keeps the content's own exit line.
@@ -234,7 +234,7 @@ public sealed class FocusTileWorker : IDisposable
                         tileRenderer.PaintTextLayer(pixels, content.Header, theme, nowMs, footnoteMs);
                         break;
                     }
-                    case PadFocusRole.Transcript:
+                    case PadFocusRole.Text:
                     {
                         // The transcript identity comes entirely from the content; size and
                         // textHidden are added after the switch.
@@ -329,14 +329,14 @@ public sealed class FocusTileWorker : IDisposable
         {
             PadFocusRole.Deny => "tap",
             PadFocusRole.Allow => "hold",
-            PadFocusRole.Send when face.Send?.Mode == QuestionSendMode.HoldPick => "hold",
-            PadFocusRole.Send when face.Send?.Mode is QuestionSendMode.ConfirmReady or QuestionSendMode.TypeToEnable => "tap",
+            PadFocusRole.Send when face.Send?.Mode == QuestionSendMode.Send => "hold",
+            PadFocusRole.Send when face.Send?.Mode is QuestionSendMode.Next => "tap",
             _ => "",
         };
         // Chosen or dimmed faces drop the hint line, except on Request faces, which always show
         // their detail.
         var hidden = face.Chosen || face.Dimmed;
-        var body = face.Role == PadFocusRole.Request
+        var body = face.Role == PadFocusRole.Text
             ? face.Detail
             : hidden
                 ? ""
@@ -353,7 +353,7 @@ public sealed class FocusTileWorker : IDisposable
             Number = face.Number,
             Label = face.Label,
             Detail = body,
-            KeyLabel = face.Role == PadFocusRole.Request ? "" : face.KeyLabel,
+            KeyLabel = face.Role == PadFocusRole.Text ? "" : face.KeyLabel,
             Picked = face.Picked,
             Multi = face.Multi,
             ReadOnly = face.ReadOnly,

@@ -27,8 +27,8 @@ public static class PadFocusFactory
             {
                 case FocusPart.QuestionOption option:
                     hasQuestion = true;
-                    questions.Add(new PadFocusButton(PadFocusRole.QuestionOption, key,
-                        PadFocusTouch.Primary,
+                    questions.Add(new PadFocusButton(PadFocusRole.Option, key,
+                        PadFocusTouch.Tap,
                         new PadFocusContent(option.Tile.Label, option.Tile.Detail)));
                     break;
                 case FocusPart.QuestionText questionText:
@@ -42,10 +42,10 @@ public static class PadFocusFactory
                     hasQuestion = true;
                     // A hook-locked send adds no button. A read-only send stays visible but is
                     // descriptive only.
-                    if (send.State.Mode != QuestionSendMode.HookLocked)
-                        controls.Add(new PadFocusButton(PadFocusRole.QuestionSend, key,
-                            send.State.Mode == QuestionSendMode.ReadOnly
-                                ? PadFocusTouch.Descriptive : PadFocusTouch.Primary));
+                    if (send.State.Mode != QuestionSendMode.Hidden)
+                        controls.Add(new PadFocusButton(PadFocusRole.Send, key,
+                            send.State.Mode == QuestionSendMode.AnswerOnMac
+                                ? PadFocusTouch.Hold : PadFocusTouch.Tap));
                     break;
             }
         }
@@ -57,8 +57,8 @@ public static class PadFocusFactory
         {
             // Banner unless the pending question is known not to be answerable.
             if (session.PendingQuestion?.Answerable ?? true)
-                controls.Add(new PadFocusButton(PadFocusRole.Banner,
-                    QuestionStripKeys[0], PadFocusTouch.Primary));
+                controls.Add(new PadFocusButton(PadFocusRole.Exit,
+                    QuestionStripKeys[0], PadFocusTouch.Tap));
         }
         else
         {
@@ -66,13 +66,13 @@ public static class PadFocusFactory
             var bulks = new List<PadFocusButton>();
             // Indexing keys 6 and 8 requires the layout to have at least nine keys.
             if (keys[6] is KeyContent.Focus { Part: FocusPart.ApproveDeny })
-                bulks.Add(new PadFocusButton(PadFocusRole.ApproveDeny, 6, PadFocusTouch.Primary));
+                bulks.Add(new PadFocusButton(PadFocusRole.Deny, 6, PadFocusTouch.Tap));
             if (keys[8] is KeyContent.Focus { Part: FocusPart.ApproveAllow })
-                bulks.Add(new PadFocusButton(PadFocusRole.ApproveAllow, 8, PadFocusTouch.Descriptive));
+                bulks.Add(new PadFocusButton(PadFocusRole.Allow, 8, PadFocusTouch.Hold));
             // The banner takes key 8 unless allow occupies it, and then it moves to key 0.
             var allowFree = !bulks.Any(b => b.Key == 8); // key 8 taken by allow -> banner on key 0
-            controls = bulks.Append(new PadFocusButton(PadFocusRole.Banner,
-                allowFree ? 8 : 0, PadFocusTouch.Primary)).ToList();
+            controls = bulks.Append(new PadFocusButton(PadFocusRole.Exit,
+                allowFree ? 8 : 0, PadFocusTouch.Tap)).ToList();
         }
         // Multiple strips are flattened into one text here.
         var text = strips.Count == 0 ? null

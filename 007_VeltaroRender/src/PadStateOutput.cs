@@ -11,5 +11,5 @@ public sealed record PadStateOutput(
     string Theme,
     int Page,
     int PageCount,
-    string Map,
+    string? Map,
     PadFocus? Focus);

@@ -9,43 +9,6 @@ using Veltaro.Sessions;
 
 namespace Veltaro.Render;
 
-/// <summary>One projection's product (render.js PadState.Output): the JSON-shaped model, the seven keys the route caches
-/// for JS-free renderers, the QAT3V bank name ("frosted", the palette-free model), the grid page (validated before the
-/// model is put on the wire), and the grid's own `map` token, so a caller cannot pair this model with another grid's
-/// signature. The token is the exact presentation fingerprint (PagerBarKeyPlan.PagerFingerprint): every render-visible
-/// input — theme, focus content, tile context, navigation, pager. Mutations the app already signals (tile claim/release)
-/// move it with key 0's warming art; a hook change the app does not diff, or an epoched topic-filter change, is caught on
-/// the next on-dial projection. On a synthesis failure a null map withholds the whole transition</summary>
-public sealed class PadStateOutput
-{
-    public Dictionary<string, object?> Model { get; }
-
-    public string[] Keys { get; }
-
-    public string Bank { get; }
-
-    public int Page { get; }
-
-    public int PageCount { get; }
-
-    /// <summary>The grid's own map token: the exact presentation fingerprint recorded at artwork build (render.js PadState.Output .map)</summary>
-    public string? Map { get; }
-
-    /// <summary>The projector's own PhonePad derivation, carried so consumers that committed that page reuse it instead of re-deriving a byte-identical PadFocus (render.js PadState.Output .padFocus); null for grid and subagents pages</summary>
-    public PadFocus? PadFocus { get; }
-
-    public PadStateOutput(Dictionary<string, object?> model, string[] keys, string bank, int page, int pageCount, string? map, PadFocus? padFocus)
-    {
-        Model = model;
-        Keys = keys;
-        Bank = bank;
-        Page = page;
-        PageCount = pageCount;
-        Map = map;
-        PadFocus = padFocus;
-    }
-}
-
 /// <summary>render.js PadState: the one E1↔render projection — <see cref="E1Adapter"/> snapshots to the JSON-shaped
 /// model the artwork consumes, for the app's frozen snapshot and the JS-free renderers alike. Every object this builds
 /// enters a frozen payload — the route's model and the E1 server's per-render RenderRequest — so every collection is
@@ -451,8 +414,8 @@ public static class PadStateProjection
     /// Lower ranks sort first: 0 for waiting or failed, 1 for ordinary activity, 2 for queued.
     /// </summary>
     internal static int Rank(SessionActivity activity) =>
-        activity.IsWaiting() || activity == SessionActivity.Failed ? 0 :
-        activity == SessionActivity.Queued ? 2 : 1;
+        activity.IsWaiting() || activity == SessionActivity.Error ? 0 :
+        activity == SessionActivity.Empty ? 2 : 1;
 
     /// <summary>
     /// A button counts only when role is "option" and enabled is the boxed bool true. A missing key
@@ -697,7 +660,7 @@ public static class PadStateProjection
                 focusOut0["request"] = defaults;
             }
             // A failed run names its error for the device status line — only when there is text
-            if (session.Activity == SessionActivity.Failed && !string.IsNullOrEmpty(session.StatusDetail))
+            if (session.Activity == SessionActivity.Error && !string.IsNullOrEmpty(session.StatusDetail))
                 focusOut0["error"] = new Dictionary<string, object?> { ["message"] = session.StatusDetail };
             focusOut = focusOut0;
             // The header replaces any entry already projected under the same uid, so the focused

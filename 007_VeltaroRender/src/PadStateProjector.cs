@@ -26,7 +26,7 @@ public sealed class PadStateProjector {
         StatusWording wording = StatusWording.Phone,
         bool providerAppIcons = true,
         IReadOnlyDictionary<string, byte[]>? icons = null,
-        KeypadTheme keypadTheme = KeypadTheme.Ocean,
+        KeypadTheme keypadTheme = KeypadTheme.Frosted,
         IReadOnlyDictionary<AgentKind, KeypadTheme>? agentKeypadThemes = null,
         IReadOnlyList<SessionSnapshot>? sessions = null) {
 

@@ -475,7 +475,7 @@ public static class PagerBarRenderer
                 var stops = look.Stops;
                 using (SKShader gradient = SKShader.CreateRadialGradient(
                     new SKPoint((float)centerX, (float)centerY), (float)(m.OrbDiameter / 2),
-                    stops.Select(s => Color(s.Rgb, s.Alpha)).ToArray(), stops.Select(s => (float)s.At).ToArray(),
+                    stops.Select(s => Color(s.Color, s.Opacity)).ToArray(), stops.Select(s => (float)s.Offset).ToArray(),
                     SKShaderTileMode.Clamp))
                 using (var paint = new SKPaint { IsAntialias = true, Shader = gradient })
                     canvas.DrawOval(new SKPoint((float)centerX, (float)centerY),

@@ -253,16 +253,16 @@ public sealed record PagerOrbLook(
     {
         // A ramp needs at least three stops because a working orb reads ramp[last - 2]; a shorter
         // ramp, or a missing session, draws no orb at all.
-        if (cell.Activity == SessionActivity.Missing
+        if (cell.Activity == SessionActivity.Empty
           || !palette.Ramps.TryGetValue(cell.Activity, out var ramp) || ramp.Length < 3) return null;
         var last = ramp.Length - 1;
         return cell.Activity
-        is SessionActivity.ToolCompleted
-        or SessionActivity.TurnCompleted or SessionActivity.BundleCompleted
+        is SessionActivity.Done
+        or SessionActivity.Idle or SessionActivity.Offline
       ? new PagerOrbLook(Kinds.Resting, ramp[last], ramp[last - 1], ramp[last - 1], false)
       : new PagerOrbLook(
         Kinds.Working, ramp[last], ramp[last - 1], ramp[last - 2],
-        cell.Activity == SessionActivity.Started || cell.Activity.IsBusy());
+        cell.Activity == SessionActivity.Starting || cell.Activity.IsBusy());
     }
 
     /// <summary>The star's stops: working fades from the core through two mixed

@@ -575,7 +575,7 @@ public sealed class SplitFocusRenderer : IDisposable
             }
             canvas.Restore();
         }
-        if (c.Kind == SplitRequestContent.BodyKind.Phone)
+        if (c.Kind == SplitRequestContent.BodyKind.Command)
         {
             // Monospace message, wrapped on spaces; two centred lines unless scrolled.
             var allLines = Wrap(c.Body, BodyPhoneSize * s, 500, true, maxW, int.MaxValue);
@@ -749,7 +749,7 @@ public sealed class SplitFocusRenderer : IDisposable
         bool emphasized = t.Enabled || t.Picked;
         // Send and Approve cells get the green surface and check; every other kind gets the deny
         // cross.
-        bool textSurface = t.Kind is SplitTargetContent.TargetKind.Send or SplitTargetContent.TargetKind.Approve;
+        bool textSurface = t.Kind is SplitTargetContent.TargetKind.Send or SplitTargetContent.TargetKind.Allow;
         bool tint = t.Chosen || t.Dimmed || emphasized;
         Gradient(canvas, card, (float)(14 * s), pal.CardTop, pal.CardBottom);
         if (textSurface)
@@ -958,7 +958,7 @@ public sealed class SplitFocusRenderer : IDisposable
         double bodyTop = capTop + tagRun.Ascent + tagRun.Descent + 10 * s;
         double idsH = c.Meta.Length > 0 ? 18 * s : 0, hintAreaH = c.Hint.Length > 0 && c.Kind != SplitRequestContent.BodyKind.Question ? 22 * s : 0;
         double bodyMax = Math.Max(1, H - footInset - idsH - hintAreaH - bodyTop);
-        if (c.Kind == SplitRequestContent.BodyKind.Phone)
+        if (c.Kind == SplitRequestContent.BodyKind.Command)
         {
             var lines = Wrap(c.Body, BodyPhoneSize * s, 500, true, maxW, int.MaxValue);
             double lineH = lines.Count == 0 ? 0 : (lines[0].Ascent + lines[0].Descent) * BodyPhoneLine;

@@ -1,5 +1,3 @@
-using Veltaro.Sessions.Sources;
-
 namespace Veltaro.Render;
 
 /// <summary>The split view's palette: ground, two card tones, three ink tones, the hairline, the accent, the allow and deny pair, the picked tone and the ink on filled surfaces. Every field is an opaque 0xRRGGBB value; <see cref="Of" /> derives them from one agent's palette.</summary>

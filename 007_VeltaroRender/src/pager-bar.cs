@@ -35,7 +35,9 @@ public enum PagerBarLayers
 public enum StatusWording
 {
     Keypad = 0,
-    Phone = 1
+    Phone = 1,
+    /// <summary>The hub card's short words ("Waiting").</summary>
+    Hub = 2
 }
 
 public enum TileLook

@@ -34,7 +34,7 @@ public static class PadBindPolicy
     public static IReadOnlyList<IPAddress> BindAddresses(
         IEnumerable<AdapterNetworkCategory> categories,
         IEnumerable<InterfaceAddresses> interfaces,
-        bool allowLoopback)
+        bool allowLoopback = false)
     {
         // Adapters absent from the categories list, or on Public or Unknown networks, contribute
         // no addresses.

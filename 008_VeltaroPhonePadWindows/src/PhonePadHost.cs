@@ -35,7 +35,7 @@ public sealed class PhonePadHost : IDisposable
     private readonly PadAvailabilityGate availabilityGate = new();
     private volatile X509Certificate2? serverCertificate;
     private volatile bool certificateSwapped;
-    private readonly PadInputDelivery inputDelivery = new(maximum: 64);
+    private readonly PadInputDelivery inputDelivery = new(limit: 64);
     /// <summary>Provenance for the installed copy. We only adopt certificates made by PadServerCertificate.</summary>
     private X509Certificate2? persistedCertificate;
     private bool userEnabled;
@@ -48,7 +48,7 @@ public sealed class PhonePadHost : IDisposable
     private readonly Dictionary<string, PadPresentationLease> presentations = new();
     private readonly Dictionary<string, PendingTunnel> pendingTunnels = new();
     private readonly CancellationTokenSource disposed = new();
-    private PadHostStateKind availability = PadHostStateKind.HomeScreen;
+    private PadHostStateKind availability = PadHostStateKind.Starting;
     private string? error;
     private IPAddress? boundHost;
     private int boundPort;
@@ -174,9 +174,9 @@ public sealed class PhonePadHost : IDisposable
             lock (batchGate) { pending = pendingBatches; pendingBatches = new(); batchScheduled = false; }
             foreach (var (tileLayout, (batchPage, batchPageCount, batchMap, batchFrames, batchUs, batchFocus)) in pending)
             {
-                // The Html flag tells the engine whether this layout carries HTML tiles rather
-                // than image frames.
-                engine?.UpdateLayout(batchPage, batchPageCount, batchMap, batchFocus, tileLayout.Kind == PadTileKind.Html);
+                // A batch sets the focus only when it carries one; a batch without focus keeps
+                // the focus the last state publish set.
+                engine?.UpdateLayout(batchPage, batchPageCount, batchMap, batchFocus, setsFocus: batchFocus is not null);
                 foreach (var (key, bytes) in batchFrames)
                     engine?.Publish(key, bytes, batchUs, tileLayout);
             }
@@ -363,10 +363,10 @@ public sealed class PhonePadHost : IDisposable
         engine = new PadEngine(
             authorizer,
             identity.Fingerprint,
-            sendRecord: (id, record) => Enqueue(id, record),
-            closePeer: id => ClosePeer(id),
-            deliverInput: (id, control, down) => DeliverInput(id, control, down),
-            cancelInput: id => CancelPeerInput(id));
+            send: (id, record) => Enqueue(id, record),
+            close: id => ClosePeer(id),
+            input: (id, control, down) => DeliverInput(id, control, down),
+            cancel: id => CancelPeerInput(id));
         engine.SetAvailability(availability);
         engine.SendState = (id, records) =>
         {
@@ -573,7 +573,7 @@ public sealed class PhonePadHost : IDisposable
         {
             // The engine never opened this id, but it is told of the loss with the same timeout
             // semantics as any other dropped connection.
-            lock (gate) { engine?.Lost(id!, keepTimeout: true); peers.Remove(id!); }
+            lock (gate) { engine?.Lost(id!, countAsUnanswered: true); peers.Remove(id!); }
             LastPeerClose = "alpn:" + peer.Stream.NegotiatedApplicationProtocol.ToString();
             SafeClose(peer);
             return;
@@ -615,7 +615,7 @@ public sealed class PhonePadHost : IDisposable
         lock (gate)
         {
             CancelPeerInput(id);
-            engine?.Lost(id, keepTimeout: true);
+            engine?.Lost(id, countAsUnanswered: true);
             if (peers.Remove(id, out var peer))
             {
                 if (!notifyRelay) peer.NotifyRelayOnClose = false;
@@ -637,7 +637,7 @@ public sealed class PhonePadHost : IDisposable
                 else
                 {
                     // A control record that marks the pad unavailable suppresses any queued presentation.
-                    if (record.Type == PadType.Control && record.Object()?.Get("available") is JBool { Value: false })
+                    if (record.Type == PadType.HostState && record.Object()?.Get("available") is JBool { Value: false })
                         peer.Mailbox.SuppressPresentation();
                     if (record.Type == PadType.Layout) peer.Mailbox.Layout(record);
                     else peer.Mailbox.Control(record);
@@ -648,7 +648,7 @@ public sealed class PhonePadHost : IDisposable
                 // A mailbox that rejects a record drops the peer immediately, without waiting to
                 // flush.
                 if (peers.Remove(id, out var dropped)) SafeClose(dropped);
-                engine?.Lost(id, keepTimeout: true);
+                engine?.Lost(id, countAsUnanswered: true);
                 return;
             }
         }
@@ -848,12 +848,12 @@ public sealed class PhonePadHost : IDisposable
     {
         private readonly PhonePadHost host;
         public HostRelayTransport(PhonePadHost host) => this.host = host;
-        public (string TunnelId, bool IsPending)? ConnectedRelaySession(string phoneId)
+        public (string ConnectionId, bool AcceptsRelayPayload)? ConnectedRelaySession(string phoneId)
         { (string, bool)? value = null; host.TryRun(() => value = host.engine?.ConnectedRelaySession(phoneId)); return value; }
         public RelayEnrolmentResult<string> SendRelayOffer(string phoneId, PadRecord record)
-        { RelayEnrolmentResult<string>? value = null; host.TryRun(() => value = host.engine?.SendRelayOffer(phoneId, record) ?? RelayEnrolmentResult<string>.Failure(RelayEnrolmentErrorKind.ProtocolMismatch)); return value ?? RelayEnrolmentResult<string>.Failure(RelayEnrolmentErrorKind.ProtocolMismatch); }
+        { RelayEnrolmentResult<string>? value = null; host.TryRun(() => value = host.engine?.SendRelayOffer(phoneId, record) ?? RelayEnrolmentResult<string>.Failure(RelayEnrolmentErrorKind.PhoneNotConnected)); return value ?? RelayEnrolmentResult<string>.Failure(RelayEnrolmentErrorKind.PhoneNotConnected); }
         public RelayEnrolmentResult<bool> SendRelayRoute(string connectionId, string phoneId, PadRecord record)
-        { RelayEnrolmentResult<bool>? value = null; host.TryRun(() => value = host.engine?.SendRelayRoute(connectionId, phoneId, record) ?? RelayEnrolmentResult<bool>.Failure(RelayEnrolmentErrorKind.ProtocolMismatch)); return value ?? RelayEnrolmentResult<bool>.Failure(RelayEnrolmentErrorKind.ProtocolMismatch); }
+        { RelayEnrolmentResult<bool>? value = null; host.TryRun(() => value = host.engine?.SendRelayRoute(connectionId, phoneId, record) ?? RelayEnrolmentResult<bool>.Failure(RelayEnrolmentErrorKind.PhoneNotConnected)); return value ?? RelayEnrolmentResult<bool>.Failure(RelayEnrolmentErrorKind.PhoneNotConnected); }
     }
 
     public void OpenRelayTunnel(string tunnelId, string phoneId, string? phoneEdPubBase64, string? macId)
@@ -920,7 +920,7 @@ public sealed class PhonePadHost : IDisposable
             {
                 orphan.NotifyRelayOnClose = false;
                 SafeClose(orphan);
-                engine.Lost(connId, keepTimeout: true);
+                engine.Lost(connId, countAsUnanswered: true);
             }
             var peer = new Peer
             {
@@ -1011,19 +1011,4 @@ public sealed class PhonePadHost : IDisposable
         try { client.Dispose(); }
         catch (Exception) { }
     }
-}
-
-public readonly record struct PhonePadStatus(
-    bool Running, int AuthenticatedCount, IReadOnlySet<string> ConnectedPhoneIDs,
-    string? Fingerprint, string? Error, IReadOnlySet<PadTileLayout> Layouts,
-    IReadOnlyDictionary<PadTileLayout, IReadOnlySet<int>> ImageKeys,
-    bool StateWanted = false,
-    IReadOnlyDictionary<string, PadRenderMode>? RenderModes = null,
-    IReadOnlySet<string>? RelayCapablePhoneIDs = null)
-{
-    public IReadOnlyDictionary<string, PadRenderMode> RenderModes { get; init; } =
-        RenderModes ?? new Dictionary<string, PadRenderMode>();
-
-    public IReadOnlySet<string> RelayCapablePhoneIDs { get; init; } =
-        RelayCapablePhoneIDs ?? new HashSet<string>(StringComparer.Ordinal);
 }

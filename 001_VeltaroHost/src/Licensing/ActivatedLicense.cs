@@ -110,7 +110,7 @@ public sealed class ActivatedLicense
     /// Runs the locked-key probe again for the installed key, forcing it even when it
     /// is not due.
     /// </summary>
-    public Task RecheckLockedAsync() => InstalledKey is { } key ? activator.RecheckLocked(key, force: true) : Task.CompletedTask;
+    public Task RecheckLockedAsync() => InstalledKey is { } key ? activator.RecheckLocked(key, nudge: true) : Task.CompletedTask;
 
     // Exposed so the editor does not have to re-derive the trial dates itself.
     public DateTimeOffset TrialEnd => validator.TrialEnd;

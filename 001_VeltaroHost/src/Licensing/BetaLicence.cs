@@ -618,7 +618,7 @@ public sealed class LicenseBootstrap : IDisposable
         // True only when a key is stored and the status counts as active; a recheck-needed status
         // still counts.
         return licence.Store.Read(LicenseSlot.LicenseKey) is not null
-            && licence.Status.Kind is ActivationStatusKind.Activated or ActivationStatusKind.RecheckNeeded;
+            && licence.Status.Kind is ActivationStatusKind.Licensed or ActivationStatusKind.CheckInDue;
     }
 
     public Task<bool> ActivateOnline(string input) =>
@@ -711,7 +711,7 @@ public sealed class LicenseBootstrap : IDisposable
         // released.
         SetAccountAutomaticOff(true);
         bool result = await deactivate().ConfigureAwait(false);
-        SetNote(result ? BetaLicenceNote.DeactivateOnlineOk : BetaLicenceNote.DeactivateOnlineOffline);
+        SetNote(result ? BetaLicenceNote.Deactivated : BetaLicenceNote.DeactivateUnreachable);
         Raise();
         return result;
     }

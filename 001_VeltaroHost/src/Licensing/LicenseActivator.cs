@@ -359,7 +359,7 @@ public sealed class LicenseActivator {
             try {
                 // Licence keys carry this prefix; anything else is a purchase claim to redeem first.
                 if (!key.ToUpperInvariant().StartsWith("VELTARO-", StringComparison.Ordinal)) {
-                    var (code, redeemed) = await server.Post("redeem", new() { ["claim"] = key }).ConfigureAwait(false);
+                    var (code, redeemed) = await server.Post("redeem", new Dictionary<string, string> { ["claim"] = key }).ConfigureAwait(false);
                     if (!Fenced(ticket)) return null;
                     if (code == 202) {
                         confirmedPendingClaim = true;
@@ -563,7 +563,7 @@ public sealed class LicenseActivator {
     /// Read-only list of the seats on a key.
     public async Task List(string key) {
         try {
-            var (status, response) = await server.Post("activations", new() { ["key"] = key, ["mid"] = MachineID }).ConfigureAwait(false);
+            var (status, response) = await server.Post("activations", new Dictionary<string, string> { ["key"] = key, ["mid"] = MachineID }).ConfigureAwait(false);
             if (status == 200) Seats = response.Seats ?? [];
         } catch {
             // Best-effort: the seat list is a convenience.

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Veltaro.Host.Security;
-using Veltaro.Host.Trial;
 
 namespace Veltaro.Host.Licensing;
 

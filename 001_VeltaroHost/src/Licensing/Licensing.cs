@@ -292,7 +292,7 @@ public sealed class HttpActivationServer : IActivationServer
     /// The four endpoints this release calls. The value is also the `/api/*` path segment.
     public static bool Allows(string path) => path is "redeem" or "activate" or "activations" or "deactivate";
 
-    public async Task<(int StatusCode, ActivationResponse Body)> Post(
+    public async Task<(int StatusCode, ActivationResponse Answer)> Post(
         string path,
         IReadOnlyDictionary<string, string> body)
     {

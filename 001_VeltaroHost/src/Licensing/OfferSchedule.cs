@@ -138,7 +138,7 @@ public static class OfferSchedule
         var stopped = RenderStopped(freeBeta, feedAllows, licence, awayEntitled);
         var trialDays = EffectiveTrialDays(trialStart, trialEnd, zone, totalTrialDays);
         // The post-offer end exists only when both trial start and trial end are known; without it
-        // the default branch always reports OfferOver.
+        // the default branch always reports PostBuy.
         var postEnd = trialEnd is not null && trialStart is not null
             ? PostEnd(trialStart.Value, zone, trialDays)
             : (DateTimeOffset?)null;
@@ -151,11 +151,11 @@ public static class OfferSchedule
 
         // ADR-007 hard stop: a confirmed expired trial blanks the device on its side of the
         // contract, counter and banner included.
-        if (stopped && !feedAllows) return plain(OfferPhase.Stopped);
+        if (stopped && !feedAllows) return plain(OfferPhase.Hidden);
 
         // Free beta and away entitlement suppress every offer once render is not stopped.
         if (freeBeta || awayEntitled || licence is null)
-            return plain(OfferPhase.NoOffer);
+            return plain(OfferPhase.None);
 
         int milestone1 = Milestone1ForTrialDays(trialDays);
         int milestone2 = Milestone2ForTrialDays(trialDays);
@@ -163,21 +163,21 @@ public static class OfferSchedule
         {
             // A signed paid entitlement ends the offer.
             case LicenceVerdict.Licensed:
-                return plain(OfferPhase.NoOffer);
+                return plain(OfferPhase.None);
 
             case LicenceVerdict.Invalid:
-                return plain(OfferPhase.Stopped);
+                return plain(OfferPhase.KeyFailed);
 
             // More days left than the first milestone means only a plain countdown, with no price
             // shown.
             case LicenceVerdict.Trial(var daysLeft) when daysLeft > milestone1:
-                return plain(OfferPhase.Countdown, days: daysLeft);
+                return plain(OfferPhase.None, days: daysLeft);
 
             // At or below the first milestone the 30 offer applies; for a 10-day trial, 5 days
             // left is milestone 1 and 3 days left is milestone 2.
             case LicenceVerdict.Trial(var daysLeft):
                 return plain(
-                    OfferPhase.TrialOffer,
+                    OfferPhase.Trial30,
                     milestone: daysLeft > milestone2 ? 1 : 2,
                     percent: TrialPercent,
                     banner: BannerFor(daysLeft, milestone2),
@@ -188,11 +188,11 @@ public static class OfferSchedule
                 // applies only while the effective clock is before the post end.
                 if (postEnd is { } end && effectiveNow < end)
                     return plain(
-                        OfferPhase.PostOffer,
+                        OfferPhase.Post25,
                         milestone: 3,
                         percent: PostPercent,
                         offerDays: TrialCalendar.DaysLeft(end, effectiveNow, zone));
-                return plain(OfferPhase.OfferOver);
+                return plain(OfferPhase.PostBuy);
         }
     }
 

@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 
 namespace Veltaro.Host.Licensing;
 using Veltaro.Device;
-using Veltaro.Shared;
 
 /// <summary>
 /// The anonymous trial floor's device side: registers with the website over HTTPS. The payload is
@@ -86,6 +85,84 @@ public sealed class TrialFloor
         if (read > MaxResponseBytes) throw new HttpRequestException("trial response larger than 32 KiB");
         // The status code is returned without checking it; callers decide what non-success means.
         return ((int)response.StatusCode, bytes[..read]);
+    }
+
+    /// <summary>A successful check is repeated at most once a day.</summary>
+    private const long CheckEverySeconds = 24 * 3600;
+    /// <summary>After a failed or refused check, the next attempt waits an hour.</summary>
+    private const long RetryAfterSeconds = 3600;
+    private const string TokenPrefix = "ORBTRIAL-";
+
+    /// <summary>The context that domain-separates trial tokens from other signed data.</summary>
+    public static readonly byte[] Context = "veltaro-trial-v1\n"u8.ToArray();
+
+    /// <summary>
+    /// Registers this installation's trial start with the website when a check is due, and applies
+    /// the signed start the website answers with as a floor: the trial start can only move
+    /// earlier (<see cref="LicenseValidator.ApplyTrialFloor"/>). Every failure is silent and
+    /// leaves the local trial as it was.
+    /// </summary>
+    public async Task SyncIfDueAsync(LicenseValidator validator)
+    {
+        var now = clock().ToUnixTimeSeconds();
+        lock (gate)
+        {
+            // A stamp from the future does not count, so winding the clock back cannot skip checks.
+            if (ParseStamp(registry.Read(Marker)) is { } checkedAt && checkedAt <= now && now - checkedAt < CheckEverySeconds) return;
+            if (lastRetry is { } retry && now < retry) return;
+            lastRetry = now + RetryAfterSeconds;
+        }
+        try
+        {
+            var invariant = System.Globalization.CultureInfo.InvariantCulture;
+            var (status, body) = await Post(new Dictionary<string, string>
+            {
+                ["version"] = "1",
+                ["machineID"] = machineID,
+                ["generation"] = generation,
+                ["start"] = validator.TrialStartDate.ToUnixTimeSeconds().ToString(invariant),
+                ["issuedAt"] = now.ToString(invariant),
+            }).ConfigureAwait(false);
+            if (status != 200) return;
+            var token = (string?)(System.Text.Json.Nodes.JsonNode.Parse(body) as JsonObject)?["token"];
+            if (token is null || Verify(token) is not { } payload) return;
+            validator.ApplyTrialFloor(DateTimeOffset.FromUnixTimeSeconds(payload.Start));
+            registry.Write(Marker, now.ToString(invariant));
+            lock (gate) lastRetry = null;
+        }
+        catch (Exception error) when (error is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or InvalidOperationException)
+        {
+        }
+    }
+
+    /// <summary>
+    /// "ORBTRIAL-" + Base32 canonical payload + "." + Base32 signature, signed under
+    /// <see cref="Context"/> by one of the listed keys and bound to this machine and generation;
+    /// null when any of that fails.
+    /// </summary>
+    private TrialPayload? Verify(string token)
+    {
+        if (!token.StartsWith(TokenPrefix, StringComparison.Ordinal)) return null;
+        var parts = token[TokenPrefix.Length..].Split('.');
+        var canonical = parts.Length == 2 ? Base32.Decode(parts[0]) : null;
+        var signature = parts.Length == 2 ? Base32.Decode(parts[1]) : null;
+        if (canonical is null || signature is not { Length: 64 }) return null;
+        var signed = Context.Concat(canonical).ToArray();
+        var genuine = publicKeys.Any(encoded =>
+        {
+            try
+            {
+                var raw = Convert.FromBase64String(encoded.Trim());
+                return raw.Length == 32 && LicenseKey.VerifySignature(new Org.BouncyCastle.Crypto.Parameters.Ed25519PublicKeyParameters(raw, 0), signed, signature);
+            }
+            catch (FormatException) { return false; }
+        });
+        if (!genuine) return null;
+        if (System.Text.Json.Nodes.JsonNode.Parse(canonical) is not JsonObject root) return null;
+        var payload = new TrialPayload(
+            (int?)root["v"] ?? 0, (string?)root["m"] ?? "", (string?)root["g"] ?? "", (long?)root["s"] ?? 0, (long?)root["iat"] ?? 0);
+        return payload.Version == 1 && payload.MachineID == machineID && payload.Generation == generation
+            && payload.Start > 0 && payload.IssuedAt > 0 ? payload : null;
     }
 
     /// <summary>A strict positive decimal second count; any other registry content fails the slot closed.</summary>

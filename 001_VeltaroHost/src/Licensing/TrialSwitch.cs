@@ -46,7 +46,7 @@ public sealed class TrialSwitch
     }
 
     public static TrialSwitch Production(string appVersion)
-        => new(appVersion, [new DpapiSlotStore(new DpapiLicenseStore()), new RegistryLicenseStore()]);
+        => new(appVersion, [new LicenseStoreSlots(new DpapiLicenseStore()), new RegistryLicenseStore()]);
 
     public bool IsOn { get { lock (gate) return on; } }
 

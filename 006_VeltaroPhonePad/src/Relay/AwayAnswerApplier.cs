@@ -3,18 +3,6 @@ using System.Collections.Generic;
 
 namespace Veltaro.PhonePad.Relay;
 
-/// <summary>Exact copied-away choice slot.</summary>
-public enum AwayAnswerChoiceKind
-{
-    Allow,
-    AllowSession,
-    Deny,
-    /// <summary>
-    /// AuditLabel gives this kind, and any kind added later, the generic "Answered" wording.
-    /// </summary>
-    QuestionPicks,
-}
-
 /// <summary>One validated choice for a copied Away request.</summary>
 /// <param name="Kind">Applied choice slot.</param>
 /// <param name="Picks">Question selections when Kind is QuestionPicks.</param>
@@ -39,32 +27,6 @@ public sealed record AwayAnswerChoice(
         AwayAnswerChoiceKind.Deny => "Denied",
         _ => "Answered",
     };
-}
-
-/// <summary>Generic public refusal classes. Detail is diagnostic, never UI copy.</summary>
-public enum AwayInboundRefusalKind
-{
-    SessionNotWaiting,
-    WrongComputer,
-    /// <summary>
-    /// Stale answers also map to "mismatch", the same code used by a DeliveryFailed refusal with a
-    /// Stale outcome.
-    /// </summary>
-    RequestMismatch,
-    InputDigestMismatch,
-    StateHashMismatch,
-    PolicyRefused,
-    /// <summary>
-    /// A replayed nonce reports "already_answered", so the phone sees the same code as for a
-    /// session that is no longer waiting.
-    /// </summary>
-    ReplayedNonce,
-    InvalidAnswerPayload,
-    /// <summary>
-    /// The reason code for this kind depends on DeliveryOutcome. A null or unlisted outcome falls
-    /// back to "refused".
-    /// </summary>
-    DeliveryFailed,
 }
 
 /// <summary>Why an answer was not applied. Snapshots contain refusal codes only.</summary>

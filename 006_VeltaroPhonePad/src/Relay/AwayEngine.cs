@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Veltaro.PhonePad.Util;
 
 namespace Veltaro.PhonePad.Relay;
 

@@ -53,20 +53,20 @@ public static class AwayInbound
         RelayOpenedEnvelope opened;
         try
         {
-            // Opening checks direction, source and expiry against the push. MaxValidityMs 900_000
+            // Opening checks direction, source and expiry against the push. MaxClockSkewMs 900_000
             // is 15 minutes, the longest validity window the policy accepts for an envelope.
             opened = RelayEnvelopeCipher.Open(
                 wireEnvelope.WireObject,
-                RelayDirection.PhoneToComputer,
+                RelayDirection.PhoneToMacAnswer,
                 routeContext,
                 push.Ephemeral,
                 null,
                 new RelayOpenPolicy(
-                    NowUnixMs: nowMs,
-                    ExpiresAtUnixMs: notAfterMs,
-                    MaxValidityMs: 900_000,
-                    ExpectedSource: push.Ca,
-                    RequireCounter: true));
+                    NowMs: nowMs,
+                    ExpectedDeadlineMs: notAfterMs,
+                    MaxClockSkewMs: 900_000,
+                    ExpectedCa: push.Ca,
+                    RequireStructuredPlaintext: true));
         }
         catch (Exception ex)
         {
@@ -165,7 +165,7 @@ public static class AwayInbound
                 return AwayInboundResult.Refused(
                     AwayInboundRefusalKind.DeliveryFailed,
                     delivery.ToString(),
-                    AwayDeliveryOutcome: delivery);
+                    outcome: delivery);
         }
 
         // RecordInboundCounter can still throw here. In that case delivery has already happened
@@ -290,7 +290,7 @@ public static class AwayInbound
         var deadline = tracked?.ExtendedDeadline ?? currentHeld.BaseDeadline;
         if (now > deadline)
             return AwayInboundResult.Refused(
-                AwayInboundRefusalKind.DeliveryFailed, "Expired", AwayDeliveryOutcome: AwayDeliveryOutcome.Expired);
+                AwayInboundRefusalKind.DeliveryFailed, "Expired", outcome: AwayDeliveryOutcome.Expired);
 
         if (engine.HoldDelegate is { } deliverDel)
         {
@@ -309,7 +309,7 @@ public static class AwayInbound
                 return AwayInboundResult.Refused(
                     AwayInboundRefusalKind.DeliveryFailed,
                     delivery.ToString(),
-                    AwayDeliveryOutcome: delivery);
+                    outcome: delivery);
         }
 
         engine.RecordAppliedNonce(nonce.Value);

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Text;
-using Veltaro.PhonePad.Transport;
 
 namespace Veltaro.PhonePad.Relay;
 
@@ -497,7 +496,7 @@ public sealed class RelayClient : IAwayRelayTransport, IRelayEnrolmentBackend, I
             if (markedHealthy)
             {
                 SetStatus(RelayConnectionStatus.Disconnected);
-                failureDelay = Backoff.Delay(1, jitter: 0.5);
+                failureDelay = Backoff.Delay(1, jitterFraction: 0.5);
             }
             else
             {
@@ -813,7 +812,7 @@ public sealed class RelayClient : IAwayRelayTransport, IRelayEnrolmentBackend, I
                 next = RelayConnectionStatus.Disconnected;
         }
         SetStatus(next);
-        return Backoff.Delay(failures, jitter: 0.5);
+        return Backoff.Delay(failures, jitterFraction: 0.5);
     }
 
     /// <summary>every active authorized route maps to its cursor (0 when none)</summary>

@@ -142,7 +142,7 @@ public interface IRelayKeyStorage {
 /// The tuple result of ConnectedRelaySession is null when the phone has no connected relay session.
 /// </summary>
 public interface IRelayLANTransport {
-    (string, bool)? ConnectedRelaySession(string phoneId);
+    (string ConnectionId, bool AcceptsRelayPayload)? ConnectedRelaySession(string phoneId);
     RelayEnrolmentResult<string> SendRelayOffer(string phoneId, PadRecord @record);
     RelayEnrolmentResult<bool> SendRelayRoute(string connectionId, string phoneId, PadRecord @record);
 }

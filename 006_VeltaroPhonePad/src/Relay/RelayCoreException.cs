@@ -2,32 +2,6 @@ namespace Veltaro.PhonePad.Relay;
 
 using Veltaro.PhonePad;
 
-/// <summary>
-/// Kinds are matched by callers, so renaming or reordering changes what they see in Kind and in
-/// Message.
-/// </summary>
-public enum RelayCoreErrorKind
-{
-    Expired,
-    ReplayedCounter,
-    CounterRegression,
-    StoreFailed,
-    ChallengeUnknown,
-    AeadFailed,
-    PadMismatch,
-    OversizedCiphertext,
-    OversizedPlaintext,
-    RenderTooLarge,
-    MalformedEnvelope,
-    MalformedRender,
-    BadResponseSig,
-    SenderMismatch,
-    Malformed,
-    ActionsNotAllowedOnIncompleteRender,
-    MalformedGrant,
-    NoSigningKey,
-}
-
 /// <summary>Typed relay-core errors (PROTOCOL.md §2.3). Domain code MUST throw these, never Base64/Json/Crypto/Format exceptions.</summary>
 public sealed class RelayCoreException : Exception
 {

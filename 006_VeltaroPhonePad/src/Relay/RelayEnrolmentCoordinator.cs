@@ -347,7 +347,7 @@ public sealed class RelayEnrolmentCoordinator
                 offerId: offerId,
                 macNonce: macNonce,
                 endpoints: endpointsProvider(),
-                seq: 1);
+                v: 1);
             record = offer.ToPadRecord();
         }
         // A malformed offer must reset the enrolling UI rather than leave it stuck.
@@ -421,7 +421,7 @@ public sealed class RelayEnrolmentCoordinator
         if (record.Payload.Length > 4096)
         {
             CancelActiveOffer();
-            return RelayEnrolmentResult<EnrolledRelayRoute>.Failure(RelayEnrolmentErrorKind.BufferOverflow, record.Payload.Length.ToString());
+            return RelayEnrolmentResult<EnrolledRelayRoute>.Failure(RelayEnrolmentErrorKind.BodyTooLarge, record.Payload.Length.ToString());
         }
         // The auto-enrolled flag is read in its own lock, so the offer can change before the main
         // checks. The main block re-checks everything it needs.
@@ -668,7 +668,7 @@ public sealed class RelayEnrolmentCoordinator
                 phoneEdPub: active.PhoneEdPub,
                 accountTag: enrollResponse.AccountTag,
                 endpoints: active.Endpoints,
-                createdAt: wallNow(),
+                enrolledAt: wallNow(),
                 status: RelayRouteStatus.PendingClaim);
         }
         catch (RelayEnrolmentException e)

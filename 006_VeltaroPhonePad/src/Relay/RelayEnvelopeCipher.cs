@@ -68,7 +68,7 @@ public static class RelayEnvelopeCipher
         // The eid, nonce and ephemeral are all drawn fresh on every call, so two seals of the same
         // payload share none of them.
         var eid = RelayCoding.RandomBytes(16);
-        var nonce = RelayCoding.RandomBytes(RelayConstants.NonceLength);
+        var nonce = RelayCoding.RandomBytes(RelayConstants.NonceBytes);
         var exp = RelayCoding.CoarseExpiry(realDeadlineMs);
 
         // The ephemeral is created outside the try, so the catch can always erase it, even if
@@ -141,7 +141,7 @@ public static class RelayEnvelopeCipher
     {
         try
         {
-            if (nonce.Length != RelayConstants.NonceLength) throw new RelayCoreException(RelayCoreErrorKind.InvalidFieldLength, "nonce");
+            if (nonce.Length != RelayConstants.NonceBytes) throw new RelayCoreException(RelayCoreErrorKind.InvalidFieldLength, "nonce");
             if (route.Length != 16) throw new RelayCoreException(RelayCoreErrorKind.InvalidFieldLength, "route");
             if (eid.Length != 16) throw new RelayCoreException(RelayCoreErrorKind.InvalidFieldLength, "eid");
             if (ca.Length != 8) throw new RelayCoreException(RelayCoreErrorKind.InvalidFieldLength, "ca");
@@ -159,7 +159,7 @@ public static class RelayEnvelopeCipher
                     ephemeralZ = ephemeral.SharedSecret(pxPub);
                     break;
                 case RelayDirection.PhoneToMacAnswer:
-                    if (pePub is null || pePub.Length != RelayConstants.Curve25519KeyLength)
+                    if (pePub is null || pePub.Length != RelayConstants.KeyBytes)
                         throw new RelayCoreException(RelayCoreErrorKind.MissingPeerEphemeral, null);
                     staticZ = staticKey.SharedSecret(mxPub);
                     // An answer combines this side's fresh ephemeral with the requester's
@@ -271,7 +271,7 @@ public static class RelayEnvelopeCipher
         RelayOpenPolicy policy)
     {
         if (expectedRoute.Length != 16) throw new RelayCoreException(RelayCoreErrorKind.InvalidFieldLength, "expectedRoute");
-        if (mxPub.Length != RelayConstants.Curve25519KeyLength || pxPub.Length != RelayConstants.Curve25519KeyLength)
+        if (mxPub.Length != RelayConstants.KeyBytes || pxPub.Length != RelayConstants.KeyBytes)
             throw new RelayCoreException(RelayCoreErrorKind.InvalidKeyLength, null);
 
         var envelope = RelayWireEnvelope.FromWireObject(wire);

@@ -39,7 +39,7 @@ public sealed class RelayEphemeralKey : IDisposable
     /// <exception cref="RelayCoreException">`InvalidKeyLength` if <paramref name="rawRepresentation"/> is not exactly 32 bytes.</exception>
     public RelayEphemeralKey(byte[] rawRepresentation)
     {
-        if (rawRepresentation.Length != RelayConstants.Curve25519KeyLength)
+        if (rawRepresentation.Length != RelayConstants.KeyBytes)
             throw new RelayCoreException(RelayCoreErrorKind.InvalidKeyLength, null);
         X25519PrivateKeyParameters priv;
         try

@@ -495,7 +495,7 @@ public sealed class RelayPadTunnel : IDisposable
         byte[] aad,
         byte[] input)
     {
-        var cipher = new ChaCha20Poly1305();
+        var cipher = new Org.BouncyCastle.Crypto.Modes.ChaCha20Poly1305();
         cipher.Init(
             forEncryption,
             new AeadParameters(new KeyParameter(key), 128, nonce, aad)

@@ -27,7 +27,7 @@ public sealed class RelaySigningKeyPair
     /// </exception>
     public RelaySigningKeyPair(byte[] rawRepresentation)
     {
-        if (rawRepresentation.Length != RelayConstants.Curve25519KeyLength)
+        if (rawRepresentation.Length != RelayConstants.KeyBytes)
             throw new RelayCoreException(RelayCoreErrorKind.InvalidKeyLength, null);
         try
         {
@@ -85,7 +85,7 @@ public sealed class RelaySigningKeyPair
     {
         // A wrong signature or key length returns false instead of throwing, so callers only ever
         // need to test the bool.
-        if (signature.Length != RelayConstants.SignatureLength || publicKeyRaw.Length != RelayConstants.Curve25519KeyLength) return false;
+        if (signature.Length != RelayConstants.SignatureBytes || publicKeyRaw.Length != RelayConstants.KeyBytes) return false;
         try
         {
             var pub = new Ed25519PublicKeyParameters(publicKeyRaw, 0);

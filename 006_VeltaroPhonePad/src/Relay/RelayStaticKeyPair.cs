@@ -28,7 +28,7 @@ public sealed class RelayStaticKeyPair
     /// </exception>
     public RelayStaticKeyPair(byte[] rawRepresentation)
     {
-        if (rawRepresentation.Length != RelayConstants.Curve25519KeyLength)
+        if (rawRepresentation.Length != RelayConstants.KeyBytes)
             throw new RelayCoreException(RelayCoreErrorKind.InvalidKeyLength, null);
         try
         {

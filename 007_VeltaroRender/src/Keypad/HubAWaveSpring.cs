@@ -6,7 +6,7 @@ public sealed record HubAWaveValues(double Energy, double Waiting, double Error,
     /// Tolerance of 1e-4 lets values that a spring has left decaying near zero still count as idle.
     /// </summary>
     public bool Moving => Energy + Waiting + Error > 0.0001;
-    public static HubAWaveValues Of(Veltaro.Sessions.HubText h, PaletteSet pal)
+    public static HubAWaveValues Of(HubText h, PaletteSet pal)
     {
         // Waiting takes precedence over errors for the colour, in the same way Error below is 0
         // whenever anything waits.

@@ -39,16 +39,16 @@ public sealed class KeyJpegEncoder : IDisposable
     this.Side = side;
     // A failed init leaves a zero handle; every Compress then reports the failure instead of
     // throwing here.
-    this.handle = TurboJpeg.tj3InitVersion(TurboJpeg.TJINIT_COMPRESS, 3002000);
+    this.handle = TurboJpeg.tj3InitVersion(TurboJpeg.InitCompress, 3002000);
     // Worst-case output size for 4:4:4 at this side, so with NOREALLOC any legal output fits the
     // one buffer.
-    this.capacity = (int)TurboJpeg.tj3JPEGBufSize(this.Side, this.Side, TurboJpeg.TJSAMP_444);
+    this.capacity = (int)TurboJpeg.tj3JPEGBufSize(this.Side, this.Side, TurboJpeg.Samp444);
     this.buffer = (byte*)NativeMemory.Alloc((nuint)Math.Max(this.capacity, 1));
     if (this.handle != nint.Zero)
     {
-      TurboJpeg.tj3Set(this.handle, TurboJpeg.TJPARAM_SUBSAMP, TurboJpeg.TJSAMP_444);
-      TurboJpeg.tj3Set(this.handle, TurboJpeg.TJPARAM_OPTIMIZE, 1);
-      TurboJpeg.tj3Set(this.handle, TurboJpeg.TJPARAM_NOREALLOC, 1);
+      TurboJpeg.tj3Set(this.handle, TurboJpeg.ParamSubsamp, TurboJpeg.Samp444);
+      TurboJpeg.tj3Set(this.handle, TurboJpeg.ParamOptimize, 1);
+      TurboJpeg.tj3Set(this.handle, TurboJpeg.ParamNoRealloc, 1);
     }
   }
 
@@ -62,7 +62,7 @@ public sealed class KeyJpegEncoder : IDisposable
     this.lastQuality = -1;
     if (this.handle == nint.Zero) { this.LastError = "tj3Init failed"; return null; }
     if (rgbx.Length < this.Side * this.Side * 4) { this.LastError = "rgbx buffer too small"; return null; }
-    if (TurboJpeg.tj3Set(this.handle, TurboJpeg.TJPARAM_QUALITY, quality) != 0)
+    if (TurboJpeg.tj3Set(this.handle, TurboJpeg.ParamQuality, quality) != 0)
     {
       this.LastError = TurboJpeg.ErrorOf(this.handle);
       return null;
@@ -71,7 +71,7 @@ public sealed class KeyJpegEncoder : IDisposable
     var size = (nuint)this.capacity;
     fixed (byte* src = rgbx)
       if (TurboJpeg.tj3Compress8(this.handle, src, this.Side, this.Side * 4, this.Side,
-          TurboJpeg.PF_RGBX, &p, &size) != 0)
+          TurboJpeg.PixelRgbx, &p, &size) != 0)
       {
         this.LastError = TurboJpeg.ErrorOf(this.handle);
         return null;

@@ -85,7 +85,7 @@ public sealed record KeyMemory
     /// <summary>
     /// Urgent states bypass the dwell wait and drop any held stream text.
     /// </summary>
-    public static bool IsUrgent(OrbState s) => s == OrbState.Active || s == OrbState.AwaitingResponse || s == OrbState.Error;
+    public static bool IsUrgent(OrbState s) => s == OrbState.Permission || s == OrbState.Question || s == OrbState.Error;
 
     /// <summary>Pure advance: fold the phase row the provider resolved this
     /// snapshot into the memory and return the successor. Identical rows

@@ -34,7 +34,7 @@ public sealed class KeypadAppearance
     public HashSet<AgentKind> KeypadAnswerAgents { get; set; } = new();
 
     /// <summary>Global skin override.</summary>
-    public KeypadTheme KeypadTheme { get; set; } = KeypadTheme.Auto;
+    public KeypadTheme KeypadTheme { get; set; } = KeypadTheme.Frosted;
 
     /// <summary>Optional provider-specific skin overrides.</summary>
     public Dictionary<AgentKind, KeypadTheme> AgentKeypadThemes { get; set; } = new();

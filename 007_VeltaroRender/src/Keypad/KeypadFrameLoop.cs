@@ -63,14 +63,14 @@ public sealed class KeypadFrameLoop
         // A requested rate below 1 or above 30 is clamped into 1–30, so 0 becomes 1 and 60 becomes
         // 30, before any role or idle cap is applied.
         var rate = Math.Max(1, Math.Min(30, requested));
-        if (mode is LoopMode.PhoneOnly or LoopMode.Preview) rate = Math.Min(rate, 15);
+        if (mode is LoopMode.PhoneOnly or LoopMode.PreviewOnly) rate = Math.Min(rate, 15);
         if (idle && !popoverVisible) rate = Math.Min(rate, 10);
         return rate;
     }
 
-    /// <summary>'Live work' that keeps the render host at the full rate (and resets the idle window); PendingOutgoingPrompt counts until its send lands (apps-spec.md §6.1).</summary>
+    /// <summary>'Live work' that keeps the render host at the full rate (and resets the idle window); a starting turn (a prompt being delivered) counts until its work lands (apps-spec.md §6.1).</summary>
     public static bool KeepsPadAwake(SessionActivity a) =>
-        a.IsBusy() || a.IsWaiting() || a == SessionActivity.PendingOutgoingPrompt || a == SessionActivity.PromptDelivering;
+        a.IsBusy() || a.IsWaiting() || a == SessionActivity.Starting;
 
     /// <summary>The approval widget's visual state — the long-press dwell progress (from the press origin) and the transient send-result overlay. A feedback result whose hold has expired is dropped; null when neither is present.</summary>
     public static ApprovalKeyState? ApprovalState(double? holdStartedAt, (ApprovalFeedback feedback, double until)? feedback, double clock)
@@ -162,7 +162,7 @@ public sealed class KeypadFrameLoop
         if (m == LoopMode.Drive || leaving) renderer.InvalidateAll();
         // Stop reports 0 fps here. RunAsync then raises that to 1 so the loop keeps waking at a
         // slow cadence.
-        EffectiveFps = mode == LoopMode.Stop ? 0 : FrameRate(mode, Tuning.Fps, Idle, PopoverVisible);
+        EffectiveFps = mode == LoopMode.Off ? 0 : FrameRate(mode, Tuning.Fps, Idle, PopoverVisible);
     }
 
     public void Poke(DateTimeOffset now) => lastInputAt = now;
@@ -186,7 +186,7 @@ public sealed class KeypadFrameLoop
     /// <summary>Consume one request by comparing the new pass against renderer/owner state. While backpressure retains a pad, that pass preserves its work and later requests; there is no private queue/mailbox to collapse or repair.</summary>
     public void Tick(DateTimeOffset now)
     {
-        if (mode == LoopMode.Stop)
+        if (mode == LoopMode.Off)
         {
             // Stop rejects the tick before any counting, scanning or layout, so counts and
             // LastLayout stay frozen while stopped.

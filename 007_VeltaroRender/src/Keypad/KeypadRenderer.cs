@@ -512,7 +512,7 @@ public sealed class KeypadRenderer : IDisposable
     private static KeyContent SessionView(KeyContent c)
     {
         if (c is not KeyContent.Focus { Snapshot: var s, Part: FocusPart.Subagent { Snapshot: var a } }) return c;
-        var detail = a.Activity == SessionActivity.Waiting ? a.Detail : null;
+        var detail = a.Activity.IsWaiting() ? a.Detail : null;
         return new KeyContent.Session(new SessionSnapshot
         {
             Id = a.Uid, Agent = s.Agent, Host = s.Host, Title = a.Name, Model = a.Detail ?? a.AgentType,
@@ -786,9 +786,9 @@ public sealed class KeypadRenderer : IDisposable
             ? new Pip(OrbState.Empty, 0f, PaletteSet.Reference)
             : new Pip(OrbStates.From(summary.PageActivities[i]), 0.3f + i * 1.2f, i < summary.PageAgents.Count ? Palette(summary.PageAgents[i]) : PaletteSet.Reference)).ToList();
         var pal = summary.LeadAgent is { } lead ? Palette(lead) : PaletteSet.Reference;
-        int working = Count(SessionActivity.Reading) + Count(SessionActivity.Change) + Count(SessionActivity.Search) + Count(SessionActivity.Fetch) + Count(SessionActivity.Delegated);
-        int needsAttention = Count(SessionActivity.Archive);
-        int calm = Count(SessionActivity.Other);
+        int working = Count(SessionActivity.Starting) + Count(SessionActivity.Thinking) + Count(SessionActivity.Tool) + Count(SessionActivity.Streaming) + Count(SessionActivity.Compacting);
+        int needsAttention = Count(SessionActivity.Error);
+        int calm = Count(SessionActivity.Done);
         var state = summary.WaitingCount > 0 ? OrbState.Question : needsAttention > 0 ? OrbState.Error : working > 0 ? OrbState.Thinking : calm > 0 ? OrbState.Done : OrbState.Idle;
         var agentCounts = summary.AgentCounts.Keys.OrderBy(Rank).ThenBy(a => a.RawValue, StringComparer.Ordinal)
             .Where(a => summary.AgentCounts[a] > 0)

@@ -48,6 +48,12 @@ public static class Look
     /// </summary>
     public const float StoppedLevel = 0.91333336f;
 
+    /// <summary>Key inks for the question and approve faces: Quartz the primary text, Muted the
+    /// secondary text, Fog the dark ground (veils and ink on filled badges).</summary>
+    public const uint Quartz = Ink.Text, Muted = Ink.TextDim, Fog = 0x0B0908;
+    /// <summary>Opacity of a dimmed (not chosen) face, and of a control that cannot act yet.</summary>
+    public const double Dim = ApproveInk.DimAlpha, DisabledAlpha = 0.45;
+
     /// <summary>Soft cos breath in [0, 1], smoothstepped.</summary>
     public static float Breath(float t, float T, float phase = 0f)
     {

@@ -342,7 +342,7 @@ public static class QuestionTiles
         ctx.Save();
         switch (st.Mode)
         {
-            case QuestionSendMode.HoldToSend:
+            case QuestionSendMode.Send:
                 double holdAlpha = st.Enabled ? 1 : Look.DisabledAlpha;
                 KText.DrawText(ctx, "Send", fonts.Name, Look.Quartz,
                     Border.Position, 20, Align.Left, 1000, holdAlpha, true, true);
@@ -384,14 +384,14 @@ public static class QuestionTiles
                 ctx.Restore();
                 Check(Look.Fog, 1, 5);
                 break;
-            case QuestionSendMode.Failed:
+            case QuestionSendMode.NotSent:
             case QuestionSendMode.Closed:
-            case QuestionSendMode.Other:
-                string failedSend = st.Mode == QuestionSendMode.Failed ? "Not sent"
+            case QuestionSendMode.Answered:
+                string failedSend = st.Mode == QuestionSendMode.NotSent ? "Not sent"
                     : st.Mode == QuestionSendMode.Closed ? "Closed" : "Answered";
                 KText.DrawText(ctx, failedSend, fonts.Name, Look.Quartz, Border.Position, 20,
                     Align.Left, 1000, 1, true, true);
-                string failedReason = st.Mode == QuestionSendMode.Other ? "on computer"
+                string failedReason = st.Mode == QuestionSendMode.Answered ? "on computer"
                     : "Answer on computer";
                 var foreverBottom = CaptionLines(failedReason, fonts.MonoMed, captionWidth);
                 for (int li = 0; li < foreverBottom.Count; li++)
@@ -399,7 +399,7 @@ public static class QuestionTiles
                         QuestionLook.StripFirstBase + li * QuestionLook.DetailPitch,
                         Align.Left, captionWidth, 1, true, true);
                 break;
-            case QuestionSendMode.NoHold:
+            case QuestionSendMode.AnswerOnMac:
             {
                 KText.DrawText(ctx, "tap", fonts.MonoMed, Look.Muted, Key - PadX, 20,
                     Align.Right, 1000, 1, true, true);

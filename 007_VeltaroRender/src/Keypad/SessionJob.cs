@@ -72,7 +72,7 @@ public sealed record SessionJob
                 // A previous stopped state being left for a non-stopped one is evaluated with the
                 // legacy parameters.
                 var prv = StateParams(p.State, ts, Seed, (float)(ts - p.T0), p.Kind, legacyStopped: !OrbStates.IsStoppedOrb(Cur.State) && OrbStates.IsStoppedOrb(p.State));
-                o[s] = new FieldSample { P = Look.Mix(prv, cur, k, involvesTool: Cur.State == OrbState.Tool || p.State == OrbState.Tool), Cur = Cur.State, Prev = p.State, K = k, T = lt, Pal = Pal };
+                o[s] = new FieldSample { P = Look.Mix(prv, cur, k, stableGrainClock: Cur.State == OrbState.Tool || p.State == OrbState.Tool), Cur = Cur.State, Prev = p.State, K = k, T = lt, Pal = Pal };
             }
         }
         return o;

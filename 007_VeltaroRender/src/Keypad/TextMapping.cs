@@ -94,9 +94,9 @@ public static class TextMapping
     /// <summary>The line-3 words for the session qualifiers.</summary>
     public static string KeyText(SessionQualifier q) => q switch
     {
-        SessionQualifier.HostLost => "Host lost",
-        SessionQualifier.HooksMissing => "No hooks",
-        SessionQualifier.PartialFinalOnly => "Final only",
+        SessionQualifier.HostDisconnected => "Host lost",
+        SessionQualifier.HooksNotReceived => "No hooks",
+        SessionQualifier.FinalTextOnly => "Final only",
         _ => "On computer",
     };
 
@@ -217,14 +217,14 @@ public static class TextMapping
 
         // Last-seen time is set only for idle or host-lost sessions, where no live activity time
         // is meaningful.
-        if (s.Activity == SessionActivity.Idle || s.StatusQualifier == SessionQualifier.HostLost)
+        if (s.Activity == SessionActivity.Idle || s.StatusQualifier == SessionQualifier.HostDisconnected)
         {
             p.LastSeenAt = RefTime.Of(s.LastEventAt);
         }
 
         // A qualifier overrides line 3 only outside waiting and loading states, except HostLost,
         // which overrides everywhere. The waiting prompt text is kept otherwise.
-        if (s.StatusQualifier is SessionQualifier qualifier && (!s.Activity.IsWaiting() && s.Activity != SessionActivity.Loading || qualifier == SessionQualifier.HostLost))
+        if (s.StatusQualifier is SessionQualifier qualifier && (!s.Activity.IsWaiting() && s.Activity != SessionActivity.Starting || qualifier == SessionQualifier.HostDisconnected))
         {
             p.Line3 = KeyText(qualifier);
         }
@@ -237,7 +237,7 @@ public static class TextMapping
             // allows or denies, and for Codex an app-server target or a local desktop target
             // matching this session and request. Questions need a local host, an agent whose
             // request id prefix marks a keypad-answerable route, and a fresh answerable question.
-            bool menuActionable = s.Activity == SessionActivity.Permission
+            bool menuActionable = s.Activity == SessionActivity.WaitingPermission
                 ? s.HasApprovalRoute && s.PendingApproval is { } a && a.IsFresh(cap)
                     && (a.CanAllow || a.CanDeny)
                     && (s.Agent != AgentKind.Codex || a.AppServerTarget is not null
@@ -253,10 +253,10 @@ public static class TextMapping
             // The read-only qualifier replaces line 3 when answers are enabled, or only fills an
             // empty line 3 otherwise. HostLost keeps its own text.
             if (!menuActionable && (keypadAnswersEnabled || p.Line3.Length == 0)
-                && s.StatusQualifier != SessionQualifier.HostLost)
+                && s.StatusQualifier != SessionQualifier.HostDisconnected)
             {
                 // Read-only waiting: the prompt can't be answered from the keypad.
-                p.Line3 = KeyText(SessionQualifier.DesktopRequired);
+                p.Line3 = KeyText(SessionQualifier.AnswerOnScreen);
             }
         }
 

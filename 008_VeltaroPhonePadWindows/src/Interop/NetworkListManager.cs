@@ -19,6 +19,15 @@ internal enum NlmNetworkCategory
 }
 
 /// <summary>
+/// The Network List Manager coclass (CLSID_NetworkListManager); <c>new</c> creates the COM object
+/// that is then cast to <see cref="INetworkListManager"/>.
+/// </summary>
+[ComImport, Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B")]
+internal class NetworkListManagerCoClass
+{
+}
+
+/// <summary>
 /// Method order in these interfaces must match the native vtable exactly; reordering, removing or
 /// inserting a method makes calls land on the wrong slot.
 /// </summary>

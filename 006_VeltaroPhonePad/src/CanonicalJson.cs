@@ -3,7 +3,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-namespace Veltaro.Host;
+namespace Veltaro.PhonePad;
 
 /// <summary>Deterministic JSON writing for signed payloads.</summary>
 /// <remarks>

@@ -1,0 +1,59 @@
+using System.Globalization;
+using SkiaSharp;
+
+namespace Veltaro.Render;
+
+/// <summary>
+/// The static Flex cuts the phone and split renderers draw with, read from <c>Fonts/</c> beside
+/// the executable. A size with no cut of its own takes the nearest cut of that weight, as
+/// FontSet.NearestCut does for the keypad.
+/// </summary>
+public sealed class FlexFonts
+{
+    static readonly Lazy<FlexFonts> shared = new(() => new FlexFonts(Path.Combine(AppContext.BaseDirectory, "Fonts")));
+    public static FlexFonts Default => shared.Value;
+
+    public string FontDirectory { get; }
+    readonly object gate = new();
+    readonly Dictionary<string, SKTypeface> typefaces = new();
+    readonly Dictionary<(int, double), FlexFace> faces = new();
+
+    public FlexFonts(string directory) => FontDirectory = directory;
+
+    /// <summary>The cut file name for a weight and size, sizes to two decimals.</summary>
+    public static string CutName(int weight, double size) =>
+        $"flex-{weight}-{size.ToString("F2", CultureInfo.InvariantCulture)}.ttf";
+
+    public FlexFace Get(int weight, double size)
+    {
+        lock (gate)
+        {
+            if (faces.TryGetValue((weight, size), out var hit)) return hit;
+            var file = Nearest(weight, size);
+            if (!typefaces.TryGetValue(file, out var tf))
+            {
+                var path = Path.Combine(FontDirectory, file);
+                if (!File.Exists(path)) throw new FileNotFoundException("flex font cut missing (Fonts/README.md): " + path);
+                typefaces[file] = tf = SKTypeface.FromFile(path) ?? throw new InvalidDataException("unreadable font " + path);
+            }
+            return faces[(weight, size)] = new FlexFace(tf, size);
+        }
+    }
+
+    string Nearest(int weight, double size)
+    {
+        string key = CutName(weight, size);
+        if (File.Exists(Path.Combine(FontDirectory, key)) || !Directory.Exists(FontDirectory)) return key;
+        string best = key;
+        double bestDelta = double.MaxValue;
+        string prefix = $"flex-{weight}-";
+        foreach (var f in Directory.GetFiles(FontDirectory, prefix + "*.ttf"))
+        {
+            var stem = Path.GetFileNameWithoutExtension(f);
+            if (!double.TryParse(stem[prefix.Length..], NumberStyles.Float, CultureInfo.InvariantCulture, out var s)) continue;
+            double d = Math.Abs(s - size);
+            if (d < bestDelta) { bestDelta = d; best = Path.GetFileName(f); }
+        }
+        return best;
+    }
+}
