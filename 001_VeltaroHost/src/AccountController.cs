@@ -650,8 +650,7 @@ namespace Veltaro.Host
                     {
                         (pollData, pollStatus) = await client.Request(
                             "handoff/poll", "POST", null,
-                            new JsonObject { ["deviceCode"] = deviceCode },
-                            cancellation).ConfigureAwait(false);
+                            new JsonObject { ["deviceCode"] = deviceCode }).ConfigureAwait(false);
                     }
                     catch (Exception exception) when (exception is AccountException or
                         HttpRequestException or System.IO.IOException or
@@ -958,6 +957,24 @@ namespace Veltaro.Host
             Changed?.Invoke();
         }
 
+        /// <summary>
+        /// The signed-in token after the local expiry check, for work that calls the account
+        /// service on its own; null when this computer is not signed in.
+        /// </summary>
+        public async Task<string> ValidToken()
+        {
+            await actor.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                CheckLocalExpiry();
+                return Token;
+            }
+            finally
+            {
+                actor.Release();
+            }
+        }
+
         public async Task<string> FetchLicenceKey(string expectedMachineID)
         {
             await actor.WaitAsync().ConfigureAwait(false);
@@ -1191,7 +1208,7 @@ namespace Veltaro.Host
             try
             {
                 string token = Token;
-                if (token == null) return AccountPhonesFetch.Unavailable();
+                if (token == null) return new AccountPhonesFetch.Unavailable();
                 try
                 {
                     (data, status) = await client.Request(
@@ -1201,7 +1218,7 @@ namespace Veltaro.Host
                     HttpRequestException or System.IO.IOException or
                     TaskCanceledException or InvalidOperationException)
                 {
-                    return AccountPhonesFetch.Unavailable();
+                    return new AccountPhonesFetch.Unavailable();
                 }
                 if (status == 401)
                     await RefreshCore().ConfigureAwait(false);
@@ -1211,12 +1228,12 @@ namespace Veltaro.Host
                 actor.Release();
             }
             // Parsing happens after releasing actor, because it touches no controller state.
-            if (status != 200) return AccountPhonesFetch.Unavailable();
+            if (status != 200) return new AccountPhonesFetch.Unavailable();
             try
             {
                 JsonObject node = JsonNode.Parse(data) as JsonObject ??
                     throw new JsonException();
-                if (node["phones"] is not JsonArray array) return AccountPhonesFetch.Unavailable();
+                if (node["phones"] is not JsonArray array) return new AccountPhonesFetch.Unavailable();
                 var records = new System.Collections.Generic.List<AccountPhoneRecord>();
                 foreach (JsonNode child in array)
                 {
@@ -1227,6 +1244,11 @@ namespace Veltaro.Host
                     string name = phone["displayName"]?.GetValue<string>() ?? "";
                     if (!FingerprintShape.IsMatch(fingerprint) || name.Length == 0 ||
                         name.Length > 64 || name.Any(char.IsControl)) continue;
+                    // The phone pad pins phones by their 32-byte public key, so an entry without
+                    // one cannot be confirmed and is skipped like any other malformed entry.
+                    byte[] publicKey = new byte[32];
+                    if (!Convert.TryFromBase64String(phone["publicKey"]?.GetValue<string>() ?? "",
+                        publicKey, out int keyLength) || keyLength != 32) continue;
                     byte protocol = 1;
                     // Only an explicit protocol 2 selects the newer transport. Anything else stays
                     // at 1.
@@ -1237,15 +1259,18 @@ namespace Veltaro.Host
                         Id = phone["id"]?.GetValue<string>() ?? "",
                         Fingerprint = fingerprint,
                         DisplayName = name,
-                        Protocol = protocol
+                        Protocol = protocol,
+                        PublicKey = publicKey,
+                        Platform = phone["platform"]?.GetValue<string>() ?? "ios"
                     });
                 }
-                return AccountPhonesFetch.Found(records);
+                return new AccountPhonesFetch.Phones(
+                    records.Select(record => record.ToAccountPhone()).ToList(), now(), null);
             }
             catch (Exception exception) when (exception is System.Text.Json.JsonException or
                 FormatException or InvalidOperationException or InvalidCastException)
             {
-                return AccountPhonesFetch.Unavailable();
+                return new AccountPhonesFetch.Unavailable();
             }
         }
 

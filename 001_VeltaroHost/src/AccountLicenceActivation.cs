@@ -137,19 +137,16 @@ public sealed class AccountLicenceActivation {
             // The callback lets licence work stop early once this attempt is superseded.
             bool changed = await licence.ApplyAccountLicences(token, () => Current(accountID, ticket)).ConfigureAwait(false);
             result = licence.AutomaticActivationOff ? licence.ActivationFailed
-                : changed ? null : AccountLicenceNotice.AlreadyActive;
+                : changed ? null : AccountLicenceNotice.Activated;
         } catch (AccountException exception) {
-            // Only network failures count as licence failures; any other account failure asks the
-            // user to reconnect.
-            result = exception.Kind != AccountFailure.Network ? AccountLicenceNotice.Reconnect
-                : automatic ? AccountLicenceNotice.LicenceAutomaticFailure
-                : AccountLicenceNotice.LicenceManualFailure;
+            // Only an unreachable service counts as a licence failure; any other account failure
+            // asks the user to reconnect.
+            result = exception.Kind != AccountErrorKind.Unavailable ? AccountLicenceNotice.Reconnect
+                : AccountLicenceNotice.Unavailable;
         } catch (HttpRequestException) {
-            result = automatic ? AccountLicenceNotice.LicenceAutomaticFailure
-                : AccountLicenceNotice.LicenceManualFailure;
+            result = AccountLicenceNotice.Unavailable;
         } catch (InvalidOperationException) {
-            result = automatic ? AccountLicenceNotice.LicenceAutomaticFailure
-                : AccountLicenceNotice.LicenceManualFailure;
+            result = AccountLicenceNotice.Unavailable;
         } finally {
             lock (gate) {
                 running--;

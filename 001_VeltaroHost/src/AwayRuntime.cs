@@ -161,13 +161,9 @@ public sealed class AwayRuntime : IDisposable
                 deviceKeys = RelayDeviceKeys.LoadOrCreate(keyStorage);
             if (entitlement is null)
                 entitlement = customEntitlementProvider ?? new AwayEntitlementProvider(
-                    getToken: () => account?.Token,
-                    getSupabaseUrl: null,
-                    getAnonKey: null,
-                    http: null,
-                    postGrant: null,
-                    getAccountId: () => account?.Profile?.Id,
-                    getDeviceId: () => account?.CurrentDeviceId);
+                    tokenProvider: () => account?.Token,
+                    expectedAccountIdProvider: () => account?.Profile?.Id,
+                    expectedMacIdProvider: () => account?.CurrentDeviceId);
             // This handler and the relayClient/enrolment/engine callbacks below are set outside
             // their null checks. The callbacks are plain assignments; the EntitlementChanged
             // handler is a +=.
@@ -214,11 +210,11 @@ public sealed class AwayRuntime : IDisposable
             if (enrolment is null)
                 enrolment = new RelayEnrolmentCoordinator(
                     host.Configuration.Authorizer, host.RelayTransport, routeStore, keyStorage,
-                    getComputerId: () => ComputerId,
-                    deviceRemoteMessaging: true,
+                    macIdProvider: () => ComputerId,
+                    relaySupported: true,
                     counterStore: counterStore, pendingEphemerals: pendingEphemerals,
                     backend: relayClient,
-                    requesterAccountId: () => account?.Profile?.Id,
+                    accountIdProvider: () => account?.Profile?.Id,
                     isDisplayAway: () => presence.IsDisplayAway);
             enrolment.OnPhaseChanged = _ => Changed?.Invoke();
             enrolment.OnRoutesChanged = _ =>
@@ -237,12 +233,12 @@ public sealed class AwayRuntime : IDisposable
             if (engine is null)
                 engine = new AwayEngine(
                     new AwayEngineConfig(
-                        ComputerId: mac, ComputerName: macIdForUi,
-                        Enabled: admitted && subscribed, Subscribed: subscribed,
-                        HoldCeilingSeconds: AwayHookSettings.HoldCeilingSeconds,
-                        EnabledAgents: AwayHookSettings.EnabledAgents),
+                        computerId: mac, computerName: macIdForUi,
+                        enabled: admitted && subscribed, subscribed: subscribed,
+                        holdCeilingSeconds: AwayHookSettings.HoldCeilingSeconds,
+                        enabledAgents: AwayHookSettings.EnabledAgents),
                     deviceKeys, routeStore, counterStore, presence, relayClient, holdDelegate, sleepAssertion,
-                    relayCapablePhoneIDs: () => host.Status.ConnectedPhoneIDs);
+                    connectedPhoneIds: () => host.Status.ConnectedPhoneIDs);
             engine.OnAuditEvent = _ => Changed?.Invoke();
 
             if (presenceTimer is null)
@@ -403,7 +399,7 @@ public sealed class AwayRuntime : IDisposable
     {
         host.SetDisplayAway(away);
         presence.SetDisplayAway(away);
-        if (away) enrolment?.HandleDisplayAwayChanged(isDisplayAway: true);
+        if (away) enrolment?.HandleDisplayAwayChanged(away: true);
         engine?.PollPresenceAsync();
         Changed?.Invoke();
     }
@@ -458,7 +454,7 @@ public sealed class AwayRuntime : IDisposable
     }
 
     /// <summary>Test probe: relay client without resolving entitlement network refresh.</summary>
-    internal RelayClient? ClientForTest => EnsureInitialized().relayClient;
+    internal RelayClient? ClientForTest => EnsureInitialized().client;
 
     internal AwayEngine? EngineForTest => EnsureInitialized().engine;
 
@@ -709,7 +705,7 @@ public sealed class AwayRuntime : IDisposable
             try
             {
                 var result = await AwayInbound
-                    .AcceptLanAnswerAsync(phone.Id, payload, eng, sourceLabel: phone.Label)
+                    .AcceptLanAnswerAsync(phone.Id, payload, eng, phoneLabel: phone.Label)
                     .ConfigureAwait(false);
                 log(result.IsApplied
                     ? $"AWAY LAN answer applied req={result.Applied?.RequestID} choice={result.Applied?.Choice.AuditLabel}"
@@ -771,7 +767,7 @@ public sealed class AwayRuntime : IDisposable
     {
         var (_, _, client, _, _) = EnsureInitialized();
         var accept = host.AcceptRelayTunnelInit(tunnelId, phoneId, ComputerId, ep, nonce, sig,
-            sendData: async (t, framed, ct) =>
+            relayWrite: async (t, framed, ct) =>
             {
                 // Every outbound record is encrypted with the tunnel's next sequence number before
                 // it is sent to the relay.
@@ -781,7 +777,7 @@ public sealed class AwayRuntime : IDisposable
                 // silent loss.
                 if (!ok) throw new IOException("relay tunnel send failed");
             },
-            closeSocket: () => _ = client.SendTunnelCloseAsync(tunnelId, "host_closed", default),
+            relayClose: () => _ = client.SendTunnelCloseAsync(tunnelId, "host_closed", default),
             out var reject);
         // A null accept always produces a close frame, with reason "rejected" when the host gave
         // none.
@@ -939,15 +935,15 @@ public sealed class AwayRuntime : IDisposable
                 digest = h.InputDigest ?? "";
             }
             var held = new AwayHeldRequest(
-                requestId: h.RequestID, sessionUID: h.SessionUID,
-                actionSummary: h.CommandSummary, agent: h.Agent.RawValue,
-                toolName: h.ToolName, commandSummary: h.CommandSummary,
-                requestText: h.RequestText ?? h.CommandSummary,
-                argumentDigest: digest, heldAt: h.ReceivedAt,
-                extendedDeadline: h.ReceivedAt.AddSeconds(h.IsQuestion ? 600 : 25),
-                isQuestion: h.IsQuestion,
-                isChoice: h.Agent != AgentKind.Codex,
-                questions: questions);
+                RequestID: h.RequestID, SessionUID: h.SessionUID,
+                SessionTitle: h.CommandSummary, AgentID: h.Agent.RawValue,
+                ToolName: h.ToolName, CommandSummary: h.CommandSummary,
+                RequestText: h.RequestText ?? h.CommandSummary,
+                InputDigest: digest, ReceivedAt: h.ReceivedAt,
+                BaseDeadline: h.ReceivedAt.AddSeconds(h.IsQuestion ? 600 : 25),
+                IsQuestion: h.IsQuestion,
+                AllowSessionEligible: h.Agent != AgentKind.Codex,
+                Questions: questions);
             lock (gate) heldById[h.RequestID] = held;
         }
 

@@ -11,7 +11,7 @@ public interface IAccountNetworking
     /// Sends a request to the main service.
     /// Returns the raw body and the HTTP status.
     /// </summary>
-    Task<(byte[] Body, int Status)> Request(string path, string method, string? token, JsonObject? body);
+    Task<(byte[] Body, int Status)> Request(string path, string method, string? token, JsonObject? body = null);
 
     /// <summary>
     /// Sends a request to the secondary endpoint. Not supported unless implemented.

@@ -35,6 +35,13 @@ public static class MachineID
     }
 
     /// <summary>
+    /// An id already in the derived shape (22 URL-safe characters) is kept; anything else is
+    /// fingerprinted with <see cref="Id"/>, so only a derived id ever leaves the host.
+    /// </summary>
+    public static string Normalise(string value) =>
+        value.Length == 22 && value.All(ch => char.IsAsciiLetterOrDigit(ch) || ch is '-' or '_') ? value : Id(value);
+
+    /// <summary>
     /// Veltaro's fallback when the hardware MachineGuid is unavailable (registry
     /// access denied by policy or security tooling): a random per-user id
     /// persisted in the hook state directory, so session ids stay stable

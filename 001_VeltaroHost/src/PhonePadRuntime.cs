@@ -2,11 +2,12 @@ using Veltaro.PhonePad;
 using Veltaro.PhonePad.Relay;
 using Veltaro.PhonePad.Windows;
 using Veltaro.Sessions;
+using Veltaro.Render;
 using SkiaSharp;
 
 namespace Veltaro.Host;
 
-public sealed class PhonePadRuntime : IDisposable
+public sealed partial class PhonePadRuntime : IDisposable
 {
     public const string StandardEnabledKey = "veltaro.app.phonePadEnabled";
     public const string EnterpriseEnabledKey = "com.veltaro.enterprise.phonepad.enabled";
@@ -440,8 +441,8 @@ public sealed class PhonePadRuntime : IDisposable
         lastAwayEntitled = false;
         away = new AwayRuntime(host, this.defaults, this.log, awayKeyStorage,
             relayDirectory: awayRelayDirectory,
-            phonePadEnabled: () => PhoneEnabled,
-            phoneIdentity: id =>
+            isPhonePadActive: () => PhoneEnabled,
+            phoneMetadataProvider: id =>
             {
                 lock (stateGate)
                 {
@@ -451,7 +452,7 @@ public sealed class PhonePadRuntime : IDisposable
             },
             wsFactory: awayWsFactory,
             entitlementProvider: awayEntitlementProvider,
-            isPhoneConfirmed: id =>
+            isConfirmedPhone: id =>
             {
                 lock (stateGate)
                 {

@@ -326,18 +326,6 @@ public enum KeypadTrouble
  OpenFailed,
 }
 
-/// <summary>The first-run page's actions.</summary>
-public enum OnboardingAction
-{
- Continue,
- TakeOver,
- OpenPanel,
- NotNow,
-
- /// <summary>The phone pairing tile.</summary>
- PairPhone,
-}
-
 /// <summary>
 /// Which window to bring up at launch. None keeps the silent background launch.
 /// </summary>
@@ -361,20 +349,6 @@ public enum LicenceCause
  SeatLimit,
  SwapLimit,
  KeyUnknown,
-}
-
-/// <summary>The licence card's kind.</summary>
-public enum LicenseCardKind
-{
- Loading,
- Beta,
-
- UpdateRequired,
-
- Trial,
- Licensed,
- Expired,
- Invalid,
 }
 
 /// <summary>The notice popup's body kinds.</summary>
@@ -670,39 +644,6 @@ public enum UpdateRelaunchKind
  Updated,
  RestartRequired,
  NotUpdated,
-}
-
-[Flags]
-public enum UpdateWindowButtons
-{
- /// <summary>
- /// Each button is a power of two so buttons combine. For example, Retry | OpenDownloadPage is 6,
- /// and None (0) shows no buttons.
- /// </summary>
- None = 0,
- Hide = 1,
- Retry = 2,
- OpenDownloadPage = 4,
- Ok = 8
-}
-
-/// <summary>The update install's progress.</summary>
-public enum UpdateWindowPhase
-{
- Idle,
- Downloading, // fetching the installer
- Verifying,  // checking the download
- Installing, // the installer is running
- Restarting, // restarting into the new build
- Failed,
-}
-
-/// <summary>Whether to show what's new.</summary>
-public enum WhatsNewDecisionKind
-{
- Hidden,
- Pending,
- Show,
 }
 
 #region TrayShell type

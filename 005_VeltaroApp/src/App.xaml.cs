@@ -13,7 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Veltaro.Host;
 using Veltaro.Host.Licensing;

@@ -263,7 +263,7 @@ internal sealed class PagerBarView
         bool phoneEnabled,
         bool phoneConnected,
         bool keypadReleased = false,
-        PagerCheckSetupTone checkSetupStatus = PagerCheckSetupTone.None)
+        PagerCheckSetupTone checkSetupStatus = PagerCheckSetupTone.Ok)
     {
         var keypad = PagerBarMetrics.KeypadLabel(keypadConnected, keypadReleased);
         var phone = PagerBarMetrics.PhoneLabel(phoneEnabled, phoneConnected);

@@ -40,13 +40,13 @@ internal static class PagerKeypadStatus
         PopoverText.Trouble(link, devicePresent, null) == KeypadTrouble.Absent;
 
     /// <summary>
-    /// Any status other than Pass or Fail, including new enum members, maps to Idle.
+    /// Any status other than Ok or Problem, including new enum members, maps to Warning.
     /// </summary>
     public static Veltaro.Render.PagerCheckSetupTone ToPagerTone(CheckSetupStatus status) => status switch
     {
-        CheckSetupStatus.Pass => Veltaro.Render.PagerCheckSetupTone.Pass,
-        CheckSetupStatus.Fail => Veltaro.Render.PagerCheckSetupTone.Fail,
-        _ => Veltaro.Render.PagerCheckSetupTone.Idle,
+        CheckSetupStatus.Ok => Veltaro.Render.PagerCheckSetupTone.Ok,
+        CheckSetupStatus.Problem => Veltaro.Render.PagerCheckSetupTone.Problem,
+        _ => Veltaro.Render.PagerCheckSetupTone.Warning,
     };
 }
 

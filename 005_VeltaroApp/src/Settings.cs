@@ -1,7 +1,6 @@
 using Veltaro.Host;
 using Microsoft.UI;
 using Microsoft.UI.Composition;
-using Microsoft.UI.Private.Controls;
 using Microsoft.UI.Text;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -14,7 +13,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.Graphics;
-using Colour = Windows.UI.Color;
 using WinPoint = Windows.Foundation.Point;
 using WinRect = Windows.Foundation.Rect;
 using WinSize = Windows.Foundation.Size;
@@ -72,7 +70,7 @@ internal static class SettingsChrome
         PrimaryInk.Color = C(0x1A, 0x12, 0x08);
         // Clear is fully transparent. It is used where a border or background must exist but stay
         // invisible.
-        Clear.Color = Colour.FromArgb(0, 0, 0, 0);
+        Clear.Color = Windows.UI.Color.FromArgb(0, 0, 0, 0);
         // The brushes are recoloured on every call, but ThemeChanged fires only when the resolved
         // theme actually changes, so listeners are not re-run by a repeat Apply of the same theme.
         if (previous != Theme) ThemeChanged?.Invoke();
@@ -82,7 +80,7 @@ internal static class SettingsChrome
     /// fallback is the Windows system face already installed locally.
     public static readonly FontFamily Flex = Face("GoogleSansFlex-Variable.ttf", "Google Sans Flex", "Segoe UI Variable Text");
     public static readonly FontFamily Code = Face("GoogleSansCode-Variable.ttf", "Google Sans Code", "Consolas");
-    static Colour C(byte r, byte g, byte b) => Colour.FromArgb(255, r, g, b);
+    static Windows.UI.Color C(byte r, byte g, byte b) => Windows.UI.Color.FromArgb(255, r, g, b);
     /// <summary>
     /// When the font file is missing, the named system face is used instead, so the UI still
     /// renders.

@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
-using Veltaro.Diagnostics;
 using Veltaro.Host;
 using Veltaro.PhonePad;
 using Windows.UI;

@@ -13,11 +13,7 @@ using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Media;
 using Veltaro.Host;
 using Veltaro.PhonePad;
-using Veltaro.PhonePad.Coordination;
-using Veltaro.PhonePad.Enrollment;
 using Veltaro.Sessions;
-using Veltaro.Sessions.Adapters;
-using Veltaro.Sessions.Hooks;
 using Windows.Graphics;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
 using TextAlignment = Microsoft.UI.Xaml.TextAlignment;
@@ -232,7 +228,7 @@ internal sealed partial class SettingsWindow
     /// single-line width. Returns true when that width is no more than fit.width. The probe's text
     /// is left changed afterwards.
     /// </summary>
-    private static bool FitsWidth(string candidate, ref gg fit)
+    private static bool FitsWidth(string candidate, ref (TextBlock probe, double width) fit)
     {
         fit.probe.Text = candidate;
         fit.probe.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));

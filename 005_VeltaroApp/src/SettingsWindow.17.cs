@@ -247,7 +247,7 @@ internal sealed partial class SettingsWindow
         RefreshPhonePad();
     }
 
-    private void OnPadApprovalArmTick(DispatcherQueueTimer timer, object args)
+    private void OnPadApprovalArmTick(Microsoft.UI.Dispatching.DispatcherQueueTimer timer, object args)
     {
         RefreshPhonePad();
         // Deny can be disabled until the arm timer enables it. Focus moves there only once it is

@@ -194,21 +194,6 @@ internal sealed partial class SettingsWindow
         }
     }
 
-    async Task ConfirmBetaDeactivate()
-    {
-        var dialog = new ContentDialog
-        {
-            Title = "Deactivate this computer?",
-            Content = "It frees one of your 3 places. You can activate this computer again later with the same key.",
-            PrimaryButtonText = "Deactivate",
-            CloseButtonText = "Cancel",
-            DefaultButton = ContentDialogButton.Close,
-            XamlRoot = window.Content.XamlRoot,
-        };
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary)
-            await PerformBeta(deps.Licence.Deactivate);
-    }
-
     /// <summary>
     /// Any decode failure is swallowed and leaves the image's previous source in place.
     /// </summary>

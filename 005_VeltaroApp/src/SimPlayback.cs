@@ -45,9 +45,6 @@ public sealed record SimClip
         : IntroEndB is null ? IntroEndA : Math.Max(IntroEndA.Value, IntroEndB.Value);
 }
 
-/// The simulator's alpha-coverage segment for one session slot (focus loops only).
-public sealed record SimSlotSegment(int? Slot, int Start, int End, double Value);
-
 /// One moment-explainer focus loop.
 public sealed record SimFocusClip
 {

@@ -19,6 +19,8 @@ public enum AwayDeliveryOutcome {
     Stale,
     Invalid,
     Disabled,
+    /// <summary>The host could not hand the answer on (no listener, busy); reported as "refused".</summary>
+    DeliveryFailed,
 }
 
 public enum AwayInboundRefusalKind {
