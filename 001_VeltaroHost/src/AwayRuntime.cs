@@ -386,7 +386,7 @@ public sealed class AwayRuntime : IDisposable
                     break;
                 case AwayApprovalLifecycleEvent.Released rel:
                     holdDelegate.RecordReleased(rel.RequestID);
-                    _ = eng.HandleRequestReleasedAsync(rel.RequestID, rel.SessionUID, AwayReleaseReason.Answered);
+                    _ = eng.HandleRequestReleasedAsync(rel.RequestID, rel.SessionUID, AwayReleaseReason.AnsweredOnMac);
                     break;
                 case AwayApprovalLifecycleEvent.SessionEnded sessionEnded:
                     eng.HandleSessionEnded(sessionEnded.SessionUID);
@@ -530,9 +530,9 @@ public sealed class AwayRuntime : IDisposable
                      !validPhoneIds.Contains(r.PhoneId)
                      || !authorizer.IsPhoneConfirmedIgnoringExpiry(r.PhoneId, r.PhoneEdPub)).ToList())
         {
-            // The engine cancel runs first, so held requests are released as Revoked before the
+            // The engine cancel runs first, so held requests are released as AwayDisabled before the
             // route disappears.
-            _ = engine.CancelRouteAsync(route.RouteId, AwayReleaseReason.Revoked);
+            _ = engine.CancelRouteAsync(route.RouteId, AwayReleaseReason.AwayDisabled);
             enrolment.RevokeRouteAsync(route.RouteId);
         }
         ReconcileSubscriptionAndClient();
@@ -549,7 +549,7 @@ public sealed class AwayRuntime : IDisposable
         entitlement?.Clear();
         enrolment?.CancelPendingEnrolment();
         // CancelAllAsync already disconnects Network.framework peers (diwne NWPeerTunnelStore.disconnect).
-        engine?.DisableAndCancelAllAsync(AwayReleaseReason.Revoked);
+        engine?.DisableAndCancelAllAsync(AwayReleaseReason.AwayDisabled);
         // ToList copies the routes first because Remove changes the collection while it is being
         // enumerated.
         foreach (var route in routeStore.Routes.ToList())
@@ -587,7 +587,7 @@ public sealed class AwayRuntime : IDisposable
             enr.CancelPendingEnrolment();
             Changed?.Invoke();
             return RelayEnrolmentResult<RelayOfferMessage>.Failure(
-                RelayEnrolmentErrorKind.RelayRejected, "subscription_required");
+                RelayEnrolmentErrorKind.BackendFailed, "subscription_required");
         }
         var result = enr.ConfirmAndSendOffer(confirmationId);
         if (!result.IsSuccess)
@@ -607,7 +607,7 @@ public sealed class AwayRuntime : IDisposable
         var (_, _, _, enr, engine) = EnsureInitialized();
         // The engine cancel is awaited before the route is revoked, so held work is released while
         // the route still exists.
-        await engine.CancelRouteAsync(routeId, AwayReleaseReason.Revoked).ConfigureAwait(false);
+        await engine.CancelRouteAsync(routeId, AwayReleaseReason.AwayDisabled).ConfigureAwait(false);
         var ok = await enr.RevokeRouteAsync(routeId).ConfigureAwait(false);
         ReconcileSubscriptionAndClient();
         Changed?.Invoke();
@@ -805,7 +805,7 @@ public sealed class AwayRuntime : IDisposable
         {
             // Only phones with an Authorized route are skipped. Phones with a route in any other
             // status are offered enrolment again.
-            if (routeStore.AuthorizedRoutes.Any(r => r.PhoneId == phoneId && r.Status == RelayRouteStatus.Authorized))
+            if (routeStore.AuthorizedRoutes.Any(r => r.PhoneId == phoneId && r.Status == RelayRouteStatus.Active))
                 continue;
             var meta = phoneMetadataProvider?.Invoke(phoneId);
             // Without metadata the phone is enrolled as "Phone" on "ios".
@@ -874,19 +874,18 @@ public sealed class AwayRuntime : IDisposable
         if (host.IsDisplayAway)
             host.Locked(null);
 
-        // Held requests are released as Revoked before the relay connection drops, so no hold
+        // Held requests are released as AwayDisabled before the relay connection drops, so no hold
         // waits on a phone that can no longer answer.
-        _ = engine.DisableAndCancelAllAsync(AwayReleaseReason.Revoked);
+        _ = engine.DisableAndCancelAllAsync(AwayReleaseReason.AwayDisabled);
         client.Disconnect();
     }
 
     private static string DescribeEnrolmentError(RelayEnrolmentErrorKind? err, string? detail) => err switch
     {
-        RelayEnrolmentErrorKind.DisplayMustBeAway => "Unlock this computer before enabling Veltaro Away on a phone.",
-        RelayEnrolmentErrorKind.IPadNotAuthorized => "Connect that phone over cellular or local Wi-Fi first.",
-        RelayEnrolmentErrorKind.TooOld => "Update the Veltaro mobile app on that phone to enable Veltaro Away.",
-        RelayEnrolmentErrorKind.ReplyTimeout => "The phone did not respond in time.",
-        RelayEnrolmentErrorKind.RelayRejected => "Relay server rejected the enrolment request.",
+        RelayEnrolmentErrorKind.MacLockedOrAway => "Unlock this computer before enabling Veltaro Away on a phone.",
+        RelayEnrolmentErrorKind.PhoneNotConnected => "Connect that phone over cellular or local Wi-Fi first.",
+        RelayEnrolmentErrorKind.PhoneUnsupported => "Update the Veltaro mobile app on that phone to enable Veltaro Away.",
+        RelayEnrolmentErrorKind.BackendFailed => "Relay server rejected the enrolment request.",
         _ => detail ?? "Could not enable Veltaro Away for this phone.",
     };
 
@@ -1008,17 +1007,17 @@ public sealed class AwayRuntime : IDisposable
             // decision a locked/asleep screen must never produce.
             var outcome = t is not null
                 ? t.DeliverAwayApprovalDecision(requestId, allow)
-                : s?.DeliverRelayApprovalDecision(requestId, allow) ?? ApprovalDecisionOutcome.NoListener;
+                : s?.DeliverRelayApprovalDecision(requestId, allow) ?? ApprovalDecisionOutcome.UnknownRequest;
             return outcome switch
             {
-                ApprovalDecisionOutcome.Delivered or ApprovalDecisionOutcome.AlreadyDecided =>
-                    AwayDeliveryOutcome.Applied,
+                ApprovalDecisionOutcome.Delivered or ApprovalDecisionOutcome.Sent =>
+                    AwayDeliveryOutcome.Delivered,
                 // "superseded" = the pending id is GONE from the live holds map (expired->released,
                 // absolute cap, quarantine TTL, footer vanish): an expired hold can never be
                 // preempted into a fabricated accept/deny (codex-review). The UI surfaces
                 // SUPERSEDED as "expired before delivery" as designed.
-                ApprovalDecisionOutcome.NoPending =>
-                    AwayDeliveryOutcome.Superseded,
+                ApprovalDecisionOutcome.UnknownRequest =>
+                    AwayDeliveryOutcome.UnknownRequest,
                 ApprovalDecisionOutcome.Expired => AwayDeliveryOutcome.Expired,
                 _ => AwayDeliveryOutcome.DeliveryFailed,
             };
@@ -1031,14 +1030,13 @@ public sealed class AwayRuntime : IDisposable
             lock (gate) { t = tracker; s = server; }
             var outcome = t is not null
                 ? t.DeliverAwayQuestionAnswer(requestId, digest, picks)
-                : s?.DeliverRelayQuestionAnswer(requestId, digest, picks) ?? QuestionAnswerOutcome.NoListener;
+                : s?.DeliverRelayQuestionAnswer(requestId, digest, picks) ?? QuestionAnswerOutcome.UnknownRequest;
             return outcome switch
             {
-                QuestionAnswerOutcome.Applied or QuestionAnswerOutcome.AlreadyAnswered => AwayDeliveryOutcome.Applied,
-                QuestionAnswerOutcome.NoPending => AwayDeliveryOutcome.Superseded,
-                QuestionAnswerOutcome.DigestMismatch => AwayDeliveryOutcome.Expired,
-                QuestionAnswerOutcome.Busy => AwayDeliveryOutcome.RetryableDeliveryFailure,
-                QuestionAnswerOutcome.InvalidSelection => AwayDeliveryOutcome.InvalidAnswer,
+                QuestionAnswerOutcome.Delivered or QuestionAnswerOutcome.Sent => AwayDeliveryOutcome.Delivered,
+                QuestionAnswerOutcome.UnknownRequest => AwayDeliveryOutcome.UnknownRequest,
+                QuestionAnswerOutcome.Stale => AwayDeliveryOutcome.Expired,
+                QuestionAnswerOutcome.Invalid => AwayDeliveryOutcome.Invalid,
                 _ => AwayDeliveryOutcome.DeliveryFailed,
             };
         }

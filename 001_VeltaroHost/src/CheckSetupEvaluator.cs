@@ -67,7 +67,7 @@ public static class CheckSetupEvaluator
             if (!string.IsNullOrEmpty(agent.Error)) Raise(CheckSetupStatus.Problem);
             else if (agent.Status.IsOutdated || agent.NeedsRestart || !string.IsNullOrEmpty(agent.NeedsReview)) Raise(CheckSetupStatus.Warning);
             // ticked but uninstalled reds, unless the agent's hooks are optional
-            else if (agent.Status.Kind == AgentHookStatusKind.NotInstalled && !HasOptionalHooks(agent.Id)) Raise(CheckSetupStatus.Problem);
+            else if (agent.Status.Kind == IntegrationStatusKind.NotInstalled && !HasOptionalHooks(agent.Id)) Raise(CheckSetupStatus.Problem);
         }
 
         // Only a reported keypad problem reds the dot; a keypad that is merely absent raises
@@ -98,7 +98,7 @@ public static class CheckSetupEvaluator
                 if (pending) Raise(CheckSetupStatus.Warning);
                 // Only Failed and Rejected warn; Sse, Polling and a null status, meaning not yet
                 // connected, leave the dot alone.
-                if (relayConnectionStatus is { Kind: RelayConnectionStatusKind.Failed or RelayConnectionStatusKind.Rejected })
+                if (relayConnectionStatus is { Kind: RelayConnectionStatusKind.Unavailable or RelayConnectionStatusKind.SubscriptionRequired })
                     Raise(CheckSetupStatus.Warning);
             }
         }
@@ -330,25 +330,25 @@ public static class CheckSetupEvaluator
 
         return facts.RelayConnectionStatus?.Kind switch
         {
-            RelayConnectionStatusKind.Sse => new CheckSetupCheck(
+            RelayConnectionStatusKind.Connected => new CheckSetupCheck(
                 "away.relay",
                 "Away relay",
                 CheckSetupStatus.Ok,
                 "Connected to relay.service.example.",
                 null),
-            RelayConnectionStatusKind.Polling => new CheckSetupCheck(
+            RelayConnectionStatusKind.PollingFallback => new CheckSetupCheck(
                 "away.relay",
                 "Away relay",
                 CheckSetupStatus.Ok,
                 "Connected (using polling fallback).",
                 null),
-            RelayConnectionStatusKind.Rejected => new CheckSetupCheck(
+            RelayConnectionStatusKind.SubscriptionRequired => new CheckSetupCheck(
                 "away.relay",
                 "Away relay",
                 CheckSetupStatus.Warning,
                 "Veltaro Away is not active on this account.",
                 null),
-            RelayConnectionStatusKind.Failed => new CheckSetupCheck(
+            RelayConnectionStatusKind.Unavailable => new CheckSetupCheck(
                 "away.relay",
                 "Away relay",
                 CheckSetupStatus.Warning,

@@ -1,6 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Veltaro.Host.Protocol;
+using JsonValue = System.Text.Json.Nodes.JsonValue;
 using Veltaro.Sessions;
 
 namespace Veltaro.Host;

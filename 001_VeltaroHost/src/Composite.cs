@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Veltaro.Render;
+using Keypad = Veltaro.Render.Keypad;
 using Veltaro.Sessions;
 
 namespace Veltaro.Host;

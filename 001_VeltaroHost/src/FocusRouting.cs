@@ -397,9 +397,9 @@ public sealed class WindowFocus
             }
             catch (Exception)
             {
-                // Any exception from the focus delegate is reported as ReadFailed instead of being
+                // Any exception from the focus delegate is reported as Failed instead of being
                 // left unobserved on the task.
-                outcome = AntigravityFocusOutcome.ReadFailed;
+                outcome = AntigravityFocusOutcome.Failed;
             }
             // Cancellation only suppresses this log line; the focus call itself has already run to
             // completion.

@@ -219,7 +219,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
             this.licenseReady = licenseReady;
             if (!accountAllowsUse)
             {
-                if (link is KeypadLink.InControl or KeypadLink.TakingOver || wantsTakeover)
+                if (link is KeypadLink.InControl or KeypadLink.Seizing || wantsTakeover)
                 {
                     log("drive gate: the account no longer allows use; handing the keypad to Options+");
                     if (link == KeypadLink.InControl) releasePending = true;
@@ -228,7 +228,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
             }
             else if (!licenseAllowsUse)
             {
-                if (link is KeypadLink.InControl or KeypadLink.TakingOver || wantsTakeover)
+                if (link is KeypadLink.InControl or KeypadLink.Seizing || wantsTakeover)
                 {
                     log("drive gate: use no longer allowed; handing the keypad to Options+");
                     // A user's own takeover wish that meets a licence refusal on the first verdict
@@ -246,7 +246,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
             }
             else if (!licenseReady)
             {
-                if (link is KeypadLink.InControl or KeypadLink.TakingOver)
+                if (link is KeypadLink.InControl or KeypadLink.Seizing)
                 {
                     log("drive gate: licence verdict pending; handing the keypad to Options+ until it is known");
                     if (link == KeypadLink.InControl) releasePending = true;
@@ -326,7 +326,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
                 wantsTakeover = false;
                 // A release is only scheduled when there is a live session or link to hand back;
                 // otherwise clearing the wish is enough.
-                if ((device?.Connected ?? false) || link is KeypadLink.InControl or KeypadLink.TakingOver)
+                if ((device?.Connected ?? false) || link is KeypadLink.InControl or KeypadLink.Seizing)
                 {
                     explicitReleasePending = true;
                 }
@@ -349,7 +349,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
         bool on;
         // The "is" pattern binds tighter than "&&", so this reads as wants takeover and linked;
         // toggling on a wish that has not connected yet turns it off.
-        lock (gate) on = !(wantsTakeover && link is KeypadLink.InControl or KeypadLink.TakingOver);
+        lock (gate) on = !(wantsTakeover && link is KeypadLink.InControl or KeypadLink.Seizing);
         SetTakeover(on, automatic: false);
     }
 
@@ -466,7 +466,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
         keysWhileAway = next;
         tuning = MakeTuning();
         // Only a switch to all keys live prompts an immediate loop pass.
-        if (next is KeysWhileAway.All) loopPoke = true;
+        if (next is KeysWhileAway.Live) loopPoke = true;
     }
 
     /// <summary>Which keys stay live while the display is away.</summary>
@@ -623,8 +623,8 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
 
             KeypadInputEvent hidEvent = control >= 9
                 ? down
-                    ? new KeypadInputEvent.PageDown(control == 9 ? PageButton.Prior : PageButton.Next)
-                    : new KeypadInputEvent.PageUp(control == 9 ? PageButton.Prior : PageButton.Next)
+                    ? new KeypadInputEvent.PageDown(control == 9 ? PageButton.Left : PageButton.Right)
+                    : new KeypadInputEvent.PageUp(control == 9 ? PageButton.Left : PageButton.Right)
                 : down ? new KeypadInputEvent.KeyDown(control) : new KeypadInputEvent.KeyUp(control);
             log($"PHONE_CONTACT index={control} down={(down ? 1 : 0)} -> {hidEvent}");
             phoneKeyInput.Handle(hidEvent);

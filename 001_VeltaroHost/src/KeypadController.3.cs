@@ -69,7 +69,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
         // A Codex session waiting on an answer that must be given in Codex always opens, whatever
         // the configured press action.
         if (s.Agent == AgentKind.Codex && s.StatusDetail == "Answer in Codex"
-            && (s.Activity == SessionActivity.WaitingDecision || s.Activity == SessionActivity.WaitingApproval)) {
+            && (s.Activity == SessionActivity.WaitingQuestion || s.Activity == SessionActivity.WaitingPermission)) {
             Open(s);
             return;
         }
@@ -159,7 +159,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
         // Nine notice keys labelled "key 1" to "key 9"; the fifth (index 4) is accented.
         for (var i = 0; i < 9; i++)
             keys.Add(new KeyContent.NoticeKey(new Notice("Veltaro", $"key {i + 1}",
-                i == 4 ? NoticeTone.Accent : NoticeTone.Normal)));
+                i == 4 ? NoticeTone.Attention : NoticeTone.Neutral)));
         return new PadLayout(keys, null);
     }
 
@@ -378,7 +378,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
 
     void CommitDemoSend() {
         var wait = DemoWaitingGate;
-        if (wait is not { Gate: DemoPressGate.GateKind.Send }) return;
+        if (wait is not { Gate: DemoPressGate.GateKind.Question }) return;
         // Deliberately NOT cancelled if PublishDemoNow's build pass drops the scene
         // (build failure) — then a 1.5s sendHoldDuration would commit a second time a
         // few seconds later. Leave the hold in place so the successfully built scene is

@@ -107,9 +107,9 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
         // describe the wrong request.
         if (current is not null && current != request)
             return;
-        // An approval already resolved elsewhere still counts as handled, so it shows feedback
-        // instead of being treated as a failure.
-        bool delivered = outcome is ApprovalDecisionOutcome.Delivered or ApprovalDecisionOutcome.AlreadyResolved;
+        // A decision handed on without confirmation yet (Sent) still counts as handled, so it shows
+        // feedback instead of being treated as a failure.
+        bool delivered = outcome is ApprovalDecisionOutcome.Delivered or ApprovalDecisionOutcome.Sent;
         if (!delivered)
         {
             // On a failed delivery, focus exits at once with no feedback.
@@ -117,8 +117,8 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
             return;
         }
         allowHoldStart = null;
-        ApprovalFeedback feedback = outcome == ApprovalDecisionOutcome.AlreadyResolved
-            ? ApprovalFeedback.AlreadyResolved
+        ApprovalFeedback feedback = outcome == ApprovalDecisionOutcome.Sent
+            ? ApprovalFeedback.Sent
             : allow ? ApprovalFeedback.Allowed : ApprovalFeedback.Denied;
         // The feedback stays visible for one second from now. Focus exits after that same second,
         // but only if the pad is still on this session.
@@ -196,7 +196,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
                 questionPickers.Remove(focused.Uid);
                 if (left.Info.RequestID is { } requestID)
                 {
-                    bool answered = host.QuestionRelease(requestID) == QuestionRelease.Answered;
+                    bool answered = host.QuestionRelease(requestID) == QuestionRelease.AnsweredOnScreen;
                     log("KEYPAD_QUESTION left: session=" + focused.Uid + " " + (answered ? "answered on screen" : "closed"));
                     // The picker is reinserted so ShowQuestionFeedback can find it and attach the
                     // result.
@@ -550,17 +550,17 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
                 QuestionSendMode feedback;
                 if (!native)
                 {
-                    feedback = outcome == QuestionAnswerOutcome.Delivered ? QuestionSendMode.Sent : QuestionSendMode.Failed;
+                    feedback = outcome == QuestionAnswerOutcome.Delivered ? QuestionSendMode.Sent : QuestionSendMode.NotSent;
                 }
                 else
                 {
-                    // For native agents, Accepted means the answer was sent by this call, while
+                    // For native agents, Sent means the answer was sent by this call, while
                     // Delivered is shown as answered.
                     feedback = outcome switch
                     {
-                        QuestionAnswerOutcome.Accepted => QuestionSendMode.Sent,
+                        QuestionAnswerOutcome.Sent => QuestionSendMode.Sent,
                         QuestionAnswerOutcome.Delivered => QuestionSendMode.Answered,
-                        _ => QuestionSendMode.Failed,
+                        _ => QuestionSendMode.NotSent,
                     };
                 }
                 ShowQuestionFeedback(feedback, uid, true);

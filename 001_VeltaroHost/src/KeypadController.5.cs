@@ -201,7 +201,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
         // A changed candidate resets its proof and repaints everything. Acks for the previous
         // candidate's tiles then cannot count as proof for the new one.
         if (nativeDenyCandidate?.Uid != nativeCandidate?.Uid ||
-            nativeDenyCandidate?.Item != nativeCandidate?.Item)
+            nativeDenyCandidate?.Approval != nativeCandidate?.Item)
         {
             nativeDenyCandidate = nativeCandidate;
             nativeDenyPresented = null;
@@ -268,16 +268,16 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
             // A question counts as presented only if all nine keys show the proof's frame, the
             // live question still matches, and it was not already recorded. The first commit time
             // is kept and is not refreshed.
-            if (presentationProof is { } proof && AllCommitted(proof.Identities) &&
-                SameQuestionPresentation(questionView, proof.Presentation) &&
+            if (presentationProof is { } proof && AllCommitted(proof.Identity) &&
+                SameQuestionPresentation(questionView, proof.State) &&
                 (questionPresented is not { } paint ||
-                 !SameQuestionPresentation(paint.Item1, proof.Presentation)))
-                questionPresented = (proof.Presentation, seams.Now());
-            if (nativeDenyProof is { } nativeProof && AllCommitted(nativeProof.Identities) &&
+                 !SameQuestionPresentation(paint.Item1, proof.State)))
+                questionPresented = (proof.State, seams.Now());
+            if (nativeDenyProof is { } nativeProof && AllCommitted(nativeProof.Identity) &&
                 nativeDenyCandidate is { } nativeCandidate &&
-                nativeCandidate.Uid == nativeProof.Item.Uid &&
-                nativeCandidate.Item == nativeProof.Item.Item)
-                nativeDenyPresented = nativeProof.Item;
+                nativeCandidate.Uid == nativeProof.Deny.Uid &&
+                nativeCandidate.Approval == nativeProof.Deny.Approval)
+                nativeDenyPresented = nativeProof.Deny;
         }
     }
 
@@ -360,7 +360,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
 
         // Seizing is only requested from idle-like states, so a link already InControl or Failed
         // is not reset here.
-        if (link is KeypadLink.NotConnected or KeypadLink.Seizing or KeypadLink.Released or KeypadLink.InUse)
+        if (link is KeypadLink.NotConnected or KeypadLink.Seizing or KeypadLink.Released)
             SetLink(KeypadLink.Seizing);
     }
 

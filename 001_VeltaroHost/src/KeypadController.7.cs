@@ -298,10 +298,10 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
         }
 
         loop.PreviewWanted = previewing || showing;
-        loop.SetMode(driving ? LoopMode.Device
-            : phoneWants || showing ? LoopMode.Live
-            : previewing ? LoopMode.Preview
-            : LoopMode.Idle);
+        loop.SetMode(driving ? LoopMode.Drive
+            : phoneWants || showing ? LoopMode.PhoneOnly
+            : previewing ? LoopMode.PreviewOnly
+            : LoopMode.PlanOnly);
         loop.Tick(now);
 
         var layout = loop.LastLayout;

@@ -274,7 +274,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
                 paneDemand = demand;
                 // Only a change toward visible or toward live demand pokes the loop; hiding the
                 // popover alone does not request an extra frame.
-                if (desktopVisible || demand.Kind != DeliveryPreview.ReducerDemand.None) changed = true;
+                if (desktopVisible || demand.Kind != PaneDemandKind.None) changed = true;
             }
         }
         if (changed) loopPoke = true;
@@ -297,7 +297,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
     }
 
     public bool WantsTakeover { get { lock (gate) return wantsTakeover; } }
-    public bool KeypadPresent { get { lock (gate) return link is not KeypadLink.Absent; } }
+    public bool KeypadPresent { get { lock (gate) return link is not KeypadLink.NotConnected; } }
     public bool DeviceEnumerated { get { lock (gate) return device?.Present == true; } }
     public bool KeypadDriven { get { lock (gate) return link == KeypadLink.InControl && wantsTakeover; } }
     public int CurrentPage { get { lock (gate) return lastPlan?.Page ?? page; } }
@@ -413,7 +413,7 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
         // the boundary.
         if (reset) ResetPadInputs();
         host.ConfigureTopics(topicNavigation.Preferences, topicNavigation.RetainedIDs);
-        var usePresentation = topicNavigation.Preferences.GroupBy != TopicGrouping.Off;
+        var usePresentation = topicNavigation.Preferences.GroupBy != TopicGrouping.None;
         var presentation = usePresentation ? topicNavigation.Presentation(topicCatalog, sessions) : null;
         topicPresentation = presentation;
         if (presentation is not null)

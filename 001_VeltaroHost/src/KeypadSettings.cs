@@ -27,7 +27,7 @@ public sealed record KeypadSettings
         HandoverOnSleep = true;
         // Read keeps this when topicPreferences is absent or not a string.
         TopicPreferences = new TopicPreferences(
-            TopicGrouping.ByGroup, TopicOrderPolicy.MostRecentlyActive, "all");
+            TopicGrouping.None, TopicOrderPolicy.WaitingFirst, "all");
     }
 
     public bool KeyActionsEnabled { get; init; }

@@ -18,7 +18,7 @@ public sealed record PaneLayoutDescriptor(
 {
     public static PaneLayoutDescriptor Create(PaneFormFactor factor, double backingScale = 2)
     {
-        var clean = factor == PaneFormFactor.Unknown ? PaneFormFactor.Keypad : factor;
+        var clean = factor == PaneFormFactor.Auto ? PaneFormFactor.Keypad : factor;
         var columns = clean switch
         {
             PaneFormFactor.Keypad => 3,

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using Veltaro.PhonePad;
 using Veltaro.Render;
 using Veltaro.Render.Keypad;
+using AgentPalettes = Veltaro.Render.AgentPalettes;
 using Veltaro.Sessions;
 using SkiaSharp;
 using System.Linq;
@@ -216,7 +217,7 @@ public sealed class PhoneFrames : IDisposable {
             foreach (var (phoneLayout, keys) in demand) {
                 if (keys.Count == 0) continue;
                 var frames = new List<(int Key, byte[] Jpeg)>();
-                if (phoneLayout.Kind == PadTileKind.Page) {
+                if (phoneLayout.Kind == PadTileKind.Pad3x3) {
                     // Page tiles are sized in multiples of 118 pixels. A width of 236 gives scale
                     // 2, and widths below 118 give 0.
                     int scale = phoneLayout.TileWidth / 118;
@@ -226,7 +227,7 @@ public sealed class PhoneFrames : IDisposable {
                     if (!renderedPageKeypads) {
                         var scaleKeys = new Dictionary<int, HashSet<int>>();
                         foreach (var (demandLayout, demandKeys) in demand) {
-                            if (demandLayout.Kind != PadTileKind.Page || demandKeys.Count == 0) continue;
+                            if (demandLayout.Kind != PadTileKind.Pad3x3 || demandKeys.Count == 0) continue;
                             int demandScale = demandLayout.TileWidth / 118;
                             if (!scaleKeys.TryGetValue(demandScale, out var set)) scaleKeys[demandScale] = set = new HashSet<int>();
                             foreach (int key in demandKeys)
@@ -255,7 +256,7 @@ public sealed class PhoneFrames : IDisposable {
                     var pixels = focusWorker.FocusTiles(plan, focus, geometry, now, hub,
                         fontKey, (phoneLayout.TileWidth, phoneLayout.TileHeight), keys,
                         look.Specs, look.Brightness, look.TextHidden, look.KeyGlyphs,
-                        statusWording: StatusWording.Capitalized,
+                        wording: StatusWording.Phone,
                         look.ProviderAppIcons, look.ProviderIconPngs, default(KeypadTheme), null);
                     // The placeholder is fetched at most once per layout, however many focus keys
                     // are missing.
@@ -271,7 +272,8 @@ public sealed class PhoneFrames : IDisposable {
                         else
                         {
                             // A missing focus tile gets a placeholder instead of failing the whole frame set.
-                            placeholder ??= Placeholder(PadFocusFactory.SessionOf(plan)?.Agent.RawValue, look, out bool wasEncoded);
+                            bool wasEncoded = false;
+                            placeholder ??= Placeholder(PadFocusFactory.SessionOf(plan)?.Agent.RawValue, look, out wasEncoded);
                             // Only a fresh encode counts against the JPEG budget. A cached
                             // placeholder does not.
                             if (wasEncoded) Interlocked.Increment(ref phoneJpegEncodes);
@@ -281,7 +283,7 @@ public sealed class PhoneFrames : IDisposable {
                 } else {
                     // The render state is built lazily, once per pass, and shared by every
                     // non-page, non-focus layout.
-                    state ??= E1Adapter.State(layout, now, StatusWording.Capitalized, look.Specs, look.Brightness, look.TextHidden, look.KeyGlyphs);
+                    state ??= E1Adapter.State(layout, now, StatusWording.Phone, look.Specs, look.Brightness, look.TextHidden, look.KeyGlyphs);
                     foreach (int key in keys.OrderBy(k => k)) {
                         var (w, h) = phoneLayout.Size(key);
                         var painted = PaintIfChanged(state, layout, key, w, h, now, tiles, hubs, look, orbs);
@@ -301,7 +303,7 @@ public sealed class PhoneFrames : IDisposable {
             {
                 var output = projector.Update(plan, look.Specs, look.Brightness,
                     look.TextHidden, look.KeyGlyphs,
-                    RefTime.Of(now), hub, null, null, map, StatusWording.Capitalized,
+                    RefTime.Of(now), hub, null, null, map, StatusWording.Phone,
                     look.ProviderAppIcons, look.ProviderIconPngs, look.Keypad.KeypadTheme,
                     look.Keypad.AgentKeypadThemes, sessions);
                 // A null projection means there is nothing new to publish.
@@ -512,7 +514,7 @@ public sealed class PhoneFrames : IDisposable {
         lock (popoverGate) {
             if (disposed) return new();
             DateTimeOffset labelTime = labelNow ?? now;
-            var state = E1Adapter.State(layout, labelTime, panel ? StatusWording.Lowercased : StatusWording.Capitalized,
+            var state = E1Adapter.State(layout, labelTime, panel ? StatusWording.Keypad : StatusWording.Phone,
                 look.Specs, look.Brightness, look.TextHidden, look.KeyGlyphs);
             var frames = new List<(int Key, int W, int H, int[] Opaque)>(sizes.Count);
             // At most nine keys are painted. Extra sizes are ignored, and a shorter list paints
@@ -547,7 +549,7 @@ public sealed class PhoneFrames : IDisposable {
             var pixels = focusWorker.FocusTiles(plan, focus, geometry, now, hub,
                 $"layout:focus:{geometry.Width}x{geometry.Height}", tile, null,
                 look.Specs, look.Brightness, look.TextHidden, look.KeyGlyphs,
-                StatusWording.Capitalized,
+                StatusWording.Phone,
                 look.ProviderAppIcons, look.ProviderIconPngs, look.Keypad.KeypadTheme,
                 look.Keypad.AgentKeypadThemes, labelNow, requestScroll, demoClock);
             LastRequestScrollMax = focusWorker.LastRequestScrollMax;
@@ -618,7 +620,7 @@ public sealed class PhoneFrames : IDisposable {
     public byte[] PopoverTile(PadLayout layout, int key, int width, int height,
         DateTimeOffset now, PadLook look, IReadOnlyDictionary<int, int[]>? orbs = null, bool? ribbonComposition = null, bool panel = true) {
         lock (popoverGate)
-            return Paint(E1Adapter.State(layout, now, panel ? StatusWording.Lowercased : StatusWording.Capitalized, look.Specs, look.Brightness, look.TextHidden, look.KeyGlyphs),
+            return Paint(E1Adapter.State(layout, now, panel ? StatusWording.Keypad : StatusWording.Phone, look.Specs, look.Brightness, look.TextHidden, look.KeyGlyphs),
                 layout, key, Math.Clamp(width, 16, 2048), Math.Clamp(height, 16, 2048), now,
                 popoverTiles, popoverHubs, look, png: true, orbs, ribbonComposition, panel);
     }
@@ -669,7 +671,7 @@ public sealed class PhoneFrames : IDisposable {
             tile.KeypadTheme = look.Keypad.KeypadTheme;
             tile.AgentKeypadThemes = look.Keypad.AgentKeypadThemes;
         }
-        tile.Look = panel ? TileLook.Platter : TileLook.Orb;
+        tile.Look = panel ? TileLook.Keypad : TileLook.Phone;
         // The scene clock follows the label time when one is given.
         var px = tile.FrameBuffer;
         tile.Paint(state, key, ms, px, orbs: orbs != null && orbs.TryGetValue(key, out var tileOrbs) ? tileOrbs : null,

@@ -74,7 +74,7 @@ public sealed class PhonePadPreviewRenderer : IDisposable
         // This render runs first so that OrbFrame(i) below returns frames for this layout and
         // time.
         keypad.Render(layout, RefTime.Of(now));
-        var state = E1Adapter.State(layout, now, StatusWording.Pad, look.Specs, look.Brightness,
+        var state = E1Adapter.State(layout, now, StatusWording.Phone, look.Specs, look.Brightness,
             look.TextHidden, look.KeyGlyphs);
 
         var nowMs = now.ToUnixTimeMilliseconds();

@@ -307,7 +307,7 @@ public sealed partial class PhonePadRuntime : IDisposable
     private string? loggedDecision;
     private string? loggedHostState;
     private string? notice;
-    private PadHostStateKind availability = PadHostStateKind.WaitingForHost;
+    private PadHostStateKind availability = PadHostStateKind.Starting;
     private bool publishing;
     private (bool Offering, string? Fingerprint) publishedIntent;
     private string publishedName = "";

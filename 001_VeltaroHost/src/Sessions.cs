@@ -53,7 +53,7 @@ public sealed class Sessions
     public void SetPalettePreferences(
         IReadOnlyDictionary<string, double> agentHues,
         bool oneAlarm,
-        ColourKeysBy mode = ColourKeysBy.Identity,
+        ColourKeysBy mode = ColourKeysBy.Agent,
         StateColours? colours = null)
     {
         // The hues are copied so later changes to the caller's dictionary cannot alter palettes
@@ -84,7 +84,7 @@ public sealed class Sessions
         // A configured palette always takes precedence; the fallback depends on the current
         // colouring mode.
         if (palettes.TryGetValue(agent, out var p)) { return p; }
-        return colourKeysBy == ColourKeysBy.States
+        return colourKeysBy == ColourKeysBy.State
             ? AdapterPaletteSpec.StateMode(stateColours)
             : AdapterPaletteSpec.BuiltInDefault(agent);
     }
@@ -261,8 +261,8 @@ public sealed class Sessions
         SessionActivity.Thinking => "Thinking",
         SessionActivity.Tool => "Tool",
         SessionActivity.Streaming => "Streaming",
-        SessionActivity.Permission => "Permission",
-        SessionActivity.Question => "Question",
+        SessionActivity.WaitingPermission => "Permission",
+        SessionActivity.WaitingQuestion => "Question",
         SessionActivity.Done => "Done",
         SessionActivity.Error => "Error",
         SessionActivity.Compacting => "Compacting",

@@ -39,15 +39,12 @@ public sealed class UpdateCheckException(UpdateCheckReason reason, string descri
 {
     public UpdateCheckReason Reason { get; } = reason;
 
-    /// <summary>The user-facing line; an empty description falls back to the reason's own wording.</summary>
-    public string Description => description.Length > 0 ? description : Reason switch
-    {
-        UpdateCheckReason.Network => UpdateHostCopy.CannotReachSite,
-        UpdateCheckReason.AuthorizationExpired => "The update information from veltaro.com has expired",
-        UpdateCheckReason.ReplayedStatus => "veltaro.com sent older update information than before",
-        UpdateCheckReason.ConflictingStatus => "veltaro.com sent conflicting update information",
-        _ => UpdateHostCopy.StatusCouldNotBeVerified,
-    };
+    /// <summary>
+    /// The user-facing line. Without a description of its own, an unreachable site says so and
+    /// every stale, replayed or conflicting status reads as not verified.
+    /// </summary>
+    public string Description => description.Length > 0 ? description
+        : Reason == UpdateCheckReason.Network ? UpdateHostCopy.CannotReachSite : UpdateHostCopy.StatusCouldNotBeVerified;
 
     public static UpdateCheckException Invalid(string description) => new(UpdateCheckReason.Invalid, description);
 }

@@ -163,7 +163,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
                 // When demand goes off, all delivery bookkeeping is cleared. The next subscriber
                 // then starts with no "last delivered" key, and a stale pending flag cannot force
                 // a frame that nobody asked for.
-                if (demand.Kind == PaneDemandKind.Off)
+                if (demand.Kind == PaneDemandKind.None)
                 {
                     lastDeliveredPaneStateKey = null;
                     paneImmediateRequested = false;
@@ -205,10 +205,10 @@ public sealed partial class HostService : IHostRuntime, IDisposable
             // sharing is updated before returning.
             if (!desktop && !wantsPane && !wantsDesktop)
             {
-                UpdateOrbSharing(this.phonePad.FrameDemand.Keys.Any(l => l.Kind == PadTileKind.Hub));
+                UpdateOrbSharing(this.phonePad.FrameDemand.Keys.Any(l => l.Kind == PadTileKind.Rect2x4));
                 return;
             }
-            bool hubTiles = this.phonePad.FrameDemand.Keys.Any(l => l.Kind == PadTileKind.Hub);
+            bool hubTiles = this.phonePad.FrameDemand.Keys.Any(l => l.Kind == PadTileKind.Rect2x4);
             UpdateOrbSharing((desktop && !popoverMirror) || wantsPane || hubTiles);
             double scroll;
             lock (sync)
@@ -232,7 +232,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
             };
             var contentMap = PhoneMap.Of(layout, settledPlan.Topics);
             var hubSummary = new HubSummary((keypad.DemoActive ? keypad.PadSessions : TrackerSessions)
-                .Where(s => s.Activity != SessionActivity.None).ToList(), keypad.CurrentPage, "HID");
+                .Where(s => s.Activity != SessionActivity.Empty).ToList(), keypad.CurrentPage, "HID");
             // The desktop popover's sizes pick the form factor unless the popover is only
             // mirroring. Otherwise the pane's own requested form factor is used.
             PaneLayoutDescriptor descriptor = desktop && !popoverMirror
@@ -366,7 +366,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
                 // keeps the text last set through Emit, such as "Connected" or the busy line.
                 var state = link switch
                 {
-                    KeypadLink.Disconnected => "Disconnected",
+                    KeypadLink.NotConnected => "Disconnected",
                     KeypadLink.Released => "Released",
                     _ => deviceState,
                 };
@@ -900,8 +900,8 @@ public sealed partial class HostService : IHostRuntime, IDisposable
     {
         return layout.Keys.ElementAtOrDefault(key) switch
         {
-            KeyContent.Session session => (session.Snapshot.Title, E1Adapter.StateWord(session.Snapshot.Activity, StatusWording.Compact), true),
-            KeyContent.Focus focus => (focus.Snapshot.Title, E1Adapter.StateWord(focus.Snapshot.Activity, StatusWording.Compact), true),
+            KeyContent.Session session => (session.Snapshot.Title, E1Adapter.StateWord(session.Snapshot.Activity, StatusWording.Hub), true),
+            KeyContent.Focus focus => (focus.Snapshot.Title, E1Adapter.StateWord(focus.Snapshot.Activity, StatusWording.Hub), true),
             KeyContent.Hub => (null, null, true),
             KeyContent.Empty => ("Empty", hasEmptyKeyUrl ? "Opens the link set for empty keys" : null, true),
             _ => (null, null, false),
@@ -1202,7 +1202,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
                 r.Id,
                 r.PhoneId,
                 PhoneApprovalPrompt.SanitizeLabel(r.Label, 40),
-                r.Status == RelayRouteStatus.Connected))
+                r.Status == RelayRouteStatus.Active))
             .ToList() ?? new List<CheckSetupAwayRouteFact>();
         bool? entitlementActive = away?.EntitlementState switch
         {
@@ -1260,7 +1260,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
         {
             demand = ready ? paneDemand : PaneDemand.None;
         }
-        bool hubTiles = phonePad.FrameDemand.Keys.Any(l => l.Kind == PadTileKind.Hub);
+        bool hubTiles = phonePad.FrameDemand.Keys.Any(l => l.Kind == PadTileKind.Rect2x4);
         UpdateOrbSharing((desktop && !popoverMirror) || demand.IsLive || hubTiles);
         keypad.SetPopoverDemand(desktop, demand);
     }
@@ -1882,21 +1882,21 @@ public sealed partial class HostService : IHostRuntime, IDisposable
     /// <summary>
     /// Re-checks, under the lock, that the session is local, still awaiting this exact request,
     /// fresh, permitted for this choice and approvable from the keypad. Then it waits up to 10 s
-    /// for the tracker's outcome. A timeout reports Stale.
+    /// for the tracker's outcome. A failed check reports UnknownRequest, a timeout Expired.
     /// </summary>
     private ApprovalDecisionOutcome Decide(string sessionKey, bool allow, string? requestID, Func<bool>? presentationAcknowledged)
     {
         // The caller's check that the request is still on screen runs first, without the lock.
         if (presentationAcknowledged is not null && !presentationAcknowledged())
         {
-            return ApprovalDecisionOutcome.Stale;
+            return ApprovalDecisionOutcome.UnknownRequest;
         }
         string pendingRequestID;
         lock (sync)
         {
             var session = sessions.Tracker.Sessions.FirstOrDefault(s => s.Uid == sessionKey);
             if (session is null
-                || session.Activity != SessionActivity.AwaitingApproval
+                || session.Activity != SessionActivity.WaitingPermission
                 || session.PendingApproval is not { } pending
                 || !(session.HasApprovalRoute || session.Host == "local")
                 || session.Host != "local"
@@ -1905,7 +1905,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
                 || !pending.IsFresh(DateTimeOffset.UtcNow)
                 || !pending.Permits(allow))
             {
-                return ApprovalDecisionOutcome.Stale;
+                return ApprovalDecisionOutcome.UnknownRequest;
             }
             pendingRequestID = pending.RequestID;
         }
@@ -1913,7 +1913,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
         sessions.Tracker.Decide(pendingRequestID, allow, outcome => decided.TrySetResult(outcome));
         // Blocks the calling thread. The outcome source runs continuations asynchronously, so a
         // tracker callback on another thread cannot deadlock with this wait.
-        var result = decided.Task.Wait(TimeSpan.FromSeconds(10)) ? decided.Task.Result : ApprovalDecisionOutcome.Stale;
+        var result = decided.Task.Wait(TimeSpan.FromSeconds(10)) ? decided.Task.Result : ApprovalDecisionOutcome.Expired;
         Emit($"KEYPAD_DECISION session={sessionKey} allow={(allow ? 1 : 0)} -> {result}");
         return result;
     }
@@ -1933,7 +1933,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
             // Code, external adapters, Antigravity, and Kimi Code for its own request ids. The
             // picks must fit the question's shape.
             if (session is null
-                || session.Activity != SessionActivity.AwaitingAnswer
+                || session.Activity != SessionActivity.WaitingQuestion
                 || session.PendingQuestion is not { } question
                 || question.RequestID is not { } id
                 || question.Digest is not { } questionDigest
@@ -2291,7 +2291,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
         // when the phone shows a hub tile.
         UpdateOrbSharing((popoverSizes is not null && !popoverMirror)
             || IsPaneLiveReady()
-            || demand.Keys.Any(l => l.Kind == PadTileKind.Hub));
+            || demand.Keys.Any(l => l.Kind == PadTileKind.Rect2x4));
         var status = phonePad.Host.Status;
         // A change in whether the phone wants state resets the first-publish flag, so the next
         // publish is logged again.
@@ -2333,9 +2333,9 @@ public sealed partial class HostService : IHostRuntime, IDisposable
         // The hub summary is built only when the plan has a focus.
         if (PadFocusFactory.Of(plan) is not null)
         {
-            hub = new HubSummary(padSessions.Where(s => s.Activity != SessionActivity.None).ToList(), keypad.CurrentPage, "HID");
+            hub = new HubSummary(padSessions.Where(s => s.Activity != SessionActivity.Empty).ToList(), keypad.CurrentPage, "HID");
         }
-        bool hubTiles = demand.Keys.Any(l => l.Kind == PadTileKind.Hub);
+        bool hubTiles = demand.Keys.Any(l => l.Kind == PadTileKind.Rect2x4);
         phoneFrames.Request(
             plan,
             now,

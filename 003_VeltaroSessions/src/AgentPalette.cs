@@ -47,7 +47,7 @@ public sealed record AdapterPaletteSpec()
     public IReadOnlyDictionary<SessionActivity, uint>? States { get; init; }
 
     /// <summary>
-    /// The state's explicit colour override, or null when no explicit record fills it. UserInterrupt and Error fall back to an existing Thinking record, WaitingQuestion to an existing WaitingPermission record.
+    /// The state's explicit colour override, or null when no explicit record fills it. Starting and Error fall back to an existing Thinking record, WaitingQuestion to an existing WaitingPermission record.
     /// </summary>
     public uint? EffectiveStateColor(SessionActivity activity)
     {

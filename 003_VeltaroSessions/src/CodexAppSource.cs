@@ -1137,7 +1137,8 @@ public sealed class CodexAppSource : IDisposable
             if (!File.Exists(path))
                 return null;
             using var fs = CodexAppSource.OpenShared(path);
-            if (!GetFileInformationByHandle(fs.SafeFileHandle, out var info))
+            // Off Windows the file index is not read, as when the call fails: identity 0.
+            if (!OperatingSystem.IsWindows() || !GetFileInformationByHandle(fs.SafeFileHandle, out var info))
                 return (0, fs.Length);
             // Builds a file identity from the volume serial and the file index, so a file deleted
             // and recreated under the same path, or replaced by a rename, gets a new identity and

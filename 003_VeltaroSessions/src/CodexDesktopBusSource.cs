@@ -611,7 +611,8 @@ public sealed partial class CodexDesktopBusSource : IDisposable {
     public static string? NativeKey(JsonValue? raw) => CodexDesktopQuestionAnswer.String(raw, 256) is { } id ? "s:" + id :
         raw?.DoubleValue is { } number && double.IsFinite(number) && Math.Abs(number) <= 9007199254740991 && Math.Round(number) == number ? "n:" + ((long)number).ToString(System.Globalization.CultureInfo.InvariantCulture) : null;
     public static bool PipeExists(string name) {
-        if (name.Length == 0 || name.Contains('\\') || name.Contains('/')) return false;
+        // The Codex desktop app's pipe is a Windows named pipe.
+        if (!OperatingSystem.IsWindows() || name.Length == 0 || name.Contains('\\') || name.Contains('/')) return false;
         if (WaitNamedPipeW(@"\\.\pipe\" + name, 1)) return true;
         // Any error other than file-not-found, such as a busy pipe, still counts as existing.
         return Marshal.GetLastWin32Error() != ErrorFileNotFound;

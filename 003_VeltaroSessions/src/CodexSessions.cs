@@ -368,6 +368,8 @@ public sealed class CodexEngineProbe
     private static List<(int Pid, int Parent, string Exe)> Snapshot()
     {
         var list = new List<(int, int, string)>();
+        // Toolhelp is Windows' own; elsewhere there is no codex.exe to find.
+        if (!OperatingSystem.IsWindows()) return list;
         var snapshot = CreateToolhelp32Snapshot(Th32csSnapProcess, 0);
         // Both zero and INVALID_HANDLE_VALUE (-1) are checked, so a failed snapshot returns an
         // empty list.

@@ -411,6 +411,7 @@ public enum PopoverFocusState
  Pointer,
  Keyboard,
  Programmatic,
+ Resting,
 }
 
 /// <summary>Which form a popover tile is shown in.</summary>
@@ -519,7 +520,9 @@ public enum TrayGlyphMode
  /// A value in its own right, as the enum has no [Flags]. Waiting (1) | Released (2) happens to
  /// give 3, the value of WaitingReleased.
  /// </summary>
- WaitingReleased
+ WaitingReleased,
+ RatingOwed,
+ RatingOwedReleased,
 }
 
 /// <summary>What a tray-menu row's own click does; None for rows that are not commands.</summary>

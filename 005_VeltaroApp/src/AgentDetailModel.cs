@@ -35,8 +35,8 @@ public static class AgentDetailModel
     /// <summary>Whether a Kimi server is running for this home, for the panel's status line.</summary>
     public static KimiServerStatus KimiServerStatusFor(string home) =>
         new KimiCodeServerManager(home).DiscoverInstances().Count > 0
-            ? KimiServerStatus.Reachable
-            : KimiServerStatus.NoLocalServer;
+            ? KimiServerStatus.RunningCompatible
+            : KimiServerStatus.NoServer;
 
     public const string KimiCodeCaption =
         "Sessions come from Kimi Code's files on this computer, with live text. A tap brings the session's terminal "

@@ -167,7 +167,7 @@ public sealed partial class Shell : Application
             var retained = AdapterApiSettings.Adopt(
                 prefs.Resolved(),
                 host.ExternalAdapters
-                    .Select(a => (a.Id.RawValue, a.Access == ExternalAdapterAccess.ReportAccepted, a.RegistrationFingerprint)));
+                    .Select(a => (a.Id.RawValue, a.Access == ExternalAdapterAccess.Allowed, a.RegistrationFingerprint)));
             if (retained is not null) prefs.Set(
                 "allowedExternalFingerprints", retained);
         };
@@ -271,7 +271,7 @@ public sealed partial class Shell : Application
             // While rendering is stopped, an otherwise available pad shows as signed out in the
             // pane. The phone-pad side still gets the raw availability.
             host.SetPaneAvailability(
-                host.RenderStopped && pad == PadHostStateKind.Available ? PadHostStateKind.SignedOut : pad);
+                host.RenderStopped && pad == PadHostStateKind.Ready ? PadHostStateKind.LicenseRequired : pad);
         }
 
         gate.Changed += ApplyLicence;
@@ -342,7 +342,7 @@ public sealed partial class Shell : Application
             // The await above may outlast the offer window, for example if the trial ended or a
             // licence arrived meanwhile. A result for a phase that no longer runs offers is logged
             // and dropped, not shown.
-            if (phase is not (OfferPhase.Opening or OfferPhase.Midway or OfferPhase.Final))
+            if (phase is not OfferPhase.Trial30)
             {
                 offerLine = null;
                 Line($"{DateTimeOffset.UtcNow:O} OFFER request -> {offerResult.Kind}, dropped: the offer phase ended meanwhile");
@@ -358,7 +358,7 @@ public sealed partial class Shell : Application
             Line($"{DateTimeOffset.UtcNow:O} OFFER request -> {offerResult.Kind}");
             // Only an Opened result with a URL launches a browser. Any other result, including
             // Opened without a URL, falls through to the banner path.
-            if (offerResult.Kind == OfferResultKind.Opened && offerResult.Url != null)
+            if (offerResult.Kind == OfferResultKind.Open && offerResult.Url != null)
             {
                 // The checkout URL passes through InstallFunnel.Buy so the purchase carries
                 // install attribution.
@@ -770,10 +770,10 @@ public sealed partial class Shell : Application
             // Any other layout, including a keypad square, maps to the Square pane.
             return resolved switch
             {
-                PopoverFormFactor.Portrait => PaneFormFactor.PhonePortrait,
-                PopoverFormFactor.Landscape => PaneFormFactor.PhoneLandscape,
+                PopoverFormFactor.Portrait => PaneFormFactor.Portrait,
+                PopoverFormFactor.Landscape => PaneFormFactor.Landscape,
                 PopoverFormFactor.List => PaneFormFactor.List,
-                _ => PaneFormFactor.Square,
+                _ => PaneFormFactor.Keypad,
             };
         };
         host.CheckSetupStatusProvider = () => settingsUi.CheckSetupIndicatorStatus(shotAccount());

@@ -5,7 +5,7 @@ namespace Veltaro.App;
 
 /// <summary>
 /// Exposes the app's settings to the sync host, with every settings file rule
-/// marked <see cref="SettingsRuleKind.Synced"/>.
+/// marked <see cref="SettingsRuleKind.Delegated"/>.
 /// </summary>
 public sealed class AppSettingsSync : ISyncedSettings
 {
@@ -16,7 +16,7 @@ public sealed class AppSettingsSync : ISyncedSettings
         [.. SettingsFile.Rules.Select(rule => new SettingsRule
         {
             WireKey = rule.WireKey, StoreKey = rule.StoreKey,
-            Kind = SettingsRuleKind.Synced, Category = SettingsFile.WireName(rule.Category),
+            Kind = SettingsRuleKind.Delegated, Category = SettingsFile.WireName(rule.Category),
             Validator = (JsonNode value) => SettingsFile.Validate(rule, value),
         })];
 

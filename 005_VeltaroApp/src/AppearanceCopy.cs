@@ -17,14 +17,14 @@ public static class AppearanceCopy
 
     public static string Label(SessionActivity state) => state switch
     {
-        SessionActivity.None => "Empty",
+        SessionActivity.Empty => "Empty",
         SessionActivity.Starting => "Starting",
         SessionActivity.Idle => "Idle",
         SessionActivity.Thinking => "Thinking",
         SessionActivity.Tool => "Tool",
-        SessionActivity.Writing => "Writing",
+        SessionActivity.Streaming => "Writing",
         SessionActivity.WaitingPermission => "Waiting for approval",
-        SessionActivity.Question => "Question",
+        SessionActivity.WaitingQuestion => "Question",
         SessionActivity.Done => "Done",
         SessionActivity.Error => "Error",
         SessionActivity.Compacting => "Compacting",
@@ -36,16 +36,16 @@ public static class AppearanceCopy
     {
         SessionActivity.Thinking => "slow drift",
         SessionActivity.Tool => "spark orbit 2.4 s",
-        SessionActivity.Writing => "rising light",
+        SessionActivity.Streaming => "rising light",
         SessionActivity.WaitingPermission => "sonar ring 1.6 s",
-        SessionActivity.Question => "double knock 2.4 s",
+        SessionActivity.WaitingQuestion => "double knock 2.4 s",
         SessionActivity.Done => "glint every 5 s",
         SessionActivity.Error => "uneven flicker",
         SessionActivity.Compacting => "drain spiral 2.2 s",
         SessionActivity.Idle => "slow breath 6 s",
         SessionActivity.Offline => "static, dimmed",
         SessionActivity.Starting => "fade in",
-        SessionActivity.None => "hairline, static",
+        SessionActivity.Empty => "hairline, static",
         _ => "",
     };
 
@@ -53,7 +53,7 @@ public static class AppearanceCopy
     {
         var palette = OrbPalette.Make(spec);
         // The empty state is drawn as the background colour.
-        if (state == SessionActivity.None) return palette.Bg;
+        if (state == SessionActivity.Empty) return palette.Bg;
         uint[] reversed;
         uint[] referenceRamp = Array.Empty<uint>();
         // Falls back to the reference palette's ramp when this palette lacks the state or has an
@@ -71,11 +71,11 @@ public static class AppearanceCopy
     /// <summary>Every drawn state, in state-table order, for the Appearance swatch row.</summary>
     public static readonly SessionActivity[] LegendStates =
     [
-        SessionActivity.Thinking, SessionActivity.Tool, SessionActivity.Writing,
-        SessionActivity.WaitingPermission, SessionActivity.Question,
+        SessionActivity.Thinking, SessionActivity.Tool, SessionActivity.Streaming,
+        SessionActivity.WaitingPermission, SessionActivity.WaitingQuestion,
         SessionActivity.Done, SessionActivity.Error, SessionActivity.Compacting,
         SessionActivity.Idle, SessionActivity.Starting, SessionActivity.Offline,
-        SessionActivity.None,
+        SessionActivity.Empty,
     ];
 }
 

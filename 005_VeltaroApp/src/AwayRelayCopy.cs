@@ -136,7 +136,7 @@ public static class AwayRelayCopy
         var platform = PhoneApprovalPrompt.PlatformName(route.Platform);
         // Any status other than Claimed reads as pending, so a new enum value shows "Waiting for
         // phone to finish setup".
-        var status = route.Status == RelayRouteStatus.Claimed ? StatusAllowed : StatusPendingClaim;
+        var status = route.Status == RelayRouteStatus.Active ? StatusAllowed : StatusPendingClaim;
         return $"{platform} · {status}";
     }
 
@@ -166,10 +166,10 @@ public static class AwayRelayCopy
 
         return status.Kind switch
         {
-            RelayConnectionStatusKind.Idle => "Relay: disconnected",
+            RelayConnectionStatusKind.Disconnected => "Relay: disconnected",
             RelayConnectionStatusKind.Connecting => "Relay: connecting…",
             RelayConnectionStatusKind.Connected => "Relay: connected",
-            RelayConnectionStatusKind.BackupPolling => "Relay: backup polling (every 20 s)",
+            RelayConnectionStatusKind.PollingFallback => "Relay: backup polling (every 20 s)",
             RelayConnectionStatusKind.Unavailable =>
                 $"Relay: unavailable ({status.ConsecutiveFailures} failures)",
             RelayConnectionStatusKind.SubscriptionRequired =>

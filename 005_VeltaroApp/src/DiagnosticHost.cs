@@ -34,7 +34,7 @@ internal static class DiagnosticHost
         WriteLogLine($"{DateTimeOffset.UtcNow:O} POLICY RemoteHostsAllowed={policy.RemoteHostsAllowed}");
         var service = new HostService();
         service.Log += WriteLogLine;
-        service.PhonePad.SetAvailability(PadHostStateKind.Connecting);
+        service.PhonePad.SetAvailability(PadHostStateKind.Starting);
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));
         // Only cancellation from the timer counts as a normal end; any other cancellation or error
         // propagates.

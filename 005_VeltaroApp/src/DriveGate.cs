@@ -48,13 +48,12 @@ public static class DriveGate
         LicenceVerdict? licence,
         bool awayEntitled = false)
     {
-        // This keeps the same order as LicenseAllowsUse, so the pad and keypad agree. Available
-        // here exactly when LicenseAllowsUse returns true.
-        if (!feedAllows) return PadHostStateKind.DisabledByPolicy;
-        if (freeBeta || awayEntitled) return PadHostStateKind.Available;
-        // A missing verdict reads as signed out, which is different from a verdict that refuses
-        // use.
-        if (licence is null) return PadHostStateKind.SignedOut;
-        return licence.AllowsUse ? PadHostStateKind.Available : PadHostStateKind.TermInactive;
+        // This keeps the same order as LicenseAllowsUse, so the pad and keypad agree. Ready
+        // here exactly when LicenseAllowsUse returns true. A feed that says no is the beta's end.
+        if (!feedAllows) return PadHostStateKind.BetaExpired;
+        if (freeBeta || awayEntitled) return PadHostStateKind.Ready;
+        // A missing verdict (signed out) and a verdict that refuses use both ask for a licence.
+        if (licence is null) return PadHostStateKind.LicenseRequired;
+        return licence.AllowsUse ? PadHostStateKind.Ready : PadHostStateKind.LicenseRequired;
     }
 }

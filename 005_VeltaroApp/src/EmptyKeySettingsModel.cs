@@ -1,4 +1,5 @@
 using System;
+using Veltaro.Host;
 using Veltaro.Sessions;
 
 namespace Veltaro.App;
@@ -20,9 +21,9 @@ public static class EmptyKeySettingsCopy
             "This link is too long. Use 512 characters or fewer.",
         EmptyKeyUrlError.Malformed =>
             "Enter a full link, with no spaces, that starts with https:// or an app prefix such as yourapp://.",
-        EmptyKeyUrlError.UnsafeScheme =>
+        EmptyKeyUrlError.ForbiddenScheme =>
             "Veltaro does not open this kind of link, for your safety. Use an https:// link or an app link.",
-        EmptyKeyUrlError.InsecureHttp =>
+        EmptyKeyUrlError.InsecureHTTP =>
             "Use https:// for web links. Plain http:// works only for localhost.",
         _ => null,
     };

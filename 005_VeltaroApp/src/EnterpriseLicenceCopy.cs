@@ -116,7 +116,7 @@ internal static class EnterpriseLicenceLines
         EnterpriseStatusKind.Expired => EnterpriseLicenceCopy.Expired,
         EnterpriseStatusKind.SetupGrace => EnterpriseLicenceCopy.SetupGrace(status.DaysLeft),
         EnterpriseStatusKind.NoKey => EnterpriseLicenceCopy.NoKey,
-        EnterpriseStatusKind.SeatLimitReached => EnterpriseLicenceCopy.SeatLimit(status.SeatsUsed, status.SeatLimit),
+        EnterpriseStatusKind.SeatLimit => EnterpriseLicenceCopy.SeatLimit(status.SeatsUsed, status.SeatLimit),
         EnterpriseStatusKind.Removed => EnterpriseLicenceCopy.Removed,
         EnterpriseStatusKind.Revoked => EnterpriseLicenceCopy.Revoked,
         EnterpriseStatusKind.WrongKey => status.Reason switch
@@ -145,7 +145,7 @@ internal static class EnterpriseLicenceLines
     {
         EnterpriseStatusKind.Expired => EnterpriseLicenceCopy.ReasonExpired,
         EnterpriseStatusKind.NoKey => EnterpriseLicenceCopy.ReasonNoKey,
-        EnterpriseStatusKind.SeatLimitReached => EnterpriseLicenceCopy.ReasonSeatLimit,
+        EnterpriseStatusKind.SeatLimit => EnterpriseLicenceCopy.ReasonSeatLimit,
         EnterpriseStatusKind.Removed => EnterpriseLicenceCopy.ReasonRemoved,
         EnterpriseStatusKind.Revoked => EnterpriseLicenceCopy.ReasonRevoked,
         EnterpriseStatusKind.WrongKey => status.Reason switch
@@ -163,7 +163,7 @@ internal static class EnterpriseLicenceLines
     public static string? TrayLine(EnterpriseStatus status) => status.Kind switch
     {
         EnterpriseStatusKind.SetupGrace => EnterpriseLicenceCopy.SetupGrace(status.DaysLeft),
-        EnterpriseStatusKind.Unknown or EnterpriseStatusKind.OfflineGrace or EnterpriseStatusKind.Active => null,
+        EnterpriseStatusKind.OfflineGrace or EnterpriseStatusKind.Active => null,
         _ => EnterpriseLicenceCopy.KeypadReturnedToOptions(Reason(status)),
     };
 

@@ -142,8 +142,8 @@ internal sealed class EnterpriseLicencePage
 
     private static bool IsLicensed(EnterpriseStatus status) => status.Kind switch
     {
-        EnterpriseStatusKind.LicensedFresh => true,
-        EnterpriseStatusKind.LicensedBridged => true,
+        EnterpriseStatusKind.Active => true,
+        EnterpriseStatusKind.OfflineGrace => true,
         _ => false,
     };
 

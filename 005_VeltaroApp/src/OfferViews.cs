@@ -8,7 +8,7 @@ namespace Veltaro.App;
 public static class OfferViews
 {
     /// Where the offer runs.
-    public static bool RunsOffer(OfferPhase phase) => phase is > OfferPhase.None and < OfferPhase.Licensed;
+    public static bool RunsOffer(OfferPhase phase) => phase is not (OfferPhase.None or OfferPhase.Hidden);
 
     /// Whether to take over again on resume: stopped before, running now, with a single launch takeover.
     public static bool RetakeOnResume(bool wasStopped, bool stoppedNow, int launchTakeover)
@@ -26,7 +26,7 @@ public static class OfferViews
         // and at most days − 1, so days itself never exceeds it and the countdown wording is used;
         // otherwise it is at least days, so e.g. days 5 gives 6 and the offer wording shows.
         var (primary, trial) = OfferCopy.BannerLines(days, end, zone,
-            offer.Banner == OfferBanner.Urgent ? Math.Min(3, days - 1)
+            offer.Banner is OfferBanner.Tomorrow or OfferBanner.Today ? Math.Min(3, days - 1)
             : Math.Max(6, days));
         return new OfferBannerView(OfferCopy.BannerFigure, OfferCopy.FigureOff, primary, trial, OfferCopy.BannerButton,
             OfferCopy.BannerHideAccessible, OfferCopy.BannerRegionAccessible);
@@ -44,7 +44,7 @@ public static class OfferViews
         };
         switch (offer.Phase)
         {
-            case OfferPhase.Missed:
+            case OfferPhase.Post25:
             {
                 // A missing offer day count reads as 0, which the side row shows as "ends today".
                 var days = offer.OfferDaysLeft ?? 0;
@@ -57,13 +57,13 @@ public static class OfferViews
             }
 
             // Past the offer window: no figure and no day count, only buy and enter-key.
-            case OfferPhase.Lapsed:
+            case OfferPhase.PostBuy:
                 return new OfferCardView(offer.Phase, OfferCopy.CardKicker, null,
                     OfferCopy.CardTitleBuy, OfferCopy.CardBodyBuy, null,
                     OfferCopy.CardButtonBuy, OfferCardAction.None, OfferCopy.CardEnterKey, offerSide, null,
                     OfferCopy.StatusRow, OfferCardAction.EnterKey, HeroVisible: true);
 
-            case OfferPhase.Reasoned:
+            case OfferPhase.KeyFailed:
             {
                 // Title, body, caption and button labels come from the host's card copy; this
                 // switch only picks which actions they sit on.
@@ -71,17 +71,17 @@ public static class OfferViews
                 // Any kind other than Invalid counts as online and leads with Update or Buy,
                 // whatever the cause.
                 var online = reasonCard.Kind != LicenseCardKind.Invalid;
-                var buy = store ? OfferCardAction.BuyLicence : OfferCardAction.ChooseLicence;
+                var buy = OfferCardAction.BuyLicence;
                 // Each cause maps to a primary and a secondary action; causes not listed fall back
                 // to buy plus enter key.
                 var (primary, secondaryAction) = (online, reasonCard.Cause) switch
                 {
-                    (true, _) => (reasonCard.Kind == LicenseCardKind.UpdateRequired ? OfferCardAction.Update : OfferCardAction.BuyLicence,
+                    (true, _) => (reasonCard.Kind == LicenseCardKind.UpdateRequired ? OfferCardAction.DownloadUpdate : OfferCardAction.BuyLicence,
                         OfferCardAction.None),
                     (false, LicenceCause.NotConfirmed) => (OfferCardAction.CheckNow, OfferCardAction.None),
                     (false, LicenceCause.RefundedOrRevoked) => (OfferCardAction.EnterKey, buy),
                     (false, LicenceCause.Removed) => (OfferCardAction.ActivateAgain, OfferCardAction.EnterKey),
-                    (false, LicenceCause.SeatLimit) => (reasonCard.SeatLimitUnlisted ? OfferCardAction.WriteToUs : OfferCardAction.ManageDevices,
+                    (false, LicenceCause.SeatLimit) => (reasonCard.SeatLimitUnlisted ? OfferCardAction.WriteToUs : OfferCardAction.ManageComputers,
                         OfferCardAction.None),
                     (false, LicenceCause.SwapLimit) => (OfferCardAction.WriteToUs, OfferCardAction.CheckNow),
                     (false, LicenceCause.KeyUnknown) => (OfferCardAction.EnterKey, OfferCardAction.WriteToUs),

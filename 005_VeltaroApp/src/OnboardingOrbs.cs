@@ -22,13 +22,13 @@ sealed class OnboardingOrbs
     /// <summary>
     /// The activity states shown on the onboarding slides.
     /// </summary>
-    public static readonly Veltaro.Sessions.SessionActivity[] VisualActivities = { Veltaro.Sessions.SessionActivity.Running, Veltaro.Sessions.SessionActivity.NeedsInput, Veltaro.Sessions.SessionActivity.Waiting, Veltaro.Sessions.SessionActivity.Done };
+    public static readonly Veltaro.Sessions.SessionActivity[] VisualActivities = { Veltaro.Sessions.SessionActivity.Thinking, Veltaro.Sessions.SessionActivity.WaitingPermission, Veltaro.Sessions.SessionActivity.WaitingQuestion, Veltaro.Sessions.SessionActivity.Done };
 
     /// <summary>
     /// Idle and Stopped are rendered too, so Bitmap can serve them even though the slides only list
     /// VisualActivities.
     /// </summary>
-    private static readonly Veltaro.Sessions.SessionActivity[] Activities = VisualActivities.Concat(new[] { Veltaro.Sessions.SessionActivity.Idle, Veltaro.Sessions.SessionActivity.Stopped }).ToArray();
+    private static readonly Veltaro.Sessions.SessionActivity[] Activities = VisualActivities.Concat(new[] { Veltaro.Sessions.SessionActivity.Idle, Veltaro.Sessions.SessionActivity.Offline }).ToArray();
 
     /// <summary>
     /// It is volatile because the pool thread writes it and the UI thread reads it. Pixels are

@@ -106,8 +106,7 @@ public readonly record struct OnlineLicenceControls(
     {
         var checksNow = lockCause is not (
             LicenceCause.NotConfirmed
-            or LicenceCause.SignedOutOrTrialConflict
-            or LicenceCause.LicenceRevoked);
+            or LicenceCause.RefundedOrRevoked);
         // Activate again needs a removed status, yet is withheld when the lock cause itself is
         // Removed.
         var activateAgain = removedStatus && lockCause != LicenceCause.Removed;
@@ -115,9 +114,8 @@ public readonly record struct OnlineLicenceControls(
             LicenceCause.RefundedOrRevoked
             or LicenceCause.KeyUnknown);
         var deactivate = lockCause is not (
-            LicenceCause.LicenceRevoked
-            or LicenceCause.DeviceLimitReached
-            or LicenceCause.SignedOutOrTrialConflict
+            LicenceCause.RefundedOrRevoked
+            or LicenceCause.SeatLimit
             or LicenceCause.KeyUnknown
             or LicenceCause.NotConfirmed);
 

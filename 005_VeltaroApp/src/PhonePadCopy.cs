@@ -93,7 +93,7 @@ public static class PhonePadCopy
         // A held-off phone with no end time falls through to the waiting text.
         if (phone.State == PhonePadPhoneState.HeldOff && phone.HeldOffUntil is { } until)
             detail = platform.Length > 0 ? platform + " · " + HeldOffDetail(until) : HeldOffDetail(until);
-        else if (phone.State is PhonePadPhoneState.Pending or PhonePadPhoneState.HeldOff)
+        else if (phone.State is PhonePadPhoneState.Waiting or PhonePadPhoneState.HeldOff)
             detail = platform.Length > 0 ? platform + " · " + StateWaiting : StateWaiting;
         else if (phone.State == PhonePadPhoneState.UpdateRequired)
             detail = platform.Length > 0 ? platform + " · " + StateUpdateRequired : StateUpdateRequired;

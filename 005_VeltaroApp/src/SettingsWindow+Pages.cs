@@ -81,7 +81,7 @@ internal sealed partial class SettingsWindow
         (SessionActivity activity, string label)[] orbStates =
         [
             (SessionActivity.Thinking, "Thinking"),
-            (SessionActivity.Waiting, "Waiting"),
+            (SessionActivity.WaitingPermission, "Waiting"),
             (SessionActivity.Done, "Done"),
         ];
         foreach (var (activity, label) in orbStates)
@@ -162,7 +162,7 @@ internal sealed partial class SettingsWindow
         // Missing or outdated integrations use the Waiting accent, falling back to a fixed colour
         // when the palette has none; all other states use the identity fill.
         var identityFill = (!zeroInstall && !managed && !isZCode) || outdated
-            ? orbPalette.Accent.GetValueOrDefault(SessionActivity.Waiting, 0xE0703Fu)
+            ? orbPalette.Accent.GetValueOrDefault(SessionActivity.WaitingPermission, 0xE0703Fu)
             : IdentityFill(orbPalette);
         var dot = new Grid { Width = 34, Height = 34, VerticalAlignment = VerticalAlignment.Center };
         dot.Children.Add(new Microsoft.UI.Xaml.Shapes.Ellipse

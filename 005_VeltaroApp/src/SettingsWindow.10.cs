@@ -36,7 +36,7 @@ internal sealed partial class SettingsWindow
             var awaySnap = away.Snapshot();
             // The entitlement counts as unverified either when its state says so or when any
             // non-blank unavailable reason is present, even if the state is something else.
-            bool entitlementUnverified = awaySnap.EntitlementState is Veltaro.Host.AwayEntitlementState.Unverified
+            bool entitlementUnverified = awaySnap.EntitlementState is Veltaro.Host.AwayEntitlementState.Unavailable
                                          || !string.IsNullOrWhiteSpace(awaySnap.EntitlementUnavailableReason);
             var mode = AwaySettingsModel.ResolveMode(pad.GateMet, awaySnap.Entitled, entitlementUnverified);
             awaySignedOutPanel.Visibility = mode == AwaySettingsModel.AwaySettingsMode.SignedOut ? Visibility.Visible : Visibility.Collapsed;
@@ -283,7 +283,7 @@ internal sealed partial class SettingsWindow
         XamlRoot? root = null;
         try
         {
-            if (content is FrameworkElement element) root = element.XamlRoot;
+            if (window.Content is FrameworkElement element) root = element.XamlRoot;
             // The dialog cannot be shown without a XAML root. Throwing here goes to the catch
             // below, which reports the failure.
             if (root == null) throw new InvalidOperationException("Phone-pad notice has no XAML root");

@@ -116,7 +116,7 @@ internal sealed partial class SettingsWindow
             case BetaLicencePart.Actions:
             {
                 Button deactivate = new() { Content = "Deactivate this computer", Foreground = red };
-                deactivate.Click += DeactivateClicked;
+                deactivate.Click += OnDeactivateClicked;
                 // Registered so RefreshBetaLicenceButtons can disable it while an operation is
                 // running, alongside the activate button.
                 betaButtons.Add(deactivate);
@@ -376,7 +376,7 @@ internal sealed partial class SettingsWindow
         // Use counts as update-blocked only when the gate refuses use for an update or
         // store-install reason; other block reasons leave this false.
         bool updateRequired = !deps.Gate.Verdict.AllowsUse &&
-            deps.Gate.Verdict.BlockReason is BetaBlockReason.UpdateRequired or BetaBlockReason.StoreInstallRequired;
+            deps.Gate.Verdict.BlockReason is BetaBlockReason.MinVersion;
         // In the free beta there is no licence verdict, so the trial days, the trial-ended flag
         // and the licence problem rows all come out null or false.
         Veltaro.Host.Licensing.LicenceVerdict licence = deps.FreeBeta() ? null : deps.LicenceVerdict();

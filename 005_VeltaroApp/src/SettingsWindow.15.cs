@@ -163,7 +163,7 @@ internal sealed partial class SettingsWindow
         var alert = UpdateInstallGate.Deferred(deps.Host.TrackerSessions);
         // Only the primary button counts as proceeding. Closing the dialog any other way passes
         // false.
-        var proceed = await ShowAlert(alert) == ContentDialogResult.Primary;
+        var proceed = await ShowUpdateAlert(alert) == ContentDialogResult.Primary;
         InstallFlow().ResolveDeferred(entry, proceed);
     }
 
@@ -208,7 +208,7 @@ internal sealed partial class SettingsWindow
             return;
         }
 
-        var result = await ShowAlert(alert);
+        var result = await ShowUpdateAlert(alert);
         if (feedback.Kind == UpdateCheckFeedbackKind.Ready && result == ContentDialogResult.Primary)
         {
             InstallUpdate(UpdateInstallEntry.ReadyDialog);
@@ -415,7 +415,7 @@ internal sealed partial class SettingsWindow
                     var candidate = Path.Combine(directory.Trim(), executable);
                     if (File.Exists(candidate))
                     {
-                        return ShortenedToolPath(candidate);
+                        return ShortenHomePath(candidate);
                     }
                 }
                 catch (ArgumentException)
@@ -432,7 +432,7 @@ internal sealed partial class SettingsWindow
             "kimi-code" => AgentHooks.KimiCodeAppPath,
             _ => null,
         };
-        return vendor is { } agentPath && File.Exists(agentPath) ? ShortenedToolPath(agentPath) : null;
+        return vendor is { } agentPath && File.Exists(agentPath) ? ShortenHomePath(agentPath) : null;
     }
 
     /// <summary>
@@ -444,7 +444,7 @@ internal sealed partial class SettingsWindow
         // Demo mode counts keypad sessions by activity. Live mode matches agent status strings, so
         // both counts mean sessions waiting on permission or a question.
         var waitingCount = demoActive
-            ? deps.Host.Keypad.PadSessions.Count(s => s.Activity is SessionActivity.Permission or SessionActivity.Question)
+            ? deps.Host.Keypad.PadSessions.Count(s => s.Activity is SessionActivity.WaitingPermission or SessionActivity.WaitingQuestion)
             : deps.Host.Agents.Count(
                 s => s.Status is "Permission" or "Question");
         var connected = deps.Host.DeviceState == "Connected";
@@ -591,7 +591,7 @@ internal sealed partial class SettingsWindow
         var values = (string[])orderPicker.Tag;
         var order = values[orderPicker.SelectedIndex] == "waitingFirst"
             ? TopicOrderPolicy.WaitingFirst
-            : TopicOrderPolicy.Alphabetical;
+            : TopicOrderPolicy.Fixed;
         // The starting definition is carried over explicitly, because the record initializer would
         // otherwise drop it.
         current = new TopicPreferences(current.GroupBy, order, current.StartingTopicID) { StartingDefinition = current.StartingDefinition };

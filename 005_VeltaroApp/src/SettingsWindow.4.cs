@@ -114,14 +114,14 @@ internal sealed partial class SettingsWindow
         // Outdated), so the two are never visible together.
         installUpdate.Visibility = state.Kind == UpdateStateKind.Ready
             ? Visibility.Visible : Visibility.Collapsed;
-        openDownload.Visibility = state.Kind == UpdateStateKind.Outdated
+        openDownload.Visibility = state.Kind == UpdateStateKind.NoWindows
             ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private StackPanel StartupSection()
     {
-        var launch = PlainSwitch("Launch at login");
-        var launchExplanation = new TextBlock
+        var launch = launchSwitch = PlainSwitch("Launch at login");
+        var launchExplanation = this.launchExplanation = new TextBlock
         {
             TextWrapping = TextWrapping.Wrap,
             Foreground = gray,
@@ -236,19 +236,19 @@ internal sealed partial class SettingsWindow
 
     private StackPanel ShortcutsSection()
     {
-        var toggle = PlainSwitch("Toggle shortcut");
-        var menu = PlainSwitch("Menu shortcut");
+        var toggle = hotKeyToggle = PlainSwitch("Toggle shortcut");
+        var menu = menuHotKeyToggle = PlainSwitch("Menu shortcut");
         bool switching = false;
-        toggle.Toggled += (_, _) => Store(HotkeyModel.Toggle, toggle.IsOn);
-        menu.Toggled += (_, _) => Store(HotkeyModel.Menu, menu.IsOn);
-        RefreshShortcuts();
+        toggle.Toggled += OnHotKeyToggled;
+        menu.Toggled += OnMenuHotKeyToggled;
+        RefreshHotKeyToggles();
         var section = new StackPanel { Spacing = 10 };
         section.Children.Add(Section("Shortcuts"));
         section.Children.Add(Card(
             Row("Take over or release the keypad", null,
-                HotkeyRow(HotkeyModel.Format(HotkeyModel.Toggle), toggle)),
+                KeyCaps(HotkeyModel.Format(HotkeyModel.Toggle), toggle)),
             Row("Open the Veltaro menu", null,
-                HotkeyRow(HotkeyModel.Format(HotkeyModel.Menu), menu))));
+                KeyCaps(HotkeyModel.Format(HotkeyModel.Menu), menu))));
         return section;
     }
 
@@ -457,7 +457,7 @@ internal sealed partial class SettingsWindow
             Content = "Privacy notice",
             NavigateUri = new Uri("https://product.example/privacy.html"),
         };
-        sendFeedback.Click += (_, _) => SubmitFeedback();
+        sendFeedback.Click += async (_, _) => await AppendFeedbackAsync();
         emailFeedback.Click += OnEmailFeedbackClick;
         newMessage.Click += (_, _) =>
         {
@@ -471,13 +471,13 @@ internal sealed partial class SettingsWindow
             feedbackStatus.Text = "";
             RefreshFeedback();
         };
-        messageBox.TextChanged += (_, _) => UpdateFeedbackPreview();
-        emailBox.TextChanged += (_, _) => UpdateFeedbackPreview();
+        messageBox.TextChanged += (_, _) => RefreshFeedback();
+        emailBox.TextChanged += (_, _) => RefreshFeedback();
         // Click is used instead of Checked/Unchecked because clicking raises it in both
         // directions. Programmatic IsChecked changes, such as the reset in New message, don't
         // raise it.
-        diagnosticsToggle.Click += (_, _) => UpdateFeedbackPreview();
-        kindBox.SelectionChanged += (_, _) => UpdateFeedbackPreview();
+        diagnosticsToggle.Click += (_, _) => RefreshFeedback();
+        kindBox.SelectionChanged += (_, _) => RefreshFeedback();
 
         var section = new StackPanel { Spacing = 10 };
         section.Children.Add(Section("Send Feedback"));

@@ -177,16 +177,17 @@ internal sealed partial class SettingsWindow
             Canvas.SetTop(heroImages[k], y * unit);
             canvas.Children.Add(heroImages[k]);
         }
-        artImage = new Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.Fill };
-        artImage.IsHitTestVisible = false;
-        SetArt();
+        keypadArtUnit = (float)unit;
+        keypadArtImage = new Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.Fill };
+        keypadArtImage.IsHitTestVisible = false;
+        RenderKeypadArt();
         // The lambda registered here is a different delegate from the method group removed on
         // close, so that removal does not detach it.
-        SettingsChrome.ThemeChanged += () => SetArt();
+        SettingsChrome.ThemeChanged += () => RenderKeypadArt();
         // The art overlay sits 80 units left of the canvas origin, about 24 pixels at this scale,
         // and ignores hit testing so it never blocks the key images under it.
-        Canvas.SetLeft(artImage, -80f * unit);
-        canvas.Children.Add(artImage);
+        Canvas.SetLeft(keypadArtImage, -80f * unit);
+        canvas.Children.Add(keypadArtImage);
         AutomationProperties.SetName(canvas, "MX Creative Keypad, live keys");
 
         heroPreviewRow = new StackPanel { Spacing = 0 };
@@ -249,7 +250,7 @@ internal sealed partial class SettingsWindow
         deps.Host.PreviewFrameReady += OnHeroFrame;
         // Unhooking on close stops the host and theme events from holding the closed window alive
         // and touching its controls.
-        window.Closed += (_, _) => { deps.Host.PreviewFrameReady -= OnHeroFrame; SettingsChrome.ThemeChanged -= SetArt; KeypadDeviceArt.DrainPending(); };
+        window.Closed += (_, _) => { deps.Host.PreviewFrameReady -= OnHeroFrame; SettingsChrome.ThemeChanged -= RenderKeypadArt; };
         RefreshDevice();
         var card = CardPanel();
         card.Children.Add(body);

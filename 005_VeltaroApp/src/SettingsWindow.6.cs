@@ -123,8 +123,8 @@ sealed partial class SettingsWindow
     };
 
     // Palette text helpers, shared across the surface.
-    static uint IdentityText(OrbPalette p) => TagColour(p, SessionActivity.Waiting);
-    static uint AttentionText(OrbPalette p) => TagColour(p, SessionActivity.Approval);
+    static uint IdentityText(OrbPalette p) => TagColour(p, SessionActivity.WaitingPermission);
+    static uint AttentionText(OrbPalette p) => TagColour(p, SessionActivity.WaitingPermission);
     /// <summary>
     /// Prefers the theme's chip-tag colour for the activity, then the accent for that activity,
     /// then the fixed 0xD9A441 fallback.
@@ -132,7 +132,7 @@ sealed partial class SettingsWindow
     static uint TagColour(OrbPalette p, SessionActivity activity) =>
         (SettingsChrome.Theme == ElementTheme.Dark ? p.ChipTagDark : p.ChipTagLight)
             .GetValueOrDefault(activity, p.Accent.GetValueOrDefault(activity, 0xD9A441));
-    static uint IdentityFill(OrbPalette p) => p.Accent.GetValueOrDefault(SessionActivity.Waiting, 0xD9A441);
+    static uint IdentityFill(OrbPalette p) => p.Accent.GetValueOrDefault(SessionActivity.WaitingPermission, 0xD9A441);
 
     /// <summary>
     /// Takes a 0xRRGGBB value; the byte casts keep only the low eight bits of each shift, e.g.

@@ -38,11 +38,11 @@ internal sealed partial class SettingsWindow
 
         // A pending adapter gets an Allow/Deny banner instead of the switch; once either is chosen
         // the page is rebuilt and shows the switch, which only moves between Allowed and Denied.
-        if (info.Access == ExternalAdapterAccess.Pending) {
+        if (info.Access == ExternalAdapterAccess.AwaitingUser) {
             var allow = SettingsChrome.Button("Allow", SettingsChrome.ButtonSize.Large, false, false);
             var deny = SettingsChrome.Button("Deny", SettingsChrome.ButtonSize.Large, false, false);
-            allow.Click += (_, _) => SetAdapterAccess(info, ExternalAdapterAccess.Allowed);
-            deny.Click += (_, _) => SetAdapterAccess(info, ExternalAdapterAccess.Denied);
+            allow.Click += (_, _) => AnswerAdapterApi(info, true);
+            deny.Click += (_, _) => AnswerAdapterApi(info, false);
             var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             // Deny is added before Allow, so Allow sits rightmost in the banner.
             buttons.Children.Add(deny);
@@ -53,7 +53,7 @@ internal sealed partial class SettingsWindow
             var hint = AgentDetailModel.AccessBannerHint(info.Icon != null, info.Descriptor.Palette);
             if (hint != null) text.Children.Add(Note(hint));
             var banner = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
-            banner.Children.Add(AgentOrbMark(info, 28, info.Icon?.Png56, SessionActivity.Waiting));
+            banner.Children.Add(AgentOrbMark(info, 28, info.Icon?.Png56, SessionActivity.WaitingPermission));
             banner.Children.Add(text);
             banner.Children.Add(buttons);
             agentDetail.Children.Add(Card(banner));
@@ -69,7 +69,7 @@ internal sealed partial class SettingsWindow
                 // Ignores Toggled events raised while the initial state is being assigned; only
                 // user flips reach SetAdapterAccess.
                 if (switching) return;
-                SetAdapterAccess(info, toggle.IsOn ? ExternalAdapterAccess.Allowed : ExternalAdapterAccess.Denied);
+                AnswerAdapterApi(info, toggle.IsOn);
             };
             agentDetail.Children.Add(Card(Row("Show its sessions", "Off: its sessions stay off the keypad and out of the menu.", toggle)));
         }
@@ -145,7 +145,7 @@ internal sealed partial class SettingsWindow
         right.Children.Add(hueRow);
         // Zip pairs the swatch labels with these five states in order and stops at the shorter
         // sequence, so a longer label list would drop the extra labels.
-        foreach (var (entry, activity) in AgentDetailModel.ColourSwatches.Zip(new[] { SessionActivity.Working, SessionActivity.Waiting, SessionActivity.Error, SessionActivity.Success, SessionActivity.Offline })) {
+        foreach (var (entry, activity) in AgentDetailModel.ColourSwatches.Zip(new[] { SessionActivity.Thinking, SessionActivity.WaitingPermission, SessionActivity.Error, SessionActivity.Done, SessionActivity.Offline })) {
             var (word, where) = entry;
             var swatch = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             var color = new Rectangle { Width = 22, Height = 12, RadiusX = 3, RadiusY = 3 };

@@ -320,7 +320,7 @@ sealed partial class SettingsWindow
                 // The action and alias are copied into locals so each menu item's handler keeps
                 // its own values.
                 var action = item.Action;
-                menuItem.Click += (_, _) => OnRemoteHostAction(action, alias);
+                menuItem.Click += (_, _) => RunRemoteHostAction(alias, action);
                 flyout.Items.Add(menuItem);
             }
             menuButton.Flyout = flyout;

@@ -118,7 +118,7 @@ internal sealed partial class SettingsWindow
             // as Connected or Live. Three live sessions read "Live · 3 sessions"; one reads "Live
             // · 1 session".
             string pill = adapter.Access == ExternalAdapterAccess.Denied ? "Waiting for you"
-                : adapter.Access == ExternalAdapterAccess.Disabled ? "Off"
+                : adapter.Access == ExternalAdapterAccess.Denied ? "Off"
                 : !adapter.IsRegistered ? "Disconnected"
                 : liveSessions > 0 ? "Live · " + (liveSessions == 1 ? "1 session" : $"{liveSessions} sessions")
                 : "Connected";
@@ -129,9 +129,9 @@ internal sealed partial class SettingsWindow
             var row = new StackPanel { Padding = new Thickness(8), Spacing = 11, Orientation = Orientation.Horizontal };
             // Same precedence as the tag: denied blocks, off or unregistered idles, and any live
             // session turns the mark to attention.
-            var extActivity = adapter.Access == ExternalAdapterAccess.Denied ? SessionActivity.Blocked
-                : adapter.Access == ExternalAdapterAccess.Disabled || !adapter.IsRegistered ? SessionActivity.Idle
-                : liveSessions > 0 ? SessionActivity.Attention : SessionActivity.Available;
+            var extActivity = adapter.Access == ExternalAdapterAccess.Denied ? SessionActivity.Error
+                : adapter.Access == ExternalAdapterAccess.Denied || !adapter.IsRegistered ? SessionActivity.Idle
+                : liveSessions > 0 ? SessionActivity.WaitingPermission : SessionActivity.Idle;
             row.Children.Add(AgentOrbMark(adapter, 32, iconData, extActivity));
             var text = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
             text.Children.Add(Body(adapter.Descriptor.DisplayName));
@@ -139,7 +139,7 @@ internal sealed partial class SettingsWindow
             var extPalette = OrbPalette.Make(adapter.Descriptor.Palette);
             uint tag; bool tagBold;
             if (adapter.Access == ExternalAdapterAccess.Denied) { tag = AttentionText(extPalette); tagBold = true; }
-            else if (adapter.Access == ExternalAdapterAccess.Disabled || !adapter.IsRegistered) { tag = Faint; tagBold = false; }
+            else if (adapter.Access == ExternalAdapterAccess.Denied || !adapter.IsRegistered) { tag = Faint; tagBold = false; }
             else { tag = liveSessions > 0 ? IdentityText(extPalette) : Dim; tagBold = liveSessions > 0; }
             text.Spacing = 4;
             text.Children.Add(StatusPill(pill, tag, tagBold));

@@ -293,7 +293,7 @@ internal sealed partial class SettingsWindow
             r.Id,
             r.PhoneId,
             Veltaro.PhonePad.PhoneApprovalPrompt.SanitizeLabel(r.Label, 40),
-            r.Status == Veltaro.PhonePad.Relay.RelayRouteStatus.Confirmed)).ToList()
+            r.Status == Veltaro.PhonePad.Relay.RelayRouteStatus.Active)).ToList()
             ?? new List<Veltaro.Host.CheckSetupAwayRouteFact>();
 
         return new Veltaro.Host.CheckSetupFacts(
@@ -313,8 +313,8 @@ internal sealed partial class SettingsWindow
             RelayConnectionStatus: away?.RelayStatus,
             AwayEntitled: (away?.EntitlementState) switch
             {
-                Veltaro.Host.AwayEntitlementState.Entitled => true,
-                Veltaro.Host.AwayEntitlementState.NotEntitled => false,
+                Veltaro.Host.AwayEntitlementState.Active => true,
+                Veltaro.Host.AwayEntitlementState.Inactive => false,
                 _ => null
             },
             AwayEntitlementUnavailableReason: away?.EntitlementUnavailableReason);
@@ -413,7 +413,7 @@ internal sealed partial class SettingsWindow
             });
             // The only fix with a button is reinstalling an agent's integration; a check with any
             // other kind of fix shows just its status word.
-            if (check.Fix is { Kind: Veltaro.Host.CheckSetupFixKind.ReinstallIntegration } fix)
+            if (check.Fix is { Kind: Veltaro.Host.CheckSetupFixKind.ReinstallHooks } fix)
             {
                 var reinstall = SettingsChrome.Button("Reinstall", SettingsChrome.ButtonSize.Large);
                 reinstall.Click += (_, _) =>

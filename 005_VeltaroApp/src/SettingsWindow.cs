@@ -209,7 +209,7 @@ internal static class SettingsScreenshot
         LastSeenUtc: DateTimeOffset.UtcNow
             .AddDays(-daysAgo)
             .ToString("o", System.Globalization.CultureInfo.InvariantCulture),
-        State: PhonePadPhoneState.LanDiscovered,
+        State: PhonePadPhoneState.Waiting,
         PairedAtUtc: null);
 
     /// <summary>

@@ -317,7 +317,7 @@ public sealed class OfferBannerVisibility
     /// from the one that was pinned when it was hidden.
     /// </summary>
     public bool Visible(OfferEvaluation offer)
-        => offer.Phase == OfferPhase.AtDay12 && hiddenAt != offer.Milestone;
+        => offer.Phase == OfferPhase.Trial30 && offer.Banner is not null && hiddenAt != offer.Milestone;
 
     public void Hide(OfferEvaluation offer) => hiddenAt = offer.Milestone;
 

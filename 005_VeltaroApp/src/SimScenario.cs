@@ -282,7 +282,7 @@ public sealed class SimScenario
         // The first space-separated word of the tool label is what classifies the tool kind, and
         // the kind is only set while the session is running a tool.
         var commandTool = tool?.Split(' ')[0];
-        var toolKind = activity == SessionActivity.RunningTool && tool is not null
+        var toolKind = activity == SessionActivity.Tool && tool is not null
             ? ToolLabel.Kind(commandTool!, null) : (ToolKind?)null;
         return new SessionSnapshot
         {

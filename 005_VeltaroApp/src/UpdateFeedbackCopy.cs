@@ -48,7 +48,7 @@ public static class UpdateFeedbackCopy
         {
             UpdateStateKind.Checking => CheckingTitle,
             UpdateStateKind.Downloading => DownloadingTitle,
-            UpdateStateKind.Applying => InstallingTitle,
+            UpdateStateKind.Installing => InstallingTitle,
             _ => null
         };
 

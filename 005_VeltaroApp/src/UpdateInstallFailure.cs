@@ -28,5 +28,5 @@ public static class UpdateInstallFailure
     /// failure observed again, Failed coming from Failed, stays silent.
     /// </summary>
     public static bool OwesNotice(UpdateStateKind previous, UpdateStateKind current)
-        => previous == UpdateStateKind.Applying && current == UpdateStateKind.Failed;
+        => previous == UpdateStateKind.Installing && current == UpdateStateKind.Failed;
 }

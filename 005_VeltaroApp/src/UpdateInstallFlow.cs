@@ -82,7 +82,7 @@ public sealed class UpdateInstallFlow : IUpdateProgressActions
         if (!this.target.CanInstall)
         {
             // Only these states start a check; any other state leaves the request with no effect.
-            if (this.target.State.Kind is UpdateStateKind.None or UpdateStateKind.Latest or UpdateStateKind.Available or UpdateStateKind.Error)
+            if (this.target.State.Kind is UpdateStateKind.Idle or UpdateStateKind.UpToDate or UpdateStateKind.Ready or UpdateStateKind.Failed)
                 this.CheckNow();
             return;
         }
@@ -119,7 +119,7 @@ public sealed class UpdateInstallFlow : IUpdateProgressActions
         {
             switch (report.Phase)
             {
-                case UpdateProgressPhase.Download:
+                case UpdateProgressPhase.Downloading:
                     // Shown for a followed check; otherwise only while the window
                     // already shows a download.
                     if (!this.followingCheck && (!this.presenter.IsOpen || this.state.Phase != UpdateWindowPhase.Downloading))
@@ -136,19 +136,19 @@ public sealed class UpdateInstallFlow : IUpdateProgressActions
                     this.Show();
                     break;
 
-                case UpdateProgressPhase.Verify:
+                case UpdateProgressPhase.Verifying:
                     // To returns false when the phase doesn't change, so repeated reports don't
                     // redraw the window, and a closed window is never reopened here.
                     if (this.presenter.IsOpen && this.state.To(UpdateWindowPhase.Verifying))
                         this.Show();
                     break;
 
-                case UpdateProgressPhase.Install:
+                case UpdateProgressPhase.Installing:
                     if (this.presenter.IsOpen && this.state.To(UpdateWindowPhase.Installing))
                         this.Show();
                     break;
 
-                case UpdateProgressPhase.Restart:
+                case UpdateProgressPhase.Restarting:
                     if (this.presenter.IsOpen && this.state.To(UpdateWindowPhase.Restarting))
                         this.Show();
                     break;
@@ -163,16 +163,16 @@ public sealed class UpdateInstallFlow : IUpdateProgressActions
                 not UpdateWindowPhase.Idle and not UpdateWindowPhase.Failed;
             switch (update.Kind)
             {
-                case UpdateStateKind.Blocked:
-                case UpdateStateKind.Latest:
-                case UpdateStateKind.Available:
+                case UpdateStateKind.NoWindows:
+                case UpdateStateKind.UpToDate:
+                case UpdateStateKind.Ready:
                     // The followed check came back with an answer: close its window.
                     if (this.followingCheck && active && this.state.Phase is UpdateWindowPhase.Downloading or UpdateWindowPhase.Verifying)
                         this.presenter.Close();
                     this.followingCheck = false;
                     break;
 
-                case UpdateStateKind.Error:
+                case UpdateStateKind.Failed:
                     // A failure while a window, an install run or a followed check waits:
                     // show it on the failure panel.
                     if (active || this.installRun || this.followingCheck && this.presenter.IsOpen)

@@ -164,8 +164,8 @@ public sealed record UpdateProgressView(
         return outcome is { } result ? result.Kind switch
         {
             UpdateInstallOutcomeKind.Cancelled => UpdateProgressCopy.NotUpdatedCancelled,
-            UpdateInstallOutcomeKind.AnotherInstall => UpdateProgressCopy.NotUpdatedAnotherInstall,
-            UpdateInstallOutcomeKind.InstallerError when result.ExitCode is { } code
+            UpdateInstallOutcomeKind.AnotherInstallRunning => UpdateProgressCopy.NotUpdatedAnotherInstall,
+            UpdateInstallOutcomeKind.Failed when result.ExitCode is { } code
                 => UpdateProgressCopy.NotUpdatedInstallerError(code),
             UpdateInstallOutcomeKind.NotStarted => UpdateProgressCopy.NotUpdatedNotStarted,
             _ => UpdateProgressCopy.NotUpdatedUnknown

@@ -35,7 +35,7 @@ public sealed record UpdateRelaunchDecision(
             return None;
         // A newer target not yet running: a Restart outcome means the swap is staged and waits for
         // a restart, anything else reports it as not updated.
-        return outcome is { Kind: UpdateInstallOutcomeKind.Restart }
+        return outcome is { Kind: UpdateInstallOutcomeKind.RestartRequired }
             ? new UpdateRelaunchDecision(UpdateRelaunchKind.RestartRequired, target, runningVersion, outcome)
             : new UpdateRelaunchDecision(UpdateRelaunchKind.NotUpdated, target, runningVersion, outcome);
     }

@@ -59,7 +59,7 @@ namespace Veltaro.App
             var windows = document.Windows;
             // A document for another version, a closed state, or a blank message all hide rather
             // than wait, so an older server note is never shown as this release's.
-            if (document.State != BetaServerState.Open || windows is null
+            if (document.State != BetaServerState.Active || windows is null
                 || windows.LatestVersion != runningVersion
                 || string.IsNullOrWhiteSpace(windows.Message))
                 return new WhatsNewDecision(WhatsNewDecisionKind.Hidden);

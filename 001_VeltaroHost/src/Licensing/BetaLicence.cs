@@ -1,3 +1,6 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
 namespace Veltaro.Host.Licensing;
 
 /// <summary>
@@ -18,8 +21,8 @@ public sealed class BetaLicence
     readonly object gate = new();
     string? storedKey;
     /// <summary>
-    /// Set only when a store write fails in Install; cleared by a successful install, by a new
-    /// online activation and by deactivation.
+    /// Set when a store write fails in Install, or by ShowFailure; cleared by a successful install,
+    /// by a new online activation and by deactivation.
     /// </summary>
     string? persistenceError;
     (string Key, LicensePayload? Payload)? verified;
@@ -146,6 +149,15 @@ public sealed class BetaLicence
         }
         // Raised outside the lock so handlers can read this licence without deadlocking.
         KeyChanged?.Invoke(stripped);
+    }
+
+    /// <summary>Shows a failure from outside the activator (an account step) in place of the status until the next attempt.</summary>
+    public void ShowFailure(string message)
+    {
+        lock (gate)
+        {
+            persistenceError = message;
+        }
     }
 
     public async Task ActivateOnline(string input, bool reactivate = false, bool accountAutomatic = false, Func<bool>? mayCommit = null)
@@ -548,6 +560,106 @@ public sealed class LicenseBootstrap : IDisposable
 
     /// <summary>The beta seat's machine ID, for the shared activation-conflict panel.</summary>
     public string AccountMachineID => ForAccount().Activator.MachineID;
+
+    readonly IAccountNetworking accountClient = new AccountClient();
+    /// <summary>The key the signed-in account last delivered and this computer activated.</summary>
+    string? accountKey;
+    AccountLicenceNotice? activationFailed;
+
+    /// <summary>Why the last account activation failed; shown once automatic activation is off.</summary>
+    public AccountLicenceNotice? ActivationFailed
+    {
+        get { lock (gate) return activationFailed; }
+    }
+
+    /// <summary>True while the installed key is the one the signed-in account delivered.</summary>
+    public bool HasCustomerAccount
+    {
+        get
+        {
+            string? key;
+            lock (gate) key = accountKey;
+            return key is not null && Current?.Store.Read(LicenseSlot.LicenseKey) == key;
+        }
+    }
+
+    /// <summary>Paid while a genuine key is installed; otherwise this computer runs on the trial.</summary>
+    public Tier CurrentTier => Current?.InstalledLicence is not null ? Tier.Paid : Tier.Trial;
+
+    /// <summary>
+    /// Fetches the licence key of the signed-in account (the account token authorises it) and
+    /// activates it on this computer. Returns true when a key was newly activated and false when
+    /// it was already active or the attempt failed; a failure turns automatic activation off and
+    /// records why in <see cref="ActivationFailed"/>. Work stops once <paramref name="stillCurrent"/>
+    /// says the attempt was superseded.
+    /// </summary>
+    public async Task<bool> ApplyAccountLicences(string token, Func<bool> stillCurrent)
+    {
+        BetaLicence licence = Current ?? await Task.Run(ForAccount).ConfigureAwait(false);
+        var (data, status) = await accountClient.Request(
+            "licence-key", "POST", token, new JsonObject { ["deviceId"] = licence.Activator.MachineID }).ConfigureAwait(false);
+        if (!stillCurrent()) return false;
+        // No licence on the account, or too many requests: nothing to activate for now.
+        if (status is 404 or 429)
+        {
+            FailAccountActivation(status == 404 ? AccountLicenceNotice.NoLicence : AccountLicenceNotice.RateLimited);
+            return false;
+        }
+        if (status != 200) throw AccountException.Http(status);
+        string key = AccountKey(data) ?? throw AccountException.InvalidResponse();
+        if (licence.Store.Read(LicenseSlot.LicenseKey) == key
+            && licence.Status.Kind is ActivationStatusKind.Licensed or ActivationStatusKind.CheckInDue)
+        {
+            lock (gate) accountKey = key;
+            return false;
+        }
+        if (await ActivateAccountKey(key, reactivate: false, automatic: true, stillCurrent).ConfigureAwait(false))
+        {
+            lock (gate)
+            {
+                accountKey = key;
+                activationFailed = null;
+            }
+            return true;
+        }
+        if (stillCurrent()) FailAccountActivation(AccountLicenceNotice.Unavailable);
+        return false;
+    }
+
+    /// <summary>The reply must hold a VELTARO- key with no whitespace, as AccountController.FetchLicenceKey requires.</summary>
+    static string? AccountKey(byte[] data)
+    {
+        try
+        {
+            return JsonNode.Parse(data) is JsonObject { Count: 1 } node && node["key"]?.GetValue<string>() is { } key
+                && key.StartsWith("VELTARO-", StringComparison.Ordinal) && key.Length is > 8 and <= 2048 && !key.Any(char.IsWhiteSpace)
+                ? key : null;
+        }
+        catch (Exception error) when (error is JsonException or InvalidOperationException or FormatException)
+        {
+            return null;
+        }
+    }
+
+    void FailAccountActivation(AccountLicenceNotice notice)
+    {
+        lock (gate) activationFailed = notice;
+        SetAccountAutomaticOff(true);
+    }
+
+    /// <summary>
+    /// Forgets this computer's licence: with no seat named, or with this computer's own seat, it
+    /// deactivates this computer; otherwise it removes the named seat.
+    /// </summary>
+    public Task ForgetSoftwareReceipt(string? seatId = null, bool thisComputer = true) =>
+        seatId is null || thisComputer ? Deactivate() : DeactivateSeat(seatId);
+
+    /// <summary>Shows a failure on the beta licence card until the next attempt.</summary>
+    public void ShowBetaLicenceFailure(string message)
+    {
+        Current?.ShowFailure(message);
+        Raise();
+    }
 
     /// <summary>
     /// True while this computer is in a redeem grace, or holds a stored key that the server

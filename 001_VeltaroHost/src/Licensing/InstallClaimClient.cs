@@ -69,6 +69,39 @@ public sealed class InstallClaimClient : IDisposable
         return used == 0 ? "0" : new string(kept, 0, used);
     }
 
+    /// <summary>
+    /// Claims <paramref name="code"/> for this machine. Re-asks after a rate limit, a server error
+    /// or a network failure, waiting <see cref="FirstDelay"/> and doubling up to <see cref="MaxDelay"/>,
+    /// until the server answers for good or the token is cancelled.
+    /// </summary>
+    public async Task<InstallClaimOutcome> ClaimAsync(string code, CancellationToken token)
+    {
+        var wait = FirstDelay;
+        while (true)
+        {
+            token.ThrowIfCancellationRequested();
+            try
+            {
+                using var request = new HttpRequestMessage(HttpMethod.Post, endpoint)
+                {
+                    Content = new StringContent(
+                        new System.Text.Json.Nodes.JsonObject { ["appVersion"] = appVersion, ["code"] = code, ["machineID"] = machineID }.ToJsonString(Json.NoSpaces),
+                        System.Text.Encoding.UTF8, "application/json"),
+                };
+                request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true, NoStore = true };
+                using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
+                if (response.IsSuccessStatusCode) return InstallClaimOutcome.Claimed;
+                // Only a code the server does not know is final: the caller forgets it. Every
+                // other refusal is asked again after the wait, like a rate limit.
+                if (await ErrorNameAsync(response, token).ConfigureAwait(false) == UnknownCode) return InstallClaimOutcome.Forgotten;
+            }
+            catch (HttpRequestException) { }
+            catch (TaskCanceledException) when (!token.IsCancellationRequested) { }
+            await delay(wait, token).ConfigureAwait(false);
+            wait = wait * 2 < MaxDelay ? wait * 2 : MaxDelay;
+        }
+    }
+
     private static async Task<string?> ErrorNameAsync(HttpResponseMessage response, CancellationToken token)
     {
         // Read, never logged with its body: a success response carries the wrapped product

@@ -130,7 +130,7 @@ public sealed class TrialFloor
             registry.Write(Marker, now.ToString(invariant));
             lock (gate) lastRetry = null;
         }
-        catch (Exception error) when (error is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or InvalidOperationException)
+        catch (Exception error) when (error is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or InvalidOperationException or FormatException)
         {
         }
     }
