@@ -885,6 +885,7 @@ public sealed class AwayRuntime : IDisposable
         RelayEnrolmentErrorKind.MacLockedOrAway => "Unlock this computer before enabling Veltaro Away on a phone.",
         RelayEnrolmentErrorKind.PhoneNotConnected => "Connect that phone over cellular or local Wi-Fi first.",
         RelayEnrolmentErrorKind.PhoneUnsupported => "Update the Veltaro mobile app on that phone to enable Veltaro Away.",
+        RelayEnrolmentErrorKind.OfferExpired => "The phone did not respond in time.",
         RelayEnrolmentErrorKind.BackendFailed => "Relay server rejected the enrolment request.",
         _ => detail ?? "Could not enable Veltaro Away for this phone.",
     };
@@ -1007,7 +1008,7 @@ public sealed class AwayRuntime : IDisposable
             // decision a locked/asleep screen must never produce.
             var outcome = t is not null
                 ? t.DeliverAwayApprovalDecision(requestId, allow)
-                : s?.DeliverRelayApprovalDecision(requestId, allow) ?? ApprovalDecisionOutcome.UnknownRequest;
+                : s?.DeliverRelayApprovalDecision(requestId, allow) ?? ApprovalDecisionOutcome.Disabled;
             return outcome switch
             {
                 ApprovalDecisionOutcome.Delivered or ApprovalDecisionOutcome.Sent =>
@@ -1030,7 +1031,7 @@ public sealed class AwayRuntime : IDisposable
             lock (gate) { t = tracker; s = server; }
             var outcome = t is not null
                 ? t.DeliverAwayQuestionAnswer(requestId, digest, picks)
-                : s?.DeliverRelayQuestionAnswer(requestId, digest, picks) ?? QuestionAnswerOutcome.UnknownRequest;
+                : s?.DeliverRelayQuestionAnswer(requestId, digest, picks) ?? QuestionAnswerOutcome.Disabled;
             return outcome switch
             {
                 QuestionAnswerOutcome.Delivered or QuestionAnswerOutcome.Sent => AwayDeliveryOutcome.Delivered,

@@ -6,7 +6,7 @@ using Veltaro.PhonePad;
 
 namespace Veltaro.Host;
 
-public sealed record FeedbackDiagnostics
+public sealed partial record FeedbackDiagnostics
 {
     public required string AppVersion { get; init; }
     public required string AppBuild { get; init; }

@@ -9,8 +9,9 @@ public sealed partial class HookPipeServer
 {
     /// <summary>
     /// The held path: a request sent with veltaro_wait. A permission request the decision server
-    /// holds is answered with the decision frame once the keypad (or a timeout) decides; anything
-    /// else is applied and answered at once with the empty allow.
+    /// holds is answered with the decision frame once the keypad decides. Every no-decision answer
+    /// (not held, the empty allow of a timeout or rejection, shutdown) closes the pipe without a
+    /// frame, which the hook helper takes as "leave it to the agent's own prompt".
     /// </summary>
     private async Task Wait(NamedPipeServerStream pipe, string mode, string agentId, string payload,
         CancellationToken deadline, CancellationToken token)
@@ -35,12 +36,7 @@ public sealed partial class HookPipeServer
                 mode != HookProtocol.WaitQuestion, mode == HookProtocol.WaitAsk, body)
             : new HookRoute(HookRouteKind.Respond);
         if (route.Kind != HookRouteKind.Respond && isObject) onHeldBody(agentId, payload);
-        if (route.Kind != HookRouteKind.Hold)
-        {
-            await HookProtocol.WriteLine(pipe, DecisionServer.HookOK, deadline);
-            await Drain(pipe);
-            return;
-        }
+        if (route.Kind != HookRouteKind.Hold) return;
         // The hold outlives the request deadline; only shutdown (Stop answers every client) or
         // the client going away ends it early.
         var reply = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -52,9 +48,7 @@ public sealed partial class HookPipeServer
             decisions.ClientGone(client);
             return;
         }
-        // Null is the no-decision answer: the pipe closes without a frame and the agent falls back
-        // to its own prompt.
-        if (await reply.Task is not { } response) return;
+        if (await reply.Task is not { } response || response == DecisionServer.HookOK) return;
         await HookProtocol.WriteLine(pipe, response, token);
         await Drain(pipe);
     }

@@ -1706,6 +1706,9 @@ public sealed partial class HostService : IHostRuntime, IDisposable
             revision++;
         }
         Changed?.Invoke();
+        // JPEGs this process's keypad renderer encoded are trusted, so the device write path
+        // skips decoding them again.
+        KeyJpegOutput.Observer = TrustedKeyJpegs.Record;
         PrivatePipe.ProtectDirectory(stateDirectory);
         // Each state file that exists must not be a reparse point; one that is makes startup fail.
         foreach (var name in new[] { "host.lock", "store.sqlite", "index.sqlite", "store.sqlite-wal", "store.sqlite-shm", "index.sqlite-wal", "index.sqlite-shm" })
@@ -1882,14 +1885,14 @@ public sealed partial class HostService : IHostRuntime, IDisposable
     /// <summary>
     /// Re-checks, under the lock, that the session is local, still awaiting this exact request,
     /// fresh, permitted for this choice and approvable from the keypad. Then it waits up to 10 s
-    /// for the tracker's outcome. A failed check reports UnknownRequest, a timeout Expired.
+    /// for the tracker's outcome. A timeout reports Expired.
     /// </summary>
     private ApprovalDecisionOutcome Decide(string sessionKey, bool allow, string? requestID, Func<bool>? presentationAcknowledged)
     {
         // The caller's check that the request is still on screen runs first, without the lock.
         if (presentationAcknowledged is not null && !presentationAcknowledged())
         {
-            return ApprovalDecisionOutcome.UnknownRequest;
+            return ApprovalDecisionOutcome.Expired;
         }
         string pendingRequestID;
         lock (sync)
@@ -1905,7 +1908,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
                 || !pending.IsFresh(DateTimeOffset.UtcNow)
                 || !pending.Permits(allow))
             {
-                return ApprovalDecisionOutcome.UnknownRequest;
+                return ApprovalDecisionOutcome.Expired;
             }
             pendingRequestID = pending.RequestID;
         }
@@ -2351,12 +2354,14 @@ public sealed partial class HostService : IHostRuntime, IDisposable
 
     private async Task Display(CancellationToken token)
     {
+        // VELTARO_KEYPAD_STANDIN points the host at the keypad stand-in where no HID keypad exists.
+        var standIn = Veltaro.Stubs.KeypadStandIn.StandInKeypad.FromEnvironment();
         await using var device = new DeviceSession(
-            () => HidInterfaces.List()
+            standIn?.Enumerate ?? (() => HidInterfaces.List()
                 .Where(d => d.UsagePage == 0xFF43 && d.Usage == 0x1A10)
                 .Select(d => d.Path)
-                .ToArray(),
-            Veltaro.Device.Keypad.Open,
+                .ToArray()),
+            standIn?.Open ?? Veltaro.Device.Keypad.Open,
             line =>
             {
                 keypad.DeviceMessage(line);

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.IO;
 using System.IO.Pipes;
 using System.Text.Json;
@@ -12,16 +13,48 @@ internal class Program
 {
     private static async Task<int> Main(string[] args)
     {
+        if (args.Length == 1 && args[0] == "--check-hook")
+        {
+            return await CheckHook() ? 0 : 1;
+        }
+
+        // The hook installers' command lines: --veltaro-claude-hook, or --veltaro-agent <id> with
+        // --event <name>; --wait approval|question (and --wait-seconds N) mark a held request.
+        string? agent = args.Contains("--veltaro-claude-hook") ? "claude" : Value(args, "--veltaro-agent");
+
         // Any other argument list is a usage error; 64 is returned for it, distinct from the 1 of
         // a failed check.
-        if (args.Length != 1 || args[0] != "--check-hook")
+        if (agent is null)
         {
-            Console.Error.WriteLine("usage: VeltaroHookClient --check-hook");
+            Console.Error.WriteLine("usage: Veltaro.HookHelper --check-hook | --veltaro-claude-hook | --veltaro-agent <id> --event <name> [--wait approval|question [--wait-seconds N]]");
 
             return 64;
         }
 
-        return await CheckHook() ? 0 : 1;
+        string? wait = Value(args, "--wait");
+
+        if (wait is null)
+        {
+            await ObserveHook.Run(agent, Value(args, "--event"));
+        }
+        else
+        {
+            double? seconds = double.TryParse(Value(args, "--wait-seconds"), System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out double parsed) ? parsed : null;
+            // Claude's AskUserQuestion hook (--wait question) is held until the answer comes, which
+            // is the helper's ask mode; approval is its keypad mode.
+            await WaitingHook.Run(wait == "question" ? Veltaro.Host.HookProtocol.WaitAsk : wait, agent, seconds);
+        }
+
+        // A hook that fails must not block the agent, so the helper always exits 0 here.
+        return 0;
+    }
+
+    private static string? Value(string[] args, string flag)
+    {
+        int index = Array.IndexOf(args, flag);
+
+        return index >= 0 && index + 1 < args.Length ? args[index + 1] : null;
     }
 
     /// <summary>Diagnostics: connect to the running host's hook pipe, send a ping and expect OK.</summary>

@@ -86,9 +86,9 @@ internal static class WaitingHook
                 return;
             }
 
-            // Question and ask modes forward the raw input text; other modes forward only a
-            // classification of the tool.
-            payload = question || ask ? Encoding.UTF8.GetString (input) : IsInteractive (input) ? "interactive" : "permission";
+            // The raw input text is forwarded, so the host can hold the request for its session;
+            // keypad mode sends only "interactive" for a tool the agent asks about itself.
+            payload = question || ask || !IsInteractive (input) ? Encoding.UTF8.GetString (input) : "interactive";
 
             // The status file is consulted only when this mode and payload would otherwise be
             // handled; a status of "1" stops the keypad decision from being printed.
@@ -110,9 +110,7 @@ internal static class WaitingHook
                 }
             }
 
-            using CancellationTokenSource end = new(TimeSpan.FromMilliseconds(300));
-
-            reply = await Exchange (mode, agent, payload, end.Token) ?? String.Empty;
+            reply = await Exchange (mode, agent, payload, budget.Token) ?? String.Empty;
             exchanged = true;
         }
         catch (Exception)

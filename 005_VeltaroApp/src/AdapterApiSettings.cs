@@ -143,6 +143,16 @@ public static class AdapterApiSettings
         "Invoke-RestMethod -Uri ($d.url + $d.basePath + '/info') -ContentType 'application/json' `\n" +
         "  -Headers @{ Authorization = 'Bearer ' + $d.token }";
 
+    /// <summary>A copy of a per-agent map (such as agentBaseHues) with one agent's value set, or
+    /// removed when <paramref name="value"/> is null.</summary>
+    public static JsonObject With(JsonObject? map, string agent, double? value)
+    {
+        var copy = map?.DeepClone() as JsonObject ?? new JsonObject();
+        copy.Remove(agent);
+        if (value is { } v) copy[agent] = v;
+        return copy;
+    }
+
     /// <summary>
     /// The argument passed as null is never taken from the policy here.
     /// </summary>

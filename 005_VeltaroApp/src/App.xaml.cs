@@ -924,7 +924,7 @@ public sealed partial class Shell : Application
         demoPoll.Start();
         account.Changed += () => window.DispatcherQueue.TryEnqueue(ReconcileDemo);
 
-        Program.Gate?.WhenActivated(() => window.DispatcherQueue.TryEnqueue(() => settingsUi.Open()), stop.Token);
+        Program.Gate?.WhenActivated(() => window.DispatcherQueue.TryEnqueue(() => settingsUi.Open(null)), stop.Token);
 
         tray.Refresh();
 
@@ -1004,7 +1004,7 @@ public sealed partial class Shell : Application
                 },
                 Off = () => ownership.SetTakeover(false),
                 Toggle = ownership.Toggle,
-                Settings = () => settingsUi.Open(),
+                Settings = () => settingsUi.Open(null),
                 SettingsCheckSetup = () => settingsUi.Open("check-setup"),
                 SettingsKeypad = () => settingsUi.Open("keypad"),
                 SettingsPhone = settingsUi.OpenPhonePad,
@@ -1149,7 +1149,7 @@ public sealed partial class Shell : Application
         // Both Quit and QuitNow end here, and the guard runs the steps at most once even if both
         // paths reach it.
         if (!quitGuard.BeginFinish()) return;
-        var order = QuitOrder.Of(standalone: false, sessionEnding: sessionEnding);
+        var order = QuitOrder.Of(enterprise: false, sessionEnding: sessionEnding);
         if (sessionEnding)
             Line($"{DateTimeOffset.UtcNow:O} END_SESSION steps={string.Join(",", order)}");
         foreach (var step in order) RunQuitStep(step);
@@ -1163,8 +1163,8 @@ public sealed partial class Shell : Application
             case QuitStep.EnterpriseUi: break;
             case QuitStep.EnterpriseTick: break;
             case QuitStep.DemoPoll: demoPoll?.Stop(); break;
-            case QuitStep.Telemetry: telemetry?.Shutdown(reportFinal: true); break;
-            case QuitStep.TelemetryNoReport: telemetry?.Shutdown(reportFinal: false); break;
+            case QuitStep.Telemetry: telemetry?.Shutdown(sendQuitReport: true); break;
+            case QuitStep.TelemetryNoReport: telemetry?.Shutdown(sendQuitReport: false); break;
             case QuitStep.Feedback:
                 feedbackTimer?.Stop();
                 feedbackQueue?.Dispose();

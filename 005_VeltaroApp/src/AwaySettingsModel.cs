@@ -131,7 +131,7 @@ public static class AwaySettingsModel {
         var away3 = prefs is null ? (bool?)null : (away && GetEnabledAgents(prefs).Contains("zcode"));
         // Only already-installed hooks are rewritten; a NotInstalled agent is never installed
         // here. Exceptions are swallowed so a ZCode update still runs after a Claude failure.
-        try { var c = ClaudeHooks.CheckStatus(claude, helper, HookVariants.Current, trayHotkey: null, away: away2); if (c.Kind != IntegrationStatusKind.NotInstalled) ClaudeHooks.Edit(claude, helper, true, trayHotkey: null, exceptScope: null, away: away2); } catch { }
-        try { var c = AgentHooks.CheckStatus("zcode", zcode, helper, HookVariants.Current, trayHotkey: null, away: away3); if (c.Kind != IntegrationStatusKind.NotInstalled) AgentHooks.Edit("zcode", zcode, helper, true, exceptScope: null, trayHotkey: null, away: away3); } catch { }
+        try { var c = ClaudeHooks.CheckStatus(claude, helper, HookVariants.Current, awayHold: away2); if (c.Kind != IntegrationStatusKind.NotInstalled) ClaudeHooks.Edit(claude, helper, true, awayHold: away2); } catch { }
+        try { var c = AgentHooks.CheckStatus("zcode", zcode, helper, HookVariants.Current, awayHold: away3); if (c.Kind != IntegrationStatusKind.NotInstalled) AgentHooks.Edit("zcode", zcode, helper, true, awayHold: away3); } catch { }
     }
 }

@@ -61,7 +61,7 @@ public abstract record BetaLicenceCard
             OnlineActivationStatus.PurchasePending => new PurchasePending(),
             OnlineActivationStatus.Licensed => Working(installed, seatsUsed, renewal: null),
             OnlineActivationStatus.CheckInDue due =>
-                Working(installed, seatsUsed, LicenseBetaCopy.RenewalOverdue(formatDate(now.AddSeconds(due.GraceEndsIn * 86400.0)))),
+                Working(installed, seatsUsed, LicenseBetaCopy.RenewalOverdue(formatDate(now.AddSeconds(due.DaysLeft * 86400.0)))),
             OnlineActivationStatus.NeedsConnection => installed is null
                 ? new Entry(LicenseBetaCopy.ErrorOffline)
                 : Working(installed, seatsUsed, LicenseBetaCopy.RenewalExpired),

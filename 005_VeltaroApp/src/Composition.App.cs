@@ -119,7 +119,7 @@ internal sealed class SettingsOrbs
     public FrameworkElement Orb(string agent, AdapterPaletteSpec palette, SessionActivity activity, double size)
     {
         Image image = new() { Stretch = Stretch.Fill };
-        Border frame = new()
+        Microsoft.UI.Xaml.Controls.Border frame = new()
         {
             Width = size, Height = size, CornerRadius = new CornerRadius(size * 0.18), Child = image,
             // The render's own off-state colour.

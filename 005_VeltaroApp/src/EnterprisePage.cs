@@ -224,11 +224,11 @@ internal sealed class EnterpriseLicencePage
     /// </summary>
     private static string Date(long unixSeconds) =>
         SettingsDates.Abbreviated(DateTimeOffset.FromUnixTimeSeconds(unixSeconds).ToLocalTime(),
-            System.Globalization.CultureInfo.CurrentCulture, dateTime: false);
+            System.Globalization.CultureInfo.CurrentCulture, time: false);
 
     private static string DateTime(long unixSeconds) =>
         SettingsDates.Abbreviated(DateTimeOffset.FromUnixTimeSeconds(unixSeconds).ToLocalTime(),
-            System.Globalization.CultureInfo.CurrentCulture, dateTime: true);
+            System.Globalization.CultureInfo.CurrentCulture, time: true);
 
     private async Task ActivateTypedAsync()
     {

@@ -104,7 +104,7 @@ internal sealed class HueRingControl : Canvas
         {
             // Each wedge carries the same shade the app gives that hue, so the
             // picker shows what is about to be chosen.
-            set[i] = AgentPalettes.Make(probe with { BaseHue = i * 3 + HueRingModel.SegmentStep / 2 }).Ramp("thinking")[2];
+            set[i] = Veltaro.Render.AgentPalettes.Make(probe with { BaseHue = i * 3 + HueRingModel.SegmentStep / 2 }).Ramp("thinking")[2];
         }
         return set;
     }
@@ -253,7 +253,7 @@ internal sealed class HueRingControl : Canvas
     }
 
     private uint KnobColour(double h) =>
-        AgentPalettes.Make(template with { BaseHue = h }).Ramp("thinking")[2];
+        Veltaro.Render.AgentPalettes.Make(template with { BaseHue = h }).Ramp("thinking")[2];
 
     private static SolidColorBrush Brush(uint rgb) => new(Colour.Argb(0xFF, (byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb));
 

@@ -12,7 +12,7 @@ public static class LicenceVerdictMap
     public static LicenseState ToCardState(LicenceVerdict verdict) => verdict switch
     {
         LicenceVerdict.Trial t => new LicenseState.Trial(t.DaysLeft),
-        LicenceVerdict.Licensed l => new LicenseState.Licensed(l.Email, l.Team),
+        LicenceVerdict.Licensed l => new LicenseState.Licensed(l.Email, l.Name),
         LicenceVerdict.Expired => new LicenseState.Expired(),
         LicenceVerdict.Invalid inv => new LicenseState.Invalid(inv.Reason)
         {

@@ -53,7 +53,7 @@ public static class OfferViews
                     OfferCopy.CardTitle25(offer.PostEnd!.Value, zone), OfferCopy.CardBody25, null,
                     OfferCopy.CardButton25, OfferCardAction.None, OfferCopy.CardEnterKey,
                     [.. offerSide, new(OfferCopy.SideOffer, OfferCopy.SideOfferValue(days), false)], days,
-                    OfferCopy.StatusRow, OfferCardAction.EnterKey, HeroVisible: true);
+                    OfferCopy.StatusRow, OfferCardAction.EnterKey);
             }
 
             // Past the offer window: no figure and no day count, only buy and enter-key.
@@ -61,7 +61,7 @@ public static class OfferViews
                 return new OfferCardView(offer.Phase, OfferCopy.CardKicker, null,
                     OfferCopy.CardTitleBuy, OfferCopy.CardBodyBuy, null,
                     OfferCopy.CardButtonBuy, OfferCardAction.None, OfferCopy.CardEnterKey, offerSide, null,
-                    OfferCopy.StatusRow, OfferCardAction.EnterKey, HeroVisible: true);
+                    OfferCopy.StatusRow, OfferCardAction.EnterKey);
 
             case OfferPhase.KeyFailed:
             {

@@ -393,7 +393,7 @@ internal sealed class PagerBarView
         // The overlay is rebuilt only when the first target index, the target count, interactivity
         // or the width changes. Otherwise the existing elements keep their places and only their
         // text is refreshed below.
-        var shape = (targets.Count > 0 ? targets[0].index : -1,
+        var shape = (targets.Count > 0 ? targets[0].Page : -1,
             targets.Count, model.MapInteractive, width);
         if (shape != wiredShape)
         {
@@ -463,7 +463,7 @@ internal sealed class PagerBarView
 
         for (int i = 0; i < targets.Count; i++)
         {
-            int index = targets[i].index;
+            int index = targets[i].Page;
             var page = model.Pages[index];
             // Page numbers shown to people are one-based: index 0 of 5 pages reads "Page 1 of 5".
             var name = $"Page {index + 1} of {model.Pages.Count}";

@@ -113,7 +113,7 @@ internal static class Program
             StartupLog("UI_DISPATCHER_READY");
             var context = new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread());
             SynchronizationContext.SetSynchronizationContext(context);
-            _ = new Shell();
+            new Shell();
         });
     }
 

@@ -8,6 +8,10 @@ namespace Veltaro.App;
 /// </summary>
 public static class RemoteHostRowModel
 {
+    /// <summary>An alias can be added when it is not blank and no listed host already has it.</summary>
+    public static bool CanAdd(string text, IEnumerable<string> aliases) =>
+        text.Trim() is { Length: > 0 } alias && !aliases.Contains(alias, StringComparer.Ordinal);
+
     /// <summary>
     /// Any kind other than the three known ones, including unknown strings, shows as Stopped.
     /// </summary>

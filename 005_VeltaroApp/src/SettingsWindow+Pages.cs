@@ -71,7 +71,8 @@ internal sealed partial class SettingsWindow
         // The lambda captures integrationWord as computed at build time; it only changes on the
         // next rebuild.
         report.Click += (_, _) => ReportAdapterIssue(
-            detection.Name, "1.4.2", integrationWord);
+            detection.Name, "1.4.2", integrationWord,
+            HookDeliveryLog.LastEntry(HookDeliveryLog.PathIn()) is { } hookError ? HookDeliveryLog.LastErrorLine(hookError) : null);
         names.Children.Add(report);
 
         // The user's chosen hue feeds the same palette that the preview orbs and the integration
@@ -146,13 +147,13 @@ internal sealed partial class SettingsWindow
             ? "Veltaro follows ZCode tasks from their files. Nothing to set up: start a task in ZCode and it gets a key."
             : AgentDetailModel.IntegrationLine(id, detection.Name, installed,
                 needsReconnect, detection.Installed, expectedEvents, "1.4.2",
-                outdated, hook.OutdatedReason);
+                outdated, hook.Message);
 
         var installButton = SettingsChrome.Button(managed ? "Reinstall" : "Install", SettingsChrome.ButtonSize.Small);
         // Install stays clickable when the agent is detected or already managed, so a managed
         // integration can still be reinstalled after the agent is gone.
         installButton.IsEnabled = detection.Installed || managed;
-        var removeButton = SettingsChrome.Button("Remove", SettingsChrome.ButtonSize.Small, danger: true);
+        var removeButton = SettingsChrome.Button("Remove", SettingsChrome.ButtonSize.Small, destructive: true);
         // Remove only makes sense for something Veltaro wrote; ZCode writes nothing.
         removeButton.Visibility = managed && !isZCode ? Visibility.Visible : Visibility.Collapsed;
         installButton.Click += (_, _) => EditHooks(id, install: true);
@@ -275,7 +276,7 @@ internal sealed partial class SettingsWindow
                 });
             }
             first = false;
-            sourceGroup.Children.Add(StatusRow(source.label, source.detail, source.status, source.on));
+            sourceGroup.Children.Add(StatusRow(source.Item1, source.Item2, source.Item3, source.Item4));
         }
         var sourcesCard = CardPanel();
         sourcesCard.Padding = new Thickness(0);
@@ -309,7 +310,7 @@ internal sealed partial class SettingsWindow
             foreach (var (callout, callDetail) in AgentDetailModel.KimiCodeCallouts(
                 AgentDetailModel.KimiServerStatusFor(Veltaro.Sessions.KimiCodeStore.LiveRoot)))
             {
-                agentDetail.Children.Add(Callout(callout, callDetail));
+                agentDetail.Children.Add(Callout(callout, callDetail, "", null));
             }
         }
 
@@ -343,7 +344,7 @@ internal sealed partial class SettingsWindow
             var cxsteps = string.Join("\n",
                 cxreport.Steps.Select((s, i) => $"{i + 1}. {s}"));
             agentDetail.Children.Add(Callout(cxreport.Title,
-                cxreport.Detail, cxsteps,
+                cxreport.Body, cxsteps,
                 cxreport.Action is null ? null
                     : (cxreport.Action, () =>
                     {
@@ -374,7 +375,7 @@ internal sealed partial class SettingsWindow
                         : $"Restart {live.Count} sessions for live text",
                     "These sessions started before the plugin was installed. " +
                     "Their state is tracked, but live text appears only after you restart them in Claude Code.",
-                    string.Join("  ·  ", live.Take(4).Select(s => s.Title))));
+                    string.Join("  ·  ", live.Take(4).Select(s => s.Title)), null));
             }
             if (managed && listen.Count > 0)
             {

@@ -173,7 +173,7 @@ internal sealed partial class SettingsWindow
         // preference is off. Status, error, chip and phone list all follow this value, not the raw
         // preference.
         bool effectiveFeatureOn = gate && (pad.Preference || awayActive);
-        padStatus.Text = PhonePadCopy.StatusLine(effectiveFeatureOn, pad.Running, awayTraveling: false);
+        padStatus.Text = PhonePadCopy.StatusLine(effectiveFeatureOn, pad.Running);
         padError.Text = effectiveFeatureOn ? (pad.Error ?? "") : "";
         if (padChipText != null && padChipDot != null)
         {

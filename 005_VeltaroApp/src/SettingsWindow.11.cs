@@ -46,7 +46,6 @@ internal sealed partial class SettingsWindow
         useLocal.Click += (_, _) => deps.Sync?.Rejoin(true);
         removeSync.Click += async (_, _) =>
         {
-            SettingsChrome.Dialogs.Dismissed = true;
             var dialog = new ContentDialog
             {
                 Title = "Remove synced settings?",
@@ -55,14 +54,13 @@ internal sealed partial class SettingsWindow
                 CloseButtonText = "Cancel",
                 DefaultButton = ContentDialogButton.Close,
                 XamlRoot = window.Content.XamlRoot,
-                Style = SettingsChrome.DialogStyle(),
-                RequestedTheme = deps.Prefs.ResolveTheme(),
+                RequestedTheme = SettingsChrome.Theme,
             };
             // Removal runs only on the primary button. Cancel, Escape or closing the dialog leaves
             // the synced copies in place.
-            if (await dialog.ShowAsyncWithDefaultButton(SettingsChrome.Engaged()) == ContentDialogResult.Primary)
+            if (await dialog.ShowAsync() == ContentDialogResult.Primary)
             {
-                await deps.Sync!.RemoveEverywhereAsync();
+                await deps.Sync!.Remove();
             }
         };
         restoreSync.Click += (_, _) => deps.Sync?.Restore();

@@ -56,10 +56,10 @@ internal sealed partial class SettingsWindow
         cardCaption = Note("");
 
         cardPrimary = SettingsChrome.Button("",
-            SettingsChrome.ButtonSize.Large, emphasised: true);
+            SettingsChrome.ButtonSize.Large, primary: true);
         cardPrimary.Click += (_, _) => OnCardPrimary();
         cardDanger = SettingsChrome.Button("",
-            SettingsChrome.ButtonSize.Large, emphasised: false, danger: true);
+            SettingsChrome.ButtonSize.Large, primary: false, destructive: true);
         cardDanger.Click += (_, _) => OnCardDanger();
         cardSecondary = SettingsChrome.Button("Website",
             SettingsChrome.ButtonSize.Large);
@@ -129,7 +129,7 @@ internal sealed partial class SettingsWindow
         onlineSeatsCard.Children.Add(onlineSeats);
         onlineDeactivateThis = SettingsChrome.Button(
             "Deactivate this computer", SettingsChrome.ButtonSize.Large,
-            danger: true);
+            destructive: true);
         onlineDeactivateThis.HorizontalAlignment = HorizontalAlignment.Left;
         onlineDeactivateThis.Click += (_, _) => OnOnlineDeactivateThisComputer();
 
@@ -238,12 +238,12 @@ internal sealed partial class SettingsWindow
             ? LicenseBetaCopy.AccountNoticeText(notice)
             : null;
         return OnlineLicenceTabLayout.Make(
-            freeBeta: deps.Gate.Checker.Applies && deps.FreeBeta(),
-            hasTrial: deps.Licence.Trial != null,
-            showsActivateSection: LicenseCardCopy.ShowsActivateSection(currentCard),
-            accountSignedIn: deps.Account.IsSignedIn,
-            canActivateFromAccount: deps.AccountLicence.CanActivate,
-            accountLicenceNotice: accountNotice);
+            betaApplies: deps.Gate.Checker.Applies && deps.FreeBeta(),
+            trialExists: deps.Licence.Trial != null,
+            cardSellsLicence: LicenseCardCopy.ShowsActivateSection(currentCard),
+            signedIn: deps.Account.IsSignedIn,
+            canActivate: deps.AccountLicence.CanActivate,
+            accountNotice: accountNotice);
     }
 
     // ---- Card rendering (one source of truth) ----------------------
@@ -259,14 +259,14 @@ internal sealed partial class SettingsWindow
         // Without an online verdict the card is built as Expired, so a missing verdict never reads
         // as licensed.
         currentCard = LicenseCard.Make(
-            freeBeta: freeBeta,
-            gateNotice: beta.AllowsUse ? null : beta.Message,
-            hasOnlineLicenceVerdict: verdict != null,
-            state: verdict != null
+            betaApplies: freeBeta,
+            updateMessage: beta.AllowsUse ? null : beta.Message,
+            licenseReady: verdict != null,
+            license: verdict != null
                 ? LicenceVerdictMap.ToCardState(verdict)
                 : new LicenseState.Expired(),
             checking: LicenceChecking(),
-            totalTrialDaysFallback: CurrentTrialTotalDays);
+            totalTrialDays: CurrentTrialTotalDays);
         // The layout depends on currentCard through ShowsActivateSection, so it has to be rebuilt
         // after the card is.
         licenceLayout = LicenceLayout();

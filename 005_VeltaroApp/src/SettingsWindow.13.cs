@@ -195,7 +195,7 @@ internal sealed partial class SettingsWindow
             var lines = new StackPanel { Spacing = 3, VerticalAlignment = VerticalAlignment.Center };
             lines.Children.Add(title);
             lines.Children.Add(detail);
-            var deactivate = SettingsChrome.Button("Deactivate", SettingsChrome.ButtonSize.Large, accent: false, flow: true);
+            var deactivate = SettingsChrome.Button("Deactivate", SettingsChrome.ButtonSize.Large, primary: false);
             deactivate.IsEnabled = onlineLicence.CanClick;
             // The foreach variable is fresh on each iteration, so each handler deactivates its own
             // seat.
@@ -225,7 +225,7 @@ internal sealed partial class SettingsWindow
         => SettingsDates.Abbreviated(
             DateTimeOffset.FromUnixTimeSeconds(unix).ToLocalTime(),
             System.Globalization.CultureInfo.CurrentCulture,
-            abbreviateMonth: true);
+            time: false);
 
     private void OnOnlineActivate()
     {
@@ -361,7 +361,7 @@ internal sealed partial class SettingsWindow
         // When the card, seat list and note all match what was last drawn, the panel is not
         // rebuilt; only the button states are refreshed, so repeated refreshes leave the existing
         // controls in place.
-        if (betaShown is { } shown && shown.Card == card && shown.Seats.SequenceEqual(seats) && shown.Note == note)
+        if (betaShown is { } shown && shown.Card == card && shown.Seats.SequenceEqual(seats) && shown.DeviceName == note)
         {
             RefreshBetaLicenceButtons();
             return;
@@ -377,10 +377,10 @@ internal sealed partial class SettingsWindow
         var licenceNotice = deps.Account.IsSignedIn ? deps.AccountLicence.Notice : null;
         var first = true;
         foreach (var part in card.Layout(
-                     SeatsVisible: seats.Length > 0,
-                     NoteVisible: note is not null,
-                     CanActivateFromAccount: deps.Account.IsSignedIn && deps.AccountLicence.CanActivate,
-                     AccountNoticeText: licenceNotice is { } notice ? LicenseBetaCopy.AccountNoticeText(notice) : null))
+                     hasSeats: seats.Length > 0,
+                     hasNote: note is not null,
+                     accountAction: deps.Account.IsSignedIn && deps.AccountLicence.CanActivate,
+                     accountNotice: licenceNotice is { } notice ? LicenseBetaCopy.AccountNoticeText(notice) : null))
         {
             // A faint inset divider goes between parts, never before the first.
             if (!first)

@@ -246,12 +246,12 @@ internal sealed partial class SettingsWindow
             return new OnboardingAgentRow(
                 Id: id,
                 Name: name,
-                Installed: detection?.Installed ?? false,
-                Detail: OnboardingAgentRow.DetailLine(id, name, path),
-                HookInstalled: HooksInstalled(id),
-                Updating: false,
+                Found: detection?.Installed ?? false,
+                Detail: OnboardingAgentRow.DetailLine(id, name, path, ""),
+                Installed: HooksInstalled(id),
+                Busy: false,
                 Enabled: AgentEnabled(id),
-                Correction: id == "claude" ? claudeConversionDetail : null);
+                Problem: id == "claude" ? claudeConversionDetail : null);
         }).ToList();
     }
 

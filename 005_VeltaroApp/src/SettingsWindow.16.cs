@@ -162,11 +162,11 @@ internal sealed partial class SettingsWindow
                 var preview = SettingsTransfer.Preview(document, selected, owner.deps.Prefs.Raw());
                 // Singular only when exactly one setting changes; zero reads "0 settings will
                 // change".
-                var changed = preview.Planned.Count == 1 ? "1 setting will change" :
-                    $"{preview.Planned.Count} settings will change";
-                summary.Text = preview.Rejected.Length == 0
+                var changed = preview.Values.Count == 1 ? "1 setting will change" :
+                    $"{preview.Values.Count} settings will change";
+                summary.Text = preview.RejectedKeys.Length == 0
                     ? changed + "."
-                    : changed + $"; {preview.Rejected.Length} invalid {(preview.Rejected.Length == 1 ? "value" : "values")} will be ignored.";
+                    : changed + $"; {preview.RejectedKeys.Length} invalid {(preview.RejectedKeys.Length == 1 ? "value" : "values")} will be ignored.";
             }
             foreach (var checkBox in checks.Values)
                 checkBox.Click += (_, _) => Refresh();

@@ -19,6 +19,7 @@ internal sealed partial class SettingsWindow
     // The approval migration dialog's inks: headings and body in the text colour, asides dimmer.
     private static Brush InkHead => SettingsChrome.Text;
     private static Brush InkBody => SettingsChrome.Text;
+    private static Brush Ink3 => SettingsChrome.Text2;
 
     /// <summary>Buttons side by side, right-aligned.</summary>
     private static StackPanel ActionRow(params Button[] buttons)
@@ -61,10 +62,18 @@ internal sealed partial class SettingsWindow
 
     private static void ApplyFlexFont(ContentDialog dialog) => dialog.FontFamily = SettingsChrome.Flex;
 
+    /// <summary>Asks for the keypad as the user's own request; false when the licence refused it,
+    /// which clears the wish.</summary>
+    private bool TakeOverKeypad()
+    {
+        deps.Host.Keypad.SetTakeover(true);
+        return deps.Host.Keypad.WantsTakeover;
+    }
+
     /// <summary>Whether Veltaro drives the keypad now, for the snapshot manifest.</summary>
     private bool TakeoverOpen() => deps.Host.Keypad.KeypadDriven;
 
-    private bool IsAdapterSession(SessionSnapshot session, ExternalAdapterInfo info) => session.Agent == info.Id;
+    private static bool IsAdapterSession(AgentSession session, ExternalAdapterInfo info) => session.Agent == info.Id.RawValue;
 
     private void OnHost() => QueueRefreshUpdates();
 

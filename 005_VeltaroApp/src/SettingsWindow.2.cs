@@ -401,7 +401,7 @@ internal sealed partial class SettingsWindow
     private StackPanel onlineKeyOpen = null!;
     private StackPanel onlineKeyFold = null!;
     private StackPanel onlineKeyFoldContent = null!;
-    private FrameworkElement onlineSeatsCard = null!;
+    private StackPanel onlineSeatsCard = null!;
     private Panel onlineKeyHost = null!;
     private StackPanel cardButtons = null!;
     private StackPanel activateSection = null!;
@@ -477,7 +477,7 @@ internal sealed partial class SettingsWindow
         hookUpgradeCoordinator = new HookUpgradeCoordinator(
             AgentEnabled,
             HookStatus,
-            (agentId) => deps.Host.UpgradeHookIntegration(agentId));
+            (agentId) => InstallIntegration(agentId));
         // Seed the baseline from the enabled state at open, so the first save measures newly
         // enabled agents against what was on when the window opened. Only ids in AgentOrder are
         // considered, so an enabled agent outside that order never enters the baseline.

@@ -26,7 +26,7 @@ internal sealed partial class SettingsWindow
             if (switchingAutomatic) { return; }
             // The handler doesn't write the switch state to Prefs itself; it asks the host to
             // check for updates and then redraws the section from the resulting state.
-            deps.Host.CheckForUpdates();
+            _ = deps.Updates.CheckAsync(true);
             RefreshUpdates();
         };
         // The flag has to be raised before IsOn is assigned and lowered afterwards, because the
@@ -47,11 +47,11 @@ internal sealed partial class SettingsWindow
         updateReleaseMore.HorizontalAlignment = HorizontalAlignment.Left;
         updateReleaseMore.Visibility = Visibility.Collapsed;
         updateReleaseMore.Click += (_, _) => ShowUpdateRelease();
-        checkNow = SettingsChrome.Button("Check now", SettingsChrome.ButtonSize.Large, prominent: false);
-        installUpdate = SettingsChrome.Button("Install and relaunch", SettingsChrome.ButtonSize.Large, prominent: true);
+        checkNow = SettingsChrome.Button("Check now", SettingsChrome.ButtonSize.Large, primary: false);
+        installUpdate = SettingsChrome.Button("Install and relaunch", SettingsChrome.ButtonSize.Large, primary: true);
         installUpdate.Visibility = Visibility.Collapsed;
-        checkNow.Click += (_, _) => deps.Host.CheckForUpdates();
-        installUpdate.Click += (_, _) => deps.Host.InstallUpdateAndRestart();
+        checkNow.Click += (_, _) => CheckForUpdates();
+        installUpdate.Click += (_, _) => InstallUpdate(UpdateInstallEntry.SettingsButton);
         // Both the update state and the gate call OnHost, so the section is redrawn whether the
         // change comes from the updater or from a newly announced version.
         deps.Updates.Changed += OnHost;
@@ -63,10 +63,10 @@ internal sealed partial class SettingsWindow
         section.Children.Add(Section("Updates"));
         deps.Gate.Changed += OnHost;
         openDownload = SettingsChrome.Button(
-            "Open download page", SettingsChrome.ButtonSize.Large, prominent: false);
+            "Open download page", SettingsChrome.ButtonSize.Large, primary: false);
         openDownload.Visibility = Visibility.Collapsed;
         openDownload.Click += (_, _) =>
-            deps.Host.OpenUrl("https://product.example/download");
+            deps.Updates.OpenDownloadPage();
         updateButtons.Children.Add(openDownload);
         section.Children.Add(Card(
             Row(
@@ -173,7 +173,7 @@ internal sealed partial class SettingsWindow
             deps.Prefs.Set(
                 EnterprisePolicy.ExitAction.PreferenceKey,
                 JsonValue.Create(takeOver.IsOn));
-            deps.Prefs.Save();
+            // Set has already rewritten the settings file.
         };
         switchingTakeOver = true;
         takeOver.IsOn = deps.Prefs.GetBoolean(EnterprisePolicy.ExitAction.PreferenceKey);
@@ -440,9 +440,9 @@ internal sealed partial class SettingsWindow
             var text = (TextBlock)sender;
             text.Visibility = text.Text.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         });
-        sendFeedback = SettingsChrome.Button("Send feedback", SettingsChrome.ButtonSize.Large, prominent: false);
-        emailFeedback = SettingsChrome.Button("Email hello@product.example", SettingsChrome.ButtonSize.Large, prominent: false);
-        newMessage = SettingsChrome.Button("New message", SettingsChrome.ButtonSize.Large, prominent: false);
+        sendFeedback = SettingsChrome.Button("Send feedback", SettingsChrome.ButtonSize.Large, primary: false);
+        emailFeedback = SettingsChrome.Button("Email hello@product.example", SettingsChrome.ButtonSize.Large, primary: false);
+        newMessage = SettingsChrome.Button("New message", SettingsChrome.ButtonSize.Large, primary: false);
         newMessage.Visibility = Visibility.Collapsed;
         pendingMenu = new DropDownButton
         {

@@ -236,7 +236,7 @@ internal sealed partial class SettingsWindow
             {
                 // Take-over result is shown immediately, then RefreshDevice replaces the chip text
                 // with the ownership state line.
-                device.Text = deps.Host.TakeOverKeypad() ? "MX Creative Keypad paired. The device takes over a few seconds after Logi+ releases it." : "Could not take the MX Creative Keypad.";
+                device.Text = TakeOverKeypad() ? "MX Creative Keypad paired. The device takes over a few seconds after Logi+ releases it." : "Could not take the MX Creative Keypad.";
                 RefreshDevice();
             }
             else { window.Close(); }

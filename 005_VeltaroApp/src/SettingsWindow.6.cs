@@ -131,8 +131,8 @@ sealed partial class SettingsWindow
     /// </summary>
     static uint TagColour(OrbPalette p, SessionActivity activity) =>
         (SettingsChrome.Theme == ElementTheme.Dark ? p.ChipTagDark : p.ChipTagLight)
-            .GetValueOrDefault(activity, p.Accent.GetValueOrDefault(activity, 0xD9A441));
-    static uint IdentityFill(OrbPalette p) => p.Accent.GetValueOrDefault(SessionActivity.WaitingPermission, 0xD9A441);
+            .GetValueOrDefault(activity, p.Accent.GetValueOrDefault(activity, 0xD9A441u));
+    static uint IdentityFill(OrbPalette p) => p.Accent.GetValueOrDefault(SessionActivity.WaitingPermission, 0xD9A441u);
 
     /// <summary>
     /// Takes a 0xRRGGBB value; the byte casts keep only the low eight bits of each shift, e.g.

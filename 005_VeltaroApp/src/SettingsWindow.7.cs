@@ -160,7 +160,7 @@ internal sealed partial class SettingsWindow
         void refreshSwatches() {
             // Only the hue follows the ring; chroma, lightness and the attention settings stay
             // those of the resolved palette, so previews show just the hue change.
-            var current = new AgentSpec(ring.CustomHue, resolved.Chroma, resolved.Lightness, resolved.AnchorAttention, resolved.AttentionHue);
+            var current = new AgentSpec(ring.Hue, resolved.Chroma, resolved.Lightness, resolved.AnchorAttention, resolved.AttentionHue);
             foreach (var (swatch, hex, word, where, activity, panel) in swatches) {
                 var rgb = current.StateBaseRgb(activity);
                 // A state with no colour shows a transparent swatch rather than keeping the
@@ -184,7 +184,7 @@ internal sealed partial class SettingsWindow
 
     private FrameworkElement BuildKeyStyleCard(string preferenceId) {
         var style = Picker(200,
-            AgentKeyStyleSettings.PickerOptions.Select(o => (o.Value, o.Label)).ToArray());
+            AgentKeyStyleSettings.PickerOptions.Select(o => (o.Title, o.Raw)).ToArray());
         var stored = AgentKeyStyleSettings.Stored(deps.Prefs.Resolved(), preferenceId);
         // With no stored style the picker selects the same-as-appearance entry, which maps to a
         // null theme when saved.

@@ -213,7 +213,7 @@ sealed partial class SettingsWindow
             "kimi-code" =>
             [
                 ("Kimi Code app", detection.Installed ? "Kimi Code" : "not found", detection.Installed ? "found" : "missing", detection.Installed),
-                ("Session index", Path.Combine(KimiCodeStore.LiveRoot, "session_index.jsonl"),
+                ("Session index", System.IO.Path.Combine(KimiCodeStore.LiveRoot, "session_index.jsonl"),
                     live == 1 ? "1 live session" : $"{live} live sessions", true),
                 ("Optional hooks", "private pipe", installed ? lastHeard : "not installed", installed),
             ],
@@ -234,7 +234,7 @@ sealed partial class SettingsWindow
         remoteIntro = Note(Strings.Resolve("Follow Claude Code, Codex and ZCode CLI sessions on other machines over SSH. Install each agent's tracking hooks from the host's menu, then start a new session. Remote keys show activity and the final assistant text when a Stop hook supplies it; permissions and questions stay on the host."));
         remoteList = new StackPanel { Spacing = 0 };
         // The "Add host" input row.
-        var box = new TextBox { PlaceholderText = Strings.Resolve("ssh alias, e.g. devbox"), Width = 220, VerticalAlignment = VerticalAlignment.Center };
+        var box = remoteHostBox = new TextBox { PlaceholderText = Strings.Resolve("ssh alias, e.g. devbox"), Width = 220, VerticalAlignment = VerticalAlignment.Center };
         var addIcon = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         addIcon.Children.Add(new FontIcon { Glyph = "\uE710", FontSize = 12 });
         addIcon.Children.Add(new TextBlock { Text = Strings.Resolve("Add host") });
@@ -244,12 +244,12 @@ sealed partial class SettingsWindow
         // The button starts disabled. TextChanged enables it only when RemoteHostRowModel.CanAdd
         // accepts the text against the existing aliases.
         addHost.IsEnabled = false;
-        box.TextChanged += (_, _) => addHost.IsEnabled = RemoteHostRowModel.CanAdd(box.Text, deps.Host.RemoteAliases);
+        box.TextChanged += (_, _) => addHost.IsEnabled = RemoteHostRowModel.CanAdd(box.Text, deps.Host.RemoteRows().Select(r => r.Alias));
         remoteMessage = new TextBlock { TextWrapping = TextWrapping.Wrap };
         addHost.Click += (_, _) => AddRemoteHost();
         // Enter checks CanAdd itself because the keystroke does not go through the button's
         // enabled state.
-        box.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter && RemoteHostRowModel.CanAdd(box.Text, deps.Host.RemoteAliases)) AddRemoteHost(); };
+        box.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter && RemoteHostRowModel.CanAdd(box.Text, deps.Host.RemoteRows().Select(r => r.Alias))) AddRemoteHost(); };
         var addRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Padding = new Thickness(10) };
         addRow.Children.Add(box); addRow.Children.Add(addHost);
         // The host rows and the add row share one card.

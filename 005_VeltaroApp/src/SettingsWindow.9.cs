@@ -47,7 +47,7 @@ internal sealed partial class SettingsWindow
                 if (inlineCompleted)
                 {
                     var away = deps.Host.PhonePad.Away;
-                    if (away is not null) await away.RefreshEntitlementAndReconcileAsync(bypassCooldown: true);
+                    if (away is not null) await away.RefreshEntitlementAndReconcileAsync(force: true);
                 }
                 else
                 {
@@ -81,7 +81,7 @@ internal sealed partial class SettingsWindow
             try
             {
                 var away = deps.Host.PhonePad.Away;
-                if (away is not null) await away.RefreshEntitlementAndReconcileAsync(bypassCooldown: true);
+                if (away is not null) await away.RefreshEntitlementAndReconcileAsync(force: true);
             }
             finally
             {

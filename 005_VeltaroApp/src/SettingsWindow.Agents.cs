@@ -57,7 +57,7 @@ internal sealed partial class SettingsWindow
             // settings.jsx: on/no sessions = static dim dot; watch-only with sessions = breathing mark.
             var listActivity = AgentDetailModel.ListOrbActivity(enabled, live, fsRead, watchOnly,
                 hookInstalled, hookOutdated, d.Installed);
-            var mark = AgentOrbMark(agent, listSpec, listActivity, 32);
+            var mark = AgentOrbMark(agent, listSpec, listActivity, 32, null);
             mark.Opacity = enabled ? 1 : 0.6; // settings.jsx: .settings-agent-icon { opacity: .6 } when off
 
             uint tagColor;

@@ -111,7 +111,7 @@ internal sealed partial class SettingsWindow
 
         // ---- Agents on the keys: colour mode, the per-state colours, and how
         // agents are shown on the keys. -----------------------------------------
-        colourModeSegments = new SettingsChrome.Segmented("Agent", "State");
+        colourModeSegments = new SettingsChrome.Segmented(["Agent", "State"]);
         AutomationProperties.SetName(colourModeSegments.View, "Colour keys by");
         colourModeSegments.Selected += index =>
         {
@@ -149,7 +149,7 @@ internal sealed partial class SettingsWindow
         page.Children.Add(agentsGroup);
 
         // ---- Veltaro menu ---------------------------------------------------
-        layoutPicker = Picker(200, PopoverLayoutPreference.Choices.Select(c => (c.Label, c.Id)).ToArray());
+        layoutPicker = Picker(200, PopoverLayoutPreference.Choices.Select(c => (c.Label, c.Tag)).ToArray());
         AutomationProperties.SetName(layoutPicker, "Veltaro menu layout");
         layoutPref = PrefsPickerModel.Choice(deps.Prefs, "veltaro.app.popoverLayout", (string[])layoutPicker.Tag);
         layoutPicker.SelectionChanged += (_, _) => layoutPref.Selected(layoutPicker.SelectedIndex);
@@ -202,7 +202,7 @@ internal sealed partial class SettingsWindow
             });
         }
         rows.Children.Add(Note("Error always stays red."));
-        resetStateColours = SettingsChrome.Button("Reset to default", SettingsChrome.ButtonSize.Small, subtle: false);
+        resetStateColours = SettingsChrome.Button("Reset to default", SettingsChrome.ButtonSize.Small);
         resetStateColours.HorizontalAlignment = HorizontalAlignment.Left;
         resetStateColours.Click += (_, _) =>
         {
@@ -329,7 +329,7 @@ internal sealed partial class SettingsWindow
         if (footer.Length > 0) stack.Children.Add(Note(footer));
         if (button is (var label, var handler))
         {
-            var b = SettingsChrome.Button(label, SettingsChrome.ButtonSize.Small, subtle: false);
+            var b = SettingsChrome.Button(label, SettingsChrome.ButtonSize.Small);
             b.Click += (_, _) => handler();
             stack.Children.Add(b);
         }

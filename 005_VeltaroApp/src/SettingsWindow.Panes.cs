@@ -162,7 +162,7 @@ internal sealed partial class SettingsWindow
     /// varying input.
     /// </summary>
     private bool PhonePadVisible => SettingsVisibility.PhonePadSectionVisible(
-        isPlayBuild: false,
+        enterprise: false,
         accountAvailable: deps.Account.Available);
 
     private FrameworkElement GeneralTab()
@@ -298,15 +298,14 @@ internal sealed partial class SettingsWindow
 
         return new Veltaro.Host.CheckSetupFacts(
             Agents: agents,
-            PhonePadPreferenceEnabled: preferenceEnabled,
-            PhonePadEnrolledPhoneLabels: phones,
-            PhonePadConnectedPhoneLabels: connectedPhones,
-            PhonePadPreferenceKnown: true,
+            PhonesEnabled: preferenceEnabled,
+            PairedPhones: phones,
+            ConnectedPhones: connectedPhones,
             SignedIn: signedIn,
             AwayEnabled: awayEnabled,
             AwayAllowedOnThisPc: awayAllowedOnThisPc,
-            AwayRouteList: awayRoutes,
-            KeypadProducts: deps.Host.Keypad.KeypadPresent ? "MX Creative Keypad" : null,
+            AwayRoutes: awayRoutes,
+            KeypadName: deps.Host.Keypad.KeypadPresent ? "MX Creative Keypad" : null,
             KeypadProblem: deps.Host.KeypadProblem,
             ServiceRunning: deps.Host.HookServerRunning,
             ServiceError: deps.Host.HookServerError,

@@ -91,7 +91,7 @@ sealed partial class SettingsWindow
         // The values list stays parallel to startPicker.Items: values[i] is the topic id for item
         // i. A duplicate topic id is skipped in values but its label is still added, which would
         // shift that pairing; the handler's bounds check only stops indexing past the end.
-        foreach (var row in rows.Where(t => t.Topic != "all")) { if (!values.Contains(row.Topic)) values.Add(row.Topic); startPicker.Items.Add(row.Label); }
+        foreach (var row in rows.Where(t => t.Id != "all")) { if (!values.Contains(row.Id)) values.Add(row.Id); startPicker.Items.Add(row.Name); }
         // A saved starting topic that no current row offers is still appended, with its raw id as
         // label, so the picker can show it instead of falling back to "all" and overwriting the
         // stored choice on the next selection event.
@@ -104,14 +104,14 @@ sealed partial class SettingsWindow
         topicRows.Children.Clear();
         // Only topics with live sessions, or ids the host still retains, get a row; topics whose
         // count has dropped to zero and are not retained disappear from the list.
-        foreach (var row in rows.Where(t => t.Count > 0 || retained.Contains(t.Topic)))
+        foreach (var row in rows.Where(t => t.Count > 0 || retained.Contains(t.Id)))
         {
             var line = new Grid { ColumnSpacing = 10 };
             line.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             line.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             var left = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            left.Children.Add(new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center, Fill = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, row.Red, row.Green, row.Blue)) });
-            left.Children.Add(Body(row.Label));
+            left.Children.Add(new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 8, Height = 8, VerticalAlignment = VerticalAlignment.Center, Fill = new Microsoft.UI.Xaml.Media.SolidColorBrush(Windows.UI.Color.FromArgb(255, row.R, row.G, row.B)) });
+            left.Children.Add(Body(row.Name));
             var count = Note(row.Count.ToString()); count.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(left, 0); Grid.SetColumn(count, 1); line.Children.Add(left); line.Children.Add(count);
             topicRows.Children.Add(line);
@@ -205,8 +205,8 @@ sealed partial class SettingsWindow
         void SyncEmptyKey()
         {
             emptyKeyClear.IsEnabled = emptyKey.CanClear;
-            emptyKeyError.Text = emptyKey.Error ?? "";
-            emptyKeyError.Visibility = string.IsNullOrEmpty(emptyKey.Error) ? Visibility.Collapsed : Visibility.Visible;
+            emptyKeyError.Text = emptyKey.ErrorMessage ?? "";
+            emptyKeyError.Visibility = string.IsNullOrEmpty(emptyKey.ErrorMessage) ? Visibility.Collapsed : Visibility.Visible;
         }
     }
 

@@ -124,7 +124,7 @@ internal static class SettingsScreenshot
         {
             // A key whose JPEG fails to decode is skipped, so the list may hold fewer keys than
             // the layout has, and its indices may have gaps.
-            if (Render.Keypad.TurboJpeg.Decode(image.Jpeg) is not (var width, var height, var bgr))
+            if (Veltaro.Render.TurboJpeg.Decode(image.Jpeg) is not (var width, var height, var bgr))
             {
                 continue;
             }
@@ -202,15 +202,14 @@ internal static class SettingsScreenshot
     /// </summary>
     internal static PhonePadPhoneRow SamplePhoneRow(
         string id, string label, string platform, int daysAgo) => new(
-        PhoneId: id,
+        Id: id,
         Label: label,
         Platform: platform,
         Connected: false,
-        LastSeenUtc: DateTimeOffset.UtcNow
+        LastSeen: DateTimeOffset.UtcNow
             .AddDays(-daysAgo)
             .ToString("o", System.Globalization.CultureInfo.InvariantCulture),
-        State: PhonePadPhoneState.Waiting,
-        PairedAtUtc: null);
+        State: PhonePadPhoneState.Waiting);
 
     /// <summary>
     /// The step number is the tab's last character as a digit, so "welcome-2" gives 2. Only the

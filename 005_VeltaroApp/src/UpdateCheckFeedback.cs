@@ -30,7 +30,7 @@ public readonly record struct UpdateCheckFeedback(
         {
             UpdateStateKind.Ready => new(UpdateCheckFeedbackKind.Ready, Version: state.Version),
             UpdateStateKind.UpToDate or UpdateStateKind.Idle => new(UpdateCheckFeedbackKind.UpToDate, Version: installedVersion),
-            UpdateStateKind.Failed => new(UpdateCheckFeedbackKind.Failed, Reason: state.Reason),
+            UpdateStateKind.Failed => new(UpdateCheckFeedbackKind.Failed, Reason: state.Message),
             _ => None
         };
     }

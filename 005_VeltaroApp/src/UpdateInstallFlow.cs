@@ -177,7 +177,7 @@ public sealed class UpdateInstallFlow : IUpdateProgressActions
                     // show it on the failure panel.
                     if (active || this.installRun || this.followingCheck && this.presenter.IsOpen)
                     {
-                        this.state.Fail(update.Reason);
+                        this.state.Fail(update.Message);
                         this.Show();
                     }
                     this.installRun = false;

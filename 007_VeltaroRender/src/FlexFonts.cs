@@ -40,19 +40,22 @@ public sealed class FlexFonts
         }
     }
 
+    /// <summary>The exact cut, else the nearest on disk: the closest weight first (a weight with
+    /// no cuts of its own borrows its neighbour's), then the closest size.</summary>
     string Nearest(int weight, double size)
     {
         string key = CutName(weight, size);
         if (File.Exists(Path.Combine(FontDirectory, key)) || !Directory.Exists(FontDirectory)) return key;
         string best = key;
-        double bestDelta = double.MaxValue;
-        string prefix = $"flex-{weight}-";
-        foreach (var f in Directory.GetFiles(FontDirectory, prefix + "*.ttf"))
+        (int W, double S) bestDelta = (int.MaxValue, double.MaxValue);
+        foreach (var f in Directory.GetFiles(FontDirectory, "flex-*.ttf"))
         {
-            var stem = Path.GetFileNameWithoutExtension(f);
-            if (!double.TryParse(stem[prefix.Length..], NumberStyles.Float, CultureInfo.InvariantCulture, out var s)) continue;
-            double d = Math.Abs(s - size);
-            if (d < bestDelta) { bestDelta = d; best = Path.GetFileName(f); }
+            // flex-{weight}-{size}.ttf; names that do not parse are skipped.
+            var parts = Path.GetFileNameWithoutExtension(f).Split('-');
+            if (parts.Length != 3 || !int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var w) ||
+                !double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var s)) continue;
+            var d = (Math.Abs(w - weight), Math.Abs(s - size));
+            if (d.Item1 < bestDelta.W || d.Item1 == bestDelta.W && d.Item2 < bestDelta.S) { bestDelta = d; best = Path.GetFileName(f); }
         }
         return best;
     }

@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+using SkiaSharp;
 using Veltaro.Sessions;
 
 namespace Veltaro.Render;
@@ -80,4 +82,143 @@ public static class HubPips
     public static readonly HubPip[] None = Enumerable.Range(0, 8)
         .Select(_ => new HubPip("empty", 0, AgentPalettes.Reference))
         .ToArray();
+}
+
+/// <summary>
+/// Paints the phone hub tile (key 8) into 0x00RRGGBB pixels: the hub backdrop (lead glow and
+/// pips), the drifting dust band, the activity wave, and the <see cref="HubLayout"/> headline;
+/// and the focus "exit" strip (the drift field under the headline and its exit line). It is
+/// the headline's <see cref="HubLayout.IMeasure"/>.
+/// </summary>
+public sealed class HubRenderer : HubLayout.IMeasure, IDisposable
+{
+    private readonly int width, height;
+    private readonly double density;
+    private readonly FlexFonts fonts;
+    private readonly HubBackdrop backdrop;
+    private readonly HubDust dust;
+    private readonly HubDust.Frame motes;
+    private readonly HubWave wave = new();
+    private int lastHash;
+    private bool painted;
+
+    public int[] FrameBuffer { get; }
+
+    public HubRenderer(int w, int h)
+    {
+        width = w; height = h;
+        // The card is designed 150 points high at 2× (HubWave.PhoneFrame, HubDust).
+        density = Math.Max(0.5, h / 75.0);
+        fonts = FlexFonts.Default;
+        backdrop = new HubBackdrop(w, h);
+        dust = new HubDust(w, h, density);
+        motes = dust.CreateFrame();
+        FrameBuffer = new int[w * h];
+    }
+
+    public double Width(string text, double size, int weight) => text.Length == 0 ? 0 : fonts.Get(weight, size).Width(text);
+
+    /// <summary>Paints the hub; returns whether the pixels differ from the last paint.
+    /// ribbonComposition false leaves the wave out; the panel look leaves the dust out.</summary>
+    public bool Paint(RenderState state, long ms, int[] o, bool? ribbonComposition = null, bool panel = false, DemoLoopClock? clock = null)
+    {
+        var hub = state.Hub;
+        var pips = HubPips.Of(state);
+        backdrop.Render(state.Theme, hub, pips, (long)Math.Floor(ms * 30 / 1000.0), ms, o, true, clock);
+        if (hub is not null)
+        {
+            var lead = hub.LeadAgent.Length > 0 ? AgentPalettes.Of(state.Theme, hub.LeadAgent) : AgentPalettes.Reference;
+            Draw(o, canvas =>
+            {
+                if (!panel)
+                {
+                    dust.Render(ms, false, motes);
+                    using var mote = new SKPaint { IsAntialias = true };
+                    for (int i = 0; i < motes.X.Length; i++)
+                    {
+                        int c = motes.Colors[i];
+                        mote.Color = new SKColor((byte)(c >> 16), (byte)(c >> 8), (byte)c, (byte)(c >>> 24));
+                        canvas.DrawCircle(motes.X[i], motes.Y[i], motes.Radius[i], mote);
+                    }
+                }
+                if (ribbonComposition != false)
+                {
+                    double t = ms / 1000.0 - HubWave.UnixTo2001;
+                    uint accent = hub.Waiting > 0 ? lead.Accent("waitingPermission") : hub.Errors > 0 ? lead.Accent("error") : lead.Accent("thinking");
+                    var sample = wave.Update(t, HubWave.Target.FromCounts(hub.Working, hub.Waiting, hub.Errors, accent));
+                    var frame = wave.PhoneFrame(width, height, density, t, sample);
+                    if (frame.Points.Count > 1 && frame.Alpha > 0)
+                    {
+                        using var path = new SKPath();
+                        path.MoveTo((float)frame.Points[0].X, (float)frame.Points[0].Y);
+                        for (int i = 1; i < frame.Points.Count; i++) path.LineTo((float)frame.Points[i].X, (float)frame.Points[i].Y);
+                        using var line = new SKPaint { IsAntialias = true, Style = SKPaintStyle.Stroke, StrokeWidth = (float)frame.StrokeWidth,
+                            StrokeCap = SKStrokeCap.Round, Color = Colour(frame.Color, frame.Alpha) };
+                        canvas.DrawPath(path, line);
+                    }
+                }
+                DrawOps(canvas, HubLayout.Lay(state, hub, width, height, this));
+            });
+        }
+        for (int i = 0, n = width * height; i < n; i++) o[i] &= 0x00FFFFFF;
+        var h = new HashCode();
+        h.AddBytes(MemoryMarshal.AsBytes(o.AsSpan(0, width * height)));
+        int hash = h.ToHashCode();
+        bool changed = !painted || hash != lastHash;
+        painted = true; lastHash = hash;
+        return changed;
+    }
+
+    /// <summary>The focus exit strip: the lead palette's drift field for the focused activity,
+    /// with the hub headline and its exit line over it.</summary>
+    public void PaintExitStrip(RenderState state, HubState exit, string activity, long ms, int[] o)
+    {
+        var palette = exit.LeadAgent.Length > 0 ? AgentPalettes.Of(state.Theme, exit.LeadAgent) : AgentPalettes.Reference;
+        bool still = !HubDrift.AnyWorking(exit, activity);
+        HubDrift.Field(palette, activity, HubDrift.Phase(ms / 1000.0, still), width, height, o);
+        Draw(o, canvas => DrawOps(canvas, HubLayout.Lay(state, exit, width, height, this, exit.ExitLine)));
+        for (int i = 0, n = width * height; i < n; i++) o[i] &= 0x00FFFFFF;
+    }
+
+    private void DrawOps(SKCanvas canvas, IReadOnlyList<HubLayout.Op> ops)
+    {
+        using var paint = new SKPaint { IsAntialias = true };
+        foreach (var op in ops)
+            switch (op)
+            {
+                case HubLayout.Op.Text t when t.Value.Length > 0:
+                    paint.Color = Colour(t.Color, 1);
+                    using (var path = fonts.Get(t.Weight, t.Size).Outline(t.Value, KMath.RoundHalfUp(t.X), Math.Round(t.Baseline)))
+                        canvas.DrawPath(path, paint);
+                    break;
+                case HubLayout.Op.Oval v:
+                    paint.Color = Colour(v.Color, 1);
+                    canvas.DrawOval(SKRect.Create((float)v.X, (float)v.Y, (float)v.W, (float)v.H), paint);
+                    break;
+                case HubLayout.Op.Rect r:
+                    paint.Color = Colour(r.Color, r.Alpha);
+                    canvas.DrawRect(SKRect.Create((float)r.X, (float)r.Y, (float)r.W, (float)r.H), paint);
+                    break;
+            }
+    }
+
+    /// <summary>Runs a drawing over o, read as opaque BGRA.</summary>
+    private void Draw(int[] o, Action<SKCanvas> paint)
+    {
+        var handle = GCHandle.Alloc(o, GCHandleType.Pinned);
+        try
+        {
+            using var bitmap = new SKBitmap();
+            bitmap.InstallPixels(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Opaque), handle.AddrOfPinnedObject(), width * 4);
+            using var canvas = new SKCanvas(bitmap);
+            paint(canvas);
+            canvas.Flush();
+        }
+        finally { handle.Free(); }
+    }
+
+    private static SKColor Colour(uint rgb, double alpha) =>
+        new((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb, (byte)Math.Round(255 * Math.Clamp(alpha, 0, 1)));
+
+    public void Dispose() { }
 }

@@ -102,7 +102,7 @@ public sealed class TileRenderer : TileTextLayout.IMeasure, IDisposable
     }
 
     private KeypadTheme StyleOf(SessionTile tile) =>
-        AgentKeypadThemes is not null && AgentKeypadThemes.TryGetValue(AgentKind.From(tile.Agent), out var own) ? own
+        AgentKeypadThemes is not null && AgentKeypadThemes.TryGetValue(new AgentKind(tile.Agent), out var own) ? own
             : KeypadTheme ?? Sessions.KeypadTheme.Frosted;
 
     /// <summary>Paints the tile's character skin as its whole ground; false (o untouched) when the

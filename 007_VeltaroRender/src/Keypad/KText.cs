@@ -104,30 +104,13 @@ public static class KText
         return lines;
     }
 
-    /// <summary>The focus rows' wrap: one line per tile segment, three segments to a visual line.</summary>
+    /// <summary>The focus rows' wrap: one line per tile, three tiles to a visual line.</summary>
     public static List<string> WrapFocus(string text, int columns) => WrapFocusSpans(text, columns).Select(s => s.Text).ToList();
 
-    /// <summary>Wraps text into visual lines three tiles wide (3 × columns characters) and cuts
-    /// each into its three tile segments, with each segment's start index in text. Every line but
-    /// the last yields exactly three segments (blank ones padded), so segments come in threes.</summary>
-    public static List<(string Text, int Start)> WrapFocusSpans(string text, int columns)
-    {
-        var o = new List<(string Text, int Start)>();
-        var lines = WrapSpans(text, columns * 3);
-        for (int li = 0; li < lines.Count; li++)
-        {
-            var (line, start) = lines[li];
-            bool last = li == lines.Count - 1;
-            for (int k = 0; k < 3; k++)
-            {
-                int from = k * columns;
-                if (from >= line.Length && (last && k > 0)) break;
-                string seg = from >= line.Length ? "" : line.Substring(from, Math.Min(columns, line.Length - from));
-                o.Add((seg, start + Math.Min(from, line.Length)));
-            }
-        }
-        return o;
-    }
+    /// <summary>Word wrap into tile lines of columns characters, each with its start index in
+    /// text. Consecutive lines read across the three tiles of a row, so they come in threes per
+    /// visual line.</summary>
+    public static List<(string Text, int Start)> WrapFocusSpans(string text, int columns) => WrapSpans(text, columns);
 
     /// <summary>Greedy word wrap keeping each line's start index in the source.</summary>
     static List<(string Text, int Start)> WrapSpans(string text, int columns)
