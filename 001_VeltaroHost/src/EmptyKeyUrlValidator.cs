@@ -27,10 +27,10 @@ public static class EmptyKeyUrlValidator
         if (text.Length == 0) return true;
         if (text.Length > MaxLength) error = EmptyKeyUrlError.TooLong;
         else if (text.Any(char.IsWhiteSpace) || text.Any(char.IsControl)
-            || !Uri.TryCreate(text, UriKind.Absolute, out var parsed) || parsed.IsUnc || parsed.IsFile
-            || !text.Contains("://", StringComparison.Ordinal))
+            || !Uri.TryCreate(text, UriKind.Absolute, out var parsed))
             error = EmptyKeyUrlError.Malformed;
-        else if (ForbiddenSchemes.Contains(parsed.Scheme)) error = EmptyKeyUrlError.ForbiddenScheme;
+        else if (parsed.IsUnc || parsed.IsFile || ForbiddenSchemes.Contains(parsed.Scheme)) error = EmptyKeyUrlError.ForbiddenScheme;
+        else if (!text.Contains("://", StringComparison.Ordinal)) error = EmptyKeyUrlError.Malformed;
         else if (parsed.Scheme == Uri.UriSchemeHttp && !parsed.IsLoopback) error = EmptyKeyUrlError.InsecureHTTP;
         else uri = parsed;
         return error is null;

@@ -48,9 +48,15 @@ internal sealed class OnboardingWindow
             if (OnboardingRules.EscapeFinishes(flow.Step, deps.KeypadConnected())) flow.Closed();
             Closed?.Invoke();
         };
+        // Host changes arrive many times a second and reading the agents scans the disk, so the
+        // page is compared at most once a second and rebuilt only when what it shows (the keypad
+        // and the agent rows) changed.
+        long comparedAt = 0;
         deps.SubscribeChanges(() => window.DispatcherQueue.TryEnqueue(() =>
         {
-            if (!closed) Render();
+            if (closed || Environment.TickCount64 - comparedAt < 1000) return;
+            comparedAt = Environment.TickCount64;
+            if (Shown() != shown) Render();
         }));
         Render();
     }
@@ -74,8 +80,14 @@ internal sealed class OnboardingWindow
         if (!closed && flow.Step == 2) Render();
     }
 
+    // The keypad's presence and the agent rows, as last rendered.
+    private (bool Keypad, string Agents) shown;
+
+    private (bool, string) Shown() => (deps.KeypadConnected(), string.Join("\n", deps.Agents()));
+
     private void Render()
     {
+        shown = Shown();
         var keypad = deps.KeypadConnected();
         var step = flow.Step;
         page.Children.Clear();

@@ -62,6 +62,10 @@ internal static class Program
             return;
         }
 
+        // The screenshot route moves the state directory to a sandbox, so it is read before the
+        // first startup log line is written.
+        var shot = Array.IndexOf(args, "--settings-shot");
+        if (shot >= 0) SettingsScreenshot.Prepare(args[shot..]);
         StartupLog("UI_START version=1.4.2");
         var launchActivation = UrlCommandRouter.FromArgs(args);
         // A running instance gets the link within 250 ms; if it takes it, this launch ends without

@@ -196,6 +196,7 @@ internal sealed partial class SettingsWindow
         pane.Children.Add(card);
         pane.Children.Add(activateSection);
         pane.Children.Add(onlinePane);
+        pane.Children.Add(BetaLicenceSection());
         pane.Children.Add(betaNotice);
 
         // Change events may be raised off the UI thread, so each refresh is queued on the window's

@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Veltaro.Host;
+using Veltaro.PhonePad;
 using Veltaro.Sessions;
 
 namespace Veltaro.App;
@@ -116,6 +117,18 @@ internal sealed partial class SettingsWindow
     /// and the approval of a phone that asks to pair. RefreshPhonePad fills it.</summary>
     private StackPanel PhonePadSection()
     {
+        // The runtime, its approval requests, the arm timer and the migration notice are joined
+        // once per window; the tab may be rebuilt.
+        if (phonePad is null)
+        {
+            phonePad = deps.Host.PhonePad;
+            phonePad.ApprovalRequested += OnPadApprovalRequested;
+            window.Closed += OnPhonePadWindowClosed;
+            padApprovalArmTimer = window.DispatcherQueue.CreateTimer();
+            padApprovalArmTimer.IsRepeating = false;
+            padApprovalArmTimer.Tick += OnPadApprovalArmTick;
+            padMigrationNotice = new PhoneMigrationNoticeCoordinator(PresentApprovalMigrationNotice, AcknowledgePadApprovalNotice);
+        }
         var section = new StackPanel { Spacing = 8 };
         section.Children.Add(SettingsChrome.Title("Phone pad", 15));
         padChipDot = new Ellipse { Width = 7, Height = 7, VerticalAlignment = VerticalAlignment.Center };

@@ -87,7 +87,9 @@ public sealed class KeyWorker : IDisposable
             long s1 = Stopwatch.GetTimestamp();
             StageTicks[0] += s1 - s0;
             long frame = (long)Math.Floor(t * KeyGeo.Fps);
-            Paint(job, index, t, fonts, framesPerSecond, brightnessLUT, typewriterHidden, character, frame, 0);
+            // A pinned governor level (the probe) paints at that level from the start.
+            Paint(job, index, t, fonts, framesPerSecond, brightnessLUT, typewriterHidden, character, frame,
+                ForcedGovernorLevel is > 0 and int pinned ? pinned : 0);
             long s3 = Stopwatch.GetTimestamp();
             int hash = Hash();
             StageTicks[3] += Stopwatch.GetTimestamp() - s3;
@@ -104,19 +106,13 @@ public sealed class KeyWorker : IDisposable
         }
     }
 
-    /// <summary>The ladder at full light first; when no rung fits, the governor picks the
-    /// dimmest-needed level and the key is repainted at it.</summary>
+    /// <summary>The ladder at full light first; when no rung fits, the governor picks the level
+    /// (the least dimming that fits at the quality floor) and the key is repainted at it. A level
+    /// the governor holds for this session and state is kept until it releases it.</summary>
     private Result Encode(KeyJob job, int index, double t, FontSet fonts, double cps, byte[]? lut, bool hidden,
         bool character, long frame, int hash)
     {
         int floor = KeyQuality.Floor(job.DrawsTypewriter && !hidden);
-        if (ForcedGovernorLevel is not { } forced || forced <= 0)
-        {
-            var full = Encoder.Encode(Rgbx, floor, true, out string error);
-            if (full is { } ok) { if (ForcedGovernorLevel is null) governor.Reset(); return new Result.Image(ok.bytes, hash, ok.q); }
-            // A missing encoder or a short buffer cannot be helped by dimming.
-            if (error.StartsWith("tj3Init") || error.StartsWith("rgbx")) return new Result.Failed(error);
-        }
         // Repaints at a level and reports whether the packet fits at the quality floor.
         bool Fits(int level)
         {
@@ -125,11 +121,23 @@ public sealed class KeyWorker : IDisposable
         }
         string? uid = job is KeyJob.Session s ? s.Job.Uid : job.FocusSession?.Uid;
         var state = job is KeyJob.Session ss ? ss.Job.Cur.State : job.FocusSession?.Cur.State ?? OrbState.Empty;
-        int level = ForcedGovernorLevel ?? governor.Step(uid, state, t, false, Fits);
-        if (level <= 0) return new Result.Failed(Encoder.LastError.Length > 0 ? Encoder.LastError : "key does not fit the packet cap");
+        bool held = ForcedGovernorLevel is null && governor.Holds(uid, state);
+        int level = ForcedGovernorLevel ?? (held ? governor.Step(uid, state, t, false, Fits) : 0);
+        if (level == 0)
+        {
+            // The governor may have painted other levels while deciding; full light is repainted.
+            if (held) Paint(job, index, t, fonts, cps, lut, hidden, character, frame, 0);
+            var full = Encoder.Encode(Rgbx, floor, true, out string error);
+            if (full is { } ok) return new Result.Image(ok.bytes, hash, ok.q);
+            // A missing encoder or a short buffer cannot be helped by dimming.
+            if (error.StartsWith("tj3Init") || error.StartsWith("rgbx") || ForcedGovernorLevel is not null) return new Result.Failed(error);
+            level = governor.Step(uid, state, t, false, Fits);
+        }
+        if (level <= 0) return new Result.Failed("key does not fit the packet cap at any governor level");
         FellBack = true;
-        if (!Fits(level) && ForcedGovernorLevel is null) return new Result.Failed("key does not fit the packet cap");
-        return new Result.Image(Encoder.LastBytes(), Hash(), floor);
+        if (!Fits(level)) return new Result.Failed("key does not fit the packet cap at governor level " + level);
+        // The hash stays the full-light content's, so an unchanged key is still skipped next frame.
+        return new Result.Image(Encoder.LastBytes(), hash, floor);
     }
 
     private int Hash()
@@ -293,15 +301,20 @@ public sealed class KeyWorker : IDisposable
         }
         else
         {
-            KText.DrawText(canvas, cur.State.StatusWord(), fonts.Head, pal.Accent(cur.State), Border.Position, 38, Align.Left, 70, alpha, true, true);
-            KText.DrawText(canvas, cur.ClockText(t), fonts.Mono, Look.Muted, KeyGeo.Key - Border.Position, 38, Align.Right, 40, alpha, true, true);
-            double y = 56;
-            foreach (var line in new[] { cur.Line2, cur.Line3 })
+            // Line 2 is the phase's own word (the state's word when it has none) with its clock;
+            // line 3 its detail, or the question's option hint while the question can be answered here.
+            string word = cur.Line2.Length > 0 ? cur.Line2 : cur.State.StatusWord();
+            string clock = cur.ClockText(t);
+            double clockWidth = clock.Length == 0 ? 0 : fonts.Mono.Width(clock) + 6;
+            KText.DrawText(canvas, word, fonts.Head, pal.Accent(cur.State), Border.Position, 38, Align.Left, 100 - clockWidth, alpha, true, true);
+            KText.DrawText(canvas, clock, fonts.Mono, Look.Muted, KeyGeo.Key - Border.Position, 38, Align.Right, 100, alpha, true, true);
+            if (cur.QuestionOptions > 0)
+                QuestionHint.Draw(canvas, cur.QuestionOptions, pal.Accent(cur.State), alpha, fonts);
+            else
             {
-                if (string.IsNullOrEmpty(line)) continue;
-                foreach (var wrapped in KText.WrapWidth(line, fonts.Mono, 100).Take(2))
+                double y = 56;
+                foreach (var wrapped in KText.WrapWidth(cur.Line3 ?? "", fonts.Mono, 100).Take(3))
                 {
-                    if (y > 92) break;
                     KText.DrawText(canvas, wrapped, fonts.Mono, cur.State.DetailInk(), Border.Position, y, Align.Left, 100, alpha, true, true);
                     y += 15;
                 }
