@@ -236,4 +236,22 @@ public static class HookProtocol
             data.Write(chunk, 0, count);
         }
     }
+    /// <summary>
+    /// Sends one observed hook event to the running host over the HMAC handshake and returns whether the host
+    /// answered "OK". Nothing is held: the host only applies the event to its sessions.
+    /// </summary>
+    public static async Task<bool> Send(string body, CancellationToken token)
+    {
+        var endpoint = JsonSerializer.Deserialize<HookEndpoint>(await File.ReadAllTextAsync(EndpointFile, token))!;
+        using var pipe = new NamedPipeClientStream(".", endpoint.Pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await pipe.ConnectAsync(token);
+        var client = Nonce();
+        await WriteLine(pipe, client, token);
+        using var hello = JsonDocument.Parse(await ReadLine(pipe, token));
+        var server = hello.RootElement.GetProperty("nonce").GetString()!;
+        // A host that cannot prove the shared secret gets nothing.
+        if (!Matches(Proof(endpoint.Secret, "server", client, server), hello.RootElement.GetProperty("proof").GetString()!)) return false;
+        await WriteLine(pipe, JsonSerializer.Serialize(new { body, proof = Proof(endpoint.Secret, "client", client, server, body) }), token, MaxFrameBytes);
+        return await ReadLine(pipe, token) == "OK";
+    }
 }

@@ -1,13 +1,17 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.IO;
 using System.IO.Pipes;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
+using Veltaro.Host;
 
 /// <summary>
-/// Entry point for the standalone helper, which only supports the connection self-check.
+/// Entry point for the hook helper that the agents' hook configs run: the connection self-check, the
+/// observed hook events, and the held approvals and questions.
 /// </summary>
 internal class Program
 {
@@ -18,43 +22,94 @@ internal class Program
             return await CheckHook() ? 0 : 1;
         }
 
-        // The hook installers' command lines: --veltaro-claude-hook, or --veltaro-agent <id> with
-        // --event <name>; --wait approval|question (and --wait-seconds N) mark a held request.
-        string? agent = args.Contains("--veltaro-claude-hook") ? "claude" : Value(args, "--veltaro-agent");
+        // The forms the hook installers write: --veltaro-claude-hook, or --veltaro-agent <agent> --event
+        // <Event>, either followed by --wait approval|question and --wait-seconds N.
+        string? agent = null;
+        string? hookEvent = null;
+        string? wait = null;
+        double? waitSeconds = null;
+        bool valid = args.Length > 0;
+
+        for (int i = 0; valid && i < args.Length; i++)
+        {
+            bool hasValue = i + 1 < args.Length;
+
+            switch (args[i])
+            {
+                case "--veltaro-claude-hook":
+                    agent = "claude";
+                    break;
+                case "--veltaro-agent" when hasValue:
+                    agent = args[++i];
+                    break;
+                case "--event" when hasValue:
+                    hookEvent = args[++i];
+                    break;
+                case "--wait" when hasValue && args[i + 1] is "approval" or "question":
+                    wait = args[++i];
+                    break;
+                case "--wait-seconds" when hasValue
+                    && double.TryParse(args[i + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds):
+                    waitSeconds = seconds;
+                    i++;
+                    break;
+                default:
+                    valid = false;
+                    break;
+            }
+        }
 
         // Any other argument list is a usage error; 64 is returned for it, distinct from the 1 of
         // a failed check.
-        if (agent is null)
+        if (!valid || agent is null)
         {
-            Console.Error.WriteLine("usage: Veltaro.HookHelper --check-hook | --veltaro-claude-hook | --veltaro-agent <id> --event <name> [--wait approval|question [--wait-seconds N]]");
+            Console.Error.WriteLine(
+                "usage: Veltaro.HookHelper --check-hook | --veltaro-claude-hook | --veltaro-agent <agent> --event <Event>"
+                + " [--wait approval|question] [--wait-seconds N]");
 
             return 64;
         }
 
-        string? wait = Value(args, "--wait");
+        // Claude's AskUserQuestion is held until it is answered from the keys: the ask mode.
+        if (wait is not null)
+        {
+            await WaitingHook.Run(wait == "question" ? HookProtocol.WaitAsk : wait, agent, waitSeconds);
 
-        if (wait is null)
-        {
-            await ObserveHook.Run(agent, Value(args, "--event"));
-        }
-        else
-        {
-            double? seconds = double.TryParse(Value(args, "--wait-seconds"), System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out double parsed) ? parsed : null;
-            // Claude's AskUserQuestion hook (--wait question) is held until the answer comes, which
-            // is the helper's ask mode; approval is its keypad mode.
-            await WaitingHook.Run(wait == "question" ? Veltaro.Host.HookProtocol.WaitAsk : wait, agent, seconds);
+            return 0;
         }
 
-        // A hook that fails must not block the agent, so the helper always exits 0 here.
+        await Observe(agent, hookEvent);
+
         return 0;
     }
 
-    private static string? Value(string[] args, string flag)
+    /// <summary>
+    /// Forwards the hook event on standard input to the host as an observe-only event. A missing host
+    /// or a malformed event ends quietly, so the agent goes on.
+    /// </summary>
+    private static async Task Observe(string agent, string? hookEvent)
     {
-        int index = Array.IndexOf(args, flag);
+        try
+        {
+            using CancellationTokenSource timeout = new(TimeSpan.FromSeconds(2));
 
-        return index >= 0 && index + 1 < args.Length ? args[index + 1] : null;
+            if (JsonNode.Parse(await WaitingHook.ReadInput(timeout.Token)) is not JsonObject body)
+            {
+                return;
+            }
+
+            body["veltaro_agent"] = agent;
+
+            if (hookEvent is not null)
+            {
+                body["hook_event_name"] = hookEvent;
+            }
+
+            await HookProtocol.Send(body.ToJsonString(), timeout.Token);
+        }
+        catch (Exception)
+        {
+        }
     }
 
     /// <summary>Diagnostics: connect to the running host's hook pipe, send a ping and expect OK.</summary>

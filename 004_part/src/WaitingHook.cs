@@ -174,7 +174,7 @@ internal static class WaitingHook
         }
     }
 
-    private static async Task<byte[]> ReadInput (CancellationToken token)
+    internal static async Task<byte[]> ReadInput (CancellationToken token)
     {
         using Stream stdin = Console.OpenStandardInput();
         using var body = new MemoryStream();
