@@ -19,10 +19,10 @@ public sealed class PhonePadHostConfiguration
     public IPadAuthorizer Authorizer { get; init; } = new DenyingPadAuthorizer();
     public IDnsSdRegistrar Registrar { get; init; } = new WindowsDnsSdRegistrar();
     /// <summary>
-    /// Building this default opens a COM Network List Manager instance, even when a caller later
-    /// replaces it.
+    /// The default opens a COM Network List Manager instance when it is first read, so a caller
+    /// that replaces it never opens one.
     /// </summary>
-    public INetworkCategorySource NetworkCategories { get; init; } = new NlmNetworkCategorySource();
+    public INetworkCategorySource NetworkCategories { get => field ??= new NlmNetworkCategorySource(); init; }
     public IInterfaceAddressSource InterfaceAddresses { get; init; } = new SystemInterfaceAddressSource();
     public IPhonePadPolicyReader Policy { get; init; } = new RegistryPhonePadPolicyReader();
     public PhonePadDefaults Defaults { get; init; } = new();
