@@ -1,6 +1,10 @@
+using System.Diagnostics;
 using Veltaro.Host.Licensing;
 
 namespace Veltaro.Host;
+
+/// <summary>Where the account-side removal of this computer's licence continues, or why it cannot start.</summary>
+public sealed record LicenceRemovalStart(string? Url, string? Message);
 
 /// <summary>Tracks verified-account activation for one running host.</summary>
 public sealed class AccountLicenceActivation {
@@ -179,6 +183,30 @@ public sealed class AccountLicenceActivation {
             Changed?.Invoke();
         }
     }
+
+    /// <summary>The account page, whose computer list decides what an account-delivered licence covers.</summary>
+    private const string AccountPage = "https://veltaro.example/account";
+
+    /// <summary>
+    /// Starts removing an account-delivered licence. The account's computer list decides what is
+    /// removed, so the user continues on the account page; that needs this computer still signed
+    /// in, else the removal cannot start and the Message says why.
+    /// </summary>
+    public async Task<LicenceRemovalStart> BeginAccountRemoval() {
+        // Any automatic attempt is dropped first so it cannot activate the licence again meanwhile.
+        CancelAutomatic();
+        return await account.ValidToken().ConfigureAwait(false) is null
+            ? new LicenceRemovalStart(null, "This computer is signed out. Sign in again on the Account page, then remove it there.")
+            : new LicenceRemovalStart(AccountPage, null);
+    }
+
+    /// <summary>
+    /// Opens the account page in the browser, where the user signs in again before the computer
+    /// list can change. The browser window shows the page's own title; <paramref name="title"/>
+    /// names the step for the caller.
+    /// </summary>
+    public void OpenReauthenticationWindow(string title, string url) =>
+        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
 
     private void SignedOut() {
         lock (gate) { generation++; verifiedAccount = null; signInPending = false; notice = null; Changed?.Invoke(); }

@@ -48,6 +48,13 @@ public sealed class EnterprisePolicy : IDisposable
     public static object? PolicyValue(string name) => Read(name);
     public static bool RemoteHostsPermitted() => Boolean("RemoteHostsAllowed", true);
     public static bool UpdateChecksPermitted() => Boolean("updateChecks", true);
+    /// <summary>
+    /// Who owns launch at login by policy, as the settings notice names it; null while the user
+    /// does.
+    /// </summary>
+    public static string? LaunchAtLoginOwner() => Read("LaunchAtLoginOwner") as string;
+    /// <summary>The sentence that follows the owner in the settings notice.</summary>
+    public static string LaunchAtLoginOwnerCaption => "Ask your administrator to change it.";
     public bool PhonePairingEnabled => Boolean("PhonePairingEnabled", false, true);
     /// <summary>
     /// Every listed entry must be a canonical SID, so one malformed entry turns developer mode off

@@ -2,6 +2,8 @@ using System.Text.Json;
 using System.Security.Cryptography;
 
 using Veltaro.Host;
+using Veltaro.PhonePad.Windows;
+using Veltaro.Stubs.WindowsStandIns;
 
 internal class Program
 {
@@ -24,7 +26,7 @@ internal class Program
         // The value after --seconds must be an integer; a missing or non-numeric value throws
         // before the service starts.
         if (seconds >= 0) stop.CancelAfter(TimeSpan.FromSeconds(int.Parse(args[seconds + 1])));
-        var service = new HostService();
+        var service = NewHost();
         service.Log += Console.WriteLine;
         try
         {
@@ -33,5 +35,26 @@ internal class Program
         catch (OperationCanceledException) when (stop.IsCancellationRequested)
         {
         }
+    }
+
+    /// <summary>
+    /// The host as this program starts it. Off Windows the phone pad's construction would open the
+    /// Network List Manager (COM), the registry policy and the DPAPI relay key store, none of which
+    /// exists there, so its runtime is built as HostService builds it but with stand-ins handed in.
+    /// The phone pad stays off in such a run: it needs an account, which only the app attaches.
+    /// </summary>
+    internal static HostService NewHost()
+    {
+        if (OperatingSystem.IsWindows()) return new HostService();
+        HostService? service = null;
+        service = new HostService(phonePad: new PhonePadRuntime(
+            onContact: (control, down) => service!.DeliverPhoneContact(control, down),
+            // HostService's own log is private; its lines carry the same UTC timestamp.
+            log: line => Console.WriteLine($"{DateTimeOffset.UtcNow:O} {line}"),
+            onInput: (control, down, ticket) => service!.DeliverPhoneContact(control, down, ticket),
+            onInputAway: (control, down, ticket, away) => service!.DeliverPhoneContact(control, down, ticket, away),
+            hostConfiguration: new PhonePadHostConfiguration { NetworkCategories = new NoNetworkList(), Policy = new NoPolicyRegistry() },
+            awayKeyStorage: new MemoryRelayKeys()));
+        return service;
     }
 }

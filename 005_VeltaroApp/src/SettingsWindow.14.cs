@@ -103,8 +103,8 @@ internal sealed partial class SettingsWindow
                     // the Actions part instead.
                     if (!seat.ThisComputer)
                     {
-                        Button remove = Button("Deactivate", async () => await deps.AccountLicence.DeactivateJourney(
-                            async () => await deps.Licence.ForgetSoftwareReceipt(seat.Id, false), seat.Id));
+                        Button remove = Button("Deactivate", () => PerformBeta(
+                            () => deps.Licence.ForgetSoftwareReceipt(seat.Id, false)));
                         remove.VerticalAlignment = VerticalAlignment.Center;
                         Grid.SetColumn(remove, 1);
                         seatRow.Children.Add(remove);

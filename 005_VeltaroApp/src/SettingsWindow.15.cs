@@ -71,7 +71,7 @@ internal sealed partial class SettingsWindow
         // swallowed. A partly written folder may be left behind.
         try
         {
-            var jpegs = deps.Host.KeypadSnapshotJpegs();
+            var jpegs = Veltaro.Device.KeypadSnapshotImages.Capture();
             var root = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Veltaro Snapshots");
             Directory.CreateDirectory(root);

@@ -171,12 +171,12 @@ internal sealed partial class SettingsWindow
             // handler returns.
             using var guard = deps.Host.Startup.BeginProgrammaticChange();
             deps.Prefs.Set(
-                EnterprisePolicy.ExitAction.PreferenceKey,
+                AppSettingsKeys.AutoTakeOverOnLaunch,
                 JsonValue.Create(takeOver.IsOn));
             // Set has already rewritten the settings file.
         };
         switchingTakeOver = true;
-        takeOver.IsOn = deps.Prefs.GetBoolean(EnterprisePolicy.ExitAction.PreferenceKey);
+        takeOver.IsOn = deps.Prefs.GetBoolean(AppSettingsKeys.AutoTakeOverOnLaunch);
         switchingTakeOver = false;
         var section = new StackPanel { Spacing = 10 };
         section.Children.Add(Section("Startup"));

@@ -14,7 +14,8 @@ public enum PadFailureKind {
     ProtocolViolation,
     Capacity,
     Persistence,
-    /// <summary>The LAN service could not be announced or withdrawn (DNS-SD).</summary>
+    /// <summary>A failure of the Windows host's own services: the DNS-SD announcement and the
+    /// protected files.</summary>
     Network,
 }
 

@@ -61,23 +61,23 @@ public sealed class DpapiProtectedFile
         catch (DirectoryNotFoundException) { return null; }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
-            throw new PadException(PadFailureKind.Persistence, "protected file read");
+            throw new PadException(PadFailureKind.Network, "protected file read");
         }
 
         try
         {
             if (data.Length < 10 || !data.AsSpan(0, 4).SequenceEqual(Magic) || BitConverter.ToUInt16(data, 4) != Version)
-                throw new PadException(PadFailureKind.Persistence, "protected file header");
+                throw new PadException(PadFailureKind.Network, "protected file header");
 
             var length = BitConverter.ToInt32(data, 6);
             // The stated length must match the file exactly, so a truncated file or one with
             // trailing bytes is rejected before decryption.
-            if (length < 0 || 10 + length != data.Length) throw new PadException(PadFailureKind.Persistence, "protected file length");
+            if (length < 0 || 10 + length != data.Length) throw new PadException(PadFailureKind.Network, "protected file length");
             return unprotect(data.AsSpan(10, length).ToArray(), entropy);
         }
         catch (CryptographicException)
         {
-            throw new PadException(PadFailureKind.Persistence, "protected file blob");
+            throw new PadException(PadFailureKind.Network, "protected file blob");
         }
     }
 
@@ -100,7 +100,7 @@ public sealed class DpapiProtectedFile
         }
         catch (Exception exception) when (exception is CryptographicException or IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
-            throw new PadException(PadFailureKind.Persistence, "protected file write");
+            throw new PadException(PadFailureKind.Network, "protected file write");
         }
     }
 

@@ -24,8 +24,9 @@ public class CodexFilesTests
                 $"{{\"timestamp\":\"{at}\",\"type\":\"response_item\",\"payload\":{{\"type\":\"function_call\",\"name\":\"shell\",\"call_id\":\"c1\",\"arguments\":\"{{}}\"}}}}",
             ]);
             Sqlite.Exec(Path.Combine(home, "state_5.sqlite"),
-                "CREATE TABLE threads (id TEXT PRIMARY KEY, rollout_path TEXT, title TEXT, cwd TEXT, source TEXT, updated_at_ms INTEGER, archived INTEGER);" +
-                $"INSERT INTO threads VALUES ('{id}', '{rollout}', 'Fix the build', '/work/demo', 'exec', {DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}, 0);");
+                "CREATE TABLE threads (id TEXT PRIMARY KEY, rollout_path TEXT, title TEXT, cwd TEXT, source TEXT, updated_at_ms INTEGER, archived INTEGER);",
+                "INSERT INTO threads VALUES (?1, ?2, 'Fix the build', '/work/demo', 'exec', ?3, 0);",
+                id, rollout, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 
             var tracker = new SessionTracker();
             tracker.Start(new SessionTrackingConfiguration());
@@ -52,11 +53,30 @@ public class CodexFilesTests
         [DllImport("libsqlite3.so.0")] private static extern int sqlite3_open(string path, out IntPtr db);
         [DllImport("libsqlite3.so.0")] private static extern int sqlite3_exec(IntPtr db, string sql, IntPtr callback, IntPtr arg, out IntPtr error);
         [DllImport("libsqlite3.so.0")] private static extern int sqlite3_close(IntPtr db);
+        [DllImport("libsqlite3.so.0")] private static extern int sqlite3_prepare_v2(IntPtr db, string sql, int bytes, out IntPtr statement, IntPtr tail);
+        [DllImport("libsqlite3.so.0")] private static extern int sqlite3_bind_text(IntPtr statement, int index, string text, int bytes, IntPtr destructor);
+        [DllImport("libsqlite3.so.0")] private static extern int sqlite3_bind_int64(IntPtr statement, int index, long value);
+        [DllImport("libsqlite3.so.0")] private static extern int sqlite3_step(IntPtr statement);
+        [DllImport("libsqlite3.so.0")] private static extern int sqlite3_finalize(IntPtr statement);
 
-        public static void Exec(string path, string sql)
+        /// <summary>Runs the schema, then the insert with its values bound as parameters (text or long).</summary>
+        public static void Exec(string path, string schema, string insert, params object[] values)
         {
             Assert.Equal(0, sqlite3_open(path, out var db));
-            try { Assert.Equal(0, sqlite3_exec(db, sql, IntPtr.Zero, IntPtr.Zero, out _)); }
+            try
+            {
+                Assert.Equal(0, sqlite3_exec(db, schema, IntPtr.Zero, IntPtr.Zero, out _));
+                Assert.Equal(0, sqlite3_prepare_v2(db, insert, -1, out var statement, IntPtr.Zero));
+                try
+                {
+                    // -1 as the destructor is SQLITE_TRANSIENT: SQLite copies the marshalled text.
+                    for (var i = 0; i < values.Length; i++)
+                        Assert.Equal(0, values[i] is long n ? sqlite3_bind_int64(statement, i + 1, n)
+                            : sqlite3_bind_text(statement, i + 1, (string)values[i], -1, new IntPtr(-1)));
+                    Assert.Equal(101, sqlite3_step(statement)); // SQLITE_DONE
+                }
+                finally { sqlite3_finalize(statement); }
+            }
             finally { sqlite3_close(db); }
         }
     }
