@@ -32,7 +32,8 @@ internal static class DiagnosticHost
         WriteLogLine($"{DateTimeOffset.UtcNow:O} DIAGNOSTIC_HOST Veltaro version=1.4.2 AUMID=com.veltaro.app");
         // The policy is logged once up front because Changed fires only on later changes.
         WriteLogLine($"{DateTimeOffset.UtcNow:O} POLICY RemoteHostsAllowed={policy.RemoteHostsAllowed}");
-        var service = new HostService();
+        // The host as the host's own Program starts it: off Windows, with its stand-ins handed in.
+        var service = global::Program.NewHost();
         service.Log += WriteLogLine;
         service.PhonePad.SetAvailability(PadHostStateKind.Starting);
         using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(seconds));

@@ -16,7 +16,8 @@ internal static class HeadlessHost
         var seconds = Array.IndexOf(args, "--seconds");
         // A missing or non-numeric value throws before the service starts, as in the host.
         if (seconds >= 0) stop.CancelAfter(TimeSpan.FromSeconds(int.Parse(args[seconds + 1])));
-        var service = new HostService();
+        // The host as the host's own Program starts it: off Windows, with its stand-ins handed in.
+        var service = global::Program.NewHost();
         service.Log += Console.WriteLine;
         try
         {

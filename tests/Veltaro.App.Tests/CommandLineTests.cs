@@ -48,7 +48,7 @@ public class CommandLineTests
     [Fact]
     public void HeadlessRunsTheHostForTheGivenSeconds()
     {
-        var dir = Sandbox();
+        Sandbox();
         var started = DateTime.UtcNow;
         var output = new StringWriter();
         var console = Console.Out;
@@ -56,7 +56,8 @@ public class CommandLineTests
         try { Program.Main(["--headless", "--seconds", "1"]); }
         finally { Console.SetOut(console); }
         Assert.InRange(DateTime.UtcNow - started, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(30));
-        // The host came up: it wrote its hook endpoint into the state folder.
-        Assert.True(File.Exists(Path.Combine(dir, "state", "endpoint.json")), output.ToString());
+        // The host came up with its hook pipe and was stopped by the timer.
+        Assert.Contains("HOST_READY", output.ToString());
+        Assert.Contains("HOST_STOPPED", output.ToString());
     }
 }
