@@ -16,7 +16,6 @@ public sealed record UpdateState(UpdateStateKind Kind, string Version, string Me
 public sealed class UpdateChannel
 {
     public static readonly UpdateChannel Default = new(UpdateChannelKind.Standard);
-    public static readonly UpdateChannel Enterprise = new(UpdateChannelKind.Enterprise);
 
     UpdateChannel(UpdateChannelKind kind) => Kind = kind;
 

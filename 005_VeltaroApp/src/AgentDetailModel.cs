@@ -98,13 +98,13 @@ public static class AgentDetailModel
     public static string HueDefaultLabel(bool isDefault, double defaultHue) =>
         isDefault ? "default" : $"default {defaultHue:0}°";
 
-    /// <summary>
-    /// The five state swatches, one per entry of <see cref="ColourSwatches"/>, with their colour in hex.
-    /// </summary>
     /// <summary>A swatch colour as #rrggbb, the form ColourSwatchRows writes; a dash for none.</summary>
     public static string HexColour((byte R, byte G, byte B)? rgb) =>
         rgb is { } c ? $"#{c.R:x2}{c.G:x2}{c.B:x2}" : "–";
 
+    /// <summary>
+    /// The five state swatches, one per entry of <see cref="ColourSwatches"/>, with their colour in hex.
+    /// </summary>
     public static IReadOnlyList<(string Title, string Hex, string? Note)> ColourSwatchRows(
         Func<string, uint> glow)
     {

@@ -8,7 +8,7 @@ public readonly record struct HotkeyChord(uint Modifiers, uint Key);
 /// <summary>The two fixed shortcuts and their display text.</summary>
 public static class HotkeyModel
 {
-    public const uint Alt = 0x0001, Control = 0x0002, Shift = 0x0004, Win = 0x0008;
+    public const uint Alt = 0x0001, Control = 0x0002;
 
     /// <summary>Ctrl+Alt+K takes over or releases the keypad.</summary>
     public static readonly HotkeyChord Toggle = new(Control | Alt, 'K');
@@ -22,8 +22,6 @@ public static class HotkeyModel
         var parts = new List<string>();
         if ((chord.Modifiers & Control) != 0) parts.Add("Ctrl");
         if ((chord.Modifiers & Alt) != 0) parts.Add("Alt");
-        if ((chord.Modifiers & Shift) != 0) parts.Add("Shift");
-        if ((chord.Modifiers & Win) != 0) parts.Add("Win");
         parts.Add(((char)chord.Key).ToString());
         return string.Join("+", parts);
     }

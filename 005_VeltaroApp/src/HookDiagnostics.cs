@@ -74,11 +74,24 @@ public sealed class LocalHookDiagnosticsSource : IHookDiagnosticsSource
         File.Exists(Path.Combine(stateDirectory, Path.GetFileName(HookProtocol.EndpointFile))),
         host.HookServerRunning, host.HookServerError);
 
-    /// <summary>Empty when the host's hook server is up; otherwise what it reported.</summary>
-    public Task<string> Ping(CancellationToken token)
+    /// <summary>Sends the hook helper's own ping through the endpoint file and the signed pipe
+    /// handshake: empty when the host answered OK, otherwise what went wrong.</summary>
+    public async Task<string> Ping(CancellationToken token)
     {
-        token.ThrowIfCancellationRequested();
-        return Task.FromResult(host.HookServerRunning ? "" : host.HookServerError ?? "The hook server is not running");
+        var body = System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, string>
+        {
+            ["hook_event_name"] = "VeltaroPing",
+            ["veltaro_agent"] = "claude",
+        });
+        try
+        {
+            return await HookProtocol.Send(body, token) ? "" : "The host did not answer OK";
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Text.Json.JsonException
+                                      or KeyNotFoundException or InvalidOperationException or TimeoutException)
+        {
+            return e.Message;
+        }
     }
 
     public IReadOnlyList<HookAgentFacts> Agents() => AgentHooks.Detect()

@@ -51,8 +51,6 @@ internal sealed partial class SettingsWindow
             TrayMenuAction.CheckNow => CheckForUpdates,
             TrayMenuAction.UpdateNotice => () => deps.Updates.OpenDownloadPage(),
             TrayMenuAction.DownloadUpdate => () => deps.Updates.OpenDownloadPage(),
-            TrayMenuAction.EnterpriseUpdate => () => InstallUpdate(UpdateInstallEntry.TrayMenu),
-            TrayMenuAction.KeepVersion => deps.Updates.KeepCurrentVersion,
             TrayMenuAction.Buy when trayTrialOffer && kind == TrayMenuKind.Buy &&
                 deps.RequestOffer is { } offer => () => offer.Invoke(OfferEntry.TrayMenu),
             TrayMenuAction.Buy => () => Windows.System.Launcher.LaunchUriAsync(new Uri(

@@ -1,31 +1,13 @@
 using System.Text.Json;
 using Veltaro.Host;
-using Veltaro.PhonePad.Relay;
 using Veltaro.PhonePad.Windows;
+using Veltaro.Stubs.WindowsStandIns;
 using Xunit;
 
 namespace Veltaro.Tests.Host;
 
 public class HeldApprovalTests
 {
-    /// <summary>No networks and no policy: the defaults read COM and the registry, Windows-only.</summary>
-    private sealed class NoNetworks : INetworkCategorySource, IPhonePadPolicyReader
-    {
-        public IReadOnlyList<AdapterNetworkCategory> Categories() => [];
-        public event Action? Changed { add { } remove { } }
-        public bool? PhonePairingEnabled() => null;
-        public void Dispose() { }
-    }
-
-    /// <summary>The relay keys kept in memory: DPAPI, the default store, is Windows-only.</summary>
-    private sealed class MemoryKeys : IRelayKeyStorage
-    {
-        private readonly Dictionary<string, byte[]> keys = new();
-        public byte[]? Load(string account) => keys.GetValueOrDefault(account);
-        public void Save(string account, byte[] data) => keys[account] = data;
-        public void Delete(string account) => keys.Remove(account);
-    }
-
     [Theory]
     [InlineData(true, """{"decision":"allow"}""")]
     [InlineData(false, """{"decision":"deny",""")]
@@ -34,8 +16,9 @@ public class HeldApprovalTests
         var state = Directory.CreateTempSubdirectory("veltaro-held-").FullName;
         using var host = new HostService(displayValue: _ => null, stateDirectory: state,
             keypadSeams: new KeypadController.Seams { RunDecision = work => work(), Open = _ => { } },
-            phonePad: new PhonePadRuntime(awayKeyStorage: new MemoryKeys(), hostConfiguration:
-                new PhonePadHostConfiguration { NetworkCategories = new NoNetworks(), Policy = new NoNetworks() }));
+            // The stand-ins Program.NewHost hands in off Windows, where COM, the registry and DPAPI are missing.
+            phonePad: new PhonePadRuntime(awayKeyStorage: new MemoryRelayKeys(), hostConfiguration:
+                new PhonePadHostConfiguration { NetworkCategories = new NoNetworkList(), Policy = new NoPolicyRegistry() }));
         // Joined as HostService.Run joins them.
         var endpoint = HookEndpoint.New();
         using var server = new HookPipeServer(endpoint, host.Decisions, host.ApplyHookForTest, host.ApplyHeldForTest);

@@ -7,6 +7,8 @@ using Xunit;
 
 namespace Veltaro.Tests.HostLicensing;
 
+/// <summary>In HostRunTests' collection: both point VELTARO_STATE_DIR, which the whole process reads, at their own folder.</summary>
+[Collection("VELTARO_STATE_DIR")]
 public class UpdateControllerTests
 {
     sealed class Answer(byte[] body) : HttpMessageHandler
@@ -15,21 +17,18 @@ public class UpdateControllerTests
             Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) });
     }
 
-    sealed class Trusting : IAuthenticodeVerifier
-    {
-        public AuthenticodeOutcome Verify(string path) => AuthenticodeOutcome.Trusted;
-    }
-
     [Fact]
     public async Task AnEnvelopeWithABadSignatureIsRefused()
     {
         var dir = Directory.CreateTempSubdirectory("veltaro-update-").FullName;
+        // The refused status's cause goes to app.log in the state directory.
+        Environment.SetEnvironmentVariable("VELTARO_STATE_DIR", dir);
         try
         {
             var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"v\":1,\"issuedAt\":1700000000}"));
             var signature = Convert.ToBase64String(RandomNumberGenerator.GetBytes(64));
             var envelope = Encoding.UTF8.GetBytes($"{{\"payload\":\"{payload}\",\"signature\":\"{signature}\"}}");
-            using var updates = new UpdateController("1.4.2", dir, new Answer(envelope), new Trusting());
+            using var updates = new UpdateController("1.4.2", dir, new Answer(envelope));
 
             await updates.CheckAsync(userInitiated: true);
 
@@ -38,6 +37,10 @@ public class UpdateControllerTests
             Assert.Null(updates.ReadyVersion);
             Assert.False(File.Exists(updates.Workspace.InstallerPath));
         }
-        finally { Directory.Delete(dir, true); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("VELTARO_STATE_DIR", null);
+            Directory.Delete(dir, true);
+        }
     }
 }

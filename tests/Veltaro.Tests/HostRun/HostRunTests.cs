@@ -8,6 +8,7 @@ namespace Veltaro.Tests.HostRun;
 /// The host started as Program starts it, with its state directory and the keypad stand-in set as a
 /// person sets them; the hook helper runs as the agents run it, and keys are pressed on the stand-in.
 /// </summary>
+[Collection("VELTARO_STATE_DIR")]
 public class HostRunTests
 {
     private static async Task<string> Helper(string state, string input, params string[] args)
