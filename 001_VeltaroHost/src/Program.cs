@@ -7,7 +7,7 @@ using Veltaro.Stubs.WindowsStandIns;
 
 internal class Program
 {
-    private static async Task Main(string[] args)
+    internal static async Task Main(string[] args)
     {
         // Hook editing runs and exits before the host starts, so these flags never start the
         // device loop.
