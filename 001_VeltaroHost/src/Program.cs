@@ -42,12 +42,15 @@ internal class Program
     /// Network List Manager (COM), the registry policy and the DPAPI relay key store, none of which
     /// exists there, so its runtime is built as HostService builds it but with stand-ins handed in.
     /// The phone pad stays off in such a run: it needs an account, which only the app attaches.
+    /// The remote hosts' OpenSSH client there is the `ssh` found on PATH, not the Windows one.
     /// </summary>
     internal static HostService NewHost()
     {
         if (OperatingSystem.IsWindows()) return new HostService();
         HostService? service = null;
-        service = new HostService(phonePad: new PhonePadRuntime(
+        var ssh = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)
+            .Select(directory => Path.Combine(directory, "ssh")).FirstOrDefault(File.Exists);
+        service = new HostService(remoteHosts: new RemoteHostsController(executable: ssh), phonePad: new PhonePadRuntime(
             onContact: (control, down) => service!.DeliverPhoneContact(control, down),
             // HostService's own log is private; its lines carry the same UTC timestamp.
             log: line => Console.WriteLine($"{DateTimeOffset.UtcNow:O} {line}"),

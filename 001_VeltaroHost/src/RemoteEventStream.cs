@@ -85,6 +85,7 @@ public sealed class RemoteEventStream(
     private readonly Func<double> clock = clock ?? (() => Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency);
     private readonly object gate = new();
     private CancellationTokenSource? lifetime;
+    private IRemoteProcess? child;
     private StreamState state = new("stopped");
 
     public string Alias => alias;
@@ -107,13 +108,17 @@ public sealed class RemoteEventStream(
         _ = Task.Run(() => Loop(token));
     }
 
+    /// <summary>Ends the child it launched too, so no ssh outlives the stream.</summary>
     public void Stop()
     {
+        IRemoteProcess? running;
         lock (gate)
         {
             lifetime?.Cancel();
             lifetime = null;
+            running = child;
         }
+        running?.Dispose();
         SetState(new("stopped"));
     }
 
@@ -138,6 +143,7 @@ public sealed class RemoteEventStream(
             try
             {
                 using var process = launcher.Launch(executable, arguments, standardInput);
+                lock (gate) child = process;
                 var errors = ReadErrors(process.Stderr, token);
                 var lines = ReadLines(process.Stdout, token);
                 process.FeedStandardInput();
@@ -145,7 +151,7 @@ public sealed class RemoteEventStream(
                     .ContinueWith(t => { if (!t.IsCanceled && !lines.IsCompleted && !token.IsCancellationRequested) SetState(new("connected")); },
                         TaskScheduler.Default);
                 int status;
-                // Dispose kills a child still running when the stream stops.
+                // Stop disposes the child, which kills it; the wait then ends with the token.
                 try { status = await process.WaitForExitAsync(token); }
                 catch (OperationCanceledException) { break; }
                 await lines;

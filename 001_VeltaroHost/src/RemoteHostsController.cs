@@ -26,8 +26,8 @@ public sealed class RemoteHostsController : IDisposable {
     public Action<string, RemoteHookEvent>? Event;
     public Action? Changed;
     /// <summary>
-    /// Raised with false when a stream is dropped by Sync or reports "disconnected". Nothing in
-    /// this class raises it with true.
+    /// Raised with false when a stream is dropped by Sync or reports "disconnected", and with true
+    /// when it reports "connected".
     /// </summary>
     public Action<string, bool>? HostConnected;
 
@@ -597,7 +597,7 @@ def run(homes=None):
                 stream.OnStateChange = state => {
                     // While policy is off, state changes raise neither HostConnected nor Changed.
                     if (!permitted()) { return; }
-                    if (state.Kind == "disconnected") { HostConnected?.Invoke(owner, false); }
+                    if (state.Kind is "disconnected" or "connected") { HostConnected?.Invoke(owner, state.Kind == "connected"); }
                     Changed?.Invoke();
                 };
                 // The stream is registered before it is started, so a concurrent Reconnect or Sync

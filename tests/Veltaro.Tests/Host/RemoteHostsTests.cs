@@ -1,0 +1,68 @@
+using System.IO.Pipelines;
+using System.Text;
+using Veltaro.Host;
+using Veltaro.PhonePad.Windows;
+using Veltaro.Sessions;
+using Veltaro.Stubs.WindowsStandIns;
+using Xunit;
+
+namespace Veltaro.Tests.Host;
+
+public class RemoteHostsTests
+{
+    /// <summary>Stands in for ssh: each launch is one connection whose spool lines the test writes until it drops.</summary>
+    private sealed class Ssh : IRemoteProcessLauncher
+    {
+        public volatile Connection? Current;
+
+        public IRemoteProcess Launch(string executable, string[] arguments, byte[] standardInput) => Current = new Connection();
+
+        public sealed class Connection : IRemoteProcess
+        {
+            private readonly Pipe output = new();
+            private readonly TaskCompletionSource<int> exit = new();
+            public Stream Stdout => output.Reader.AsStream();
+            public Stream Stderr => Stream.Null;
+            public void FeedStandardInput() { }
+            public Task<int> WaitForExitAsync(CancellationToken token) => exit.Task.WaitAsync(token);
+            public void Line(string line) => output.Writer.WriteAsync(Encoding.UTF8.GetBytes(line + "\n")).AsTask().Wait();
+            public void Drop() { output.Writer.Complete(); exit.TrySetResult(255); }
+            public void Dispose() => Drop();
+        }
+    }
+
+    private static string Spool(string name) =>
+        $$$"""{"v":1,"host":"devbox","agent":"claude-code","event":"{{{name}}}","payload":{"session_id":"r1","hook_event_name":"{{{name}}}","cwd":"/work/api","prompt":"hi","tool_name":"Bash"}}""";
+
+    [Fact]
+    public async Task ARemoteSessionIsLiveAgainAfterItsHostReconnects()
+    {
+        var state = Directory.CreateTempSubdirectory("veltaro-remote-").FullName;
+        var ssh = new Ssh();
+        using var host = new HostService(displayValue: _ => null, stateDirectory: state,
+            remoteHosts: new RemoteHostsController(new RemoteHostsStore(Path.Combine(state, "remote-hosts.json")),
+                launcher: ssh, executable: "ssh", connectedAfter: 0.2),
+            // The stand-ins Program.NewHost hands in off Windows, where COM, the registry and DPAPI are missing.
+            phonePad: new PhonePadRuntime(awayKeyStorage: new MemoryRelayKeys(), hostConfiguration:
+                new PhonePadHostConfiguration { NetworkCategories = new NoNetworkList(), Policy = new NoPolicyRegistry() }));
+        SessionActivity? Activity() => host.TrackerSessions.FirstOrDefault(s => s.Host == "devbox" && s.Id == "r1")?.Activity;
+        async Task Until(Func<bool> done)
+        {
+            for (int i = 0; i < 200 && !done(); i++) await Task.Delay(50);
+            Assert.True(done());
+        }
+
+        Assert.Null(host.AddRemoteHost("devbox"));
+        await Until(() => ssh.Current is not null);
+        ssh.Current!.Line(Spool("UserPromptSubmit"));
+        await Until(() => Activity() == SessionActivity.Thinking);
+
+        // The connection drops; the stream relaunches ssh after its backoff and counts as connected again.
+        var first = ssh.Current;
+        first.Drop();
+        await Until(() => Activity() == SessionActivity.Offline);
+        await Until(() => ssh.Current != first && host.RemoteRows().Single().State == "connected");
+        ssh.Current!.Line(Spool("PreToolUse"));
+        await Until(() => Activity() == SessionActivity.Tool);
+    }
+}
