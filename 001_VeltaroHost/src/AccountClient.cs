@@ -14,8 +14,8 @@ public sealed class AccountClient : IAccountNetworking{
         http=new HttpClient(h){Timeout=TimeSpan.FromSeconds(15)};
         http.DefaultRequestHeaders.CacheControl=new CacheControlHeaderValue{NoCache=true,NoStore=true};
     }
-    public static bool Allows(string path)=>new[]{"pair","pair/status","profile","session","sync","sync-secret","licence-key","pad/host","pad/phones"}.Contains(path)||
-        path.StartsWith("phones/",StringComparison.Ordinal)&&Guid.TryParseExact(path["phones/".Length..],"d",out var id)&&id.ToString("D").ToLowerInvariant()==path["phones/".Length..];
+    public static bool Allows(string path)=>new[]{"handoff/start","handoff/poll","profile","session","sync","sync-secret","licence-key","pad/host","pad/phones"}.Contains(path)||
+        path.StartsWith("pad/phones/",StringComparison.Ordinal)&&Guid.TryParseExact(path["pad/phones/".Length..],"d",out var id)&&id.ToString("D").ToLowerInvariant()==path["pad/phones/".Length..];
     public static bool AllowsAway(string path)=>path is "entitlement" or "checkout";
     public Task<(byte[] Body,int Status)> Request(string path,string method,string?token=null,JsonObject? body=null){
         if(!Allows(path))throw AccountException.InvalidResponse();

@@ -40,7 +40,7 @@ public sealed partial class UpdateController
                 SetOffer(null);
                 ClearReleaseMessage();
                 workspace.CleanArtifacts();
-                result = new UpdateState(UpdateStateKind.UpToDate, "", "");
+                result = new UpdateState(document.Windows is null ? UpdateStateKind.NoWindows : UpdateStateKind.UpToDate, "", "");
             }
             else
             {

@@ -140,7 +140,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
         this.openUrl = openUrl ?? OpenWithShell;
         // Kept as a settable seam so tests can see source reconciliation happen without starting
         // the live sources.
-        StartSources = () => StartNativeSources();
+        StartSources = () => StartNativeSources(codexApprovalOptions: CodexApprovalSource.Options.Live(this.displayValue("codexApprovalEndpoint") as string));
         this.stateDirectory = stateDirectory ?? HookProtocol.StateDirectory;
         this.policy = policy ?? new EnterprisePolicy();
         this.remoteHosts = remoteHosts ?? new RemoteHostsController();
@@ -2467,6 +2467,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
                     }
                     lock (sync)
                     {
+                        sessions.Tracker.SetShowBackgroundSessions(displayValue("showBackgroundSessions") is int and not 0);
                         sessions.Tick();
                     }
                     var now = DateTimeOffset.UtcNow;

@@ -331,6 +331,7 @@ public static class SettingsDisplay
         "popoverLayout" => "veltaro.app.popoverLayout",
         "popoverTileStyle" => "veltaro.app.popoverTileStyle",
         "showBackgroundSessions" => "showBackgroundSessions",
+        "codexApprovalEndpoint" => "codexApprovalEndpoint",
         "disabledAgents" => "disabledAgents",
         "recencyMinutes" => "recencyMinutes",
         "lockedMode" => "lockedMode",

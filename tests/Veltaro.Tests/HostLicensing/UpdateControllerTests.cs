@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
 using Veltaro.Host;
 using Xunit;
 
@@ -42,5 +44,28 @@ public class UpdateControllerTests
             Environment.SetEnvironmentVariable("VELTARO_STATE_DIR", null);
             Directory.Delete(dir, true);
         }
+    }
+
+    [Fact]
+    public async Task AStatusWithoutAWindowsSectionReadsNoWindows()
+    {
+        var dir = Directory.CreateTempSubdirectory("veltaro-update-").FullName;
+        try
+        {
+            var key = new Ed25519PrivateKeyParameters(new Org.BouncyCastle.Security.SecureRandom());
+            var payload = Encoding.UTF8.GetBytes($"{{\"v\":1,\"channel\":\"beta\",\"state\":\"active\",\"issuedAt\":{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}}}");
+            var signer = new Ed25519Signer();
+            signer.Init(true, key);
+            signer.BlockUpdate(BetaStatusCodec.Context, 0, BetaStatusCodec.Context.Length);
+            signer.BlockUpdate(payload, 0, payload.Length);
+            var envelope = Encoding.UTF8.GetBytes($"{{\"payload\":\"{Convert.ToBase64String(payload)}\",\"signature\":\"{Convert.ToBase64String(signer.GenerateSignature())}\"}}");
+            using var updates = new UpdateController("1.4.2", dir, new Answer(envelope),
+                publicKeyBase64: Convert.ToBase64String(key.GeneratePublicKey().GetEncoded()));
+
+            await updates.CheckAsync(userInitiated: true);
+
+            Assert.Equal(UpdateStateKind.NoWindows, updates.State.Kind);
+        }
+        finally { Directory.Delete(dir, true); }
     }
 }

@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using Veltaro.PhonePad.Windows;
 using Veltaro.Sessions;
+using Veltaro.Stubs.WindowsStandIns;
 using Xunit;
 
 namespace Veltaro.Tests.HostRun;
@@ -127,5 +129,35 @@ public class HostRunTests
                 await Until(() => host.TrackerSessions.Any(s => s.Agent == AgentKind.KimiCode && s.Title == "Kimi demo")));
         }
         finally { Environment.SetEnvironmentVariable("KIMI_CODE_HOME", null); }
+    }
+
+    [Fact]
+    public async Task ABackgroundSessionShowsWhenTheSettingTurnsItOn()
+    {
+        var state = Directory.CreateTempSubdirectory("veltaro-run-").FullName;
+        var claude = Directory.CreateTempSubdirectory("veltaro-claude-").FullName;
+        // Claude Code's registry row for a background session, named by a process that runs (this one).
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(claude, "sessions")).FullName, $"{Environment.ProcessId}.json"),
+            """{"sessionId":"bg1","kind":"background","cwd":"/tmp/bg"}""");
+        Environment.SetEnvironmentVariable("VELTARO_STATE_DIR", state);
+        Environment.SetEnvironmentVariable("VELTARO_KEYPAD_STANDIN", Directory.CreateTempSubdirectory("veltaro-keys-").FullName);
+        Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", claude);
+        try
+        {
+            using var host = new Veltaro.Host.HostService(displayValue: name => name == "showBackgroundSessions" ? 1 : null, stateDirectory: state,
+                phonePad: new Veltaro.Host.PhonePadRuntime(awayKeyStorage: new MemoryRelayKeys(), hostConfiguration:
+                    new PhonePadHostConfiguration { NetworkCategories = new NoNetworkList(), Policy = new NoPolicyRegistry() }));
+            using var stop = new CancellationTokenSource();
+            var run = host.Run(stop.Token);
+            await Until(() => host.TrackerSessions.Any(s => s.Id == "bg1"));
+            stop.Cancel();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("VELTARO_STATE_DIR", null);
+            Environment.SetEnvironmentVariable("VELTARO_KEYPAD_STANDIN", null);
+            Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", null);
+        }
     }
 }
