@@ -7,11 +7,11 @@ public sealed partial class UpdateController
     /// <summary>
     /// One check: fetch the signed status, accept it through the ledger, and when it offers a newer
     /// release for this channel, download, verify and stage its installer. A check that finds the
-    /// actor busy gives up rather than queueing behind it.
+    /// actor busy gives up rather than queueing behind it; only a user's check runs while checks are off.
     /// </summary>
     public async Task CheckAsync(bool userInitiated = false)
     {
-        if (disposed || !checksEnabled() || !actor.Wait(0)) return;
+        if (disposed || (!userInitiated && !checksEnabled()) || !actor.Wait(0)) return;
         UpdateState result;
         try
         {

@@ -143,7 +143,7 @@ public static class AdapterApiSettings
         "Invoke-RestMethod -Uri ($d.url + $d.basePath + '/info') -ContentType 'application/json' `\n" +
         "  -Headers @{ Authorization = 'Bearer ' + $d.token }";
 
-    /// <summary>A copy of a per-agent map (such as agentBaseHues) with one agent's value set, or
+    /// <summary>A copy of a per-agent map (such as agentHues) with one agent's value set, or
     /// removed when <paramref name="value"/> is null.</summary>
     public static JsonObject With(JsonObject? map, string agent, double? value)
     {

@@ -164,7 +164,9 @@ internal sealed partial class SettingsWindow
             ? "Use phones signed in to " + (pad.AccountEmail ?? "your Veltaro account") + " as extra pads on this Wi-Fi."
             : "Sign in to use this.";
         // The switch shows off and is disabled while signed out, whatever the saved preference is.
+        padSwitching = true;
         padSwitch.IsOn = pad.Preference && gate;
+        padSwitching = false;
         padSwitch.IsEnabled = gate;
 
         // If there is no Away object, this is treated as not active.

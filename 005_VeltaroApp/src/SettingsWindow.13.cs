@@ -92,6 +92,7 @@ internal sealed partial class SettingsWindow
 
     private void OnCardDanger()
     {
+        _ = ConfirmBetaDeactivate();
     }
 
     private void FeedOnlineLicence()

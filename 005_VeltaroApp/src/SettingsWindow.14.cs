@@ -373,10 +373,10 @@ internal sealed partial class SettingsWindow
         string readyReleaseMessage = releaseVersion == null ? null :
             UpdateFeedbackCopy.ReadyReleaseMessage(deps.Gate.UpdateAvailable, releaseVersion);
         WhatsNewRelease updateOffer = UpdateFeedbackCopy.UpdateOffer(releaseVersion, null, readyReleaseMessage);
-        // Use counts as update-blocked only when the gate refuses use for an update or
-        // store-install reason; other block reasons leave this false.
+        // Use counts as update-blocked only when the gate refuses use for an update reason (below
+        // the minimum version, or the server requires one); other block reasons leave this false.
         bool updateRequired = !deps.Gate.Verdict.AllowsUse &&
-            deps.Gate.Verdict.BlockReason is BetaBlockReason.MinVersion;
+            deps.Gate.Verdict.BlockReason is BetaBlockReason.MinVersion or BetaBlockReason.Server;
         // In the free beta there is no licence verdict, so the trial days, the trial-ended flag
         // and the licence problem rows all come out null or false.
         Veltaro.Host.Licensing.LicenceVerdict licence = deps.FreeBeta() ? null : deps.LicenceVerdict();

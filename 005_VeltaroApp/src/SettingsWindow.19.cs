@@ -129,7 +129,7 @@ internal sealed partial class SettingsWindow
             padApprovalArmTimer.Tick += OnPadApprovalArmTick;
             padMigrationNotice = new PhoneMigrationNoticeCoordinator(PresentApprovalMigrationNotice, AcknowledgePadApprovalNotice);
         }
-        var section = new StackPanel { Spacing = 8 };
+        var section = CardPanel();
         section.Children.Add(SettingsChrome.Title("Phone pad", 15));
         padChipDot = new Ellipse { Width = 7, Height = 7, VerticalAlignment = VerticalAlignment.Center };
         padChipText = new TextBlock { FontSize = 12, FontFamily = SettingsChrome.Flex, VerticalAlignment = VerticalAlignment.Center };
@@ -139,7 +139,6 @@ internal sealed partial class SettingsWindow
             HorizontalAlignment = HorizontalAlignment.Left,
             Child = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { padChipDot, padChipText } },
         };
-        section.Children.Add(padChip);
         padCaption = Note("");
         section.Children.Add(padCaption);
         padSwitch = PlainSwitch("Phone pad");

@@ -492,9 +492,11 @@ internal sealed partial class SettingsWindow
         // the hook is queued only while the window is visible. Queuing it on the dispatcher rather
         // than calling it inline lets the change event finish before the hook touches the UI.
         window.AppWindow.Changed += (_, _) => { if (window.AppWindow.IsVisible) window.DispatcherQueue.TryEnqueue(() => windowShownHook()); };
+        window.AppWindow.Changed += OnAppWindowChanged;
         // Activation also runs the shown hook, so refocusing an already visible window triggers
         // the same refresh as showing it. The hook must therefore tolerate repeated calls.
         window.Activated += (_, _) => windowShownHook();
+        window.Activated += OnWindowActivated;
     }
 
     public static SettingsWindow Build(SettingsDeps deps)

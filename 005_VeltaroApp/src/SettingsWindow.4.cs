@@ -18,22 +18,9 @@ internal sealed partial class SettingsWindow
     private StackPanel UpdatesSection()
     {
         var automatic = PlainSwitch("Automatic updates");
-        bool switchingAutomatic = false;
-        automatic.Toggled += (_, _) =>
-        {
-            // Assigning IsOn from code raises Toggled as well; this flag skips the handler so
-            // loading the saved preference doesn't start an update check.
-            if (switchingAutomatic) { return; }
-            // The handler doesn't write the switch state to Prefs itself; it asks the host to
-            // check for updates and then redraws the section from the resulting state.
-            _ = deps.Updates.CheckAsync(true);
-            RefreshUpdates();
-        };
-        // The flag has to be raised before IsOn is assigned and lowered afterwards, because the
-        // Toggled event fires synchronously inside the setter.
-        switchingAutomatic = true;
-        automatic.IsOn = deps.Prefs.GetBoolean(UpdatePrefs.Key);
-        switchingAutomatic = false;
+        var automaticSwitch = new AutomaticUpdatesSwitch(this, automatic);
+        automatic.Toggled += automaticSwitch.OnToggled;
+        automaticSwitch.Refresh();
         updateStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
         updateReleaseMessage = new TextBlock
         {

@@ -105,10 +105,8 @@ internal sealed partial class SettingsWindow
         top.Children.Add(hero);
         if (PhonePadVisible)
         {
-            var padCard = CardPanel();
-            padCard.Children.Add(PhonePadSection());
-            // Restyling targets the existing padCard field, not the new local card, and runs only
-            // when its first child is a TextBlock title.
+            padCard = PhonePadSection();
+            // Restyling runs only when the card's first child is a TextBlock title.
             if (this.padCard is not null && this.padCard.Children.FirstOrDefault() is TextBlock title)
             {
                 title.FontSize = 18;
@@ -242,7 +240,7 @@ internal sealed partial class SettingsWindow
             else { window.Close(); }
         };
         heroIdentify = SettingsChrome.Button("Identify", SettingsChrome.ButtonSize.Large);
-        heroIdentify.Click += (_, _) => window.Close();
+        heroIdentify.Click += OnIdentifyClick;
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         actions.Children.Add(heroTakeover);
         actions.Children.Add(heroIdentify);

@@ -117,7 +117,7 @@ internal sealed partial class SettingsWindow
         reset.IsEnabled = overrideHue != null;
         // Passing null removes this agent's hue entry, returning it to the descriptor default;
         // RefreshAgents then rebuilds the card with reset disabled again.
-        reset.Click += (_, _) => { deps.Prefs.Set("agentBaseHues", AdapterApiSettings.With((deps.Prefs.Get("agentBaseHues") as JsonObject), preferenceId, null)); RefreshAgents(); };
+        reset.Click += (_, _) => { deps.Prefs.Set("agentHues", AdapterApiSettings.With((deps.Prefs.Get("agentHues") as JsonObject), preferenceId, null)); RefreshAgents(); };
         var section = (Grid)Section("Colour", model.SectionTrailing);
         // Relies on Section returning a Grid whose second child is the trailing TextBlock; a
         // different layout in Section would make this cast throw.
@@ -137,7 +137,7 @@ internal sealed partial class SettingsWindow
         ring.HueChanged += value => { trailing.Text = AgentDetailModel.HueDegrees(value); hueBox.Text = AgentDetailModel.HueDegrees(value); refreshSwatches(); };
         // The committed hue is wrapped before saving, so a value such as 370 is stored as 10 and
         // the preference stays within one turn.
-        ring.HueCommitted += value => { var clean = HueRingModel.Wrap(value); deps.Prefs.Set("agentBaseHues", AdapterApiSettings.With((deps.Prefs.Get("agentBaseHues") as JsonObject), preferenceId, clean)); RefreshAgents(); };
+        ring.HueCommitted += value => { var clean = HueRingModel.Wrap(value); deps.Prefs.Set("agentHues", AdapterApiSettings.With((deps.Prefs.Get("agentHues") as JsonObject), preferenceId, clean)); RefreshAgents(); };
         var right = new StackPanel { Spacing = 9 };
         var hueRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         hueRow.Children.Add(hueBox);

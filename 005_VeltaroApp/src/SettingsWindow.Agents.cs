@@ -114,10 +114,10 @@ internal sealed partial class SettingsWindow
         {
             var externalId = adapter.Id.RawValue;
             int liveSessions = sessions.Count(s => s.Agent == externalId);
-            // Access is checked before registration, so a denied or disabled adapter never shows
+            // Access is checked before registration, so a waiting or denied adapter never shows
             // as Connected or Live. Three live sessions read "Live · 3 sessions"; one reads "Live
             // · 1 session".
-            string pill = adapter.Access == ExternalAdapterAccess.Denied ? "Waiting for you"
+            string pill = adapter.Access == ExternalAdapterAccess.AwaitingUser ? "Waiting for you"
                 : adapter.Access == ExternalAdapterAccess.Denied ? "Off"
                 : !adapter.IsRegistered ? "Disconnected"
                 : liveSessions > 0 ? "Live · " + (liveSessions == 1 ? "1 session" : $"{liveSessions} sessions")
@@ -127,9 +127,9 @@ internal sealed partial class SettingsWindow
             var iconData = AgentDetailModel.ShowRowIcon(adapter.Icon?.Png56,
                 deps.Prefs.GetBoolean("providerAppIcons")) ? adapter.Icon?.Png56 : null;
             var row = new StackPanel { Padding = new Thickness(8), Spacing = 11, Orientation = Orientation.Horizontal };
-            // Same precedence as the tag: denied blocks, off or unregistered idles, and any live
+            // Same precedence as the tag: waiting blocks, denied or unregistered idles, and any live
             // session turns the mark to attention.
-            var extActivity = adapter.Access == ExternalAdapterAccess.Denied ? SessionActivity.Error
+            var extActivity = adapter.Access == ExternalAdapterAccess.AwaitingUser ? SessionActivity.Error
                 : adapter.Access == ExternalAdapterAccess.Denied || !adapter.IsRegistered ? SessionActivity.Idle
                 : liveSessions > 0 ? SessionActivity.WaitingPermission : SessionActivity.Idle;
             row.Children.Add(AgentOrbMark(adapter, 32, iconData, extActivity));
@@ -138,7 +138,7 @@ internal sealed partial class SettingsWindow
             // Tags for external adapters take their colours from the adapter's own palette.
             var extPalette = OrbPalette.Make(adapter.Descriptor.Palette);
             uint tag; bool tagBold;
-            if (adapter.Access == ExternalAdapterAccess.Denied) { tag = AttentionText(extPalette); tagBold = true; }
+            if (adapter.Access == ExternalAdapterAccess.AwaitingUser) { tag = AttentionText(extPalette); tagBold = true; }
             else if (adapter.Access == ExternalAdapterAccess.Denied || !adapter.IsRegistered) { tag = Faint; tagBold = false; }
             else { tag = liveSessions > 0 ? IdentityText(extPalette) : Dim; tagBold = liveSessions > 0; }
             text.Spacing = 4;

@@ -94,7 +94,7 @@ public sealed record TrayMenuState
     public string TrialBanner { get; init; }
 
     /// <summary>The version offered in the enterprise "new version available" notice line.</summary>
-    public string EnterpriseOfferedVersion { get; init; } = "";
+    public string EnterpriseOfferedVersion { get; init; }
     public string EnterpriseNoticeText { get; init; } = "";
     public string EnterpriseUpdateTitle { get; init; } = "";
     public string EnterpriseKeepTitle { get; init; } = "";
