@@ -7,11 +7,12 @@ public sealed partial class UpdateController
     /// <summary>
     /// One check: fetch the signed status, accept it through the ledger, and when it offers a newer
     /// release for this channel, download, verify and stage its installer. A check that finds the
-    /// actor busy gives up rather than queueing behind it; only a user's check runs while checks are off.
+    /// actor busy gives up rather than queueing behind it. Whether checks are on decides only the periodic
+    /// checks (StartAsync); a user's check and a wake's check run either way.
     /// </summary>
     public async Task CheckAsync(bool userInitiated = false)
     {
-        if (disposed || (!userInitiated && !checksEnabled()) || !actor.Wait(0)) return;
+        if (disposed || !actor.Wait(0)) return;
         UpdateState result;
         try
         {
