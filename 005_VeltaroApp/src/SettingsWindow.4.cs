@@ -98,7 +98,7 @@ internal sealed partial class SettingsWindow
         // on top of one in progress.
         checkNow.IsEnabled = !state.Working;
         // Install and Open download page each show only for their own state kind (Ready or
-        // Outdated), so the two are never visible together.
+        // NoWindows), so the two are never visible together.
         installUpdate.Visibility = state.Kind == UpdateStateKind.Ready
             ? Visibility.Visible : Visibility.Collapsed;
         openDownload.Visibility = state.Kind == UpdateStateKind.NoWindows
