@@ -563,7 +563,7 @@ public sealed partial class Shell : Application
         updates = new UpdateController(
             AppVersion, null, null, null, null,
             () => telemetry?.ReportHeaders(),
-            settings, null, null, null, null, null, () => prefs.GetBoolean("veltaro.updates.automatic"),
+            settings, null, null, null, null, null, () => prefs.GetBoolean(UpdatePrefs.Key),
             betaFetchShare) { HandoverCopy = new UpdateHandoverCopy("Veltaro", "Restart Windows to finish updating Veltaro.") };
         feedbackQueue = new FeedbackQueue(AppVersion);
         // Screenshot mode may ask for a fixed count of trial days. The settings window then gets a

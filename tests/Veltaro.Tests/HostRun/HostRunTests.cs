@@ -33,8 +33,8 @@ public class HostRunTests
         Assert.True(done());
     }
 
-    /// <summary>Runs the host on fresh folders until the job is done, then stops it.</summary>
-    private static async Task WithHost(Func<Veltaro.Host.HostService, string, string, Task> job)
+    /// <summary>Runs the host (as Program starts it, unless made otherwise) on fresh folders until the job is done, then stops it.</summary>
+    private static async Task WithHost(Func<Veltaro.Host.HostService, string, string, Task> job, Func<string, Veltaro.Host.HostService>? make = null)
     {
         var state = Directory.CreateTempSubdirectory("veltaro-run-").FullName;
         var keys = Directory.CreateTempSubdirectory("veltaro-keys-").FullName;
@@ -42,7 +42,7 @@ public class HostRunTests
         Environment.SetEnvironmentVariable("VELTARO_KEYPAD_STANDIN", keys);
         try
         {
-            using var host = Program.NewHost();
+            using var host = make?.Invoke(state) ?? Program.NewHost();
             using var stop = new CancellationTokenSource();
             var run = host.Run(stop.Token);
             await Until(() => File.Exists(Path.Combine(state, "endpoint.json")) && File.Exists(Path.Combine(keys, "key-1.jpg")));
@@ -134,30 +134,18 @@ public class HostRunTests
     [Fact]
     public async Task ABackgroundSessionShowsWhenTheSettingTurnsItOn()
     {
-        var state = Directory.CreateTempSubdirectory("veltaro-run-").FullName;
         var claude = Directory.CreateTempSubdirectory("veltaro-claude-").FullName;
         // Claude Code's registry row for a background session, named by a process that runs (this one).
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(claude, "sessions")).FullName, $"{Environment.ProcessId}.json"),
             """{"sessionId":"bg1","kind":"background","cwd":"/tmp/bg"}""");
-        Environment.SetEnvironmentVariable("VELTARO_STATE_DIR", state);
-        Environment.SetEnvironmentVariable("VELTARO_KEYPAD_STANDIN", Directory.CreateTempSubdirectory("veltaro-keys-").FullName);
         Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", claude);
         try
         {
-            using var host = new Veltaro.Host.HostService(displayValue: name => name == "showBackgroundSessions" ? 1 : null, stateDirectory: state,
-                phonePad: new Veltaro.Host.PhonePadRuntime(awayKeyStorage: new MemoryRelayKeys(), hostConfiguration:
-                    new PhonePadHostConfiguration { NetworkCategories = new NoNetworkList(), Policy = new NoPolicyRegistry() }));
-            using var stop = new CancellationTokenSource();
-            var run = host.Run(stop.Token);
-            await Until(() => host.TrackerSessions.Any(s => s.Id == "bg1"));
-            stop.Cancel();
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
+            await WithHost((host, _, _) => Until(() => host.TrackerSessions.Any(s => s.Id == "bg1")),
+                state => new Veltaro.Host.HostService(displayValue: name => name == "showBackgroundSessions" ? 1 : null, stateDirectory: state,
+                    phonePad: new Veltaro.Host.PhonePadRuntime(awayKeyStorage: new MemoryRelayKeys(), hostConfiguration:
+                        new PhonePadHostConfiguration { NetworkCategories = new NoNetworkList(), Policy = new NoPolicyRegistry() })));
         }
-        finally
-        {
-            Environment.SetEnvironmentVariable("VELTARO_STATE_DIR", null);
-            Environment.SetEnvironmentVariable("VELTARO_KEYPAD_STANDIN", null);
-            Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", null);
-        }
+        finally { Environment.SetEnvironmentVariable("CLAUDE_CONFIG_DIR", null); }
     }
 }
