@@ -173,6 +173,10 @@ namespace Veltaro.Host
                         _ = Refresh();
                     }, null, TimeSpan.Zero, TimeSpan.FromMinutes(1));
                 }
+                else
+                {
+                    timer.Change(TimeSpan.Zero, TimeSpan.FromMinutes(1));
+                }
                 if (monitorConnectivity && !networkWatched)
                 {
                     // The flag is set before subscribing, so a repeated Start never adds a second
@@ -433,6 +437,9 @@ namespace Veltaro.Host
                 // Only one sign-in runs at a time. A second call while one is pending returns
                 // without effect.
                 if (!Available || SigningIn) return;
+                // Expiry is checked first, so an expired credential is not treated as an existing
+                // sign-in to be re-linked.
+                CheckLocalExpiry();
                 SigningIn = true;
                 UserCode = "";
                 Status = "Opening veltaro.com to sign in…";
@@ -462,9 +469,6 @@ namespace Veltaro.Host
             int startedGeneration = revisionAtStart;
             try
             {
-                // Expiry is checked first, so an expired credential is not treated as an existing
-                // sign-in to be re-linked.
-                CheckLocalExpiry();
                 bool wasSignedIn =
                     IsSignedIn && credential?.Token != null && credential.AccountID != null;
                 string username = wasSignedIn ? credential.AccountID : null;
@@ -474,6 +478,7 @@ namespace Veltaro.Host
                     Profile != null && credential?.Token != null)
                 {
                     Log("sign_in complete (existing)");
+                    await EndSignIn(startedGeneration, null).ConfigureAwait(false);
                     return;
                 }
                 JsonObject startBody = new JsonObject
@@ -629,6 +634,7 @@ namespace Veltaro.Host
                 // arrived, so time spent in transit shortens the polling window.
                 DateTimeOffset expiresAt = serverIssuedAt.AddSeconds(expiresIn);
                 int delaySeconds = intervalSeconds;
+                int? committedGeneration = null;
                 Log("polling");
                 while (now() < expiresAt &&
                     !cancellation.IsCancellationRequested)
@@ -677,10 +683,14 @@ namespace Veltaro.Host
                                     : delaySeconds));
                         continue;
                     }
-                    // Any other non-200 status ends polling silently. The deadline path is not
-                    // taken.
-                    if (pollStatus != 200) 
+                    // Any other non-200 status ends polling and the sign-in. The deadline path is
+                    // not taken.
+                    if (pollStatus != 200)
+                    {
+                        await EndSignIn(startedGeneration,
+                            "veltaro.com could not complete sign-in.").ConfigureAwait(false);
                         return;
+                    }
                     JsonObject timedNode;
                     try
                     {
@@ -722,6 +732,8 @@ namespace Veltaro.Host
                         System.Text.Json.JsonException or InvalidOperationException or
                         InvalidCastException)
                     {
+                        await EndSignIn(startedGeneration,
+                            "veltaro.com returned an invalid sign-in response.").ConfigureAwait(false);
                         return;
                     }
                     await actor.WaitAsync().ConfigureAwait(false);
@@ -770,7 +782,10 @@ namespace Veltaro.Host
                             System.Text.Json.JsonException or InvalidOperationException or
                             InvalidCastException)
                         {
+                            SigningIn = false;
+                            UserCode = "";
                             Status = "veltaro.com returned an invalid sign-in response.";
+                            Changed?.Invoke();
                             return;
                         }
                         DateTimeOffset issuedAt = now();
@@ -804,18 +819,18 @@ namespace Veltaro.Host
                             // Bumping the generation drops any refresh that is still using the
                             // previous token.
                             Volatile.Write(ref generation, generation + 1);
+                            committedGeneration = generation;
                             credential = replacement;
                             Status = "Signed in as " + profile.Email;
                             UpdateCoreAccess();
                             bool channelChanged =
                                 currentDeviceID != null &&
                                 currentDeviceID != credential?.InstallationID;
-                            // When the server reports a different current device, SigningIn stays
-                            // true and the follow-up refresh below reports the new sign-in
-                            // instead.
+                            SigningIn = false;
+                            // When the server reports a different current device, the follow-up
+                            // refresh below reports the new sign-in instead.
                             if (!channelChanged)
                             {
-                                SigningIn = false;
                                 OnProfileVerified?.Invoke(profile, true);
                             }
                             Changed?.Invoke();
@@ -828,18 +843,32 @@ namespace Veltaro.Host
                             Profile = null;
                             CurrentDeviceId = null;
                             OnVerifiedRole?.Invoke(null);
+                            SigningIn = false;
+                            UserCode = "";
                             Status = "Signed in, but the secure credential store is unavailable.";
+                            Changed?.Invoke();
                         }
                     }
                     finally
                     {
                         actor.Release();
                     }
-                    if (CurrentDeviceId != null &&
-                        CurrentDeviceId != credential?.InstallationID &&
-                        !cancellation.IsCancellationRequested &&
-                        Volatile.Read(ref generation) == generation)
-                        await RefreshCore(true).ConfigureAwait(false);
+                    if (committedGeneration != null)
+                    {
+                        await actor.WaitAsync().ConfigureAwait(false);
+                        try
+                        {
+                            if (CurrentDeviceId != null &&
+                                CurrentDeviceId != credential?.InstallationID &&
+                                !cancellation.IsCancellationRequested &&
+                                Volatile.Read(ref generation) == committedGeneration)
+                                await RefreshCore(true).ConfigureAwait(false);
+                        }
+                        finally
+                        {
+                            actor.Release();
+                        }
+                    }
                     return;
                 }
                 await ExpireSignIn(startedGeneration).ConfigureAwait(false);
@@ -872,6 +901,24 @@ namespace Veltaro.Host
                 Status = "The sign-in request expired. Start again.";
                 Changed?.Invoke();
                 Log("sign_in expired");
+            }
+            finally
+            {
+                actor.Release();
+            }
+        }
+
+        private async Task EndSignIn(int revision, string message)
+        {
+            await actor.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                if (Volatile.Read(ref generation) != revision) return;
+                SigningIn = false;
+                UserCode = "";
+                if (message != null) Status = message;
+                else if (Profile != null) Status = "Signed in as " + Profile.Email;
+                Changed?.Invoke();
             }
             finally
             {

@@ -37,4 +37,18 @@ public class AccountSignInTests
         Assert.Equal("/api/account/handoff/start", service.Asked[0].AbsolutePath);
         Assert.Equal(new Uri("https://veltaro.com/signin/code"), Assert.Single(opened));
     }
+
+    [Fact]
+    public async Task ARefusedPollEndsTheSignInSoTheUserCanStartAgain()
+    {
+        var opened = new List<Uri>();
+        using var account = new AccountController(client: new AccountClient(new Service()), machineID: () => "test-machine",
+            openWebsite: opened.Add, pause: (_, _) => Task.CompletedTask, monitorConnectivity: false);
+
+        await account.SignIn("Test PC", "1.4.2");
+        await account.SignIn("Test PC", "1.4.2");
+
+        Assert.False(account.SigningIn);
+        Assert.Equal(2, opened.Count);
+    }
 }
