@@ -151,7 +151,7 @@ public static class AgentHooks
                 }
             }
         }
-        if (count == 0) return new(IntegrationStatusKind.NotInstalled);
+        if (count == 0 && (agent != "zcode" || approveFromKeypad || !File.Exists(HookVariants.AgentState(configPath, variant)))) return new(IntegrationStatusKind.NotInstalled);
         if (agent == "codex")
         {
             var expected = Events("codex"); var expectedSet = new HashSet<string>(expected, StringComparer.Ordinal);
