@@ -109,9 +109,10 @@ public sealed class FeedbackQueue : IDisposable
         }
         try
         {
-            // HttpClient disposes the handler it is given, so a handler passed in is usable for
-            // one pass only.
-            var http = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, UseProxy = false })
+            // HttpClient disposes only a handler created here; a handler passed in stays usable
+            // for later passes.
+            var http = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, UseProxy = false },
+                disposeHandler: handler is null)
             { Timeout = TimeSpan.FromSeconds(20) };
             using (http)
             {
