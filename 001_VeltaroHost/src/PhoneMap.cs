@@ -158,5 +158,5 @@ public static class KeypadProblemCopy
 
     /// <summary>The <c>linkProblem</c> label for a link that never seized, from its recorded detail.</summary>
     public static string FailedLinkProblem(string? recordedDetail) =>
-        recordedDetail is { Length: > 0 } d && Message(d) is null ? OpenFailedDetail(d) : ExclusiveAccess;
+        recordedDetail is { Length: > 0 } d ? Message(d) ?? OpenFailedDetail(d) : OpenFailed;
 }
