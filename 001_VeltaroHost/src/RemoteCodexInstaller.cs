@@ -26,8 +26,8 @@ public static class RemoteCodexInstaller
     /// </summary>
     public static string QuotedEvents() { var quoted = new List<string>(); foreach (var ev in RemoteSpoolParser.AgentEvents["codex"]) quoted.Add(JsonSerializer.Serialize(ev)); return string.Join(",", quoted); }
     /// <summary>
-    /// The generated script ends every line with CRLF, but the heredoc terminator line ends with a
-    /// bare LF. The alias check runs before any text is built, so a rejected alias throws and no
+    /// The embedded Python lines end with CRLF, but the shell command lines and the heredoc
+    /// terminator line end with a bare LF. The alias check runs before any text is built, so a rejected alias throws and no
     /// script is produced.
     /// </summary>
     private static string Script(string hostAlias, bool install) {
@@ -38,8 +38,8 @@ public static class RemoteCodexInstaller
         // quotes and newlines in the helper from breaking either the heredoc or the Python source.
         var helper = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(RemotePluginGenerator.SpoolScript(hostAlias))); var events = QuotedEvents();
         return "# Veltaro remote Codex hooks; script arrives on SSH stdin, no ports or credentials.\r\n"
-        + "command -v python3 >/dev/null 2>&1 || { echo 'veltaro: python3 is required on this host' >&2; exit 10; }\r\n"
-        + "python3 - <<'VELTARO_REMOTE_CODEX_PY'\r\n"
+        + "command -v python3 >/dev/null 2>&1 || { echo 'veltaro: python3 is required on this host' >&2; exit 10; }\n"
+        + "python3 - <<'VELTARO_REMOTE_CODEX_PY'\n"
         + "import base64,json,os,pathlib,shlex,stat,sys,tempfile\r\n"
         + $"install={(install ? "True" : "False")}\r\n"
         + "home=pathlib.Path.home().resolve()\r\nhooks=home/'.codex/hooks.json'\r\nbackup=home/'.codex/hooks.json.veltaro-bak'\r\nrestore=home/'.codex/hooks.json.veltaro-restore'\r\nhelper=home/'.local/share/veltaro/remote-agents/veltaro-codex-hook'\r\nstate=home/'.local/state/veltaro'\r\nmarker=state/'spool-enabled'\r\n"

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Pipelines;
 using System.Text;
 using Veltaro.Host;
@@ -64,5 +65,20 @@ public class RemoteHostsTests
         await Until(() => ssh.Current != first && host.RemoteRows().Single().State == "connected");
         ssh.Current!.Line(Spool("PreToolUse"));
         await Until(() => Activity() == SessionActivity.Tool);
+    }
+
+    [Fact]
+    public void TheCodexInstallScriptRunsUnderAPosixShell()
+    {
+        var home = Directory.CreateTempSubdirectory("veltaro-remote-home-").FullName;
+        var start = new ProcessStartInfo("sh", "-s") { RedirectStandardInput = true, RedirectStandardError = true };
+        start.Environment["HOME"] = home;
+        using var shell = Process.Start(start)!;
+        shell.StandardInput.BaseStream.Write(Encoding.UTF8.GetBytes(RemoteCodexInstaller.InstallScript("devbox")));
+        shell.StandardInput.Close();
+        var errors = shell.StandardError.ReadToEnd();
+        shell.WaitForExit();
+        Assert.True(shell.ExitCode == 0, errors);
+        Assert.Contains("veltaro-codex-hook", File.ReadAllText(Path.Combine(home, ".codex", "hooks.json")));
     }
 }
