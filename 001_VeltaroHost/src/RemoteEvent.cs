@@ -117,9 +117,9 @@ public static class RemoteSpoolParser
                 // The session_meta id must match the record's own session id, so a rollout cannot
                 // claim to belong to a different session.
                 return AllowedKeys(value, new[] { "id", "cwd", "originator", "source", "cli_version" })
-                    && value.TryGetProperty("id", out var id) && id.GetString() == sessionId && CappedString(value, "cwd", 4096)
+                    && value.TryGetProperty("id", out var id) && id.ValueKind == JsonValueKind.String && id.GetString() == sessionId && CappedString(value, "cwd", 4096)
                     && CappedString(value, "originator", ShortCapBytes) && CappedString(value, "cli_version", ShortCapBytes)
-                    && value.TryGetProperty("source", out var source) && source.GetString() is "cli" or "exec" or "vscode";
+                    && value.TryGetProperty("source", out var source) && source.ValueKind == JsonValueKind.String && source.GetString() is "cli" or "exec" or "vscode";
             case "turn_context":
                 return AllowedKeys(value, new[] { "cwd", "model" }) && CappedString(value, "cwd", 4096) && CappedString(value, "model", ShortCapBytes);
             case "event_msg": break;
@@ -135,7 +135,7 @@ public static class RemoteSpoolParser
             case "item_completed":
                 if (!AllowedKeys(value, new[] { "type", "item", "turn_id" }) || !CappedString(value, "turn_id", IdCapBytes)
                     || !value.TryGetProperty("item", out var item) || item.ValueKind != JsonValueKind.Object || !AllowedKeys(item, new[] { "type", "id", "content" })
-                    || !item.TryGetProperty("type", out var itemType) || itemType.GetString() != "AgentMessage" || !RequiredCappedString(item, "id", IdCapBytes)
+                    || !item.TryGetProperty("type", out var itemType) || itemType.ValueKind != JsonValueKind.String || itemType.GetString() != "AgentMessage" || !RequiredCappedString(item, "id", IdCapBytes)
                     || !item.TryGetProperty("content", out var content)) return false;
                 // Between 1 and 32 segments. Each segment is capped at MessageCapBytes, and their
                 // total is capped too, so 32 segments of 100 bytes (3200 bytes) fail the total
@@ -144,7 +144,7 @@ public static class RemoteSpoolParser
                 var total = 0;
                 foreach (var segment in content.EnumerateArray())
                 {
-                    if (!AllowedKeys(segment, new[] { "text" }) || !RequiredCappedString(segment, "text", MessageCapBytes)) return false;
+                    if (segment.ValueKind != JsonValueKind.Object || !AllowedKeys(segment, new[] { "text" }) || !RequiredCappedString(segment, "text", MessageCapBytes)) return false;
                     total += Encoding.UTF8.GetByteCount(segment.GetProperty("text").GetString()!);
                 }
                 return total <= MessageCapBytes;

@@ -81,4 +81,11 @@ public class RemoteHostsTests
         Assert.True(shell.ExitCode == 0, errors);
         Assert.Contains("veltaro-codex-hook", File.ReadAllText(Path.Combine(home, ".codex", "hooks.json")));
     }
+
+    [Fact]
+    public void ARolloutLineWithAPlainStringSegmentIsSkipped()
+    {
+        const string line = """{"v":1,"agent":"codex","event":"VeltaroRollout","payload":{"session_id":"s1","rollout":{"type":"event_msg","payload":{"type":"item_completed","item":{"type":"AgentMessage","id":"m1","content":["hi"]}}}}}""";
+        Assert.Null(RemoteSpoolParser.Parse(Encoding.UTF8.GetBytes(line), "devbox"));
+    }
 }
