@@ -326,8 +326,9 @@ class Reader:
                         state['buffer']=b''; state['discard']=not complete; continue
                     state['buffer']+=piece
                     if not complete: continue
+                    if lines>=MAX_LINES or len(output)>=MAX_OUTPUT_LINES:
+                        state['buffer']=state['buffer'][:len(state['buffer'])-len(piece)]; state['offset']=read_start+consumed-len(piece)-1; break
                     line=state['buffer']; state['buffer']=b''; lines+=1
-                    if lines>MAX_LINES or len(output)>=MAX_OUTPUT_LINES: continue
                     try:
                         record=selected(json.loads(line))
                         if record and record['type']!='session_meta':

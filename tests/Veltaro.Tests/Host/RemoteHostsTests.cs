@@ -88,4 +88,20 @@ public class RemoteHostsTests
         const string line = """{"v":1,"agent":"codex","event":"VeltaroRollout","payload":{"session_id":"s1","rollout":{"type":"event_msg","payload":{"type":"item_completed","item":{"type":"AgentMessage","id":"m1","content":["hi"]}}}}}""";
         Assert.Null(RemoteSpoolParser.Parse(Encoding.UTF8.GetBytes(line), "devbox"));
     }
+
+    [Fact]
+    public void RolloutLinesPastOneTicksCapsComeInLaterTicks()
+    {
+        var home = Directory.CreateTempSubdirectory("veltaro-codex-home-").FullName;
+        var day = Directory.CreateDirectory(Path.Combine(home, "sessions", "2026", "01", "01")).FullName;
+        File.WriteAllLines(Path.Combine(day, "rollout-a.jsonl"), Enumerable.Range(0, 300)
+            .Select(i => $$$"""{"type":"event_msg","payload":{"type":"task_started","turn_id":"t{{{i}}}"}}""")
+            .Prepend("""{"type":"session_meta","payload":{"id":"s1","source":"cli"}}"""));
+        var library = Encoding.UTF8.GetString(RemoteHostsController.ReaderScript(null)).Replace("\nrun()\n", "\n");
+        using var python = Process.Start(new ProcessStartInfo("python3", "-") { RedirectStandardInput = true, RedirectStandardOutput = true })!;
+        python.StandardInput.Write(library + $"\nr=Reader('{home}'); items=r.discover()\nprint(sum(len(r.poll(items)) for _ in range(4)))\n");
+        python.StandardInput.Close();
+        // The session's header envelope and all 300 lines, over three ticks of at most 128 lines.
+        Assert.Equal("301", python.StandardOutput.ReadToEnd().Trim());
+    }
 }
