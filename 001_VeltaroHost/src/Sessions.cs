@@ -119,12 +119,12 @@ public sealed class Sessions
 
     public int PageCount => PadLayoutPlanner.PageCount(tracker.Sessions);
 
-    public AgentSession Apply(string json)
+    public AgentSession? Apply(string json)
     {
         using var doc = JsonDocument.Parse(json);
-        // This path always validates event names and defaults to the claude agent; the
-        // null-forgiving operator hides a null return for rejected payloads.
-        return Apply(doc.RootElement, "local", "claude", true)!;
+        // This path always validates event names and defaults to the claude agent; rejected
+        // payloads return null, which callers skip.
+        return Apply(doc.RootElement, "local", "claude", true);
     }
 
     /// HTTP events: the agent names itself via `veltaro_agent`. The event is applied as a
