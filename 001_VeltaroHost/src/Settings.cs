@@ -89,14 +89,15 @@ public sealed class WindowsSettingsStore:IDisposable,IUpdateSettings{
    return result;}
  }
  /// <summary>
- /// Load runs at most once. Because loaded is set first, the file is never reread, even after an
- /// exception below.
+ /// Load succeeds at most once. Because loaded is set only after a successful read, the file is
+ /// reread on the next call after an exception below.
  /// </summary>
- private void Load(){if(loaded)return;loaded=true;if(!File.Exists(path))return;
+ private void Load(){if(loaded)return;if(!File.Exists(path)){loaded=true;return;}
   if((File.GetAttributes(path)&FileAttributes.ReparsePoint)!=0)throw new IOException("Settings file is a reparse point");
   // A non-object root or malformed JSON yields an empty settings set.
   try{values=JsonNode.Parse(File.ReadAllBytes(path),null,new JsonDocumentOptions{MaxDepth=32})as JsonObject??new();}
-  catch(JsonException){values=new();}}
+  catch(JsonException){values=new();}
+  loaded=true;}
  /// <summary>
  /// Drops all subscribers, so no Changed handler runs after disposal.
  /// </summary>
