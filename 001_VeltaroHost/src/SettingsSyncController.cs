@@ -57,7 +57,7 @@ public sealed partial class SettingsSyncController : IDisposable
 
     public void Dispose()
     {
-        Stop();
+        Stop().GetAwaiter().GetResult();
         timer?.Dispose();
         debounce?.Dispose();
         bridge.Dispose();
@@ -380,9 +380,15 @@ public sealed partial class SettingsSyncController : IDisposable
             // Local values are captured before the download round, which may apply remote values
             // to the bridge and replace them.
             var local = bridge.Values;
-            // Returns early if the download failed, or if sync was turned off or never prepared
-            // meanwhile; NeedsChoice is already cleared, so the prompt is not shown again.
-            if (!await SynchronizeCore(upload: false).ConfigureAwait(false) || !Enabled || engine == null) return;
+            // A failed download restores the pending choice so the prompt is shown again; if sync
+            // was turned off or never prepared meanwhile, NeedsChoice stays cleared.
+            if (!await SynchronizeCore(upload: false).ConfigureAwait(false))
+            {
+                NeedsChoice = Enabled;
+                Changed?.Invoke();
+                return;
+            }
+            if (!Enabled || engine == null) return;
             try
             {
                 if (useLocal)
