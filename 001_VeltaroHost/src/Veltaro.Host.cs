@@ -1346,6 +1346,7 @@ public sealed partial class HostService : IHostRuntime, IDisposable
             .Append((int)s.Activity).Append(';')
             .Append(s.ToolLabel ?? "").Append(';')
             .Append(s.MessageID ?? "").Append(';')
+            .Append(s.MessageText ?? "").Append(';')
             .Append(s.StatusDetail ?? "").Append(';')
             .Append(s.SubagentCount).Append(';')
             .Append(s.Qualifier is { } qualifier ? ((int)qualifier).ToString() : "");
