@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using Veltaro.PhonePad.Relay;
 
@@ -12,10 +13,19 @@ public sealed class WindowsSleepAssertion:IAwaySleepAsserting,IDisposable{
  private static extern ExecutionState SetThreadExecutionState(ExecutionState esFlags);
  private readonly object gate=new();
  private readonly Action<bool>applyState;
+ private readonly BlockingCollection<bool>?stateQueue;
  private Timer?maxTimer;
  private bool active,disposed;
  public bool IsActive{get{lock(gate)return active;}}
  public WindowsSleepAssertion(Action<bool>?applyState=null){
+  if(applyState==null){
+   // The OS tracks execution state per thread, so one owner thread applies every change.
+   var queue=new BlockingCollection<bool>();
+   var owner=new Thread(()=>{foreach(var p in queue.GetConsumingEnumerable()){try{DefaultApply(p);}catch{}}}){IsBackground=true};
+   owner.Start();
+   stateQueue=queue;
+   applyState=queue.Add;
+  }
   this.applyState=applyState??DefaultApply;
  }
  private static void DefaultApply(bool preventSleep){
@@ -53,6 +63,7 @@ public sealed class WindowsSleepAssertion:IAwaySleepAsserting,IDisposable{
    maxTimer?.Dispose();
    maxTimer=null;
    if(active){active=false;try{applyState(false);}catch{}}
+   stateQueue?.CompleteAdding();
   }
  }
 }
