@@ -101,7 +101,7 @@ public sealed class NamedMutexKeypadArbiter : IKeypadArbiter, IDisposable
             }
 
             pending.Enqueue(call);
-            Monitor.Pulse(gate);
+            Monitor.PulseAll(gate);
 
             // This loops because Pulse may wake a caller whose own call is not finished yet. After
             // each 5 s timeout, the caller gives up only if the owner thread has died; otherwise
@@ -170,7 +170,7 @@ public sealed class NamedMutexKeypadArbiter : IKeypadArbiter, IDisposable
             {
                 call.Result = result;
                 call.Done = true;
-                Monitor.Pulse(gate);
+                Monitor.PulseAll(gate);
             }
         }
     }
