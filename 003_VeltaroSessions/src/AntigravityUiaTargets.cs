@@ -121,7 +121,7 @@ internal static class UiaIds
     public const int ClassNameProperty = 30012;
     public const int HelpTextProperty = 30013;
     public const int ValueValueProperty = 30045;
-    public const int LegacyIAccessibleValueProperty = 30091;
+    public const int LegacyIAccessibleValueProperty = 30093;
     public const int AriaPropertiesProperty = 30102;
     public const int DocumentControlType = 50030;
     public const int HyperlinkControlType = 50005;
