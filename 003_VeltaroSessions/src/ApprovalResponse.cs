@@ -76,7 +76,7 @@ public sealed record KimiPendingApproval
         var agentID = KimiSnapshotResponse.Text(element, "agent_id");
         // A turn that is missing, non-numeric or outside the int range becomes null and does not
         // reject the entry.
-        var turn = element.TryGetProperty("turn_id", out var turnValue) && turnValue.TryGetInt32(out var value) ? (int?)value : null;
+        var turn = element.TryGetProperty("turn_id", out var turnValue) && turnValue.ValueKind == JsonValueKind.Number && turnValue.TryGetInt32(out var value) ? (int?)value : null;
         var toolCallID = KimiSnapshotResponse.Text(element, "tool_call_id");
         var toolName = KimiSnapshotResponse.Text(element, "tool_name");
         var action = KimiSnapshotResponse.Text(element, "action");
