@@ -66,7 +66,7 @@ public sealed class CodexApprovalState
                     // A completion for an older turn than the one tracked is ignored for clearing,
                     // so a late end message cannot wipe requests of a newer turn; the ended key is
                     // still fenced first.
-                    if (!threads.TryGetValue(threadID, out var known) || known.TurnID == turn || known.TurnID is null)
+                    if (!threads.TryGetValue(threadID, out var known) ? EnsureThread(threadID) : known.TurnID == turn || known.TurnID is null)
                     { ClearRequests(threadID); threads[threadID] = new(turn, null); }
                     break;
                 }
