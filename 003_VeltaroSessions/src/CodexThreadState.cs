@@ -369,11 +369,6 @@ public sealed class CodexThreadState : IEquatable<CodexThreadState>
     /// </summary>
     public bool ApplyHook(HookEvent @event, DateTimeOffset t)
     {
-        if (@event.Name == HookEventName.PermissionRequest)
-        {
-            return true;
-        }
-
         var p = @event.Payload;
         var cmux = p["veltaro_cmux"]?.Obj;
         if (cmux != null)

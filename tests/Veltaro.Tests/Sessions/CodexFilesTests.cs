@@ -47,6 +47,20 @@ public class CodexFilesTests
         finally { Directory.Delete(home, true); }
     }
 
+    [Fact]
+    public void PermissionRequestHookShowsTheThreadWaiting()
+    {
+        var now = DateTimeOffset.Parse("2026-01-01T00:00:00Z");
+        var thread = new CodexThreadState("019b0000-0000-7000-8000-00000000c0de", now);
+        foreach (var name in new[] { "UserPromptSubmit", "PermissionRequest" })
+        {
+            var json = $"{{\"session_id\":\"{thread.Id}\",\"hook_event_name\":\"{name}\",\"turn_id\":\"t1\",\"tool_name\":\"Bash\"}}";
+            Assert.True(HookPayload.Decode(System.Text.Encoding.UTF8.GetBytes(json), "", "local", now, AgentKind.Codex, out var e, out _));
+            Assert.True(thread.ApplyHook(e, now));
+        }
+        Assert.Equal(SessionActivity.WaitingPermission, thread.Resolve(now, new CodexEngineStatus(true), new SessionTimings()).Activity);
+    }
+
     /// <summary>Writes a SQLite file through the system library, as Codex itself would.</summary>
     private static class Sqlite
     {
