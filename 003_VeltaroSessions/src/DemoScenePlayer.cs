@@ -476,6 +476,15 @@ public sealed class DemoScenePlayer : IDisposable
             timer?.Dispose();
             timer = null;
             startedAt = null;
+            phase = DemoPressPhase.Playing;
+            waitStartedAt = null;
+            waitOffset = null;
+            gateSpent = false;
+            decision = null;
+            decisionAt = null;
+            picker = null;
+            sendHoldStartedAt = null;
+            passBase = null;
         }
     }
 
