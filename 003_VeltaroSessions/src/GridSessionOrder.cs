@@ -104,8 +104,10 @@ public sealed class GridSessionOrder
         foreach (var a in shown)
         {
             var key = new SessionKey(a.Host, a.IdentityID ?? a.Id, a.Agent);
-            newTiers[key] = TierOf(a.Activity, finishedAt?.GetValueOrDefault(key) ?? a.ActivitySince, now);
-            DateTimeOffset? response = responseAt?.GetValueOrDefault(key);
+            newTiers[key] = TierOf(a.Activity, finishedAt?.GetValueOrDefault(key, a.ActivitySince) ?? a.ActivitySince, now);
+            DateTimeOffset? response = responseAt != null && responseAt.TryGetValue(key, out var explicitResponse)
+                ? explicitResponse
+                : (DateTimeOffset?)null;
             // Without an explicit response time, a new or changed message counts as a response
             // stamped at the session's last event.
             if (
