@@ -82,7 +82,7 @@ public sealed class JsonValue : IEquatable<JsonValue>
             value = Parse(data);
             return true;
         }
-        catch (JsonException)
+        catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException)
         {
             // The out value is null on failure; callers must check the return before using it.
             value = null!;
