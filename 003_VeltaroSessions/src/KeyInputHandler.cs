@@ -168,10 +168,10 @@ public sealed class KeyInputHandler
     {
       // This mirrors the picker hold timer. Only the hub key acts on hold, and only if navigation
       // has not moved since the press.
-      if (key == KeypadGeometry.HubKeyIndex && InputStillValid() && controller.InputNavigationRevision == downRevision)
+      if (InputStillValid() && controller.InputNavigationRevision == downRevision)
       {
         holdFired = true;
-        controller.TapTopic(null);
+        if (key == KeypadGeometry.HubKeyIndex) controller.TapTopic(null);
       }
     }
     else if (controller.IsSubagentsView)
@@ -322,7 +322,7 @@ public sealed class KeyInputHandler
         beganQuestionPress = false;
         if (beganPicker)
         {
-          holdTimer = schedule(TimeSpan.FromSeconds(HoldDelay), () =>
+          holdTimer = schedule(TimeSpan.FromSeconds(HoldDelay), () => WithOrigin(() =>
           {
             if (keyGeneration == generation && downKey == k
               && InputStillValid() && controller.InputNavigationRevision == downRevision)
@@ -330,7 +330,7 @@ public sealed class KeyInputHandler
               holdFired = true;
               if (k == KeypadGeometry.HubKeyIndex) controller.TapTopic(null);
             }
-          });
+          }));
         }
         else if (controller.IsSubagentFocused)
         {
