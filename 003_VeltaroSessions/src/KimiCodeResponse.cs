@@ -235,7 +235,7 @@ public sealed record KimiCodeResponse
                 case "compact.end":
                 case "PostCompact":
                     compacting = false;
-                    record = record with { Activity = RestingActivity() };
+                    record = record with { Activity = blocking ?? RestingActivity() };
                     break;
                 case "turn.ended":
                 case "agent.turn.ended":
