@@ -111,6 +111,7 @@ public static class RegistryParser
         // no meaningful instant.
         if (value?.DoubleValue is not { } ms || !double.IsFinite(ms)) return null;
         // Fractional milliseconds are truncated, so 1700000000000.9 becomes 1700000000000.
-        return DateTimeOffset.FromUnixTimeMilliseconds((long)ms);
+        try { return DateTimeOffset.FromUnixTimeMilliseconds((long)ms); }
+        catch (ArgumentOutOfRangeException) { return null; }
     }
 }
