@@ -1002,7 +1002,7 @@ public sealed partial class SessionTracker
         // A question hold is released only by a later event from the same agent or subagent that
         // is not a keeping event.
         if (questionHolds.TryGetValue(uid, out var question) && e.AgentID == question.AgentID
-            && !ApprovalKeepingEvents.Contains(e.Name) && e.ReceivedAt > question.ReceivedAt)
+            && !QuestionKeepingEvents.Contains(e.Name) && e.ReceivedAt > question.ReceivedAt)
         {
             questionHolds.Remove(uid);
             // A finished question tool means the user answered at the terminal; anything else is a

@@ -26,4 +26,29 @@ public class ClaudeHookTests
         Assert.False(HookPayload.Decode(Encoding.UTF8.GetBytes("{\"hook_event_name\":\"Stop\"}"), "", "local", now, AgentKind.ClaudeCode, out _, out var error));
         Assert.Equal(HookDecodeError.MissingSessionID, error);
     }
+
+    [Fact]
+    public void HeldQuestionOutlivesTheQuestionToolsPreToolUse()
+    {
+        var now = DateTimeOffset.Parse("2026-01-01T00:00:00Z");
+        var tracker = new SessionTracker(now: () => now);
+        tracker.Start(new SessionTrackingConfiguration());
+        const string id = "5b8c0f5e-1d1e-4c53-9a43-2f9f3c1e7a10";
+        tracker.ApplyApproval(new ApprovalServerEvent.Held(new HeldApproval
+        {
+            RequestID = "q1", SessionUID = "claude-code/local/" + id, Agent = AgentKind.ClaudeCode, ToolName = "AskUserQuestion",
+            CommandSummary = "", ReceivedAt = now, Questions = [],
+        }));
+        void Apply(string name)
+        {
+            now = now.AddSeconds(1);
+            var json = "{\"session_id\":\"" + id + "\",\"hook_event_name\":\"" + name + "\",\"tool_name\":\"AskUserQuestion\"}";
+            Assert.True(HookPayload.Decode(Encoding.UTF8.GetBytes(json), "", "local", now, AgentKind.ClaudeCode, out var e, out _));
+            tracker.Ingest(e);
+        }
+        Apply("PreToolUse");
+        Assert.Null(tracker.QuestionReleaseOf("q1"));
+        Apply("PostToolUse");
+        Assert.Equal(QuestionRelease.AnsweredOnScreen, tracker.QuestionReleaseOf("q1"));
+    }
 }
