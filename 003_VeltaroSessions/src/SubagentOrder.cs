@@ -78,7 +78,7 @@ public sealed class SubagentOrder
 			{
 				waitEndedAt.Remove(snapshot.Id);
 			}
-			else if (placedTier.GetValueOrDefault(snapshot.Id) == Tier.Waiting && !waitEndedAt.ContainsKey(snapshot.Id))
+			else if (placedTier.TryGetValue(snapshot.Id, out var placedAs) && placedAs == Tier.Waiting && !waitEndedAt.ContainsKey(snapshot.Id))
 			{
 				// Placed as waiting but no longer waiting: remember when the wait ended.
 				waitEndedAt[snapshot.Id] = now;
