@@ -77,6 +77,7 @@ public static class VeltaroSessionsDiagnostics
         catch
         {
             // Diagnostics must never break the plugin; drop the batch silently.
+            while (Lines.TryDequeue(out _)) { }
         }
         finally
         {
