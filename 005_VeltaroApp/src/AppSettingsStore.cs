@@ -235,11 +235,11 @@ public sealed class AppSettingsStore : IDisposable
             return;
         }
 
-        // The loaded flag is set before reading, so after a parse failure Load does not try again;
-        // ReloadIfChanged handles later edits.
-        loaded = true;
+        // The loaded flag is set only once the file was read or found missing, so a read that
+        // throws is tried again; ReloadIfChanged handles later edits.
         if (!File.Exists(path))
         {
+            loaded = true;
             return;
         }
 
@@ -256,6 +256,7 @@ public sealed class AppSettingsStore : IDisposable
         }
         catch (JsonException) { values = new JsonObject(); }
 
+        loaded = true;
         MigrateLegacyValues(persist: true);
         NoteStamp();
     }
