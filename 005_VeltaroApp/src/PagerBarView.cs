@@ -286,8 +286,11 @@ internal sealed class PagerBarView
         // keeping the same FocusState: to the other arrow when that one stays enabled, otherwise
         // to Menu.
         if (!enabled && arrow.FocusState != FocusState.Unfocused)
-            (otherEnabled ? (arrow == Previous ? Next : Previous) : Menu)
-                .Focus(arrow.FocusState);
+        {
+            var other = arrow == Previous ? Next : Previous;
+            if (otherEnabled) other.IsEnabled = true;
+            (otherEnabled ? other : Menu).Focus(arrow.FocusState);
+        }
         arrow.IsEnabled = enabled;
     }
 
