@@ -167,7 +167,7 @@ internal sealed partial class SettingsWindow
                 // previous fill.
                 swatch.Fill = rgb is { } colour ? new SolidColorBrush(Windows.UI.Color.FromArgb(255, colour.R, colour.G, colour.B)) : new SolidColorBrush(Colors.Transparent);
                 hex.Text = AgentDetailModel.HexColour(rgb);
-                ToolTipService.SetToolTip(panel, where);
+                ToolTipService.SetToolTip(panel, where.Text);
             }
         }
         // Called once up front so the swatches have colours before the first ring event.
