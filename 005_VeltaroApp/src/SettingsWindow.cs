@@ -403,9 +403,12 @@ internal static class SettingsScreenshot
 
             // The rectangle is read after the scroll wait, so it reflects the window as it will be
             // captured.
-            var position = app.Position;
-            var size = app.Size;
-            System.IO.File.WriteAllText(rectFile, $"{position.X} {position.Y} {size.Width} {size.Height}");
+            ui.TryEnqueue(() =>
+            {
+                var position = app.Position;
+                var size = app.Size;
+                System.IO.File.WriteAllText(rectFile, $"{position.X} {position.Y} {size.Width} {size.Height}");
+            });
 
             // Leave the harness time to capture, then exit.
             await Task.Delay(TimeSpan.FromSeconds(12));
