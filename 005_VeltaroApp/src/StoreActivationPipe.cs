@@ -58,8 +58,8 @@ public static class StoreActivationPipe
             return true;
         }
 
-        Listen(dispatch);
-        log?.Invoke("STORE_ACTIVATION_PIPE listening=true");
+        var listening = Listen(dispatch);
+        log?.Invoke($"STORE_ACTIVATION_PIPE listening={listening}");
         return false;
     }
 
@@ -115,7 +115,14 @@ public static class StoreActivationPipe
                 // dispatches nothing.
                 if (Uri.TryCreate(line, UriKind.Absolute, out var uri))
                 {
-                    dispatch(uri);
+                    try
+                    {
+                        dispatch(uri);
+                    }
+                    catch (Exception)
+                    {
+                        // A failing dispatcher does not end the accept loop.
+                    }
                 }
                 accept = next;
             }
