@@ -24,6 +24,14 @@ public sealed class StoreActivationQueue
             return;
         }
         pending.Enqueue(uri);
+        dispatch = ready;
+        if (dispatch is not null)
+        {
+            while (pending.TryDequeue(out var queued))
+            {
+                dispatch(queued);
+            }
+        }
     }
 
     public void SetReady(Action<Uri> dispatch)
