@@ -510,7 +510,13 @@ public sealed partial class AccountPhones : IPadAuthorizer
     var ticket = 0L;
     string? fetchOwner;
     lock (gate) { ticket = generation; fetchOwner = owner; }
-    var outcome = await fetch();
+    AccountPhonesFetch outcome;
+    try { outcome = await fetch(); }
+    catch (Exception)
+    {
+      lock (gate) fetching = false;
+      throw;
+    }
     lock (gate)
     {
       fetching = false;
@@ -568,7 +574,9 @@ public sealed partial class AccountPhones : IPadAuthorizer
   {
     while (!cancellation.IsCancellationRequested)
     {
-      await Refresh();
+      // A failed fetch is retried after the next interval.
+      try { await Refresh(); }
+      catch (Exception) { }
       TimeSpan interval;
       lock (gate) { interval = refreshInterval; }
       try { await sleep(interval); }

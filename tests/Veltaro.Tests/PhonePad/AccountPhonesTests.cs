@@ -29,6 +29,21 @@ public class AccountPhonesTests
         Assert.Contains(phone.Id, reloaded.ConfirmedIds);
     }
 
+    [Fact]
+    public async Task RefreshFetchesAgainAfterAFetchThrew()
+    {
+        var phone = new AccountPhone(Guid.NewGuid().ToString("D"), null, "ios", RandomKey(), null);
+        var calls = 0;
+        var phones = new AccountPhones(() => ++calls == 1
+            ? throw new HttpRequestException("offline")
+            : Task.FromResult<AccountPhonesFetch>(new AccountPhonesFetch.Phones(new[] { phone }, DateTimeOffset.UtcNow, null)));
+        phones.Bind("owner-1");
+
+        await Assert.ThrowsAsync<HttpRequestException>(phones.Refresh);
+
+        Assert.IsType<AccountPhonesFetch.Phones>(await phones.Refresh());
+    }
+
     private static byte[] RandomKey()
     {
         var key = new byte[32];
