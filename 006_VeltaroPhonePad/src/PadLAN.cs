@@ -16,6 +16,7 @@ public static class PadLAN
     {
         if (string.IsNullOrEmpty(host)) { return false; }
         if (!IPAddress.TryParse(host, out IPAddress address)) { return false; }
+        if (address.IsIPv4MappedToIPv6) { address = address.MapToIPv4(); }
         if (address.AddressFamily == AddressFamily.InterNetwork)
         {
             // Reading the four bytes big-endian puts the first octet in the top eight bits, which
