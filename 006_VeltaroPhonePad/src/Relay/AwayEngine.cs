@@ -380,7 +380,11 @@ public sealed class AwayEngine
         if (hasLanRoute)
             HoldDelegate?.ExtendHold(request.RequestID, extended);
 
-        if (remoteRoutes.Count == 0) return;
+        if (remoteRoutes.Count == 0)
+        {
+            SyncSleepAssertion();
+            return;
+        }
 
         bool anyAccepted = false;
         foreach (var route in remoteRoutes)
