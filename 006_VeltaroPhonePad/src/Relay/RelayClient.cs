@@ -273,14 +273,16 @@ public sealed class RelayClient : IAwayRelayTransport, IRelayEnrolmentBackend, I
                 {
                     // While in poll fallback, the loop keeps long-polling until
                     // WsRetryFromPollSeconds have passed since fallback began, then tries one
-                    // websocket. A failed attempt leaves inPollFallbackSince set, so polling
+                    // websocket. A failed attempt restarts inPollFallbackSince, so polling
                     // resumes.
                     if (Status.Kind == RelayConnectionStatusKind.PollingFallback && !ShouldRetryWebSocketFromPoll())
                     {
                         await RunSinglePollCycleAsync(waitSeconds: 20, ct).ConfigureAwait(false);
                         continue;
                     }
-                    var delay = await RunSingleWebSocketAttemptAsync(ct).ConfigureAwait(false);
+                    double delay;
+                    try { delay = await RunSingleWebSocketAttemptAsync(ct).ConfigureAwait(false); }
+                    catch { delay = Backoff.Delay(1, jitterFraction: 0.5); }
                     // A delay of 0 means reconnect at once. Cancellation during the wait ends the
                     // loop.
                     if (delay > 0 && !ct.IsCancellationRequested)
@@ -799,13 +801,13 @@ public sealed class RelayClient : IAwayRelayTransport, IRelayEnrolmentBackend, I
             consecutiveFailures += 1;
             failures = consecutiveFailures;
             // The unavailable threshold is checked before the poll threshold, so a high failure
-            // count reports Unavailable even when polling would also apply. The ??= keeps the
-            // first fallback time, which is what the websocket retry window is measured from.
+            // count reports Unavailable even when polling would also apply. Each failure in the
+            // poll range restarts the fallback time, which the websocket retry window is measured from.
             if (failures >= Backoff.UnavailableThreshold)
                 next = RelayConnectionStatus.Unavailable(failures);
             else if (failures >= Backoff.PollFallbackFailureThreshold)
             {
-                inPollFallbackSince ??= now();
+                inPollFallbackSince = now();
                 next = RelayConnectionStatus.PollingFallback;
             }
             else

@@ -46,4 +46,32 @@ public class RelayEnvelopeTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public async Task PollFallbackPollsAgainAfterAFailedWebSocketRetry()
+    {
+        var clock = DateTimeOffset.UtcNow;
+        var client = new RelayClient("mac-1", new RelaySigningKeyPair(), new FixedGrant(), new RelayRouteStore(null),
+            wsFactory: new UnreachableRelay(), now: () => clock);
+        // Three failed attempts enter poll fallback; once the retry window has passed, one more
+        // websocket attempt fails.
+        for (var attempt = 0; attempt < 3; attempt++) await client.RunSingleWebSocketAttemptAsync();
+        clock += TimeSpan.FromSeconds(client.Backoff.WsRetryFromPollSeconds);
+        Assert.True(client.ShouldRetryWebSocketFromPoll());
+        await client.RunSingleWebSocketAttemptAsync();
+
+        Assert.Equal(RelayConnectionStatusKind.PollingFallback, client.Status.Kind);
+        Assert.False(client.ShouldRetryWebSocketFromPoll());
+    }
+
+    private sealed class FixedGrant : IRelayGrantProviding
+    {
+        public Task<string> CurrentGrantAsync(CancellationToken cancellationToken = default) => Task.FromResult("grant");
+    }
+
+    private sealed class UnreachableRelay : IRelayWebSocketFactory
+    {
+        public Task<IRelayWebSocketConnection> ConnectAsync(Uri url, IReadOnlyDictionary<string, string> headers,
+            CancellationToken cancellationToken = default) => throw new HttpRequestException("unreachable");
+    }
 }
