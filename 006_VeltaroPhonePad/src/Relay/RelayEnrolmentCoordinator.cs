@@ -224,7 +224,7 @@ public sealed class RelayEnrolmentCoordinator
             // for Tick.
             if (activeOffer != null)
             {
-                if (now() < activeOffer.ExpiresAt)
+                if (activeOffer.AwaitingBackend || now() < activeOffer.ExpiresAt)
                 {
                     return RelayEnrolmentResult<PendingConfirmation>.Failure(RelayEnrolmentErrorKind.EnrolmentAlreadyInProgress);
                 }
@@ -278,7 +278,7 @@ public sealed class RelayEnrolmentCoordinator
         {
             if (activeOffer != null)
             {
-                if (now() < activeOffer.ExpiresAt)
+                if (activeOffer.AwaitingBackend || now() < activeOffer.ExpiresAt)
                 {
                     return RelayEnrolmentResult<RelayOfferMessage>.Failure(RelayEnrolmentErrorKind.EnrolmentAlreadyInProgress);
                 }
