@@ -53,9 +53,9 @@ public sealed class RelayPendingEphemerals
         var k = KeyFor(ephemeral.PublicKeyRaw);
         lock (gate)
         {
-            // Storing the same public key again replaces the entry, and the replaced key is erased
-            // first so it never lingers unreferenced.
-            if (entries.TryGetValue(k, out var prev)) prev.Ephemeral.Erase();
+            // Storing the same public key again replaces the entry, and a replaced key that is a
+            // different object is erased first so it never lingers unreferenced.
+            if (entries.TryGetValue(k, out var prev) && !ReferenceEquals(prev.Ephemeral, ephemeral)) prev.Ephemeral.Erase();
             entries[k] = new Entry(routeId, ca, ephemeral, expiresAtMs);
         }
     }
