@@ -92,7 +92,7 @@ public sealed class FocusTranscripts
                     same = s.MessageID != null ? s.MessageID == log.MessageID
                         : shown.StartsWith(log.Entries[i].Text)
                             || log.Entries[i].Text.StartsWith(shown)
-                            || (log.RawMessage != null
+                            || (!string.IsNullOrEmpty(log.RawMessage)
                                 && (s.MessageText ?? "").StartsWith(log.RawMessage));
                 if (same)
                 {

@@ -87,6 +87,15 @@ public class RenderTests
         Assert.Equal((640, (int)Math.Round(metrics.Height * 2)), (bar.Width, bar.Height));
         Assert.Contains(bar.Pixels, p => p.Alpha > 0 && (p.Red > 60 || p.Green > 60));
     }
+
+    [Fact]
+    public void TranscriptAddsAMessageThatFollowsABlankOne()
+    {
+        var transcripts = new FocusTranscripts();
+        var s = Session(0);
+        foreach (var text in new[] { "Reading the files", "", "All tests pass" }) transcripts.Note(s with { MessageText = text });
+        Assert.Equal(["Reading the files", "All tests pass"], transcripts[s.Uid].Entries.Select(e => e.Text));
+    }
 }
 
 public class KeyFieldTests
