@@ -370,7 +370,7 @@ public static partial class KeyField
             // Panels accumulate with unit weight and a default (zero) background, so the result is
             // the plain mean of the samples.
             foreach (PreparedField f in prepared) f.Accumulate(oy, oy + sz, ox, ox + sz, o, 0, 1f, default, 0f);
-            float inv = 1f / prepared.Length;
+            float inv = prepared.Length != 0 ? 1f / prepared.Length : 1f;
             float* op2 = (float*)op;
             int rowFloats = sz * 3;
             int i = 0;
