@@ -250,7 +250,7 @@ public sealed class KeypadRenderer : IDisposable
                 if (UndimmedText(jobs[x]) is not { } j || j.Tile is not FocusTileText.Transcript tile) return;
                 var dimmed = j with { Tile = new FocusTileText.Transcript(tile.Tile with { DimOlder = true }) };
                 workers[x].Run(new KeyJob.Focus(dimmed), x, t, Fonts, framesPerSecond: cps, panel, brightnessLUT: lut,
-                               previousHash: previous[x], typewriterHidden: hidden, encode: true, pixels: false, theme: themes[x]);
+                               previousHash: previous[x], typewriterHidden: hidden, encode: true, pixels: pixels, theme: themes[x]);
             }, burst: false);
         }
         var images = new List<KeyImage>();
