@@ -2,8 +2,6 @@ using Veltaro.Sessions;
 
 namespace Veltaro.Render.Keypad;
 
-public enum OrbState { Empty, Offline, Idle, Starting, Thinking, Tool, Streaming, Permission, Question, Done, Error, Compacting }
-
 // activity → orb state + wire vocabulary
 public static class OrbStates
 {
