@@ -351,10 +351,9 @@ public static class QuestionTiles
                 Track(QuestionLook.Send, holdAlpha);
                 ctx.Save();
                 ctx.SetShadow(4, QuestionLook.Send, 0.7 * holdAlpha);
-                // The progress arc is drawn around AllowRing.Center without the caption shift,
-                // while the track and the check use the shifted centre.
+                // The progress arc, the track and the check all use the shifted centre.
                 if (st.Enabled && st.HoldProgress > 0)
-                    KText.StrokeArc(ctx, AllowRing.Center, st.HoldProgress, QuestionLook.Send, (float)stroke);
+                    KText.StrokeArc(ctx, (cx, cy), st.HoldProgress, QuestionLook.Send, (float)stroke);
                 Check(QuestionLook.Send, holdAlpha, 4);
                 ctx.Restore();
                 Bottom(holdAlpha);
