@@ -118,6 +118,10 @@ public sealed class Ramp
         {
             return true;
         }
+        if (fmax >= working[^1].Pos)
+        {
+            return EvalGather8(f8, out r8, out g8, out b8);
+        }
         int workingSpan = 1;
         while (fmax >= working[workingSpan].Pos)
         {

@@ -116,4 +116,14 @@ public class KeyFieldTests
         }
         Assert.Equal(Run(false), Run(true));
     }
+
+    [Fact]
+    public void RampHoldsTheLastLuminancePastItsNormalisingCurve()
+    {
+        var ramp = new Ramp([(0.5f, 0x804020), (1f, 0xFFC080)], [new Ramp([(0.5f, 0x604030)])]);
+        var f = System.Runtime.Intrinsics.Vector256.Create(0.6f, 0.65f, 0.7f, 0.75f, 0.8f, 0.85f, 0.9f, 0.95f);
+        if (!ramp.TryEval8(f, out var r, out var g, out var b)) return;
+        for (int i = 0; i < 8; i++)
+            Assert.InRange(System.Numerics.Vector3.Distance(ramp.Eval(f[i]), new(r[i], g[i], b[i])), 0f, 1e-5f);
+    }
 }
