@@ -273,18 +273,18 @@ public sealed record PagerOrbLook(
         {
             Kinds.Working =>
           [
-                (Core, 1.0, 0.0),
-        (Mix(Mid, Core), 1.0, 0.16),
-        (Mix(Glow, Mid), 0.75, 0.30),
-        (Glow, 0.28, 0.55),
-        (Glow, 0.0, 1.0),               // decayed to transparency
+                (Core, 0.0, 1.0),
+        (Mix(Mid, Core), 0.16, 1.0),
+        (Mix(Glow, Mid), 0.30, 0.75),
+        (Glow, 0.55, 0.28),
+        (Glow, 1.0, 0.0),               // decayed to transparency
             ],
             _ =>
           [
-                (Core, 1.0, 0.0),
-        (Mid, 0.70, 0.28),
-        (Glow, 0.22, 0.58),
-        (Glow, 0.0, 1.0),
+                (Core, 0.0, 1.0),
+        (Mid, 0.28, 0.70),
+        (Glow, 0.58, 0.22),
+        (Glow, 1.0, 0.0),
             ],
         };
 
