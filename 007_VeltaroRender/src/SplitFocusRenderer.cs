@@ -265,7 +265,7 @@ public sealed class SplitFocusRenderer : IDisposable
     }
 
     /// <summary>
-    /// Counts lines with the same width rule as Wrap but breaks at the width, not at spaces, and
+    /// Counts lines with the same width and space-breaking rules as Wrap, and
     /// returns true as soon as one more line is needed after maxLines.
     /// </summary>
     private bool Overflows(string text, double size, int weight, bool mono, double width, int maxLines)
@@ -286,7 +286,11 @@ public sealed class SplitFocusRenderer : IDisposable
                     if (Shape(source[start..next], size, weight, mono).Width > width) break;
                     end = next;
                 }
-                start = Math.Max(start + 1, end);
+                end = Math.Max(start + 1, end);
+                int space = source.LastIndexOf(' ', Math.Min(source.Length - 1, end - 1), end - start);
+                if (space > start && space < end - 1 && end < source.Length) end = space + 1;
+                start = end;
+                while (start < source.Length && source[start] == ' ') start++;
                 count++;
             }
         }
@@ -871,7 +875,7 @@ public sealed class SplitFocusRenderer : IDisposable
             using var deny = StrokePaint(glyphInk, t.Chosen ? 1 : tintAlpha, (float)((t.Chosen ? 5 : 2.3) * s));
             // Cross arms reach 8 of a 24-pt glyph radius: with glyphR = 20 pt, half is about 6.7
             // pt.
-            double half = 8 * (glyphR / (24 * s));     // cross in a 24pt glyph space
+            double half = 8 * (glyphR / 24);     // cross in a 24pt glyph space
             canvas.DrawLine((float)(glyphCx - half), (float)(glyphCy - half), (float)(glyphCx + half), (float)(glyphCy + half), deny);
             canvas.DrawLine((float)(glyphCx + half), (float)(glyphCy - half), (float)(glyphCx - half), (float)(glyphCy + half), deny);
         }
