@@ -72,8 +72,9 @@ public static class TurboJpeg
                 if (tj3DecompressHeader(handle, jpegPtr, (nuint)jpeg.Length) != 0) return null;
                 int w = tj3Get(handle, ParamJpegWidth), h = tj3Get(handle, ParamJpegHeight);
                 if (w <= 0 || h <= 0) return null;
+                if ((long)w * h * 4 > Array.MaxLength) return null;
                 // The buffer takes four bytes per pixel in RGBX order, matching the w * 4 pitch.
-                // Very large dimensions can overflow this int product.
+                // Dimensions too large for one array are rejected above.
                 var bgra = new byte[w * h * 4];
                 fixed (byte* dst = bgra)
                     if (tj3Decompress8(handle, jpegPtr, (nuint)jpeg.Length, dst, w * 4, PixelRgbx) != 0)
