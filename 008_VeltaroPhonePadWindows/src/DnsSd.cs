@@ -119,6 +119,7 @@ public sealed class WindowsDnsSdRegistrar : IDnsSdRegistrar, IDisposable
             advertisedName = null;
             var wait = new TaskCompletionSource<uint>(TaskCreationOptions.RunContinuationsAsynchronously);
             deregisterWait = wait;
+            Marshal.WriteIntPtr(request, 16, Marshal.GetFunctionPointerForDelegate(deregisterCallback));
             var result = DnsSdNative.DnsServiceDeRegister(request, 0);
             if (result != DnsSdNative.DnsRequestPending)
             {
