@@ -726,10 +726,9 @@ public sealed class PhonePadHost : IDisposable
         {
             lock (gate)
             {
-                // The Closing check avoids closing a peer that was replaced under the same id
-                // during the delay. The Remove has still happened, though, so a replacement entry
-                // is dropped from the table without being closed.
-                if (peers.Remove(id, out var stuck) && stuck.Closing)
+                // The identity check avoids removing or closing a peer that was replaced under the
+                // same id during the delay.
+                if (peers.TryGetValue(id, out var stuck) && ReferenceEquals(stuck, peer) && peers.Remove(id))
                     SafeClose(stuck);
             }
         }, TaskScheduler.Default);
