@@ -409,6 +409,8 @@ def run(homes=None):
                 if spool_state['discard']:
                     if complete: spool_state['discard']=False
                     continue
+                if complete and len(output)>=MAX_OUTPUT_LINES:
+                    spool_state['offset']-=len(b'\n'.join(pieces[i:])); break
                 if len(spool_state['buffer'])+len(piece)>2*1024*1024:
                     spool_state['buffer']=b''; spool_state['discard']=not complete; continue
                 spool_state['buffer']+=piece
