@@ -227,7 +227,7 @@ internal sealed class LiveAntigravityUiaTree : IAntigravityUiaTree<LiveAntigravi
     {
         // 30045 is the value property; the second id is only consulted when the value is missing
         // or empty.
-        foreach (var property in new[] { P_VALUE, 30091 })
+        foreach (var property in new[] { P_VALUE, UiaIds.LegacyIAccessibleValueProperty })
         {
             if (element.GetCurrentPropertyValue(property, out var value) != 0) continue;
             var text = UiaNative.TakeString(ref value);
