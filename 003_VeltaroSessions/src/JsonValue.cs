@@ -70,7 +70,10 @@ public sealed class JsonValue : IEquatable<JsonValue>
         {
             throw new JsonException("Empty JSON");
         }
-        return Read(ref reader);
+        // A string with an unpaired surrogate escape makes the reader throw
+        // InvalidOperationException; it is reported as malformed JSON like any other.
+        try { return Read(ref reader); }
+        catch (InvalidOperationException e) { throw new JsonException(e.Message, e); }
     }
 
     public static JsonValue Parse(string text) => Parse(Encoding.UTF8.GetBytes(text));
