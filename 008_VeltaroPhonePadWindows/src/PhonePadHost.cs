@@ -704,8 +704,8 @@ public sealed class PhonePadHost : IDisposable
                     peer.Writing = false;
                     // A closing peer is removed only after its last queued record has been
                     // written. This is what lets the close record reach the phone before the
-                    // socket goes.
-                    if (peer.Closing && peers.Remove(id)) SafeClose(peer);
+                    // socket goes. A peer replaced under the same id meanwhile is left in place.
+                    if (peer.Closing && peers.TryGetValue(id, out var live) && ReferenceEquals(live, peer) && peers.Remove(id)) SafeClose(peer);
                     break;
                 }
                 bytes = next;
