@@ -367,7 +367,7 @@ DecodeFunction + "\r\n" +
 "  [ ${s:-0} -gt " + SpoolRotateBytes + " ] && : > \"$f\" 2>/dev/null\r\n" +
 "fi\r\n" +
 "printf '{\"v\":1,\"host\":\"%s\",\"agent\":\"%s\",\"event\":\"%s\",\"payload\":%s}\\n' '" + hostAlias?.Replace("'", "'\\''") + "' \"$a\" \"$e\" \"$p\" >> \"$f\" 2>/dev/null\r\n" +
-"exit 0\r\n").ToString();
+"exit 0\r\n").ToString().Replace("\r\n", "\n");
 
     /// <summary>
     /// Install script: writes the marketplace and plugin files under the managed
@@ -409,7 +409,7 @@ DecodeFunction + "\r\n" +
             "echo \"" + ListMarker + "\"\r\n" +
             "\"$C\" plugin list --json </dev/null\r\n" +
             "exit 0\r\n");
-        return builder.ToString();
+        return builder.ToString().Replace("\r\n", "\n");
     }
 
     /// <summary>
@@ -419,7 +419,7 @@ DecodeFunction + "\r\n" +
     /// Exits 11 / 14 on failure.
     /// </summary>
     public static string UninstallScript() =>
-        "S=\"$HOME/.local/state/veltaro\"\r\n" +
+        ("S=\"$HOME/.local/state/veltaro\"\r\n" +
         "# Codex and ZCode share this marker and spool; keep either installed agent alive.\r\n" +
         "if [ ! -f \"$HOME/.local/share/veltaro/remote-agents/veltaro-codex-hook\" ] && [ ! -f \"$HOME/.local/share/veltaro/remote-agents/veltaro-zcode-hook\" ]; then\r\n" +
         "  rm -f \"$S/spool-enabled\" \"$S/events.ndjson\" \"$S/events.ndjson.1\"\r\n" +
@@ -427,5 +427,5 @@ DecodeFunction + "\r\n" +
         "\"$C\" plugin uninstall " + PluginID + " </dev/null >/dev/null 2>&1 || true\r\n" +
         "\"$C\" plugin marketplace remove " + MarketplaceName + " </dev/null >/dev/null 2>&1 || true\r\n" +
         "if \"$C\" plugin list --json </dev/null | grep -q '\"" + PluginID + "\"'; then echo \"veltaro: plugin still listed\" >&2; exit 14; fi\r\n" +
-        "exit 0\r\n";
+        "exit 0\r\n").Replace("\r\n", "\n");
 }

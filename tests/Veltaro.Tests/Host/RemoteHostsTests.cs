@@ -71,15 +71,34 @@ public class RemoteHostsTests
     public void TheCodexInstallScriptRunsUnderAPosixShell()
     {
         var home = Directory.CreateTempSubdirectory("veltaro-remote-home-").FullName;
-        var start = new ProcessStartInfo("sh", "-s") { RedirectStandardInput = true, RedirectStandardError = true };
+        Sh(home, "-s", RemoteCodexInstaller.InstallScript("devbox"));
+        Assert.Contains("veltaro-codex-hook", File.ReadAllText(Path.Combine(home, ".codex", "hooks.json")));
+    }
+
+    [Fact]
+    public void TheClaudePluginInstallsUnderAPosixShellAndItsSpoolHookAppendsALine()
+    {
+        var home = Directory.CreateTempSubdirectory("veltaro-remote-home-").FullName;
+        var cli = Path.Combine(Directory.CreateDirectory(Path.Combine(home, ".local", "bin")).FullName, "claude");
+        File.WriteAllText(cli, "#!/bin/sh\nexit 0\n");
+        File.SetUnixFileMode(cli, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var plugin = Path.Combine(home, ".local", "share", "veltaro", "claude-plugin", RemotePluginGenerator.SpoolScriptPath);
+        Sh(home, "-s", RemotePluginGenerator.InstallScript("devbox"));
+        Sh(home, $"\"{plugin}\" UserPromptSubmit", """{"session_id":"s1","cwd":"/tmp/api"}""");
+        Assert.Contains("\"session_id\":\"s1\"", File.ReadAllText(Path.Combine(home, ".local", "state", "veltaro", "events.ndjson")));
+    }
+
+    // Runs sh with the given arguments, input on stdin and HOME, as ssh runs a script on a remote host.
+    private static void Sh(string home, string arguments, string input)
+    {
+        var start = new ProcessStartInfo("sh", arguments) { RedirectStandardInput = true, RedirectStandardError = true };
         start.Environment["HOME"] = home;
         using var shell = Process.Start(start)!;
-        shell.StandardInput.BaseStream.Write(Encoding.UTF8.GetBytes(RemoteCodexInstaller.InstallScript("devbox")));
+        shell.StandardInput.BaseStream.Write(Encoding.UTF8.GetBytes(input));
         shell.StandardInput.Close();
         var errors = shell.StandardError.ReadToEnd();
         shell.WaitForExit();
         Assert.True(shell.ExitCode == 0, errors);
-        Assert.Contains("veltaro-codex-hook", File.ReadAllText(Path.Combine(home, ".codex", "hooks.json")));
     }
 
     [Fact]
