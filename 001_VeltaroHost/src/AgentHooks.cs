@@ -293,12 +293,12 @@ public static class AgentHooks
         // Owned hooks are removed before being added so a reinstall replaces rather than
         // duplicates entries, and a changed helper path or guard mode takes effect.
         RemoveOwned(agent, node, helper, variant, siblingOwns, ownOwns); AddOwned(agent, node, helper, variant, approveFromKeypad, guarded, awayHold ?? AwayHookSettings.IsAwayHoldEnabled(agent));
-        var text2 = node.ToJsonString(new() { WriteIndented = true });
+        var installedText = node.ToJsonString(new() { WriteIndented = true });
         if (File.Exists(state))
         {
             // Identical output means the config already holds exactly this install, so the file is
             // left alone and only the ledger's helper field may be filled in.
-            if (text2 == existingText)
+            if (installedText == existingText)
             {
                 // Already configured; still record the current helper if this ledger
                 // predates helper-identity tracking so future paths compare cheaply.
@@ -308,17 +308,17 @@ public static class AgentHooks
             }
             // The ledger is written before the config so that, if the config write fails, the
             // ledger still describes a state at least as new as the file.
-            var updated = JsonNode.Parse(File.ReadAllText(state))!.AsObject(); updated["installed"] = text2; updated["helper"] = helper;
+            var updated = JsonNode.Parse(File.ReadAllText(state))!.AsObject(); updated["installed"] = installedText; updated["helper"] = helper;
             ClaudeHooks.AtomicWrite(state, updated.ToJsonString());
-            ClaudeHooks.AtomicWrite(path, text2); AgentReviewState.MarkRewritten(agent);
-            HookVariants.UpdateSibling(stateSibling, backupSibling, existingText, text2, null, null, null);
+            ClaudeHooks.AtomicWrite(path, installedText); AgentReviewState.MarkRewritten(agent);
+            HookVariants.UpdateSibling(stateSibling, backupSibling, existingText, installedText, null, null, null);
             return path;
         }
         // The backup holds the raw original bytes, not the reparsed text, so restoring it
         // reproduces the file exactly, including formatting and comments.
         if (existed) File.WriteAllBytes(backup, original);
-        ClaudeHooks.AtomicWrite(state, JsonSerializer.Serialize(new { existed, installed = text2, helper })); ClaudeHooks.AtomicWrite(path, text2); AgentReviewState.MarkRewritten(agent);
-        HookVariants.UpdateSibling(stateSibling, backupSibling, existingText, text2, null, null, null);
+        ClaudeHooks.AtomicWrite(state, JsonSerializer.Serialize(new { existed, installed = installedText, helper })); ClaudeHooks.AtomicWrite(path, installedText); AgentReviewState.MarkRewritten(agent);
+        HookVariants.UpdateSibling(stateSibling, backupSibling, existingText, installedText, null, null, null);
         return path;
     }
 
