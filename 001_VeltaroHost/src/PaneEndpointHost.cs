@@ -1263,16 +1263,14 @@ public sealed class PaneEndpointHost : IDisposable
                     }
                     DispatchDemand(timeoutNotification);
                     // Timed-out polls get 204 unless a response was filled in at the same moment.
-                    var timeoutResponse = waiter!.Response ?? new HttpResponse(204, "");
-                    return timeoutResponse;
+                    return waiter!.Response ?? new HttpResponse(204, "");
                 }
 
                 // Waits in steps of at most 100 ms so a disconnected client is noticed quickly.
                 var slice = (int)Math.Min(100, Math.Ceiling(remaining.TotalMilliseconds));
                 if (waiter!.Signal.Wait(slice, stopToken))
                 {
-                    var signaledResponse = waiter.Response ?? new HttpResponse(204, "");
-                    return signaledResponse;
+                    return waiter.Response ?? new HttpResponse(204, "");
                 }
 
                 try
