@@ -708,7 +708,7 @@ namespace Veltaro.Host
                             int millisecondsUntilExpiry =
                                 Math.Max(1, (int)Math.Min(int.MaxValue,
                                     (expiresAt - now()).TotalMilliseconds));
-                            int serverInterval = (int)Math.Min(
+                            int serverInterval = Math.Min(
                                 AccountLimits.PollRetryCapSeconds,
                                 Math.Max(1, timedNode["interval"]?.GetValue<int>() ??
                                     AccountLimits.DefaultPollIntervalSeconds));

@@ -164,7 +164,7 @@ public static class HookProtocol
         environment.GetValueOrDefault("VELTARO_STATE_DIR") ?? VeltaroVariant.DataDirectory;
 
     public static IReadOnlyDictionary<string, string> ProcessEnvironment() =>
-        Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>().GroupBy(e => (string)e.Key).ToDictionary(g => g.Key, g => (string)g.Select(e => (string)e.Value!).First(v => v is not null)!);
+        Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>().GroupBy(e => (string)e.Key).ToDictionary(g => g.Key, g => g.Select(e => (string)e.Value!).First(v => v is not null)!);
 
     public static string EndpointFile => Path.Combine(StateDirectory, "endpoint.json");
     /// <summary>

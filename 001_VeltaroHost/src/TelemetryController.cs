@@ -447,7 +447,7 @@ public sealed class TelemetryController : IDisposable
             while (true)
             {
                 if (sent.Count > 0) payload["exits"] = new JsonArray(
-                    sent.Select(exit => (JsonNode)exit.DeepClone()).ToArray());
+                    sent.Select(exit => exit.DeepClone()).ToArray());
                 else payload.Remove("exits");
                 var text = CanonicalJson.Serialize(payload, false, "  ");
                 // The cap is measured in UTF-8 bytes, not characters, so non-ASCII text counts
