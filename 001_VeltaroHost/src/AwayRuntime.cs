@@ -639,7 +639,7 @@ public sealed class AwayRuntime : IDisposable
             : entOk
                 ? AwayEntitlementState.Active
                 : snap is null
-                    ? (AwayEntitlementState?)null
+                    ? null
                     : snap.State == AwayEntitlementState.Active
                         ? AwayEntitlementState.Unavailable
                         : snap.State;

@@ -527,7 +527,7 @@ public static class ClaudeHooks
                 siblingBaseline,
                 existed ? original : null,
                 updated,
-                install ? null : (Func<JsonObject, bool>)RemoveAll,
+                install ? null : RemoveAll,
                 roundtripExisted,
                 baselinePath);
         }

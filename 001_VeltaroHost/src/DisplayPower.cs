@@ -133,7 +133,7 @@ public sealed class PowerNotifications : IDisposable
             var setting = Marshal.PtrToStructure<Guid>(lParam);
             var length = (uint)Marshal.ReadInt32(lParam, 16);
             if (length >= 4) SettingChanged?.Invoke(setting, (uint)Marshal.ReadInt32(lParam, 20));
-            return (IntPtr)1;
+            return 1;
         }
         if (message == WmClose)
         {

@@ -74,7 +74,7 @@ public sealed record KeypadSettings
         // Only a boxed int counts, so a long, a double or a numeric string reads as missing and
         // the default applies.
         int? Int(string key)
-            => value(key) is int number ? number : (int?)null;
+            => value(key) is int number ? number : null;
 
         // A value of any other type reads as missing, just like an absent key.
         string? Text(string key)

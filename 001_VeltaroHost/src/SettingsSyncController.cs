@@ -18,7 +18,7 @@ public sealed partial class SettingsSyncController : IDisposable
     Func<SyncCode, ISyncTransport>? transportFactory;
     ISyncTransport TransportFor(SyncCode code)
         => transportFactory != null ? transportFactory(code)
-            : Account != null ? (ISyncTransport)new AccountSyncTransport(code, Account)
+            : Account != null ? new AccountSyncTransport(code, Account)
               : new ServerTransport(code, baseUrl: "https://veltaro.com");
     Func<DateTimeOffset> now;
     Action<string>? log;
@@ -556,7 +556,7 @@ public sealed partial class SettingsSyncController : IDisposable
             CheckGeneration(revision);
             // Cleared only after the account confirmed removal, so a failure keeps the flag and
             // the next check retries first.
-            store.Set("veltaro.app.syncAccountCodeRemovalPending", (JsonNode?)null);
+            store.Set("veltaro.app.syncAccountCodeRemovalPending", null);
         }
 
         var local = codeStore.Load();
@@ -689,7 +689,7 @@ public sealed partial class SettingsSyncController : IDisposable
                 // Local sync state is torn down before the server write, so this computer stays
                 // out of the group even if the write fails.
                 codeStore.Remove();
-                store.Set("veltaro.app.syncCodeAccountID", (JsonNode?)null);
+                store.Set("veltaro.app.syncCodeAccountID", null);
                 accountLinked = false;
                 // The pending flag is set before the server calls so a later account check removes
                 // the secret before it could re-adopt it.
@@ -703,7 +703,7 @@ public sealed partial class SettingsSyncController : IDisposable
                     try
                     {
                         await Account.RemoveSyncSecret().ConfigureAwait(false);
-                        store.Set("veltaro.app.syncAccountCodeRemovalPending", (JsonNode?)null);
+                        store.Set("veltaro.app.syncAccountCodeRemovalPending", null);
                     }
                     catch (Exception error)
                         when (error is AccountException or System.Net.Http.HttpRequestException

@@ -170,7 +170,7 @@ public sealed class TelemetryController : IDisposable
                 return;
             }
             // Any enabled launch clears the forget receipt, so a later opt-out sends a new forget.
-            settings.Set("veltaro.app.telemetryForgotten", (JsonNode?)null);
+            settings.Set("veltaro.app.telemetryForgotten", null);
             if (Endpoint is null) return;
             // Absent before the first write; corrupt files parse empty.
             bool existed = File.Exists(path);
@@ -271,11 +271,11 @@ public sealed class TelemetryController : IDisposable
                 TryDelete();
                 file = new();
                 forgetPending = true;
-                settings.Set("veltaro.app.telemetryForgotten", (JsonNode?)null);
+                settings.Set("veltaro.app.telemetryForgotten", null);
             }
             else
             {
-                settings.Set("veltaro.app.telemetryForgotten", (JsonNode?)null);
+                settings.Set("veltaro.app.telemetryForgotten", null);
                 file.Running = true;
                 Save();
                 if (recordsExits) ExitRecorder.Begin(StateDirectory, environment, edition);

@@ -31,7 +31,7 @@ public sealed class WindowsSleepAssertion:IAwaySleepAsserting,IDisposable{
  private static void DefaultApply(bool preventSleep){
   if(!OperatingSystem.IsWindows())return;
   // Continuous alone clears an earlier system-required request.
-  var flags=ExecutionState.Continuous|(preventSleep?ExecutionState.SystemRequired:(ExecutionState)0);
+  var flags=ExecutionState.Continuous|(preventSleep?ExecutionState.SystemRequired:0);
   SetThreadExecutionState(flags);
  }
  public void Acquire(string reason,double maxDurationSeconds){
