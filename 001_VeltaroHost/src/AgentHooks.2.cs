@@ -219,7 +219,7 @@ public sealed class AgentSources
                     last[id] = key;
                     // Antigravity's status column is what the whole turn looks like
                     // from outside: PreInvocation fires when a run takes the
-                    // conversation, PostInvocation when a run gives it back (锐评 #56).
+                    // conversation, PostInvocation when a run gives it back.
                     // Other hosts keep the old two-way coalescing.
                     string ev = Col(2).ToLowerInvariant() switch
                     {

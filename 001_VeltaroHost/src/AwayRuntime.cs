@@ -6,7 +6,7 @@ using Veltaro.Sessions;
 
 namespace Veltaro.Host;
 
-/// <summary>Composition root for Veltaro Away on the desktop host (Wave 5.9). Owns relay enrolment,
+/// <summary>Composition root for Veltaro Away on the desktop host. Owns relay enrolment,
 /// presence accruing into the held PreToolUse, transactional relay decisions, encrypted iPad
 /// tunnels served from the relay, and the diagnostics the Away popover shows. Production behaviour
 /// routes through the same composition root as tests (AwayRuntime golden path).</summary>
@@ -404,7 +404,7 @@ public sealed class AwayRuntime : IDisposable
         Changed?.Invoke();
     }
 
-    /// <summary>Re-evaluate tunnels after PhonePad host or LAN policy changes (LIVE-4 / LIVE-10):
+    /// <summary>Re-evaluate tunnels after PhonePad host or LAN policy changes:
     /// already-open relay tunnels must not outlive LAN policy being turned off.</summary>
     public void NotifyPhonePadStateChanged()
     {

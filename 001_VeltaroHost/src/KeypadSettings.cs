@@ -2,7 +2,7 @@ using Veltaro.Sessions;
 
 namespace Veltaro.Host;
 
-/// <summary>The keypad-relevant slice of the composed operator settings (SPEC §19/§24).</summary>
+/// <summary>The keypad-relevant slice of the composed operator settings.</summary>
 public sealed record KeypadSettings
 {
     /// <summary>Shipped defaults, used when no profile composition is available.</summary>
@@ -47,27 +47,27 @@ public sealed record KeypadSettings
     /// </summary>
     public bool OneAlarmColour { get; init; }
 
-    /// <summary>The Keypad orb/chrome colour theme (SPEC §2/§10), resolved from the
+    /// <summary>The Keypad orb/chrome colour theme, resolved from the
     /// <c>keypadTheme</c> operator value.</summary>
     public KeypadTheme KeypadTheme { get; init; }
 
-    /// <summary>The per-agent Keypad colour overrides (SPEC §2).
+    /// <summary>The per-agent Keypad colour overrides.
     /// Empty — every agent follows <see cref="KeypadTheme"/> — until the operator sets any.</summary>
     public IReadOnlyDictionary<AgentKind, KeypadTheme> AgentKeypadThemes { get; init; }
 
-    /// <summary>0.3–1 display fraction from <c>ManagedDisplayOptions.Brightness</c> (SPEC §27/§11).</summary>
+    /// <summary>0.3–1 display fraction from <c>ManagedDisplayOptions.Brightness</c>.</summary>
     public double Brightness { get; init; }
 
-    /// <summary>Whether sleep hands active agents over to the host (SPEC §12 — default on).</summary>
+    /// <summary>Whether sleep hands active agents over to the host (default on).</summary>
     public bool HandoverOnSleep { get; init; }
 
-    /// <summary>The operator's topic-organisation preferences (Keypad settings — SPEC §9).
+    /// <summary>The operator's topic-organisation preferences (Keypad settings).
     /// Parsed from the <c>topicPreferences</c> operator value
     /// (<see cref="TopicPreferencesCodec"/>); absent means the defaults.</summary>
     public TopicPreferences TopicPreferences { get; init; }
 
     /// <summary>Builds the policy from composed values; out-of-range or missing values fall
-    /// back to the shipped defaults (SPEC §19).</summary>
+    /// back to the shipped defaults.</summary>
     /// <param name="value">Operator-setting value by key; any key may be unreadable.</param>
     public static KeypadSettings Read(Func<string, object?> value, ManagedDisplayOptions managed)
     {

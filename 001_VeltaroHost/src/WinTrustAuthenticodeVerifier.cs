@@ -5,7 +5,7 @@ namespace Veltaro.Host;
 
 /// <summary>WinVerifyTrust — the same verification Windows uses for a downloaded STUB EXE. A verdict from our
 /// own PowerShell/.NET would be no verdict at all: it would delegate to the very trust store the attack
-/// poisons (宪法 §XII).</summary>
+/// poisons.</summary>
 public sealed class WinTrustAuthenticodeVerifier : IAuthenticodeVerifier
 {
     internal const int CERT_E_UNTRUSTEDROOT = unchecked((int)0x800B0109);
@@ -46,9 +46,9 @@ public sealed class WinTrustAuthenticodeVerifier : IAuthenticodeVerifier
     /// <summary>The unprivileged leaf-signing physics, with the identity mapping as a seam.
     ///
     /// A user-owned code-signing key can validly sign the self-signed update root: WinVerifyTrust then
-    /// reports CERT_E_UNTRUSTEDROOT, not an error. That used to stop the chain on the spot (宪法 §XII:
-    /// fail closed), which collapsed the signer-identity gate into a root-priority accident and left the
-    /// public chain permanently unreachable (round-12 architectural blocker 1). The verdict now depends
+    /// reports CERT_E_UNTRUSTEDROOT, not an error. That used to stop the chain on the spot (fail
+    /// closed), which collapsed the signer-identity gate into a root-priority accident and left the
+    /// public chain permanently unreachable. The verdict now depends
     /// only on WHO signed — and what was signed is guaranteed byte-exact by the manifest leaf-SHA +
     /// SHA256SUMS binding upstream.</summary>
     internal static AuthenticodeOutcome EvaluateTrust(int winVerifyTrustStatus, string? signerThumbprint, System.Collections.Generic.IReadOnlySet<string>? publicThumbprints = null)
