@@ -11,7 +11,7 @@ public static class HIDPPFrame
 {
     public static byte[] Request(byte featureIndex, byte function, params byte[]? parameters)
     {
-        var b = new byte[20];
+        var b = new byte[Wire.HidppLength];
         b[0] = Wire.ReportHIDPP;
         b[1] = Wire.DeviceIndex;
         b[2] = featureIndex;

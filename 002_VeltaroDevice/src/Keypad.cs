@@ -122,7 +122,7 @@ public sealed class Keypad : IDisplayTransport, IAsyncDisposable
         outputLength = imageDevice.Output;
         // The image interface must accept at least a 4095-byte output report, the frame size
         // WriteLocked pads to.
-        if (outputLength < 4095) throw new IOException("Image output report too small");
+        if (outputLength < Wire.ReportLength) throw new IOException("Image output report too small");
         try
         {
             var reportStreams = new List<(IKeypadTransport Stream, int Length)>();
@@ -158,7 +158,7 @@ public sealed class Keypad : IDisplayTransport, IAsyncDisposable
         string path = "test-path")
     {
         Path = path;
-        outputLength = 4095;
+        outputLength = Wire.ReportLength;
         hidpp = hidppTransport;
         output = outputTransport ?? hidppTransport;
         streams.Add(hidpp);
@@ -184,9 +184,9 @@ public sealed class Keypad : IDisplayTransport, IAsyncDisposable
                 var p = b.AsSpan(0, n).ToArray();
                 // Acks and HID++ replies are picked out by header bytes; a report matching neither
                 // still goes to InputParser below.
-                if (n >= 7 && p[0] == 0x13 && p[1] == 0xFF && p[2] == 0x02 && p[3] == 0x2B)
+                if (n >= 7 && p[0] == Wire.ReportVLPShort && p[1] == Wire.DeviceIndex && p[2] == Wire.VlpDisplayIndex && p[3] == Wire.SetImageFunction)
                     acks.Writer.TryWrite(p);
-                if (n >= 5 && p[0] == 0x11 && p[1] == 0xFF) reports.Writer.TryWrite(p);
+                if (n >= 5 && p[0] == Wire.ReportHIDPP && p[1] == Wire.DeviceIndex) reports.Writer.TryWrite(p);
                 var value = InputParser.Parse(p, indices);
                 if (value is DeviceInput.LcdKeys keys)
                 {
@@ -239,9 +239,9 @@ public sealed class Keypad : IDisplayTransport, IAsyncDisposable
     {
         // HID++ packets starting with 0x11 go out as 20-byte frames on the HID++ interface;
         // anything else is padded to the full image report length.
-        var frame = new byte[packet[0] == 0x11 ? 20 : outputLength];
+        var frame = new byte[packet[0] == Wire.ReportHIDPP ? Wire.HidppLength : outputLength];
         packet.CopyTo(frame, 0);
-        var destination = packet[0] == 0x11 ? hidpp : output;
+        var destination = packet[0] == Wire.ReportHIDPP ? hidpp : output;
         try { await destination.WriteAsync(frame, 0, frame.Length, token); }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex) { Fail(ex); throw; }
@@ -483,7 +483,7 @@ public sealed class Keypad : IDisplayTransport, IAsyncDisposable
                 // Cleared before writing so the restore is attempted at most once.
                 brightnessChanged = false;
                 var packet = Wire.Hidpp(bi, 2, [(byte)(orig >> 8), (byte)(orig & 0xFF)]);
-                try { hidpp.WriteAsync(packet, 0, 20, CancellationToken.None).GetAwaiter().GetResult(); } catch { }
+                try { hidpp.WriteAsync(packet, 0, Wire.HidppLength, CancellationToken.None).GetAwaiter().GetResult(); } catch { }
             }
         }
         if (reprogIndex is not { } ri) return;
@@ -497,7 +497,7 @@ public sealed class Keypad : IDisplayTransport, IAsyncDisposable
             byte lo = (byte)(cid & 0xFF);
             byte flags = (byte)((saved[2] & 0x01) | 0x02);
             var packet = Wire.Hidpp(ri, 3, [hi, lo, flags, 0, 0]);
-            try { hidpp.WriteAsync(packet, 0, 20, CancellationToken.None).GetAwaiter().GetResult(); } catch { }
+            try { hidpp.WriteAsync(packet, 0, Wire.HidppLength, CancellationToken.None).GetAwaiter().GetResult(); } catch { }
         }
         lock (reprogSnapshot) reprogSnapshot.Clear();
     }
