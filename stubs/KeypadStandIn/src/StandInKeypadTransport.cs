@@ -150,7 +150,7 @@ public sealed class StandInKeypadTransport : IKeypadTransport
             ack = new AckStatus.Busy();
         }
         var (s1, s2) = InputParser.AckBytes(ack);
-        return [0x13, Wire.DeviceIndex, Wire.VlpDisplayIndex, Wire.SetImageFunction, status, s1, s2];
+        return [Wire.ReportVLPShort, Wire.DeviceIndex, Wire.VlpDisplayIndex, Wire.SetImageFunction, status, s1, s2];
     }
 
     private AckStatus Finish(bool last)
@@ -251,7 +251,7 @@ public sealed class StandInKeypadTransport : IKeypadTransport
                 {
                     if (down) keysHeld.Add(key); else keysHeld.Remove(key);
                     // Key snapshot [13 FF 02 00 00 01 cid... 00]: CIDs 1..9 are keys 0..8.
-                    Send([0x13, Wire.DeviceIndex, Wire.VlpDisplayIndex, 0x00, 0x00, 0x01,
+                    Send([Wire.ReportVLPShort, Wire.DeviceIndex, Wire.VlpDisplayIndex, 0x00, 0x00, 0x01,
                         .. keysHeld.Order().Select(k => (byte)(k + 1)), 0x00]);
                 }
                 // A page button reaches the host only while diverted; else the device pages itself.
