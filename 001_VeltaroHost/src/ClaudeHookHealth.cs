@@ -36,7 +36,7 @@ public static class ClaudeHookHealth
     /// them land in the first list; otherwise a session whose pid is outside the set lands in
     /// the second list, and every other session in the first.
     /// </summary>
-    public static (IReadOnlyList<SessionSnapshot> NeedsAttention, IReadOnlyList<SessionSnapshot> TimingOnly)
+    public static (IReadOnlyList<SessionSnapshot> NeedRestart, IReadOnlyList<SessionSnapshot> NoEvents)
         Split(IEnumerable<SessionSnapshot> sessions, IReadOnlySet<int>? predatingPids)
     {
         // Only local Claude Code sessions without hooks are considered. Other agents, remote hosts
@@ -46,13 +46,13 @@ public static class ClaudeHookHealth
         // A null set means there was no judgement to make, so every session stays in the first
         // list.
         if (predatingPids is null) return (claude, Array.Empty<SessionSnapshot>());
-        var needsAttention = new List<SessionSnapshot>();
-        var timingOnly = new List<SessionSnapshot>();
+        var needRestart = new List<SessionSnapshot>();
+        var noEvents = new List<SessionSnapshot>();
         foreach (var session in claude)
         {
-            (session.Pid is int pid && !predatingPids.Contains(pid) ? timingOnly : needsAttention).Add(session);
+            (session.Pid is int pid && !predatingPids.Contains(pid) ? noEvents : needRestart).Add(session);
         }
-        return (needsAttention, timingOnly);
+        return (needRestart, noEvents);
     }
 
     /// <summary>
