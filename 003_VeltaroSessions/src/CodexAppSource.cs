@@ -667,32 +667,32 @@ public sealed class CodexAppSource : IDisposable
         }
         var record = first is null ? null : CodexRolloutParser.Parse(first);
         var meta = (record?.Event as CodexRolloutEvent.SessionMeta)?.Meta;
-        var id2 = meta?.Id ?? CodexAppSource.ThreadIDFromPath(path);
+        var threadID = meta?.Id ?? CodexAppSource.ThreadIDFromPath(path);
         // A tail needs a thread id, from the header or from the file name. At the tracked-file
         // limit one tail must be evicted first, or the file is skipped.
-        if (id2 is null || (this.tails.Count >= this.Opts.MaxTrackedFiles && !this.EvictOne()))
+        if (threadID is null || (this.tails.Count >= this.Opts.MaxTrackedFiles && !this.EvictOne()))
             return;
-        var tail = new Tail { Identity = stat.Item1, Offset = stat.Item2, ThreadID = id2 };
+        var tail = new Tail { Identity = stat.Item1, Offset = stat.Item2, ThreadID = threadID };
         if (record is not null && meta is not null)
         {
-            this.EnsureThread(id2, now);
-            this.threads[id2].Apply(record, now);
+            this.EnsureThread(threadID, now);
+            this.threads[threadID].Apply(record, now);
         }
         // Ignored threads still keep a tail so later growth is counted without parsing, but they
         // get no thread state.
-        if (this.RoleOf(id2).Kind == CodexAppSource.RoleKind.Ignored)
+        if (this.RoleOf(threadID).Kind == CodexAppSource.RoleKind.Ignored)
         {
-            this.threads.Remove(id2);
+            this.threads.Remove(threadID);
             this.tails[path] = tail;
             return;
         }
         // Two rollout files can name the same thread id. Only one stays primary. The others become
         // Secondary with their offset moved to the current end, so their existing lines are never
         // replayed.
-        var duplicates = this.tails.Where(kv => kv.Value.ThreadID == id2 && !kv.Value.Secondary).Select(kv => kv.Key).ToList();
+        var duplicates = this.tails.Where(kv => kv.Value.ThreadID == threadID && !kv.Value.Secondary).Select(kv => kv.Key).ToList();
         if (duplicates.Count > 0)
         {
-            if (!this.IsPreferred(path, duplicates[0], id2))
+            if (!this.IsPreferred(path, duplicates[0], threadID))
             {
                 tail.Secondary = true;
                 this.tails[path] = tail;
@@ -705,9 +705,9 @@ public sealed class CodexAppSource : IDisposable
             }
             // After a new file takes over as primary, the thread's turn state is reset and the
             // header is applied again, so no partial turn from the losing file remains.
-            if (this.threads.TryGetValue(id2, out var oldState))
+            if (this.threads.TryGetValue(threadID, out var oldState))
                 oldState.ResetTurnState();
-            if (record is not null && meta is not null && this.threads.TryGetValue(id2, out var newState))
+            if (record is not null && meta is not null && this.threads.TryGetValue(threadID, out var newState))
                 newState.Apply(record, now);
         }
         // The header plus its newline is skipped. For example, a 200-byte first line gives
@@ -974,8 +974,8 @@ public sealed class CodexAppSource : IDisposable
             return false;
         var removed = this.tails[victim];
         this.tails.Remove(victim);
-        if (removed.ThreadID is { } id2)
-            this.threads.Remove(id2);
+        if (removed.ThreadID is { } threadID)
+            this.threads.Remove(threadID);
         return true;
     }
     /// <summary>Returns the snapshot to deliver, rather than calling the consumer itself —
