@@ -68,13 +68,12 @@ public sealed record KimiCodeResponse
             if (rawLine.Length == 0 || Encoding.UTF8.GetByteCount(rawLine) > MaxLineBytes)
                 continue;
 
-            var rootValue = AntigravityStore.ParseJson(Encoding.UTF8.GetBytes(rawLine));
+            var root = AntigravityStore.ParseJson(Encoding.UTF8.GetBytes(rawLine));
             // A line that fails to parse aborts the whole decode, keeping only the latest time
             // seen so far.
-            if (rootValue is null)
+            if (root is null)
                 return Recovery();  // Malformed current leaf.
-            var root = rootValue as JsonValue;
-            if (root is null || root.Tag != JsonValue.TagKind.Object)
+            if (root.Tag != JsonValue.TagKind.Object)
                 continue;
             if (root["type"]?.Str is not { } type)
                 continue;

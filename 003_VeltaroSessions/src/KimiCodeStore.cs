@@ -532,7 +532,7 @@ public sealed class KimiCodeStore
         // Size and file index each come from two 32-bit halves. For example, a high part of 1 and
         // a low part of 5 give 4,294,967,301.
         var size = ((long)information.nFileSizeHigh << 32) | information.nFileSizeLow;
-        return new((uint)information.dwVolumeSerialNumber,
+        return new(information.dwVolumeSerialNumber,
             ((ulong)information.nFileIndexHigh << 32) | information.nFileIndexLow,
             size,
             (FileAttributes)(int)information.dwFileAttributes,
@@ -566,8 +566,7 @@ public sealed class KimiCodeStore
             if (error is 2 or 3) return null;
             throw new IOException($"CreateFileW failed ({error})", Marshal.GetHRForLastWin32Error());
         }
-        var raw = Identity(handle);
-        return raw;
+        return Identity(handle);
     }
 
     private void SafePath(string path, SafetyPass? pass = null)

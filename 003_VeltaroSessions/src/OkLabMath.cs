@@ -150,7 +150,7 @@ public static class OkLabMath
     var rgb = LinearRGB(L, C, H);
     // Red takes bits 16 to 23, green bits 8 to 15 and blue bits 0 to 7. Bits 24 and up are always
     // zero.
-    return (uint)((Q(rgb[0]) << 16) | (Q(rgb[1]) << 8) | Q(rgb[2]));
+    return (Q(rgb[0]) << 16) | (Q(rgb[1]) << 8) | Q(rgb[2]);
   }
 
   /// <summary>
