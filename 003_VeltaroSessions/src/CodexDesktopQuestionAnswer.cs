@@ -45,7 +45,7 @@ public sealed record CodexDesktopQuestionAnswer {
 			result[Questions[i].Id] = JsonValue.Object(new (string, JsonValue)[] {
 				("answers", JsonValue.Array(new[] { JsonValue.String(Questions[i].Labels[chosen[0]]) })) });
 		}
-		return JsonValue.Object(new (string, JsonValue)[] { ("answers", JsonValue.Object((IReadOnlyDictionary<string, JsonValue>)result)) });
+		return JsonValue.Object(new (string, JsonValue)[] { ("answers", JsonValue.Object(result)) });
 	}
 	public static string? String(JsonValue? raw, int limit)
 		=> raw?.Str is { Length: > 0 } s && Encoding.UTF8.GetByteCount(s) <= limit ? s : null;

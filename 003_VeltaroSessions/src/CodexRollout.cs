@@ -54,8 +54,8 @@ public static class CodexRolloutParser
                     HookPayload.NonEmpty(payload["cwd"]?.Str), HookPayload.NonEmpty(payload["originator"]?.Str),
                     CodexThreadKind.From(payload["source"], payload["thread_source"]),
                     HookPayload.NonEmpty(payload["cli_version"]?.Str))) : CodexRolloutEvent.Activity
-                : (CodexRolloutEvent)CodexRolloutEvent.Activity,
-            "turn_context" => (CodexRolloutEvent)new CodexRolloutEvent.TurnContext(
+                : CodexRolloutEvent.Activity,
+            "turn_context" => new CodexRolloutEvent.TurnContext(
                 HookPayload.NonEmpty((payload["cwd"]?.Str)), HookPayload.NonEmpty(payload["model"]?.Str)),
             "event_msg" => EventMessage(payload),
             "response_item" => ResponseItem(payload),

@@ -297,7 +297,7 @@ public sealed partial class DecisionServer : IDisposable
         {
             // This also sweeps entries whose clients closed without being reported, so dead
             // connections do not hold slots.
-            var ids = order.Where(id => (object)pending[id].Client == (object)client || !pending[id].Client.IsOpen).ToList();
+            var ids = order.Where(id => pending[id].Client == client || !pending[id].Client.IsOpen).ToList();
             foreach (var id in ids) Release(id, null, deferred);
         }
         foreach (var a in deferred) a();

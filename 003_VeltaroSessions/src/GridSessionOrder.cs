@@ -107,7 +107,7 @@ public sealed class GridSessionOrder
             newTiers[key] = TierOf(a.Activity, finishedAt?.GetValueOrDefault(key, a.ActivitySince) ?? a.ActivitySince, now);
             DateTimeOffset? response = responseAt != null && responseAt.TryGetValue(key, out var explicitResponse)
                 ? explicitResponse
-                : (DateTimeOffset?)null;
+                : null;
             // Without an explicit response time, a new or changed message counts as a response
             // stamped at the session's last event.
             if (

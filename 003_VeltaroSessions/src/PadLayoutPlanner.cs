@@ -46,7 +46,7 @@ public static class PadLayoutPlanner
     /// </summary>
     public static int? PageOf(string sessionID, IReadOnlyList<SessionSnapshot> sessions)
     {
-        return sessions.FirstOrDefault(s => s.Id == sessionID) is { } s ? s.Slot / GridSlots.Count : (int?)null;
+        return sessions.FirstOrDefault(s => s.Id == sessionID) is { } s ? s.Slot / GridSlots.Count : null;
     }
     /// <summary>
     /// SessionAtKey returns the session bound to a pad key on the given page,

@@ -88,7 +88,7 @@ public sealed class Scene
         // Only a tool session with a tool label carries a ToolKind.
         ToolKind? toolKind = (activity == SessionActivity.Tool && tool != null)
             ? ToolLabel.Kind(tool.Split(' ')[0], null)
-            : (ToolKind?)null;
+            : null;
 
         // Only the first word of the tool label picks the ToolKind, so "Bash  npm test" is
         // classified as "Bash". Sessions that are not in the Tool state get no kind, even when a

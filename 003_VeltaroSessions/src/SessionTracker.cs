@@ -1449,7 +1449,7 @@ public sealed partial class SessionTracker
                     ? SessionQualifier.HostDisconnected
                     : approval is null && !(remoteKey.Agent == AgentKind.Codex && session.HasRolloutText)
                         ? SessionQualifier.FinalTextOnly
-                        : (SessionQualifier?)null,
+                        : null,
                 PendingApproval = approval,
                 PendingQuestion = remoteKey.Agent == AgentKind.Codex ? RemoteCodexQuestion(thread, activity, remoteKey.Host, session.ActivitySince, nowAt) : null,
             });
