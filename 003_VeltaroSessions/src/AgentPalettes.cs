@@ -2,8 +2,8 @@ using System.Linq;
 namespace Veltaro.Sessions;
 
 /// <summary>
-/// Descriptor-driven palette factory (the <c>2026-10-18-external-adapters-design</c> migration
-/// seam): every renderer consumer gets its adapter palettes from here rather than from the
+/// Descriptor-driven palette factory (the migration seam): every renderer consumer gets its
+/// adapter palettes from here rather than from the
 /// retired static dictionary. A future external adapter is one more descriptor entry — its
 /// palette flows through the same map — instead of another consumer rewrite.
 /// </summary>

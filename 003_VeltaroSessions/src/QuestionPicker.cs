@@ -3,8 +3,8 @@ using System.Linq;
 namespace Veltaro.Sessions;
 
 /// <summary>
-/// Plan-question navigation and per-question picks (<c>2026-10-05-port-improvements-design</c>
-/// §17). <b>Holds one <see cref="QuestionViewState"/></b> and rebuilds a new value per
+/// Plan-question navigation and per-question picks. <b>Holds one
+/// <see cref="QuestionViewState"/></b> and rebuilds a new value per
 /// mutation — the orchestrator's normalise-assign-publish discipline now lives here too. A
 /// plain class, not UI: the orchestrator owns transient state by design, so it verifies
 /// headless like the pure resolver.
@@ -14,7 +14,7 @@ namespace Veltaro.Sessions;
 /// affordance; pressing another option swaps the pick so no double send is possible. Earlier
 /// questions advance on commit; the LAST question's commit sends the whole plan.
 ///
-/// Identity discipline (<c>2026-10-20-ux-redesign-design</c>, verified): each popup opening
+/// Identity discipline: each popup opening
 /// begins as <c>Rebuilt(View.State with { ShownAt = now })</c>; same-request SSE updates fold
 /// in place (picks survive, view does not rewind); new/different identity replaces with a fresh
 /// state; closing a question-focused popup discards.

@@ -4,7 +4,7 @@ using HashCode = System.HashCode;
 namespace Veltaro.Sessions;
 
 /// <summary>
-/// The answer editor's INTELLECTUAL state (<c>2026-10-20-ux-redesign-design</c>), pure like
+/// The answer editor's INTELLECTUAL state, pure like
 /// the resolver so it verifies headless. Scoped to <b>one popup opening</b>: server identity
 /// (matched question = same <c>Info.RequestID</c>, a new question = new uid → fresh instance),
 /// which plan question is shown, the per-question picks, the hold timers and the post-send
