@@ -278,7 +278,7 @@ public sealed class OrbFrame
     public static readonly float[] Bg = MakeBg();
     private readonly bool sessionLook;
 
-    public OrbFrame(int n = 118, int subsamples = 4, bool sessionLook = true)
+    public OrbFrame(int n = Key, int subsamples = Subsamples, bool sessionLook = true)
     {
         N = n;
         this.subsamples = subsamples;
@@ -443,7 +443,7 @@ public sealed class OrbFrame
                 var fr = light[li]; var fg = light[li + 1]; var fb_ = light[li + 2];
                 // A pixel whose light equals the background exactly is written as the background
                 // byte value, so undithered background stays uniform.
-                if (fr == bgr && fg == bgg && fb_ == bgb) { Rgb[pi] = 0x0B0908; continue; }
+                if (fr == bgr && fg == bgg && fb_ == bgb) { Rgb[pi] = (int)BgHex; continue; }
                 var diff = MathF.Max(fr - bgr, MathF.Max(fg - bgg, fb_ - bgb));
                 // The dither fades out near the background. It is at full strength only once a
                 // channel exceeds the background by 1/400 (0.0025) in linear light.
