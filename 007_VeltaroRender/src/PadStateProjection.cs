@@ -710,8 +710,7 @@ public static class PadStateProjection
         OmitIconsForHeadroom(model);
         // The keys are the nine hold roles, null where a slot has none. The bank is always
         // "frosted".
-        var pad = new PadStateOutput(model, hold9!, "frosted", plan.Page, plan.PageCount, map, padFocus);
-        return pad;
+        return new PadStateOutput(model, hold9!, "frosted", plan.Page, plan.PageCount, map, padFocus);
     }
 
     public static void OmitIconsForHeadroom(Dictionary<string, object?> model)
