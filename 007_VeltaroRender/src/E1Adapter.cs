@@ -220,7 +220,7 @@ public static class E1Adapter
             s.SubagentCount,
             s.Host == "local" ? null : s.Host,
             s.Model ?? "",
-            (long)V3Seeds.Fnv1a(s.Uid)
+            V3Seeds.Fnv1a(s.Uid)
         );
     }
 

@@ -62,7 +62,7 @@ public sealed class HubDust
                 : Math.Pow(Math.Max(0, Math.Cos(2 * Math.PI * (t / 13 + phase[i]))), 12);
             // Fades a mote in over the first 5% of its path and out over the last 5%.
             double reveal = Math.Min(1, Math.Min(x, 1 - x) * 20); // soft travel edges
-            int gray = (int)KMath.RoundHalfUp((reducedMotion ? 10 : 16 + 20 * lift) * reveal);
+            int gray = KMath.RoundHalfUp((reducedMotion ? 10 : 16 + 20 * lift) * reveal);
             // The computed gray level becomes the alpha byte over one of two fixed tints
             // alternating by index.
             o.Colors[i] = (gray << 24) | (i % 2 == 0 ? 0xEFD4A8 : 0xE8BEB0);

@@ -116,7 +116,7 @@ public static class HubLayout
         if (hub == null) return ops;
         var h = WordsOf(state, hub, exitLine.Length > 0);
         var pal = hub.LeadAgent.Length > 0 ? AgentPalettes.Of(state.Theme, hub.LeadAgent) : AgentPalettes.Reference;
-        double S = (double)width, H = (double)height;
+        double S = width, H = height;
         // H0 is the scale against a 420 by 152 reference, limited by whichever axis is tighter. A
         // 420 by 152 display gives exactly 1.
         double H0 = Math.Min(H / 152, S / 420);

@@ -182,7 +182,7 @@ public sealed class TileBackdrop
     }
 
     private static double Coverage(int i, double a, double b)
-        => Math.Clamp(Math.Min(i + 1.0, b) - Math.Max((double)i, a), 0d, 1d);
+        => Math.Clamp(Math.Min(i + 1.0, b) - Math.Max(i, a), 0d, 1d);
 
     /// <summary>Blurs Backdrop into Soft: 1-2-3-2-1 across, 1-2-3-4-3-2-1 down, rounded.</summary>
     public void Blur()

@@ -233,7 +233,7 @@ public static class ToolMotion
                 // position also repeats.
                 long nn = clock is null ? n : Mod(n, 96);
                 // n % 4 in C# takes the dividend's sign; normalise to [0,4) first.
-                float k = (float)(((nn % 4) + 4) % 4) + Hop(u, 0f, 0.18f);
+                float k = ((nn % 4) + 4) % 4 + Hop(u, 0f, 0.18f);
                 float ang = -Tau * k / 4f + seed;
                 f.M1 = new Mark(0.72f * KMath.Cos(ang), 0.85f * KMath.Sin(ang), 0.65f);
                 float pwf = (float)pw;

@@ -450,7 +450,7 @@ void DrawNode(SKCanvas canvas,Node node,CharacterRamp ramp,double time,DemoLoopC
 // Layer alpha rounded to the nearest byte.
 static SKPaint LayerPaint(double alpha)
 {byte value=(byte)Math.Clamp(Math.Round(alpha*255,MidpointRounding.AwayFromZero),0,255);
- return new SKPaint{Color=new((byte)0,(byte)0,(byte)0,value)};}
+ return new SKPaint{Color=new(0,0,0,value)};}
 // MARK: - Runtime. Clock, easing, colour, gradient fill, and stroke.
 void FillPath(SKCanvas canvas,SKPath path,Paint paint,CharacterRamp ramp)
 {
