@@ -322,7 +322,7 @@ public static class PadStateProjection
     public static Dictionary<string, object?>? Request(SessionSnapshot s, PadPlan plan,
         IReadOnlyList<Dictionary<string, object?>> buttons, DateTimeOffset now)
     {
-        // Answerability (PROTOCOL.md Display state): a strip offers answers only while its request is the one still
+        // Answerability: a strip offers answers only while its request is the one still
         // derived from a waiting session. A strip whose text is not among the current pending request's prompts is
         // stale, so answering it could not answer the request shown. Selection feedback on a send or approval key
         // withdraws the whole request before the prompts are examined.

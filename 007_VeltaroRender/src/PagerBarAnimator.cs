@@ -278,7 +278,7 @@ public sealed class PagerBarAnimator
         var scene = thumbs.Select(t =>
         {
             double slot = SlotProgress(t, now);
-            // A removing thumbnail's opacity rides behind its shrink (OA-2bxi).
+            // A removing thumbnail's opacity rides behind its shrink.
             double growth = t.Removing ? PagerBarMotion.GrowthOpacity(slot, false)
                 : t.To == 1 && t.From < 1 ? PagerBarMotion.GrowthOpacity(slot, true) : 1;
             return new PagerBarScene.Thumbnail(t.Page, slot, Fade(t, now) * growth, Currentness(t, now));

@@ -3,10 +3,10 @@ using SkiaSharp;
 namespace Veltaro.Render;
 
 /// <summary>
-/// Client-check-setup status glyph for the pager status bar (OA-8ydt).
+/// Client-check-setup status glyph for the pager status bar.
 /// Single sprite: the outlined circle plus a tone-branded core —
-/// ok/warning/problem (OA-1jfw) — so every state differs by its mark,
-/// not only by its color (OA-wdfn). The color is color semantics (see
+/// ok/warning/problem — so every state differs by its mark,
+/// not only by its color. The color is color semantics (see
 /// PagerBarScene.CheckSetupStatus), never the cyan interaction accent.
 /// Centered on the bar-status cell, like <see cref="PagerKeypadGlyph"/>.
 /// </summary>
@@ -70,7 +70,7 @@ public static class PagerCheckSetupGlyph
     private static readonly Dictionary<PagerCheckSetupTone, (double X, double Y)> inkCache = new();
 
     /// <summary>The composed glyph's own visual-weight centroid in 24-unit space
-    /// (ring outline + tone core), sampled once per tone (OA-fw3h).
+    /// (ring outline + tone core), sampled once per tone.
     /// Keyed on tone — core strokes differ.</summary>
     public static (double X, double Y) InkCentroid(PagerCheckSetupTone tone)
     {

@@ -39,7 +39,7 @@ public sealed record LoopWorkCounts
     public long SkippedUnsentKeys { get; set; }
 }
 
-/// <summary>The keypad's fixed-interval presentation loop: idle-aware rate selection, renderer drive, changed-key submit, and the phone/Stop feeds (apps-spec.md §G-KEYPAD-5/§6.1/§6.6).</summary>
+/// <summary>The keypad's fixed-interval presentation loop: idle-aware rate selection, renderer drive, changed-key submit, and the phone/Stop feeds.</summary>
 public sealed class KeypadFrameLoop
 {
     private readonly KeypadRenderer renderer;
@@ -54,7 +54,7 @@ public sealed class KeypadFrameLoop
     private const int RenderSampleCapacity = 64;
     private long renderSampleCount;
 
-    /// <summary>The presentation frame rate for a packaging role (apps-spec.md §6.1): PreviewOnly presents at 30 while the popover is visible; otherwise the requested rate clamped to 1–30, capped at 15 for the phone-only and preview roles, and at 10 while idle with no visible popover. Pure.</summary>
+    /// <summary>The presentation frame rate for a packaging role: PreviewOnly presents at 30 while the popover is visible; otherwise the requested rate clamped to 1–30, capped at 15 for the phone-only and preview roles, and at 10 while idle with no visible popover. Pure.</summary>
     public static int FrameRate(LoopMode mode, int requested, bool idle, bool popoverVisible)
     {
         // This check runs before the clamp, so a PreviewOnly popover presents at 30 even when the
@@ -68,7 +68,7 @@ public sealed class KeypadFrameLoop
         return rate;
     }
 
-    /// <summary>'Live work' that keeps the render host at the full rate (and resets the idle window); a starting turn (a prompt being delivered) counts until its work lands (apps-spec.md §6.1).</summary>
+    /// <summary>'Live work' that keeps the render host at the full rate (and resets the idle window); a starting turn (a prompt being delivered) counts until its work lands.</summary>
     public static bool KeepsPadAwake(SessionActivity a) =>
         a.IsBusy() || a.IsWaiting() || a == SessionActivity.Starting;
 
@@ -84,7 +84,7 @@ public sealed class KeypadFrameLoop
         return new ApprovalKeyState(holdStartedAt is { } start ? (clock - start) / 0.6 : 0, f);
     }
 
-    /// <summary>The scene state for Question Up/Down from native long-press tracking. While a feedback overlay is showing the state is returned unchanged (apps-spec.md §G-KEYPAD-5).</summary>
+    /// <summary>The scene state for Question Up/Down from native long-press tracking. While a feedback overlay is showing the state is returned unchanged.</summary>
     public static QuestionViewState SceneQuestionState(QuestionViewState state, double? holdStartedAt, double clock) =>
         holdStartedAt is { } start && state.Feedback is null
             ? state with { SendHold = (clock - start) / 0.6 }
@@ -94,7 +94,7 @@ public sealed class KeypadFrameLoop
     public Func<double, DemoLoopClock?>? DemoClock { get; set; }
 
     public LoopTuning Tuning { get; set; } = new();
-    /// <summary>True while the popover is presented. On PreviewOnly the loop presents at 30 fps while it stays visible, and a visible popover lifts the idle cap in every role (apps-spec.md §6.1).</summary>
+    /// <summary>True while the popover is presented. On PreviewOnly the loop presents at 30 fps while it stays visible, and a visible popover lifts the idle cap in every role.</summary>
     public bool PopoverVisible { get; set; }
     public bool Idle { get; private set; }
     /// <summary>Fired with each accepted non-empty flush batch, only when PreviewWanted.</summary>
@@ -151,7 +151,7 @@ public sealed class KeypadFrameLoop
         lastBusyAt = now;
     }
 
-    /// <summary>Role switch. Entering or leaving Drive invalidates everything so the next pass re-renders the whole pad (apps-spec.md §6.8); transport delivery is separate.</summary>
+    /// <summary>Role switch. Entering or leaving Drive invalidates everything so the next pass re-renders the whole pad; transport delivery is separate.</summary>
     public void SetMode(LoopMode m)
     {
         if (m == mode) return;
@@ -199,7 +199,7 @@ public sealed class KeypadFrameLoop
         var all = sessions();
         // Any session holding live work moves the busy mark to now, so one active session keeps
         // the whole pad out of idle.
-        if (all.Any(s => KeepsPadAwake(s.Activity))) lastBusyAt = now; // converged inside the scan (apps-spec.md §6.1)
+        if (all.Any(s => KeepsPadAwake(s.Activity))) lastBusyAt = now; // converged inside the scan
         var lastActive = lastBusyAt > lastInputAt ? lastBusyAt : lastInputAt;
         var tuning = Tuning;
         // An IdleDimMinutes of zero or less turns idle detection off entirely. Activity is the
@@ -309,7 +309,7 @@ public sealed class KeypadFrameLoop
         renderTimes[sampleIndex % RenderSampleCapacity] = seconds;
     }
 
-    /// <summary>The loop, released only by cancellation: ticks at the effective frame rate, re-anchoring its schedule whenever that rate changes; at Stop each tick returns at once and the cadence falls to 1 fps until a later SetMode resumes work (apps-spec.md §6.6).</summary>
+    /// <summary>The loop, released only by cancellation: ticks at the effective frame rate, re-anchoring its schedule whenever that rate changes; at Stop each tick returns at once and the cadence falls to 1 fps until a later SetMode resumes work.</summary>
     public async Task RunAsync(CancellationToken token)
     {
         // Before the first tick EffectiveFps may still be 0, so the starting rate is computed
