@@ -86,7 +86,8 @@ public static int OcclusionRadius(int pixels)=>Math.Max(1,(int)Math.Round(pixels
 public const int OcclusionFloorPercent=55;
 public static void Occlude(byte[]bytes,int pixels,IReadOnlyList<RectD>textRects,RectD artBounds){if(textRects.Count==0)return;int radius=OcclusionRadius(pixels);double scale=pixels/120.0;
 RectD textUnion=RectD.Null;foreach(var rect in textRects)textUnion=textUnion.Union(rect);
-// Text that only touches the outer 4 units of the art bounds, or lies outside them, leaves the art
+// The art bounds are grown by 4 units on each side (a positive Inset grows a RectD), so text within
+// 4 units of the art also counts. Text that does not overlap the grown bounds leaves the art
 // untouched.
 RectD intersection=textUnion.Intersect(artBounds.Inset(4,4));
 if(intersection.IsNull||intersection.Width<=0||intersection.Height<=0)return;
