@@ -399,62 +399,62 @@ public sealed partial class CodexDesktopBusSource : IDisposable {
             if (expired.ContainsKey(followedID)) { requestedRetry.Add(followedID); RetryExpired(); } else Follow(followedTarget, true);
             return;
         }
-        if (!(type == "broadcast" && message["method"]?.Str == "thread-stream-state-changed" && clientID is not null && @event is { Tag: JsonValue.TagKind.Object } && @event["conversationId"]?.Str is { } id2 && targets.TryGetValue(id2, out var target))) return;
+        if (!(type == "broadcast" && message["method"]?.Str == "thread-stream-state-changed" && clientID is not null && @event is { Tag: JsonValue.TagKind.Object } && @event["conversationId"]?.Str is { } threadID && targets.TryGetValue(threadID, out var target))) return;
         if (Integer(message["version"]) != 11) { Incompatible(); return; }
         // A state change with no valid owner, no change object, or a negative or non-integer
         // revision isolates the thread.
-        if (message["sourceClientId"]?.Str is not { } owner || !Valid(owner) || @event["change"] is not { Tag: JsonValue.TagKind.Object } receivedChange || Integer(receivedChange["revision"]) is not { } receivedRevision || receivedRevision < 0) { Isolate(id2); return; }
+        if (message["sourceClientId"]?.Str is not { } owner || !Valid(owner) || @event["change"] is not { Tag: JsonValue.TagKind.Object } receivedChange || Integer(receivedChange["revision"]) is not { } receivedRevision || receivedRevision < 0) { Isolate(threadID); return; }
         // A remote target needs an exact host match. A local target accepts a missing host but
         // ignores any other host.
-        if (target.HostID != "local" && @event["hostId"]?.Str != target.HostID) { Invalidate(id2); return; }
+        if (target.HostID != "local" && @event["hostId"]?.Str != target.HostID) { Invalidate(threadID); return; }
         if (@event["hostId"]?.Str is { } hostID && hostID != target.HostID) return;
         // Echoes of this client's own messages, or messages from an owner already seen departing,
         // force a resync.
-        if (owner == clientID || departedOwners.Contains(owner)) { Invalidate(id2); return; }
+        if (owner == clientID || departedOwners.Contains(owner)) { Invalidate(threadID); return; }
         // A message addressed to other clients is ignored.
         if (message["targetClientIds"]?.Arr is { } targeted && !targeted.Any(c => c.Str == clientID)) return;
         // An owner change outside a pending refollow means the state cannot be trusted.
-        if (owners.TryGetValue(id2, out var currentOwner) && currentOwner != owner && !awaiting.ContainsKey(id2)) { Invalidate(id2); return; }
-        if (expired.ContainsKey(id2)) { requestedRetry.Add(id2); RetryExpired(); return; }
+        if (owners.TryGetValue(threadID, out var currentOwner) && currentOwner != owner && !awaiting.ContainsKey(threadID)) { Invalidate(threadID); return; }
+        if (expired.ContainsKey(threadID)) { requestedRetry.Add(threadID); RetryExpired(); return; }
         var change = @event["change"]!; var changeType = change["type"]?.Str;
         if (changeType == "snapshot") {
             var snapshot = change["conversationState"];
-            if (snapshot is not { Tag: JsonValue.TagKind.Object } || snapshot["requests"]?.Arr is not { } raw || raw.Length > 32 || raw.Any(r => r.Tag != JsonValue.TagKind.Object) || snapshot["threadRuntimeStatus"] is null) { Isolate(id2); return; }
+            if (snapshot is not { Tag: JsonValue.TagKind.Object } || snapshot["requests"]?.Arr is not { } raw || raw.Length > 32 || raw.Any(r => r.Tag != JsonValue.TagKind.Object) || snapshot["threadRuntimeStatus"] is null) { Isolate(threadID); return; }
             // A snapshot older than the stored revision from the same owner is ignored.
-            if (revisions.TryGetValue(id2, out var revision) && owner == owners.GetValueOrDefault(id2) && receivedRevision < revision) return;
-            if (snapshot["hostId"]?.Str is { } snapshotHost && snapshotHost != target.HostID) { Invalidate(id2); return; }
-            var parsed = Parse(raw, target, owner); if (parsed is null) { Isolate(id2); return; }
+            if (revisions.TryGetValue(threadID, out var revision) && owner == owners.GetValueOrDefault(threadID) && receivedRevision < revision) return;
+            if (snapshot["hostId"]?.Str is { } snapshotHost && snapshotHost != target.HostID) { Invalidate(threadID); return; }
+            var parsed = Parse(raw, target, owner); if (parsed is null) { Isolate(threadID); return; }
             // A question that disappeared from a newer snapshot of the same owner is reported as
             // answered only if the turns show a completed response.
-            if (target.HostID == "local" && authoritative.TryGetValue(id2, out var previous) && previous.Owner == owner && receivedRevision > previous.Revision) foreach (var request in previous.Requests)
+            if (target.HostID == "local" && authoritative.TryGetValue(threadID, out var previous) && previous.Owner == owner && receivedRevision > previous.Revision) foreach (var request in previous.Requests)
                 if (request.QuestionAnswer is not null && !parsed.Any(r => r.NativeKeyValue == request.NativeKeyValue) && CompletedQuestionAnswer(request, snapshot) && !answeredQuestionIDs.Contains(request.Identity)) answeredQuestionIDs.Add(request.Identity);
             // Only the latest 128 answered question ids are kept.
             if (answeredQuestionIDs.Count > 128) answeredQuestionIDs.RemoveRange(0, answeredQuestionIDs.Count - 128);
-            authoritative[id2] = new(owner, receivedRevision, parsed); invalidIdentities.Remove(id2);
+            authoritative[threadID] = new(owner, receivedRevision, parsed); invalidIdentities.Remove(threadID);
             // An acknowledged answer is Delivered once a newer snapshot no longer contains its
             // request.
-            foreach (var answer in answers.Values.Where(a => a.ThreadID == id2 && a.Owner == owner && receivedRevision > a.Revision && parsed.All(r => r.Fingerprint != a.Fingerprint))) answer.Removed = true;
+            foreach (var answer in answers.Values.Where(a => a.ThreadID == threadID && a.Owner == owner && receivedRevision > a.Revision && parsed.All(r => r.Fingerprint != a.Fingerprint))) answer.Removed = true;
             FinishResolvedAnswers();
             var questionAnswers = raw.Zip(parsed, (obj, request) => CodexDesktopQuestionAnswerSender.Pending.Make(obj, request.Identity, request.QuestionAnswer)).Where(x => x != null).Select(x => x!).ToList();
-            questionSender.Observe(id2, owner, target.HostID, receivedRevision, questionAnswers, [.. raw.Where(r => r["id"] is not null).Select(r => r["id"]!)], Uptime);
+            questionSender.Observe(threadID, owner, target.HostID, receivedRevision, questionAnswers, [.. raw.Where(r => r["id"] is not null).Select(r => r["id"]!)], Uptime);
             // Storing the snapshot also clears the pending follow and marks the thread as covered,
             // which is what lets answers be sent.
-            states[id2] = new(target.HostID, parsed, Status(snapshot["threadRuntimeStatus"])); owners[id2] = owner; revisions[id2] = receivedRevision; awaiting.Remove(id2); covered.Add(id2);
+            states[threadID] = new(target.HostID, parsed, Status(snapshot["threadRuntimeStatus"])); owners[threadID] = owner; revisions[threadID] = receivedRevision; awaiting.Remove(threadID); covered.Add(threadID);
         } else if (changeType == "patches") {
-            if (!revisions.TryGetValue(id2, out var current) || owner != owners.GetValueOrDefault(id2) || change["patches"]?.Arr is not { Length: <= 4096 } patches) { Invalidate(id2); return; }
+            if (!revisions.TryGetValue(threadID, out var current) || owner != owners.GetValueOrDefault(threadID) || change["patches"]?.Arr is not { Length: <= 4096 } patches) { Invalidate(threadID); return; }
             // Patches at or below the current revision are duplicates. A gap or a mismatched
             // baseRevision forces a resync.
             if (receivedRevision <= current) return;
-            if (receivedRevision != current + 1 || (change["baseRevision"] is not null && Integer(change["baseRevision"]) is { } baseRevision && baseRevision != current)) { Invalidate(id2); return; }
+            if (receivedRevision != current + 1 || (change["baseRevision"] is not null && Integer(change["baseRevision"]) is { } baseRevision && baseRevision != current)) { Invalidate(threadID); return; }
             foreach (var patch in patches) {
-                if (patch["path"]?.Arr is not { Length: > 0 } path || path[0].Str is not { } head) { Invalidate(id2); return; }
+                if (patch["path"]?.Arr is not { Length: > 0 } path || path[0].Str is not { } head) { Invalidate(threadID); return; }
                 // Patches to requests are not applied locally; a fresh snapshot is requested and
                 // the existing identities are kept.
-                if (head == "requests") { Invalidate(id2, retainIdentity: true); return; }
-                if (head == "threadRuntimeStatus" && path.Length == 1 && states.TryGetValue(id2, out var cur)) states[id2] = cur with { RuntimeStatus = Status(patch["value"]) };
+                if (head == "requests") { Invalidate(threadID, retainIdentity: true); return; }
+                if (head == "threadRuntimeStatus" && path.Length == 1 && states.TryGetValue(threadID, out var cur)) states[threadID] = cur with { RuntimeStatus = Status(patch["value"]) };
             }
-            revisions[id2] = receivedRevision;
-        } else { Isolate(id2); return; }
+            revisions[threadID] = receivedRevision;
+        } else { Isolate(threadID); return; }
         Publish();
     }
     private void FinishResolvedAnswers() {
