@@ -26,15 +26,15 @@ public sealed record LicenseCard
     /// use it to tell those trials apart by their days left.
     /// </summary>
     public const int LegacyTrialDays = 15;
-    private readonly LicenseCardKind qw;
-    private readonly string qx;
-    private readonly string qy;
-    private readonly string qz;
-    private readonly int ra;
-    private readonly LicenceCause rb;
-    private readonly bool rc;
-    private readonly int? rd;
-    private readonly int re;
+    private readonly LicenseCardKind kind;
+    private readonly string message;
+    private readonly string name;
+    private readonly string email;
+    private readonly int daysLeft;
+    private readonly LicenceCause cause;
+    private readonly bool checking;
+    private readonly int? seats;
+    private readonly int totalTrialDays;
     private System.Type EqualityContract
     {
         get
@@ -46,88 +46,88 @@ public sealed record LicenseCard
     {
         get
         {
-            return qw;
+            return kind;
         }
         init
         {
-            qw = value;
+            kind = value;
         }
     }
     public string Message
     {
         get
         {
-            return qx;
+            return message;
         }
         init
         {
-            qx = value;
+            message = value;
         }
     }
     public string Name
     {
         get
         {
-            return qy;
+            return name;
         }
         init
         {
-            qy = value;
+            name = value;
         }
     }
     public string Email
     {
         get
         {
-            return qz;
+            return email;
         }
         init
         {
-            qz = value;
+            email = value;
         }
     }
     public int DaysLeft
     {
         get
         {
-            return ra;
+            return daysLeft;
         }
         init
         {
-            ra = value;
+            daysLeft = value;
         }
     }
     public LicenceCause Cause
     {
         get
         {
-            return rb;
+            return cause;
         }
         init
         {
-            rb = value;
+            cause = value;
         }
     }
     public bool Checking
     {
         get
         {
-            return rc;
+            return checking;
         }
         init
         {
-            rc = value;
+            checking = value;
         }
     }
     public int? Seats
     {
         get
         {
-            return rd;
+            return seats;
         }
         init
         {
-            rd = value;
+            seats = value;
         }
     }
     /// <summary>
@@ -166,11 +166,11 @@ public sealed record LicenseCard
     {
         get
         {
-            return re;
+            return totalTrialDays;
         }
         init
         {
-            re = value;
+            totalTrialDays = value;
         }
     }
     /// <summary>
@@ -338,7 +338,7 @@ public sealed record LicenseCard
     }
     public override int GetHashCode()
     {
-        return ((((((((System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + System.Collections.Generic.EqualityComparer<LicenseCardKind>.Default.GetHashCode(qw)) * -1521134295 + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(qx)) * -1521134295 + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(qy)) * -1521134295 + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(qz)) * -1521134295 + System.Collections.Generic.EqualityComparer<int>.Default.GetHashCode(ra)) * -1521134295 + System.Collections.Generic.EqualityComparer<LicenceCause>.Default.GetHashCode(rb)) * -1521134295 + System.Collections.Generic.EqualityComparer<bool>.Default.GetHashCode(rc)) * -1521134295 + System.Collections.Generic.EqualityComparer<int?>.Default.GetHashCode(rd)) * -1521134295 + System.Collections.Generic.EqualityComparer<int>.Default.GetHashCode(re);
+        return ((((((((System.Collections.Generic.EqualityComparer<System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + System.Collections.Generic.EqualityComparer<LicenseCardKind>.Default.GetHashCode(kind)) * -1521134295 + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(message)) * -1521134295 + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(name)) * -1521134295 + System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(email)) * -1521134295 + System.Collections.Generic.EqualityComparer<int>.Default.GetHashCode(daysLeft)) * -1521134295 + System.Collections.Generic.EqualityComparer<LicenceCause>.Default.GetHashCode(cause)) * -1521134295 + System.Collections.Generic.EqualityComparer<bool>.Default.GetHashCode(checking)) * -1521134295 + System.Collections.Generic.EqualityComparer<int?>.Default.GetHashCode(seats)) * -1521134295 + System.Collections.Generic.EqualityComparer<int>.Default.GetHashCode(totalTrialDays);
     }
     public bool Equals(LicenseCard? other)
     {
@@ -349,23 +349,23 @@ public sealed record LicenseCard
         // Equality covers only the stored fields. SeatLimitUnlisted, SellsLicense,
         // EffectiveTrialDays and TrialProgress are derived from those fields, so they follow
         // automatically.
-        if ((object)other != null && EqualityContract == other.EqualityContract && System.Collections.Generic.EqualityComparer<LicenseCardKind>.Default.Equals(qw, other.qw) && System.Collections.Generic.EqualityComparer<string>.Default.Equals(qx, other.qx) && System.Collections.Generic.EqualityComparer<string>.Default.Equals(qy, other.qy) && System.Collections.Generic.EqualityComparer<string>.Default.Equals(qz, other.qz) && System.Collections.Generic.EqualityComparer<int>.Default.Equals(ra, other.ra) && System.Collections.Generic.EqualityComparer<LicenceCause>.Default.Equals(rb, other.rb) && System.Collections.Generic.EqualityComparer<bool>.Default.Equals(rc, other.rc) && System.Collections.Generic.EqualityComparer<int?>.Default.Equals(rd, other.rd))
+        if ((object)other != null && EqualityContract == other.EqualityContract && System.Collections.Generic.EqualityComparer<LicenseCardKind>.Default.Equals(kind, other.kind) && System.Collections.Generic.EqualityComparer<string>.Default.Equals(message, other.message) && System.Collections.Generic.EqualityComparer<string>.Default.Equals(name, other.name) && System.Collections.Generic.EqualityComparer<string>.Default.Equals(email, other.email) && System.Collections.Generic.EqualityComparer<int>.Default.Equals(daysLeft, other.daysLeft) && System.Collections.Generic.EqualityComparer<LicenceCause>.Default.Equals(cause, other.cause) && System.Collections.Generic.EqualityComparer<bool>.Default.Equals(checking, other.checking) && System.Collections.Generic.EqualityComparer<int?>.Default.Equals(seats, other.seats))
         {
-            return System.Collections.Generic.EqualityComparer<int>.Default.Equals(re, other.re);
+            return System.Collections.Generic.EqualityComparer<int>.Default.Equals(totalTrialDays, other.totalTrialDays);
         }
         return false;
     }
     private LicenseCard(LicenseCard original)
     {
-        qw = original.qw;
-        qx = original.qx;
-        qy = original.qy;
-        qz = original.qz;
-        ra = original.ra;
-        rb = original.rb;
-        rc = original.rc;
-        rd = original.rd;
-        re = original.re;
+        kind = original.kind;
+        message = original.message;
+        name = original.name;
+        email = original.email;
+        daysLeft = original.daysLeft;
+        cause = original.cause;
+        checking = original.checking;
+        seats = original.seats;
+        totalTrialDays = original.totalTrialDays;
     }
     /// <summary>
     /// The strings start empty so a card built for one kind never exposes null text for the others.
@@ -373,9 +373,9 @@ public sealed record LicenseCard
     /// </summary>
     public LicenseCard()
     {
-        qx = "";
-        qy = "";
-        qz = "";
-        re = 10;
+        message = "";
+        name = "";
+        email = "";
+        totalTrialDays = 10;
     }
 }
