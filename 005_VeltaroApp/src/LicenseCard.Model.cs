@@ -216,14 +216,12 @@ public sealed record LicenseCard
     /// </summary>
     public static LicenseCard Make(bool betaApplies, string? updateMessage, bool licenseReady, LicenseState license, bool checking = false, int totalTrialDays = 10)
     {
-        string a;
         if (updateMessage != null)
         {
-            a = updateMessage;
             return new LicenseCard
             {
                 Kind = LicenseCardKind.UpdateRequired,
-                Message = a
+                Message = updateMessage
             };
         }
         if (betaApplies)
