@@ -117,7 +117,7 @@ internal sealed class HueRingControl : Canvas
         var reserved = Brush(dark ? 0x2A2420u : 0xE0D7CBu);
         for (var i = 0; i < ringColors.Length; i++)
         {
-            var a = i * (double)HueRingModel.SegmentStep;
+            var a = i * HueRingModel.SegmentStep;
             var b = a + HueRingModel.SegmentStep;
             // A wedge is reserved by its centre hue. This matches the IsReserved test used for
             // picking.

@@ -121,7 +121,7 @@ internal sealed partial class SettingsWindow
         var section = (Grid)Section("Colour", model.SectionTrailing);
         // Relies on Section returning a Grid whose second child is the trailing TextBlock; a
         // different layout in Section would make this cast throw.
-        var trailing = (TextBlock)((Panel)section).Children[1];
+        var trailing = (TextBlock)section.Children[1];
         var caption = Note(model.Caption ?? "");
         var swatches = new List<(Rectangle Swatch, TextBlock Hex, TextBlock Word, TextBlock Where, SessionActivity Activity, StackPanel Panel)>();
         // State colours are keyed by activity name here so the ring's preview uses the same names

@@ -175,7 +175,7 @@ internal sealed partial class SettingsWindow
             Canvas.SetTop(heroImages[k], y * unit);
             canvas.Children.Add(heroImages[k]);
         }
-        keypadArtUnit = (float)unit;
+        keypadArtUnit = unit;
         keypadArtImage = new Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.Fill };
         keypadArtImage.IsHitTestVisible = false;
         RenderKeypadArt();

@@ -19,7 +19,7 @@ sealed partial class SettingsWindow
         startPicker = Picker(200, (TopicCopy.Text("topics.all"), "all"));
         // SelectedIndex is -1 while Items are cleared during a refresh, and Tag may still hold the
         // previous array, so the index is checked against the array before it is used.
-        startPicker.SelectionChanged += delegate { var values = (string[])((FrameworkElement)startPicker).Tag; if (startPicker.SelectedIndex >= 0 && startPicker.SelectedIndex < values.Length) deps.Prefs.Set("veltaro.app.topicPreferences", System.Text.Json.Nodes.JsonValue.Create(TopicPreferencesCodec.Write(TopicPreferencesRead() with { StartingTopicID = values[startPicker.SelectedIndex] }), null)); RefreshTopics(); };
+        startPicker.SelectionChanged += delegate { var values = (string[])startPicker.Tag; if (startPicker.SelectedIndex >= 0 && startPicker.SelectedIndex < values.Length) deps.Prefs.Set("veltaro.app.topicPreferences", System.Text.Json.Nodes.JsonValue.Create(TopicPreferencesCodec.Write(TopicPreferencesRead() with { StartingTopicID = values[startPicker.SelectedIndex] }), null)); RefreshTopics(); };
         orderPicker = Picker(200, (TopicCopy.Text("topics.order.fixed"), "fixed"), (TopicCopy.Text("topics.order.waitingFirst"), "waitingFirst"));
         orderPicker.SelectionChanged += delegate { deps.Prefs.Set("veltaro.app.topicPreferences", System.Text.Json.Nodes.JsonValue.Create(TopicPreferencesCodec.Write(TopicPreferencesRead() with { Order = orderPicker.SelectedIndex == 1 ? TopicOrderPolicy.WaitingFirst : TopicOrderPolicy.Fixed }), null)); RefreshTopics(); };
         topicRows = new StackPanel { Spacing = 4.0, Padding = new Microsoft.UI.Xaml.Thickness(0, 0, 0, 2) };
