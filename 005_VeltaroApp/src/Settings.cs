@@ -304,7 +304,7 @@ public static class SettingsDisplay
         Func<IReadOnlyDictionary<string, System.Text.Json.Nodes.JsonNode?>> settings,
         Func<bool?>? takeover = null)
         => name => name == "autoTakeOverOnLaunch"
-            ? (object)Takeover(policy, settings(), takeover?.Invoke())
+            ? Takeover(policy, settings(), takeover?.Invoke())
             : Value(policy, settings(), name);
 
     /// Takeover state as 1/0: an explicit wish wins, otherwise the onboarding

@@ -385,6 +385,6 @@ internal sealed partial class SettingsWindow
             Preview(Defaults with { BaseHue = draft, States = null }, draft);
 
         public void Commit(double hue) =>
-            SaveHue(HueRingModel.IsDefaultCommit(hue, DefaultHue) ? null : (double?)hue);
+            SaveHue(HueRingModel.IsDefaultCommit(hue, DefaultHue) ? null : hue);
     }
 }

@@ -49,7 +49,7 @@ internal sealed partial class SettingsWindow
 			nav.MenuItems.Add(new NavigationViewItem
 			{
 				Tag = tag,
-				Icon = SidebarIcon(tag) ?? (IconElement)new FontIcon { Glyph = glyph, FontSize = 16 },
+				Icon = SidebarIcon(tag) ?? new FontIcon { Glyph = glyph, FontSize = 16 },
 				Content = name,
 				FontFamily = SettingsChrome.Flex,
 				FontSize = 14,
