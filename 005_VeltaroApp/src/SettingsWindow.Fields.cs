@@ -32,7 +32,7 @@ namespace Veltaro.App;
 internal sealed partial class SettingsWindow
 {
     private readonly SettingsDeps deps;
-    /// <summary>The process-local render preview behind the Appearance hero (13).</summary>
+    /// <summary>The process-local render preview behind the Appearance hero.</summary>
     private readonly SettingsPreview preview;
     private readonly Window window;
     /// <summary>
@@ -72,7 +72,7 @@ internal sealed partial class SettingsWindow
     private TextBlock keypadMessage = new() { TextWrapping = TextWrapping.Wrap };
     private TextBlock agentsMessage = new() { TextWrapping = TextWrapping.Wrap };
     private ComboBox kindBox = new() { SelectedIndex = 0 };
-    // The selected agent card — Agents is a master-detail browser (12.4).
+    // The selected agent card — Agents is a master-detail browser.
     private string selectedAgent = "claude";
     private Panel agentList = new StackPanel();
     private Panel agentDetail = new StackPanel { Spacing = 12 };
@@ -82,13 +82,13 @@ internal sealed partial class SettingsWindow
     /// </summary>
     private bool diagnosingHooks;
     private HookDiagnosticsResult? hookDiagnostics;
-    /// <summary>The seam between settings saves and auto-upgrade (hooks spec §3.6).</summary>
+    /// <summary>The seam between settings saves and auto-upgrade.</summary>
     private readonly HookUpgradeCoordinator hookUpgradeCoordinator;
     /// <summary>The enabled member set at open — the baseline a save's newly-enabled are
     /// measured against, so the auto-upgrade toggle's cost notice appears on an idle save
-    /// too (hooks spec §3.7 revision: every path that could turn it on must name the cost).</summary>
+    /// too (every path that could turn it on must name the cost).</summary>
     private readonly HashSet<string> lastKnownEnabledAgents = new(StringComparer.Ordinal);
-    /// <summary>Whether the installing host is up. The Hooks tab can read disk but cannot tell the companion to install, so its buttons wait for this (hooks spec §7).</summary>
+    /// <summary>Whether the installing host is up. The Hooks tab can read disk but cannot tell the companion to install, so its buttons wait for this.</summary>
     private bool hookHostReady;
     private TextBlock checkSetupSummaryTitle = new()
     {
@@ -147,7 +147,7 @@ internal sealed partial class SettingsWindow
     private ToggleSwitch demoLoopSwitch = null!;
     private ComboBox demoSceneBox = null!;
     /// <summary>The scene id the picker currently shows, so a citations-card reload that
-    /// diffs identically cannot reselect and replay "Keep this" (§3.13).</summary>
+    /// diffs identically cannot reselect and replay "Keep this".</summary>
     private string? demoSceneIDShown;
     /// <summary>
     /// Set while the demo controls are refreshed from state, so their handlers do not write that
@@ -224,8 +224,8 @@ internal sealed partial class SettingsWindow
     private TextBlock oneAlarmCaption = null!;
     private TextBlock noneGlyphHint = null!;
     private Button resetStateColours = null!;
-    // Every state's orb — Appearance orbs (13.1) and the Agents legend — one shared
-    // visual, so a future change reaches both surfaces (12.2).
+    // Every state's orb — Appearance orbs and the Agents legend — one shared
+    // visual, so a future change reaches both surfaces.
     private readonly Dictionary<SessionActivity, Border> legendOrbs = new();
     /// <summary>
     /// The palette the legend was last drawn with, so the legend is rebuilt only when the palette
@@ -273,8 +273,8 @@ internal sealed partial class SettingsWindow
     private DispatcherQueueTimer? padApprovalArmTimer;
     private PhoneMigrationNoticeCoordinator padMigrationNotice = null!;
 
-    // Publish Away (18.4) — one account-status surface, off-account / signed-out /
-    // unverified / entitled states (D3). The owner-scoped guarantee comes from the
+    // Publish Away — one account-status surface, off-account / signed-out /
+    // unverified / entitled states. The owner-scoped guarantee comes from the
     // entitled panel mounting only for a verified account.
     private StackPanel awayActiveBanner = null!;
     private StackPanel awaySignedOutPanel = null!;
@@ -372,8 +372,8 @@ internal sealed partial class SettingsWindow
     private TextBlock restoreCaption = null!;
     private readonly Dictionary<string, ToggleSwitch> categorySwitches = new();
 
-    /// <summary>The sync-code UI, deferred per the current contract boundary
-    /// (sync-contract decision record 1 §10). Every path reads this one flag —
+    /// <summary>The sync-code UI, deferred per the current contract boundary.
+    /// Every path reads this one flag —
     /// <c>BuildPane</c>, <c>ApplySnapshot</c>, <c>Refresh</c>, the observe-
     /// cancel path, and the page builder — so the feature is reserved in
     /// code + tests rather than deleted. With it false, an earlier session's
@@ -459,10 +459,10 @@ internal sealed partial class SettingsWindow
     /// </summary>
     private bool alertUp;
 
-    // The welcome's hook (13 / task 3.8): re-show the setup wizard from Settings.
+    // The welcome's hook: re-show the setup wizard from Settings.
     private Action showWelcome = null!;
 
-    // The one-time Claude statusLine conversion's detail (13.5).
+    // The one-time Claude statusLine conversion's detail.
     private string? claudeConversionDetail;
 
     private SettingsWindow(SettingsDeps deps)
@@ -521,7 +521,7 @@ internal sealed partial class SettingsWindow
         window.DispatcherQueue.TryEnqueue(() => keypadMessage.Text = text);
     }
 
-    /// <summary>The shell's repaint hook (23.3): every reload path may have moved a
+    /// <summary>The shell's repaint hook: every reload path may have moved a
     /// record the card quotes, and this window is the only one that quotes them.</summary>
     public void RefreshFeedbackCard() => RefreshFeedback();
 }
