@@ -6,7 +6,7 @@ using Veltaro.Host.Licensing.Enterprise;
 
 namespace Veltaro.App;
 
-/// <summary>Project Enterprise's licence display and controls (ED-003, ED-004). The single
+/// <summary>Project Enterprise's licence display and controls. The single
 /// page is both the managed display (never an entry field) and, when the organisation left
 /// the key to the user, a manual activation entry.</summary>
 internal sealed class EnterpriseLicencePage
@@ -148,7 +148,7 @@ internal sealed class EnterpriseLicencePage
     };
 
     /// <summary>Reflect the current licence display and decide between the managed display
-    /// and the manual entry (ED-004: an organisation's account licence is the display; a key
+    /// and the manual entry (an organisation's account licence is the display; a key
     /// the user supplied themselves is an entry field they reopen).</summary>
     public void Refresh()
     {
@@ -303,13 +303,12 @@ public static class EnterpriseUpdateCopy
         $"You're staying on this version. Veltaro will tell you when a version newer than " +
         $"{version} is out, and Check for Updates still offers {version}.";
 }
-/// <summary>The Enterprise "Policy allows" column (ED-001, table). A row reads as permitted
+/// <summary>The Enterprise "Policy allows" column. A row reads as permitted
 /// with the organisation's reason beneath it, or as opted out the way the Requirement
 /// column shows an absent minimum, or opted in, "Required by policy".</summary>
 public static class EnterprisePolicyCopy
 {
-    /// <summary>The persistent diagnostic an invalid enforced artefact produces (ED-001, the
-    /// table of failure-state copy).</summary>
+    /// <summary>The persistent diagnostic an invalid enforced artefact produces.</summary>
     public const string InvalidPolicyDiagnostic = "Invalid enforced Enterprise developer policy";
 
     /// <summary>One "Policy allows" row's value: the opted-in sentence or the plain opt-out.
@@ -319,7 +318,7 @@ public static class EnterprisePolicyCopy
 
     /// <summary>The three rows plus the diagnostic text the renderer shows above them: the
     /// invalid-policy sentence when the settings were refused, nothing otherwise. The
-    /// renderer prints this beside the table (ED-001, table and failure-state copy).</summary>
+    /// renderer prints this beside the table.</summary>
     public static (string RemoteHosts, string Approvals, string Snapshots, string? Diagnostic)
         Rows(bool remoteHostsAllowed, bool approvalsAllowed, bool snapshotsAllowed,
              string? diagnostic) =>
@@ -330,7 +329,7 @@ public static class EnterprisePolicyCopy
 }
 /// <summary>
 /// The sessions list's accepted-work counters: what runs, what waits, what the user still
-/// owes an answer for, and what the build is still reading (§2.5).
+/// owes an answer for, and what the build is still reading.
 /// </summary>
 public sealed record AcceptedWorkProjection(
     int? Running = null,
@@ -338,7 +337,7 @@ public sealed record AcceptedWorkProjection(
     int? Deliveries = null,
     int? Indexing = null)
 {
-    /// <summary>Whether every counter is zero, so no strip is drawn at all (§2.5: an idle
+    /// <summary>Whether every counter is zero, so no strip is drawn at all (an idle
     /// shell is the "nothing running" render with no counters).</summary>
     public bool IsEmpty =>
         (this.Running ?? 0) <= 0 && (this.Queued ?? 0) <= 0 &&
