@@ -25,7 +25,7 @@ public sealed class SettingsFileException : Exception
 }
 
 /// Validation and canonical encoding for transfer. The file itself is pinned and
-/// deterministic (R4.1), so it does not share UserPreferences' lenient load rules.
+/// deterministic, so it does not share UserPreferences' lenient load rules.
 public static class SettingsFile
 {
     public const int Schema = 1;
@@ -84,7 +84,7 @@ public static class SettingsFile
     public static IReadOnlyCollection<string> TransferableStoreKeys { get; } =
         Rules.Select(r => r.StoreKey).ToArray();
 
-    /// Container shapes and their entries are checked in ValidateContainer (R4.3).
+    /// Container shapes and their entries are checked in ValidateContainer.
     public static JsonNode? Validate(SettingsFileRule rule, JsonNode value)
     {
         // A container passes only under a container rule. An object or array given for a Boolean,
@@ -148,8 +148,8 @@ public static class SettingsFile
                     ? JsonValue.Create(choice)
                     : null;
             case SettingsFileRuleKind.Theme:
-                // R4.3 "keypadTheme: ignored outcome; the value is recorded." The
-                // keypad theme is a constant (ADR-O13); the declared value cannot
+                // keypadTheme has an ignored outcome, and the value is recorded. The
+                // keypad theme is a constant; the declared value cannot
                 // take effect, so it round-trips as the constant and is reported.
                 if (!scalar.TryGetValue<string>(out _))
                 {
@@ -255,9 +255,9 @@ public static class SettingsFile
     }
 
     /// Current values in the transfer vocabulary; keys with no stored value are
-    /// omitted so the receiver keeps its own (AC2.3). Container values are
+    /// omitted so the receiver keeps its own. Container values are
     /// re-validated against the same key-set rules as import so a stored value
-    /// cannot produce a file the importer would reject (R4.1, R4.3).
+    /// cannot produce a file the importer would reject.
     public static JsonObject Document(
         IReadOnlyDictionary<string, JsonNode?> values,
         string appVersion,
@@ -281,7 +281,7 @@ public static class SettingsFile
             // The clone keeps the caller's node untouched and unparented, so it can be attached to
             // this document.
             var stored = value.DeepClone();
-            // disabledBuiltIns transfers as built-ins only (R4.3); external agents
+            // disabledBuiltIns transfers as built-ins only; external agents
             // do not travel and keep whatever they have at the receiver.
             if (rule.StoreKey == "disabledAgents" &&
                 stored is JsonArray all)
@@ -318,7 +318,7 @@ public static class SettingsFile
     }
 
     /// Parses and checks the envelope. Unknown keys are ignored for forward
-    /// compatibility (R4.3); unknown schemas are rejected.
+    /// compatibility; unknown schemas are rejected.
     public static JsonObject Parse(ReadOnlySpan<byte> data)
     {
         // The size is checked before parsing, so an oversized file never reaches the JSON reader.
@@ -443,7 +443,7 @@ public static class SettingsFile
     }
 
     /// Canonical text: deterministic member order, two-space indent, final
-    /// newline (AC9.2). Category sections are alphabetical so output does not
+    /// newline. Category sections are alphabetical so output does not
     /// depend on the order the sections were appended.
     public static string Encode(JsonObject document)
     {
