@@ -73,11 +73,11 @@ public sealed class PadEngine
     /// refused here, and the Mac can tell the person why: a refusal the user
     /// never explained reads as the Pad being broken, which it is not.</summary>
     public Action<string>? OnApprovalUnsupported { get; set; }
-    // MARK: Relay (issue #73)
+    // MARK: Relay
 
     /// <summary>Whether this Mac will do relay enrolment at all.</summary>
     public bool RelaySupported { get; set; } = true;
-    /// <summary>Whether the display is currently away (issue #33). Defaults to
+    /// <summary>Whether the display is currently away. Defaults to
     /// "the display is present".</summary>
     public Func<bool> IsDisplayAway { get; set; } = () => false;
     /// <summary>Whether relay enrolment may proceed while the display is
@@ -753,7 +753,7 @@ public sealed class PadEngine
                         break;
                     }
 
-                    // The display availability gate (issue #33): a phone
+                    // The display availability gate: a phone
                     // answering while the host is unavailable is refused.
                     if (!PadHostStates.IsAvailable(availability))
                     {
@@ -1105,7 +1105,7 @@ public sealed class PadEngine
 
         for (var i = 0; i < 9; i++)
         {
-            // Native cells carry state sequences (PROTOCOL.md §10); the
+            // Native cells carry state sequences; the
             // others carry the JPEG frames' counter.
             var sequence = sequences[i];
             if (session.LayoutEpoch == this.epoch && session.Native[i])
@@ -1209,7 +1209,7 @@ public sealed class PadEngine
 
         if (!PadHostStates.IsAvailable(availability))
         {
-            // The display state gate closes input the same as proof (issue #33).
+            // The display state gate closes input the same as proof.
             return;
         }
 
@@ -1247,7 +1247,7 @@ public sealed class PadEngine
         }
 
         // Exactly one connection owns the grid; the others get nothing until
-        // the owner is gone (PROTOCOL.md §6.3).
+        // the owner is gone.
         if (down)
         {
             // A second connection that touches while another owns the grid is disconnected, not
@@ -1413,8 +1413,8 @@ public sealed class PadEngine
         }
     }
 
-    /// <summary>Discard every open touch (contacts end with no delayed press —
-    /// PROTOCOL.md §12.4) and invalidate all displayed proof.</summary>
+    /// <summary>Discard every open touch (contacts end with no delayed press)
+    /// and invalidate all displayed proof.</summary>
     public void CancelAll()
     {
         // Nobody touching: nothing to discard, and no new epoch to mint.
@@ -1657,7 +1657,7 @@ public sealed class PadEngine
         }
     }
 
-    // MARK: State (PROTOCOL.md §10)
+    // MARK: State
 
     /// <summary>Stores the latest staged model and surface map and pushes to
     /// every state-capable session. Called on every agent change. The layout
@@ -1943,7 +1943,7 @@ public sealed class PadEngine
                s.Inflight.Values.Sum(list => list.Count))
             : null;
 
-    /// <summary>Which keys this session is composing itself (§10.3): none
+    /// <summary>Which keys this session is composing itself: none
     /// when it does not compose from state.</summary>
     private bool[] NativeKeys(Session session)
     {
@@ -2313,8 +2313,8 @@ public sealed class PadEngine
         }
     }
 
-    /// <summary>The focus evaluated against one Rect2×4 layout's tile size
-    /// (PROTOCOL.md §3.3) — cached per layout.</summary>
+    /// <summary>The focus evaluated against one Rect2×4 layout's tile size,
+    /// cached per layout.</summary>
     public PadFocusGeometry? FocusGeometry(PadTileLayout layout)
     {
         if (focus == null || layout.Kind != PadTileKind.Rect2x4)
@@ -2380,7 +2380,7 @@ public sealed class PadEngine
     }
 
     /// <summary>Per key: at most 12 messages awaiting delivery; per
-    /// connection: 1 MiB (PROTOCOL.md §6.3). A key's first frame of the epoch
+    /// connection: 1 MiB. A key's first frame of the epoch
     /// never waits.</summary>
     private bool Admits(Session session, int key, int bytes)
     {
@@ -2401,7 +2401,7 @@ public sealed class PadEngine
     }
 
     /// <summary>A queued send signalled that the phone will never receive
-    /// this frame — its slot is freed now (PROTOCOL.md §7.3, §8.6).</summary>
+    /// this frame — its slot is freed now.</summary>
     public void FrameDropped(string id, PadRecord record)
     {
         if (!sessions.TryGetValue(id, out var session) || record.Type != PadType.Frame
@@ -2449,7 +2449,7 @@ public sealed class PadEngine
     }
 
     /// <summary>Admits the single pending image per key as soon as its cap has
-    /// room. Nothing is flushed while the host is unavailable (issue #33).</summary>
+    /// room. Nothing is flushed while the host is unavailable.</summary>
     private void FlushPendingFrames(string id, Session session)
     {
         if (!PadHostStates.IsAvailable(availability) || session.PendingFrames.Count == 0)
@@ -2730,7 +2730,7 @@ public sealed class PadEngine
         public PadTileLayout Layout = PadTileLayout.Pad236;
         public PadStateEncoder StateStream = new();
         public uint LayoutEpoch;
-        /// <summary>This epoch's native placement (PROTOCOL.md §10.3): keys
+        /// <summary>This epoch's native placement: keys
         /// the phone composes itself. Computed at the epoch's Layout send, so
         /// the set is stable for the epoch.</summary>
         public bool[] Native = new bool[9];
@@ -2773,7 +2773,7 @@ public sealed class PadEngine
         /// <summary>At most one image per key, replaced as it grows stale and
         /// dropped if its epoch moves on.</summary>
         public Dictionary<int, (uint Epoch, byte[] Data, ulong At)> PendingFrames = new();
-        /// <summary>Token bucket over layout/mode reconfigurations (§3.2).</summary>
+        /// <summary>Token bucket over layout/mode reconfigurations.</summary>
         public double LayoutTokens = 4;
         public double LayoutTokensAt;
         public double Opened;
