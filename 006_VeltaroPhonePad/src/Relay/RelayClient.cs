@@ -4,8 +4,8 @@ using System.Text;
 namespace Veltaro.PhonePad.Relay;
 
 /// <summary>
-/// outbound-only client for the veltaro relay
-/// per spec-relay-protocol: http posts outbound frames; a long-lived websocket receives
+/// outbound-only client for the veltaro relay:
+/// http posts outbound frames; a long-lived websocket receives
 /// inbound frames; loss of the socket degrades to long-poll after repeated failures,
 /// with periodic websocket retries from poll mode.
 /// </summary>
@@ -35,7 +35,7 @@ public sealed class RelayClient : IAwayRelayTransport, IRelayEnrolmentBackend, I
     /// <summary>expiry (unix ms) of the grant the live websocket authenticated with; refreshed on the wire.</summary>
     private long? activeGrantExpMs;
 
-    /// <summary>per-route highest delivered relay seq (spec-relay-protocol: ascending per route).</summary>
+    /// <summary>per-route highest delivered relay seq (ascending per route).</summary>
     private readonly Dictionary<string, long> cursors = new(StringComparer.Ordinal);
 
     /// <summary>ws sends may come from the receive loop, the ping loop, and host_register callers; never interleave frames.</summary>
@@ -124,7 +124,7 @@ public sealed class RelayClient : IAwayRelayTransport, IRelayEnrolmentBackend, I
         if (changed) OnStatusChanged?.Invoke(next);
     }
 
-    /// <summary>build the five signed mac→relay headers (spec-relay-protocol request signature)</summary>
+    /// <summary>build the five signed mac→relay headers (the request signature)</summary>
     public Dictionary<string, string> SignedMacHeaders(
         string method, string path, byte[] body, string grant, string? nonce = null,
         RelaySigningKeyPair? signingKeyOverride = null)

@@ -3,7 +3,7 @@ namespace Veltaro.PhonePad.Relay;
 using System.Text;
 using Veltaro.PhonePad;
 
-/// <summary>Wire/crypto constants for relay v2 (docs/relay/PROTOCOL.md §1).</summary>
+/// <summary>Wire/crypto constants for relay v2.</summary>
 public static class RelayConstants
 {
     public const int EnvelopeVersion = 2;
@@ -45,7 +45,7 @@ public static class RelayConstants
 
     public const string HttpSigDomain = "veltaro-relay/1";
 
-    /// <summary>HKDF salt domain (bytes '/2'). See PROTOCOL.md §5.2.</summary>
+    /// <summary>HKDF salt domain (bytes '/2').</summary>
     public static readonly byte[] SaltDomain = Encoding.UTF8.GetBytes("veltaro-relay/2");
     /// <summary>
     /// Each derived key and signature uses its own distinct context string, so the same input never

@@ -2,7 +2,7 @@ namespace Veltaro.PhonePad.Relay;
 
 using Veltaro.PhonePad;
 
-/// <summary>Typed relay-core errors (PROTOCOL.md §2.3). Domain code MUST throw these, never Base64/Json/Crypto/Format exceptions.</summary>
+/// <summary>Typed relay-core errors. Domain code MUST throw these, never Base64/Json/Crypto/Format exceptions.</summary>
 public sealed class RelayCoreException : Exception
 {
     public RelayCoreErrorKind Kind { get; }

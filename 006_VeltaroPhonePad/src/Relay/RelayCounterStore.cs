@@ -5,7 +5,7 @@ using System.IO;
 namespace Veltaro.PhonePad.Relay
 {
     /// <summary>
-    /// Replay/counter floor store (route section 9), persisted as relay.json under the
+    /// Replay/counter floor store, persisted as relay.json under the
     /// application data folder. Keyed by routeId; corrupt or unsupported content is a
     /// hard failure.
     /// </summary>
@@ -97,8 +97,8 @@ namespace Veltaro.PhonePad.Relay
         public ulong LastReceivedCounter(byte[] routeId) => State(routeId).LastRecvCtr;
 
         /// <summary>
-        /// Allocate and durably record the next send counter (route section 6F step 9 /
-        /// section 9: committed BEFORE the dispatch attempt). The value is persisted with
+        /// Allocate and durably record the next send counter (committed
+        /// BEFORE the dispatch attempt). The value is persisted with
         /// send+1 before it is returned, so a crash mid-dispatch can never reuse it.
         /// </summary>
         public ulong NextSendCounter(byte[] routeId)
@@ -144,7 +144,7 @@ namespace Veltaro.PhonePad.Relay
         }
 
         /// <summary>
-        /// Record an accepted inbound counter (section 9: advanced AFTER the full receive
+        /// Record an accepted inbound counter (advanced AFTER the full receive
         /// verification succeeds). Rejects any move backwards.
         /// </summary>
         public RelayReplayAcceptance RecordInboundCounter(ulong counter, byte[] routeId)

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace Veltaro.PhonePad.Relay
 {
     // ==========================================================
-    // Signed enroll request (route section 3 — exact bytes)
+    // Signed enroll request (exact bytes)
     // ==========================================================
     
     /// <summary>
@@ -64,7 +64,7 @@ namespace Veltaro.PhonePad.Relay
             Endpoints = endpoints.ToArray();
         }
 
-        /// <summary>Canonical request JSON object (field order from §3).</summary>
+        /// <summary>Canonical request JSON object (fixed field order).</summary>
         public JObj ToJObj(string? grant = null)
         {
             // The order of fields here is part of the signed byte layout; reordering or renaming

@@ -2,7 +2,7 @@ namespace Veltaro.PhonePad.Relay;
 
 using Veltaro.PhonePad;
 
-/// <summary>Decoder-validated away-grant payload (Account Plane schema v1, PROTOCOL.md §15).</summary>
+/// <summary>Decoder-validated away-grant payload (Account Plane schema v1).</summary>
 public sealed class RelayGrantPayload : IEquatable<RelayGrantPayload>
 {
     public int Version { get; }

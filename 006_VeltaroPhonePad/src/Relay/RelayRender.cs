@@ -2,7 +2,7 @@ namespace Veltaro.PhonePad.Relay;
 
 using Veltaro.PhonePad;
 
-/// <summary>Closed, signed render schema (PROTOCOL.md §12.1).</summary>
+/// <summary>Closed, signed render schema.</summary>
 public sealed class RelayRender : IEquatable<RelayRender>
 {
     public sealed record Option(int Index, string Label)
@@ -35,7 +35,7 @@ public sealed class RelayRender : IEquatable<RelayRender>
         Complete = complete;
     }
 
-    /// <summary>RELAY-DOMAIN-17: returns the full render if its canonical JSON fits maxBytes, else the
+    /// <summary>Returns the full render if its canonical JSON fits maxBytes, else the
     /// incomplete pointer render. Throws renderTooLarge if the pointer itself exceeds maxBytes.</summary>
     public static RelayRender Build(string title, string fullBody,
         IReadOnlyList<Option> options = null, IReadOnlyList<string> actions = null,
@@ -65,7 +65,7 @@ public sealed class RelayRender : IEquatable<RelayRender>
             ("options", opts), ("actions", actions), ("complete", J.B(Complete)));
     }
 
-    /// <summary>Domain-separated render state hash (PROTOCOL.md §6.5).</summary>
+    /// <summary>Domain-separated render state hash.</summary>
     public (string Hash, string Canon) StateHash()
     {
         var canon = ToJObj();
