@@ -166,7 +166,7 @@ public sealed class RelayEnrolmentCoordinator
 
     /// Shared re-check: the authorized-phone store is consulted again on every call, and an
     /// expected key, when given, must match the stored public key.
-    private AuthorizedPhone? IsPhoneAuthorized(string phoneId, byte[]? expectedKey = null)
+    private AuthorizedPhone? FindAuthorizedPhone(string phoneId, byte[]? expectedKey = null)
     {
         // Either persistent approval or an unexpired time window, measured on the wall clock, must
         // hold before any phone lookup.
@@ -203,7 +203,7 @@ public sealed class RelayEnrolmentCoordinator
         {
             return RelayEnrolmentResult<PendingConfirmation>.Failure(RelayEnrolmentErrorKind.MacLockedOrAway);
         }
-        if (IsPhoneAuthorized(phoneId) == null)
+        if (FindAuthorizedPhone(phoneId) == null)
         {
             return RelayEnrolmentResult<PendingConfirmation>.Failure(RelayEnrolmentErrorKind.PhoneRevoked);
         }
@@ -308,7 +308,7 @@ public sealed class RelayEnrolmentCoordinator
             NotifyPhase();
             return RelayEnrolmentResult<RelayOfferMessage>.Failure(RelayEnrolmentErrorKind.MacLockedOrAway);
         }
-        if (IsPhoneAuthorized(phoneId) is not { } phone)
+        if (FindAuthorizedPhone(phoneId) is not { } phone)
         {
             NotifyPhase();
             return RelayEnrolmentResult<RelayOfferMessage>.Failure(RelayEnrolmentErrorKind.PhoneRevoked);
@@ -505,7 +505,7 @@ public sealed class RelayEnrolmentCoordinator
                         failureDetail = "phoneId mismatch";
                         failurePhase = CurrentPhaseLocked();
                     }
-                    else if (IsPhoneAuthorized(offer.PhoneId, offer.PhoneEdPub) == null)
+                    else if (FindAuthorizedPhone(offer.PhoneId, offer.PhoneEdPub) == null)
                     {
                         activeOffer = null;
                         generation += 1;
@@ -632,7 +632,7 @@ public sealed class RelayEnrolmentCoordinator
             ClearOfferIfGenerationMatches(active.Generation);
             return RelayEnrolmentResult<EnrolledRelayRoute>.Failure(RelayEnrolmentErrorKind.MacLockedOrAway);
         }
-        if (IsPhoneAuthorized(active.PhoneId, active.PhoneEdPub) == null)
+        if (FindAuthorizedPhone(active.PhoneId, active.PhoneEdPub) == null)
         {
             ClearOfferIfGenerationMatches(active.Generation);
             return RelayEnrolmentResult<EnrolledRelayRoute>.Failure(RelayEnrolmentErrorKind.PhoneRevoked);
