@@ -61,7 +61,7 @@ namespace Veltaro.PhonePad
         public static PadFocusRole? FromName(string name)
         {
             // Lookup is case-sensitive; an unknown or null name yields null rather than throwing.
-            return name != null && ByName.TryGetValue(name, out PadFocusRole role) ? role : (PadFocusRole?)null;
+            return name != null && ByName.TryGetValue(name, out PadFocusRole role) ? role : null;
         }
     }
 

@@ -52,9 +52,9 @@ public sealed class JObj : JVal
 /// <summary>Ordinary builders for serializable values.</summary>
 public static class J {
     public static JVal S(string value) => new JStr(value);
-    public static JVal N(int value) => value < 0 ? new JNum((double)value) : new JNum((ulong)value);
-    public static JVal N(uint value) => new JNum((ulong)value);
-    public static JVal N(long value) => value < 0 ? new JNum((double)value) : new JNum((ulong)value);
+    public static JVal N(int value) => value < 0 ? new JNum(value) : new JNum((ulong)value);
+    public static JVal N(uint value) => new JNum(value);
+    public static JVal N(long value) => value < 0 ? new JNum(value) : new JNum((ulong)value);
     public static JVal N(ulong value) => new JNum(value);
     public static JVal B(bool value) => new JBool(value);
     public static JVal Null => JNull.Value;

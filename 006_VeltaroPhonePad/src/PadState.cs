@@ -101,12 +101,12 @@ public sealed class PadRenderCaps
         if (obj.TryGetValue("maxStateBytes", out JVal maxValue))
         {
             ulong? number = PadJson.Number(maxValue);
-            if (number is not ulong value || value < (ulong)PadStateLimits.MinRecordBytes)
+            if (number is not ulong value || value < PadStateLimits.MinRecordBytes)
             {
                 return null;
             }
             // Example: a limit of 1000000 becomes 262144; 20000 stays 20000.
-            maxBytes = (int)Math.Min(value, (ulong)PadStateLimits.MaxRecordBytes);
+            maxBytes = (int)Math.Min(value, PadStateLimits.MaxRecordBytes);
         }
         return new PadRenderCaps(mode.Value, versions.ToArray(), surfaces, themes, maxBytes);
 

@@ -109,7 +109,7 @@ public sealed class PadStateEncoder
         if (ops.Count == 0 && !force) return new List<PadRecord>();
         var arr = new JArr();
         foreach (var o in ops) arr.Add(o);
-        var body = Enveloped(J.O(("ops", (JVal)arr)), "delta", Seq + 1, epoch, hostNowMs);
+        var body = Enveloped(J.O(("ops", arr)), "delta", Seq + 1, epoch, hostNowMs);
         PadRecord rec = null;
         try { rec = PadRecord.Json(PadType.State, body); } catch (PadException) { }
         if (rec == null || rec.Payload.Length > maxBytes)

@@ -20,7 +20,7 @@ public static class RelayEnvelopeCipher
             ("eid", J.S(RelayCoding.Base64UrlEncode(eid))),
             ("ca", J.S(RelayCoding.Base64UrlEncode(ca))),
             ("ep", J.S(Convert.ToBase64String(epPub))),
-            ("exp", exp >= 0 ? J.N(exp) : new JNum((double)exp)),
+            ("exp", exp >= 0 ? J.N(exp) : new JNum(exp)),
             ("sz", J.N(sz)));
         // "pe" is added after the fixed fields and only when known, so a MacToPhone or
         // PhoneToMacInitiated header never carries it and an answer's header always does.

@@ -100,7 +100,7 @@ public sealed class RelayOfferMessage : IEquatable<RelayOfferMessage>
             ("mxPub", J.S(Convert.ToBase64String(MxPub))),
             ("offerId", J.S(RelayCoding.Base64UrlEncode(OfferId))),
             ("macNonce", J.S(Convert.ToBase64String(MacNonce))),
-            ("endpoints", (JVal)endpoints));
+            ("endpoints", endpoints));
         return o;
     }
 
