@@ -633,7 +633,7 @@ public sealed class PhonePadHost : IDisposable
             try
             {
                 if (record.Type == PadType.Frame)
-                    peer.Mailbox.Frame((int)(record.Payload.Length > 0 ? record.Payload[0] : 0), record);
+                    peer.Mailbox.Frame(record.Payload.Length > 0 ? record.Payload[0] : 0, record);
                 else
                 {
                     // A control record that marks the pad unavailable suppresses any queued presentation.
