@@ -70,15 +70,15 @@ public sealed class WindowsDnsSdRegistrar : IDnsSdRegistrar, IDisposable
             // A zeroed 48-byte block laid out by hand as the register request: version at 0,
             // instance pointer at 8, callback at 16, context pointers at 24 and 32, and a flag at
             // 40; these offsets assume 64-bit pointers.
-            request = Marshal.AllocHGlobal(48);
-            for (var index = 0; index < 48; index++) Marshal.WriteByte(request, index, 0);
-            Marshal.WriteInt32(request, 0, 1);
-            Marshal.WriteInt32(request, 4, 0);
-            Marshal.WriteIntPtr(request, 8, instance);
-            Marshal.WriteIntPtr(request, 16, Marshal.GetFunctionPointerForDelegate(registerCallback));
-            Marshal.WriteIntPtr(request, 24, 0);
-            Marshal.WriteIntPtr(request, 32, 0);
-            Marshal.WriteInt32(request, 40, 0);
+            request = Marshal.AllocHGlobal(DnsSdNative.RegisterRequestSize);
+            for (var index = 0; index < DnsSdNative.RegisterRequestSize; index++) Marshal.WriteByte(request, index, 0);
+            Marshal.WriteInt32(request, DnsSdNative.OffsetVersion, (int)DnsSdNative.DnsQueryRequestVersion1);
+            Marshal.WriteInt32(request, DnsSdNative.OffsetInterfaceIndex, 0);
+            Marshal.WriteIntPtr(request, DnsSdNative.OffsetServiceInstance, instance);
+            Marshal.WriteIntPtr(request, DnsSdNative.OffsetRegisterCallback, Marshal.GetFunctionPointerForDelegate(registerCallback));
+            Marshal.WriteIntPtr(request, DnsSdNative.OffsetQueryContext, 0);
+            Marshal.WriteIntPtr(request, DnsSdNative.OffsetCredentials, 0);
+            Marshal.WriteInt32(request, DnsSdNative.OffsetUnicastEnabled, 0);
             cancelHandle = GCHandle.Alloc(new byte[8], GCHandleType.Pinned);
             var wait = new TaskCompletionSource<uint>(TaskCreationOptions.RunContinuationsAsynchronously);
             registerWait = wait;
@@ -119,7 +119,7 @@ public sealed class WindowsDnsSdRegistrar : IDnsSdRegistrar, IDisposable
             advertisedName = null;
             var wait = new TaskCompletionSource<uint>(TaskCreationOptions.RunContinuationsAsynchronously);
             deregisterWait = wait;
-            Marshal.WriteIntPtr(request, 16, Marshal.GetFunctionPointerForDelegate(deregisterCallback));
+            Marshal.WriteIntPtr(request, DnsSdNative.OffsetRegisterCallback, Marshal.GetFunctionPointerForDelegate(deregisterCallback));
             var result = DnsSdNative.DnsServiceDeRegister(request, 0);
             if (result != DnsSdNative.DnsRequestPending)
             {
