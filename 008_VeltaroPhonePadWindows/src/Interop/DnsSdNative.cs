@@ -103,12 +103,10 @@ internal static class DnsSdNative
             return properties;
         }
 
-        // The property count sits at 40 in the instance struct; OffsetUnicastEnabled just shares
-        // that number.
-        var count = Marshal.ReadInt32(instance, OffsetUnicastEnabled);
-        // The keys array pointer is at 48, which equals RegisterRequestSize; the values array
-        // follows at 56.
-        var keys = Marshal.ReadIntPtr(instance, RegisterRequestSize);
+        // The property count sits at 40 in the instance struct.
+        var count = Marshal.ReadInt32(instance, 40);
+        // The keys array pointer is at 48; the values array follows at 56.
+        var keys = Marshal.ReadIntPtr(instance, 48);
         var values = Marshal.ReadIntPtr(instance, 56);
         // Each array holds count pointers of IntPtr.Size bytes, so entry i is at i * 8 on x64.
         for (var i = 0; i < count; i++)
