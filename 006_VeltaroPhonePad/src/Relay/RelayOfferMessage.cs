@@ -93,7 +93,7 @@ public sealed class RelayOfferMessage : IEquatable<RelayOfferMessage>
         foreach (var ep in Endpoints)
             endpoints.Add(J.S(ep));
         // offerId is written base64url while the other byte fields use standard base64.
-        var o = J.O(
+        return J.O(
             ("v", J.N(V)),
             ("macId", J.S(MacId)),
             ("encPublicKey", J.S(Convert.ToBase64String(MxPub))),
@@ -101,7 +101,6 @@ public sealed class RelayOfferMessage : IEquatable<RelayOfferMessage>
             ("offerId", J.S(RelayCoding.Base64UrlEncode(OfferId))),
             ("macNonce", J.S(Convert.ToBase64String(MacNonce))),
             ("endpoints", endpoints));
-        return o;
     }
 
     /// <summary>Encode to the PadRecord ready for the pad_store writer.</summary>
