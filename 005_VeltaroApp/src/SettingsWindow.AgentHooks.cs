@@ -104,7 +104,7 @@ sealed partial class SettingsWindow
         var predating = ClaudeHookHealth.PredatingPids(live
             .Where((s) => s.Pid.HasValue).Select((s) => s.Pid!.Value), changed);
         // Item1 of the split is counted as the number of Claude sessions that need a restart.
-        return ClaudeHookHealth.Split(live, predating).Item1.Count;
+        return ClaudeHookHealth.Split(live, predating).NeedRestart.Count;
     }
 
     /// A settings-card row: title · truncated path · value column.
