@@ -2,7 +2,7 @@
  * Stand-in for the libjpeg-turbo 3 API (Veltaro.Render's TurboJpeg.cs) on machines whose
  * system library is TurboJPEG 2.x (Debian's libturbojpeg0). It exports exactly the tj3*
  * functions TurboJpeg.cs calls and hands the work on to the 2.x API (tjCompress2,
- * tjDecompressHeader3, tjDecompress2). The build (007_VeltaroRender's csproj) compiles it
+ * tjDecompressHeader3, tjDecompress2). The build (Veltaro.Render's csproj) compiles it
  * into the output as libturbojpeg.so, the name DllImport("turbojpeg") finds first.
  * It is not part of the product; Windows builds use the real libjpeg-turbo.
  */
