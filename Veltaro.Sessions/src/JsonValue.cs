@@ -85,7 +85,7 @@ public sealed class JsonValue : IEquatable<JsonValue>
             value = Parse(data);
             return true;
         }
-        catch (Exception e) when (e is JsonException or FormatException or InvalidOperationException)
+        catch (JsonException)
         {
             // The out value is null on failure; callers must check the return before using it.
             value = null!;
