@@ -856,12 +856,11 @@ public sealed class AwayRuntime : IDisposable
         // below.
         if (enabled)
         {
-            // A client that is already Disconnected gets RestartIfRunning; any other state gets
-            // Start.
+            // A client that is already Disconnected gets RestartIfRunning; Start then opens one
+            // that was never started, and does nothing for a loop that runs.
             if (client.Status.Kind == RelayConnectionStatusKind.Disconnected)
                 client.RestartIfRunning();
-            else
-                client.Start();
+            client.Start();
             var fp = host.Status.Fingerprint;
             if (!string.IsNullOrEmpty(fp) && fp != lastRegisteredFingerprint)
                 _ = TrySendHostRegisterAsync(client, fp);
