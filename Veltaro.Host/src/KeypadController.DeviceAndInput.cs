@@ -347,9 +347,9 @@ public sealed partial class KeypadController : IKeyInputTarget, IKeyInputActions
     public void ToggleTakeover()
     {
         bool on;
-        // The "is" pattern binds tighter than "&&", so this reads as wants takeover and linked;
+        // The "is" pattern binds tighter than "||", so this reads as wants takeover or linked;
         // toggling on a wish that has not connected yet turns it off.
-        lock (gate) on = !(wantsTakeover && link is KeypadLink.InControl or KeypadLink.Seizing);
+        lock (gate) on = !(wantsTakeover || link is KeypadLink.InControl or KeypadLink.Seizing);
         SetTakeover(on, automatic: false);
     }
 
