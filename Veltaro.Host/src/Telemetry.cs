@@ -167,10 +167,10 @@ public sealed class TelemetrySender : IDisposable
             return result with { ExitsStored = result.Outcome == TelemetryOutcome.Accepted && stored };
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException
-            or TaskCanceledException or InvalidOperationException)
+            or TaskCanceledException or InvalidOperationException or JsonException)
         {
-            // Network failures, timeouts and cancellation all become Retry instead of surfacing to
-            // the caller.
+            // Network failures, timeouts, cancellation and a reply body that is not JSON all
+            // become Retry instead of surfacing to the caller.
             return new(TelemetryOutcome.Retry);
         }
     }
