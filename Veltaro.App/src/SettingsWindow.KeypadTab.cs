@@ -179,9 +179,7 @@ internal sealed partial class SettingsWindow
         keypadArtImage = new Image { Stretch = Microsoft.UI.Xaml.Media.Stretch.Fill };
         keypadArtImage.IsHitTestVisible = false;
         RenderKeypadArt();
-        // The lambda registered here is a different delegate from the method group removed on
-        // close, so that removal does not detach it.
-        SettingsChrome.ThemeChanged += () => RenderKeypadArt();
+        SettingsChrome.ThemeChanged += RenderKeypadArt;
         // The art overlay sits 80 units left of the canvas origin, about 24 pixels at this scale,
         // and ignores hit testing so it never blocks the key images under it.
         Canvas.SetLeft(keypadArtImage, -80f * unit);
